@@ -1,0 +1,499 @@
+using BepInEx.Bootstrap;
+using ROUK.Camera;
+using ROUK.Enemies;
+using ROUK.Managers;
+using ROUK.Movement;
+using ROUK.Objectives;
+using ROUK.Music;
+using ROUK.Projectiles;
+using ROUK.Resources;
+using ROUK.Survivor;
+using ROUK.UI;
+using ROUK.Weapons;
+using RoR2;
+using RoR2.CharacterAI;
+using RoR2.Projectile;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.Networking;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace ROUK.Debugging
+{
+    internal partial class DebugTools : MonoBehaviour
+    {
+        public static bool driving;
+        public static bool holdSecondary, holdPrimary;
+        float menuTimer, pregameTimer;
+        bool startedFromMenu, startedRun, testing;
+        bool pregameShot;
+        static int shotIndex;
+        static bool ignoreDeath;
+        private CharacterBody testV1;
+        private CharacterBody dummy;
+        private int dummyHits;
+        private float dummyDamage;
+        public static bool holdHook;
+
+        private void Update()
+        {
+            if (!V1Config.DebugAutoStart.Value) return;
+
+            // Guarded by shouldSkip so the flag is only set once, after loading has finished and
+            // while an intro controller exists.
+            if (!IntroCutsceneController.shouldSkip && RoR2Application.loadFinished &&
+                FindObjectOfType<IntroCutsceneController>())
+            {
+                Plugin.Log.LogInfo("[debug] skipping the intro cutscene");
+                IntroCutsceneController.shouldSkip = true;
+            }
+
+            // The 4 s count uses unscaled time, so it still advances if timeScale is zero.
+            // startedFromMenu makes this fire only once.
+            if (!startedFromMenu && FindObjectOfType<RoR2.UI.MainMenu.MainMenuController>())
+            {
+                menuTimer += Time.unscaledDeltaTime;
+                if (menuTimer > 4)
+                {
+                    startedFromMenu = true;
+                    // V-1 is on the character list now, so the menu's Play button picks up
+                    // whoever the user last chose; start the run on V-1 explicitly.
+                    LocalUserManager.GetFirstLocalUser()?.userProfile?.SetSurvivorPreference(V1Content.survivorDef);
+                    Plugin.Log.LogInfo("[debug] starting singleplayer run");
+                    RoR2.Console.instance.SubmitCmd(null, "transition_command \"gamemode ClassicRun; host 0;\"", false);
+                }
+            }
+
+            if (!startedRun && PreGameController.instance)
+            {
+                pregameTimer += Time.unscaledDeltaTime;
+                // The screenshot and dump happen at 2 s, before the run starts at 4 s, so they
+                // catch the select screen while it is still up.
+                if (pregameTimer > 2 && !pregameShot && V1Config.DebugAutoTest.Value)
+                {
+                    pregameShot = true;
+                    Shot("charselect");
+                    Log("character select music: " + V1CharacterSelectMusic.DebugState);
+                    DumpCharSelect();
+                }
+                if (pregameTimer > 4)
+                {
+                    startedRun = true;
+                    // In multiplayer the server decides what you run as, and asks your client first.
+                    LocalUserManager.GetFirstLocalUser()?.currentNetworkUser?
+                        .SetSurvivorPreferenceClient(V1Content.survivorDef);
+                    Plugin.Log.LogInfo("[debug] pregame_start_run");
+                    RoR2.Console.instance.SubmitCmd(null, "pregame_start_run", false);
+                }
+            }
+
+            if (V1Config.DebugAutoTest.Value && !testing)
+            {
+                var body = LocalUserManager.GetFirstLocalUser()?.cachedBody;
+                // The tests only start on a living body that has a V1Motor. The testing flag keeps
+                // a second RunTests from starting.
+                if (body && body.GetComponent<V1Motor>() && body.healthComponent && body.healthComponent.alive)
+                {
+                    testing = true;
+                    StartCoroutine(RunTests(body));
+                }
+            }
+        }
+
+        private static void Log(string msg) => Plugin.Log.LogInfo("[test] " + msg);
+
+        // What's actually covering the character select screen.
+        private static void DumpCharSelect()
+        {
+            var cs = FindObjectOfType<RoR2.UI.CharacterSelectController>();
+            if (!cs) { Log("charselect: no controller"); return; }
+
+            void Walk(Transform t, int depth)
+            {
+                var r = t as RectTransform;
+                string rect = r ? string.Format(" anchor({0:F2},{1:F2})-({2:F2},{3:F2}) pivot({4:F2},{5:F2}) pos({6:F0},{7:F0}) size({8:F0},{9:F0}) world({10:F0},{11:F0})",
+                    r.anchorMin.x, r.anchorMin.y, r.anchorMax.x, r.anchorMax.y, r.pivot.x, r.pivot.y,
+                    r.anchoredPosition.x, r.anchoredPosition.y, r.sizeDelta.x, r.sizeDelta.y,
+                    r.position.x, r.position.y) : "";
+                string comps = string.Join(",", t.GetComponents<Component>().Select(c => c ? c.GetType().Name : "missing"));
+                Log($"charselect {new string(' ', depth * 2)}{t.name} active={t.gameObject.activeSelf}{rect} [{comps}]");
+                foreach (var token in t.GetComponents<RoR2.UI.LanguageTextMeshController>())
+                    Log($"charselect {new string(' ', depth * 2)}  token {token.token}");
+                foreach (var setting in t.GetComponents<RoR2.UI.BaseSettingsControl>())
+                    Log($"charselect {new string(' ', depth * 2)}  setting {setting.settingSource} {setting.settingName}");
+                // Depth is capped at 6 to bound the log. Inactive children are still listed, and
+                // active= shows each object's own flag, not whether it is visible in the
+                // hierarchy.
+                if (depth < 6)
+                    foreach (Transform c in t) Walk(c, depth + 1);
+            }
+
+            if (cs.tutorialContainer)
+            {
+                var tp = cs.tutorialContainer.transform;
+                Log("charselect tutorial parent chain: " +
+                    string.Join(" < ", Enumerable.Range(0, 4).Select(i => { var g = tp; for (int j = 0; j < i && g; j++, g = g.parent); return g ? g.name : "-"; })));
+                Walk(tp, 0);
+            }
+            string Tut() => RoR2.Console.instance.FindConVar("enable_tutorial")?.GetString();
+            if (cs.readyButton)
+            {
+                Log("charselect ready parent " + cs.readyButton.transform.parent.name);
+                Walk(cs.readyButton.transform, 0);
+            }
+
+            // The weapon row is found by name as a sibling of the ready button, so it is only
+            // looked for when a ready button exists.
+            var weaponRow = cs.readyButton ? cs.readyButton.transform.parent.Find("ROUK_WeaponProgressionContainer") : null;
+            if (weaponRow)
+            {
+                var box = weaponRow.GetComponentsInChildren<RoR2.UI.HGButton>(true)
+                    .FirstOrDefault(b => b.name == "BoolButton");
+                Log($"charselect WP toggle: active {weaponRow.gameObject.activeInHierarchy}, progression {V1Config.WeaponProgression.Value}, tutorial {Tut()}");
+                // These invoke the real click handlers, so this dump changes the weapon
+                // progression and tutorial settings. The values are logged before and after each
+                // click.
+                box?.onClick.Invoke();
+                Log($"charselect WP after a click on its box: progression {V1Config.WeaponProgression.Value}, tutorial {Tut()}");
+                weaponRow.GetComponent<RoR2.UI.HGButton>()?.onClick.Invoke();
+                Log($"charselect WP after a click on its row: progression {V1Config.WeaponProgression.Value}, tutorial {Tut()}");
+            }
+        }
+
+        // Points the camera along a direction through its per-camera instance data.
+        private static void FaceCamera(Vector3 dir)
+        {
+            var rig = CameraRigController.readOnlyInstancesList.FirstOrDefault();
+            var mode = rig ? rig.cameraMode : null;
+            if (mode == null) return;
+            // Reads a non-public field by name. If the field is missing or not a dictionary, the
+            // camera is left as it was.
+            var dict = typeof(RoR2.CameraModes.CameraModeBase)
+                .GetField("camToRawInstanceData", BindingFlags.Instance | BindingFlags.NonPublic)
+                ?.GetValue(mode) as System.Collections.IDictionary;
+            if (dict == null) return;
+            // Every camera sharing this mode gets the same direction.
+            foreach (System.Collections.DictionaryEntry entry in dict)
+            {
+                var raw = entry.Value;
+                raw?.GetType().GetMethod("SetPitchYawFromLookVector")?.Invoke(raw, new object[] { dir });
+            }
+        }
+
+        private static string DescribeGhost(Component projectile)
+        {
+            var controller = projectile ? projectile.GetComponent<RoR2.Projectile.ProjectileController>() : null;
+            var ghost = controller ? controller.ghost : null;
+            if (!ghost) return "none";
+            var comps = string.Join(", ", ghost.GetComponents<Component>().Select(c =>
+            {
+                if (!c) return "missing";
+                var b = c as Behaviour;
+                return c.GetType().Name + (b != null && !b.enabled ? "(off)" : "");
+            }));
+            bool inPrefab = controller.ghostPrefab && controller.ghostPrefab.GetComponent<ChainsawGhost>();
+            return $"{ghost.name} active {ghost.gameObject.activeInHierarchy} [{comps}], prefab ghost {(controller.ghostPrefab ? controller.ghostPrefab.name : "none")} has ChainsawGhost {inPrefab}";
+        }
+
+        private static void Shot(string label)
+        {
+            string dir = V1Config.DebugScreenshotDir.Value;
+            if (string.IsNullOrEmpty(dir)) return;
+            try
+            {
+                System.IO.Directory.CreateDirectory(dir);
+                // shotIndex is static and zero-padded to two digits, so files sort in the order
+                // they were taken across the whole session, e.g. 00_charselect.png.
+                // CaptureScreenshot writes at the end of the frame, so this log line comes before
+                // the file exists.
+                string path = System.IO.Path.Combine(dir, $"{shotIndex++:00}_{label}.png");
+                ScreenCapture.CaptureScreenshot(path);
+                Log("screenshot " + path);
+            }
+            catch (Exception e) { Log("screenshot failed: " + e.Message); }
+        }
+
+        private static string MotorState(V1Motor m)
+        {
+            var v = m.motor.velocity;
+            // |h| is horizontal speed, with the vertical part of the velocity dropped.
+            return $"pos={m.transform.position:F1} vel={v:F1} |h|={new Vector3(v.x, 0f, v.z).magnitude:F1} grounded={m.grounded} slide={m.sliding} dash={m.dashing} slam={m.slamming} wall={m.onWall} stamina={m.stamina:F0}";
+        }
+
+        private IEnumerator RunTests(CharacterBody body)
+        {
+            // Wait for the drop pod to open and the character to land.
+            for (float t = 0f; t < 30f && body && (body.currentVehicle || (!body.characterMotor || !body.characterMotor.isGrounded)); t += 0.25f)
+            {
+                var seat = body.currentVehicle;
+                var pod = seat ? seat.GetComponent<RoR2.SurvivorPodController>() : null;
+                var interactor = body.GetComponent<Interactor>();
+                if (pod && pod.exitAllowed && interactor && NetworkServer.active)
+                {
+                    Log("pressing E to leave the drop pod");
+                    seat.OnInteractionBegin(interactor);
+                }
+                yield return new WaitForSeconds(0.25f);
+            }
+
+            // Let the character settle.
+            yield return new WaitForSeconds(3f);
+            // Clearing testing lets Update start the tests again once a new living body turns up.
+            if (!body) { testing = false; yield break; }
+
+            // God mode is set only where the server runs, since health is decided there.
+            if (NetworkServer.active) body.healthComponent.godMode = true;
+
+            // Realtime wait, so a paused game or a zero timeScale still ends the run after 300 s.
+            StartCoroutine(Watchdog(300f));
+
+            // Only exceptions whose stack trace passes through this class end the run. Errors from
+            // the game or other mods are left alone.
+            Application.logMessageReceived += (msg, stack, type) =>
+            {
+                if (type != LogType.Exception) return;
+                if (stack == null || !stack.Contains("ROUK.Debugging.DebugTools")) return;
+                Log("test broke: " + msg);
+                Application.Quit();
+            };
+
+            yield return UpdateTests(body);
+
+            yield return new WaitForSeconds(0.5f);
+            Log("done");
+            Application.Quit();
+        }
+
+        // Pins the dummy in place for as long as it stays the current one.
+        private IEnumerator HoldDummy(Vector3 at)
+        {
+            // The current dummy is captured after one physics step. The loop ends as soon as the
+            // dummy is destroyed or replaced, and god mode is set again every step.
+            yield return new WaitForFixedUpdate();
+            var held = dummy;
+            while (held && dummy == held)
+            {
+                dummy.characterMotor.Motor.SetPosition(at);
+                dummy.characterMotor.velocity = Vector3.zero;
+                dummy.healthComponent.godMode = true;
+                yield return new WaitForFixedUpdate();
+            }
+        }
+
+        private IEnumerator Watchdog(float seconds)
+        {
+            yield return new WaitForSecondsRealtime(seconds);
+            Log($"test timed out: timeScale={Time.timeScale} paused={PauseManager.isPaused} focused={Application.isFocused}");
+            Application.Quit();
+        }
+
+        private IEnumerator QuitIfDead(CharacterBody body)
+        {
+            // While ignoreDeath is set, the loop keeps waiting whatever the body's state.
+            // Otherwise it checks every 0.5 s.
+            while (ignoreDeath || (body && body.healthComponent && body.healthComponent.alive))
+                yield return new WaitForSeconds(0.5f);
+            Log("V1 died: ending the test");
+            yield return new WaitForSeconds(1f);
+            Application.Quit();
+        }
+
+        private CharacterBody Summon(string master, Vector3 at, bool stayStill = true)
+        {
+            var prefab = MasterCatalog.FindMasterPrefab(master);
+            if (!prefab) { Log("no master called " + master); return null; }
+            // Summons on the monster team and ignores the team size limit. With stayStill the AI
+            // is switched off and the body can't die. The result is null if the master has no body
+            // yet.
+            var summon = new MasterSummon()
+            {
+                masterPrefab = prefab,
+                position = at,
+                rotation = Quaternion.identity,
+                ignoreTeamMemberLimit = true,
+                teamIndexOverride = TeamIndex.Monster,
+            };
+            var master2 = summon.Perform();
+            var body = master2 ? master2.GetBody() : null;
+            if (body && stayStill)
+            {
+                var ai = body.master ? body.master.GetComponent<BaseAI>() : null;
+                if (ai) ai.enabled = false;
+                body.healthComponent.godMode = true;
+            }
+            return body;
+        }
+
+        // Back to where the test wants it, in case the previous one left the character somewhere odd;
+        // otherwise shots and proximity triggers get taken from the wrong place.
+        private IEnumerator Home(Vector3 home, Vector3 look)
+        {
+            var rider = testV1.GetComponent<V1RocketRider>();
+            if (rider && rider.riding) rider.EndRide();
+            // Uses scaled time, so the pinning lasts 0.5 s of game time and repeats every frame to
+            // overwrite any motion left over.
+            float t0 = Time.time;
+            while (Time.time - t0 < 0.5f)
+            {
+                testV1.characterMotor.Motor.SetPosition(home);
+                testV1.characterMotor.velocity = Vector3.zero;
+                FaceCamera(look);
+                yield return null;
+            }
+        }
+
+        // Keeps the camera on a point for a moment while the character stands still.
+        private IEnumerator Aim(Vector3 at, float seconds = 0.3f)
+        {
+            float t0 = Time.time;
+            while (Time.time - t0 < seconds)
+            {
+                // The direction is measured from the camera, not from the character, so the
+                // crosshair lands on the point.
+                FaceCamera(at - UnityEngine.Camera.main.transform.position);
+                testV1.characterMotor.velocity = Vector3.zero;
+                yield return null;
+            }
+        }
+
+        // Fires a motionless coin at a point.
+        private V1Coin HangCoin(Vector3 at)
+        {
+            ProjectileManager.instance.FireProjectile(new FireProjectileInfo
+            {
+                projectilePrefab = V1Projectiles.coin,
+                position = at,
+                rotation = Quaternion.identity,
+                owner = testV1.gameObject,
+                damage = 0f,
+                useSpeedOverride = true,
+                speedOverride = 0f,
+            });
+            return null;
+        }
+
+        // Keeps gravity off and holds the body still, so the coin waits where it was fired.
+        private IEnumerator HoldCoin(V1Coin c, FieldInfo velocityField)
+        {
+            var flight = c ? c.GetComponent<V1Ballistic>() : null;
+            if (flight) flight.gravity = false;
+            while (c && !c.consumed)
+            {
+                // The velocity field is supplied by the caller. It is zeroed every frame until the
+                // coin is consumed or destroyed.
+                if (flight) velocityField?.SetValue(flight, Vector3.zero);
+                yield return null;
+            }
+        }
+
+        private readonly List<string> blasts = new List<string>();
+
+        internal static void DumpHierarchy(Transform t, int d)
+        {
+            var r = t as RectTransform;
+            string rect = r ? string.Format(" anchor({0:F2},{1:F2})-({2:F2},{3:F2}) pivot({4:F2},{5:F2}) pos({6:F0},{7:F0}) size({8:F0},{9:F0}) world({10:F0},{11:F0})",
+                r.anchorMin.x, r.anchorMin.y, r.anchorMax.x, r.anchorMax.y, r.pivot.x, r.pivot.y,
+                r.anchoredPosition.x, r.anchoredPosition.y, r.sizeDelta.x, r.sizeDelta.y,
+                r.position.x, r.position.y) : "";
+            string comps = string.Join(",", t.GetComponents<Component>().Select(c => c ? c.GetType().Name : "missing"));
+            Log($"charselect {new string(' ', d * 2)}{t.name} active={t.gameObject.activeSelf}{rect} [{comps}]");
+            foreach (var token in t.GetComponents<RoR2.UI.LanguageTextMeshController>())
+                Log($"charselect {new string(' ', d * 2)}  token {token.token}");
+            foreach (var setting in t.GetComponents<RoR2.UI.BaseSettingsControl>())
+                Log($"charselect {new string(' ', d * 2)}  setting {setting.settingSource} {setting.settingName}");
+            if (d < 6)
+                foreach (Transform c in t) DumpHierarchy(c, d + 1);
+        }
+
+        internal static string TutorialSetting() => RoR2.Console.instance.FindConVar("enable_tutorial")?.GetString();
+        internal static Vector3 CameraPosition() => UnityEngine.Camera.main.transform.position;
+        internal static WeaponDef FindWeapon(string id) => WeaponCatalog.all.First(d => d.id == id);
+        internal static Vector3 GroundAt(Vector3 p)
+        {
+            // Casts from 6 m above p down 30 m, so it finds world geometry between 6 m above and
+            // 24 m below p. For example, p.y = 10 searches from 16 down to -14. Triggers are
+            // ignored, and p comes back unchanged when nothing is hit.
+            if (Physics.Raycast(p + Vector3.up * 6f, Vector3.down, out RaycastHit h, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return h.point;
+            return p;
+        }
+
+        internal static Vector3 FloorAt(Vector3 p)
+        {
+            if (Physics.Raycast(p + Vector3.up * 6f, Vector3.down, out RaycastHit h, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return h.point;
+            return p;
+        }
+
+        internal static Vector3 StandAt(Vector3 p)
+        {
+            // Same probe as GroundAt, lifted 0.2 m so the point sits just above the surface.
+            if (Physics.Raycast(p + Vector3.up * 6f, Vector3.down, out RaycastHit h, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return h.point + Vector3.up * 0.2f;
+            return p;
+        }
+
+        internal static void MakeSponge(CharacterBody b)
+        {
+            if (!b) return;
+            // levelMaxHealth is zeroed so level-ups don't add health. RecalculateStats must run
+            // before the refill so fullHealth reflects the new maximum.
+            b.baseMaxHealth = 1e6f;
+            b.levelMaxHealth = 0f;
+            b.RecalculateStats();
+            b.healthComponent.health = b.healthComponent.fullHealth;
+            // God mode is cleared so hits land and can be counted.
+            b.healthComponent.godMode = false;
+        }
+
+        internal static Vector3 PlaceAt(Vector3 p)
+        {
+            if (Physics.Raycast(p + Vector3.up * 6f, Vector3.down, out RaycastHit h, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return h.point + Vector3.up * 0.2f;
+            return p;
+        }
+
+        internal static IEnumerator PinBody(CharacterBody who, Vector3 at)
+        {
+            // Stops only when the body or its motor is gone, so the caller has to stop the
+            // coroutine any other way.
+            while (who && who.characterMotor)
+            {
+                who.characterMotor.Motor.SetPosition(at);
+                who.characterMotor.velocity = Vector3.zero;
+                yield return new WaitForFixedUpdate();
+            }
+        }
+
+        internal static ChainsawGhost GhostOf(V1ChainsawState s)
+        {
+            var c = s ? s.GetComponent<RoR2.Projectile.ProjectileController>() : null;
+            if (!c || !c.ghost) return null;
+            return c.ghost.GetComponent<ChainsawGhost>();
+        }
+
+        internal static Vector3 DropAt(Vector3 p)
+        {
+            if (Physics.Raycast(p + Vector3.up * 6f, Vector3.down, out RaycastHit h, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return h.point + Vector3.up * 0.2f;
+            return p;
+        }
+
+        internal static string DescribeFlashes()
+        {
+            return string.Join(" ", FindObjectsOfType<SpriteRenderer>().Where(r => r.enabled && r.transform.root.name.Contains("Flash") || r.transform.root.name.StartsWith("RocketLauncherFire") || r.transform.root.name.StartsWith("Revolver Beam")).Select(r => $"{r.transform.root.name}/{r.name} a{r.color.a:F2} s{r.transform.lossyScale.x:F2}"));
+        }
+
+        private static string DescribeHitSprites(ref eu a)
+        {
+            if (!a.hit) return "none";
+            return string.Join(" ", a.hit.GetComponentsInChildren<SpriteRenderer>().Select(r => $"{r.name} a{r.color.a:F2} s{r.transform.lossyScale.x:F2}"));
+        }
+
+        /// <summary>
+        /// (bool)fx uses Unity's object check, so a destroyed component reads as false.
+        /// </summary>
+        internal static string DescribeRockets() => string.Join(",", V1Rocket.instances.Where(r => r).Select(r => { var g = r.GetComponent<RoR2.Projectile.ProjectileController>()?.ghost; var fx = g ? g.GetComponent<ROUK.Projectiles.RocketGhostFx>() : null; var c = g ? g.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "FreezeEffect") : null; return $"[ghost {(g ? g.name : "none")} fx {(bool)fx} circle {(c ? c.gameObject.activeSelf.ToString() : "none")} frozen {r.frozen}]"; }));
+    }
+}
