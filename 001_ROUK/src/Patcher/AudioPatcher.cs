@@ -49,7 +49,12 @@ namespace ROUK.Patcher
 
         private static bool ConfigEnabled()
         {
-            var file = Path.Combine(Paths.ConfigPath, "com.oblalor.rouk.cfg");
+            // The plug-in moves its settings from the old name to this one on its first start.
+            var file = Path.Combine(Paths.ConfigPath, "ultrakill.rouk.cfg");
+            if (!File.Exists(file))
+            {
+                file = Path.Combine(Paths.ConfigPath, "com.oblalor.rouk.cfg");
+            }
             if (!File.Exists(file))
             {
                 // A missing file or a missing key both count as enabled; only a value of "false",
