@@ -101,6 +101,8 @@ namespace ROUK
             Cerberus.Init();
             HideousMass.Init();
             FirstPersonSobel.Init();
+            UkBurnFx.Init();
+            OilDarkening.Init();
             V1HealthDecimals.Init();
             gameObject.AddComponent<DebugTools>();
 

@@ -7,7 +7,7 @@ namespace BepInEx.Logging
 {
     public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
 
-    public class ManualLogSource
+    public partial class ManualLogSource
     {
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
@@ -21,7 +21,7 @@ namespace BepInEx.Logging
         public void LogFatal(object data) => Log(LogLevel.Fatal, data);
     }
 
-    public static class Logger
+    public static partial class Logger
     {
         public static List<ManualLogSource> Sources { get; } = new List<ManualLogSource>();
 

@@ -2,7 +2,7 @@
 // sets them, as the loader does at its start.
 namespace BepInEx
 {
-    public static class Paths
+    public static partial class Paths
     {
         public static string ManagedPath { get; set; } = "";
         public static string ConfigPath { get; set; } = "";

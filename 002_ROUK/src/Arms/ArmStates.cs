@@ -18,11 +18,6 @@ using R2API.Networking.Interfaces;
 
 namespace ROUK.Arms
 {
-    public interface IPunchState
-    {
-        float ReadyIn { get; } // seconds until this punch's lockout ends
-    }
-
     public static class ArmStates
     {
         public const float FeedbackerDamage = 2.5f;

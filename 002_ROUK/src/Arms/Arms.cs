@@ -25,6 +25,13 @@ using UnityEngine.Networking;
 
 namespace ROUK.Arms
 {
+    public enum ArmType { Feedbacker, Knuckleblaster }
+
+    public interface IPunchState
+    {
+        float ReadyIn { get; } // seconds until this punch's lockout ends
+    }
+
     /// <summary>The active arm per body, its punch cooldown and its two-fist
     /// stamina; both recharge with attack speed.</summary>
     public class V1ArmController : MonoBehaviour

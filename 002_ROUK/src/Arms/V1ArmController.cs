@@ -11,8 +11,6 @@ using R2API.Networking.Interfaces;
 
 namespace ROUK.Arms
 {
-    public enum ArmType { Feedbacker, Knuckleblaster }
-
     /// <summary>
     /// Per-player punching arm state: a fist cooldown between punches, a punch-stamina pool that
     /// spaces heavy punches out, the equipped arm, and a switch that caps a pending cooldown when

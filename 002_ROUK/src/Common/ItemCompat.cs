@@ -55,7 +55,7 @@ namespace ROUK.Common
         /// rocket launcher.</summary>
         public static bool ChargesLuminous(WeaponDef w)
             => w.type != WeaponType.Railcannon
-            && !(w.type == WeaponType.RocketLauncher && (w.variant == WeaponVariant.Standard || w.variant == WeaponVariant.Red));
+            && !(w.type == WeaponType.RocketLauncher && (w.variant == WeaponVariant.Blue || w.variant == WeaponVariant.Red));
 
         /// <summary>The extra blast radius from Behemoth, in metres on top of the authored size.</summary>
         public static float ExplosionBonus(CharacterBody body)

@@ -451,6 +451,12 @@ namespace ROUK.Common
     {
         private readonly ConfigEntry<bool> entry;
 
+        private ConfigToggleConVar(string name, ConfigEntry<bool> entry, string help)
+            : base(name, ConVarFlags.None, (bool)entry.DefaultValue ? "1" : "0", help)
+        {
+            this.entry = entry;
+        }
+
         public static void Ensure(string name, ConfigEntry<bool> entry, string help)
         {
             var console = RoR2.Console.instance;

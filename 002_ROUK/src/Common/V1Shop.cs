@@ -45,7 +45,7 @@ namespace ROUK.Common
             NetworkServer.active && NetworkUser.readOnlyInstancesList.Count <= 1 &&
             !PauseManager.isPaused;
 
-        public static void TrueStop(float seconds)
+        public static void TrueStop(float seconds = 0.25f)
         {
             V1Sound.MusicHitStop(seconds);
 

@@ -32,6 +32,19 @@ namespace ROUK.Debugging {
     static EntityState FireMaliciousState() => new RailcannonStates.FireMalicious();
     static string Vector1(Vector3 o) => o.ToString("F1");
     /// <summary>
+    /// The local player's camera, or the aim origin of the local body when no camera follows it.
+    /// </summary>
+    static Vector3 EyePosition() {
+      var body = LocalUserManager.GetFirstLocalUser()?.cachedBody;
+      if (!body) return CameraPosition();
+      foreach (var rig in CameraRigController.readOnlyInstancesList) {
+        if (rig && rig.target == body.gameObject && rig.sceneCam) {
+          return rig.sceneCam.transform.position;
+        }
+      }
+      return body.aimOrigin;
+    }
+    /// <summary>
     /// Loader FireHook always reads as holding the key. Every other state asks the original.
     /// </summary>
     static bool HoldHookKey(On.EntityStates.BaseSkillState.orig_IsKeyDownAuthority orig, BaseSkillState self) {
@@ -300,10 +313,12 @@ namespace ROUK.Debugging {
       internal void AddEvent(string e) => events.Add(string.Format("{0:F2} {1}", Time.time - tEv, e));
       internal V1ChainsawState FireChainsaw() {
         var rig = scoring.rig;
+        var before = UnityEngine.Object.FindObjectsOfType<V1ChainsawState>();
         ProjectileManager.instance.FireProjectile(new FireProjectileInfo {
           projectilePrefab = V1Projectiles.chainsaw, position = EyePosition() + rig.look * 0.5f, rotation = Quaternion.LookRotation(rig.look),
           owner = rig.body.gameObject, damage = rig.body.damage, force = 200f, useSpeedOverride = true, speedOverride = 105f * K * 0.5f });
-        return null;
+        // The saw just fired is the one that was not there before.
+        return UnityEngine.Object.FindObjectsOfType<V1ChainsawState>().FirstOrDefault(s => !before.Contains(s));
       }
     }
     sealed class LineRecorder {

@@ -47,39 +47,39 @@ namespace ROUK.Debugging
             public List<string> strikes;
             public float t0;
             public Ray ray;
-            public DebugTools.ey scene;
+            public DebugTools.PointRecorder scene;
 
             internal void OnStrike(Vector3 from, Vector3 to)
             {
                 // The strike is flattened onto the ground plane and measured about up from the
                 // look direction: along the look is 0deg, to the right is +90deg.
-                strikes.Add(string.Format("{0:F2}s dir {1:F0}deg", Time.realtimeSinceStartup - t0, Vector3.SignedAngle(scene.asi.look, Vector3.ProjectOnPlane(to - from, Vector3.up), Vector3.up)));
+                strikes.Add(string.Format("{0:F2}s dir {1:F0}deg", Time.realtimeSinceStartup - t0, Vector3.SignedAngle(scene.rig.look, Vector3.ProjectOnPlane(to - from, Vector3.up), Vector3.up)));
             }
 
             internal bool IsOwnShotAtMuzzle(ProjectileController pc)
             {
                 // A shot counts as fired from the muzzle when it is the test body's own and within
                 // 2m of the point 2.75m along the ray.
-                return (bool)pc && pc.owner == scene.asi.body.gameObject && Vector3.Distance(pc.transform.position, ray.GetPoint(2.75f)) < 2f;
+                return (bool)pc && pc.owner == scene.rig.body.gameObject && Vector3.Distance(pc.transform.position, ray.GetPoint(2.75f)) < 2f;
             }
         }
 
         private sealed class LemFilter
         {
             public GameObject lemPrefab;
-            public DebugTools.ey scene;
+            public DebugTools.PointRecorder scene;
             public Func<ProjectileController, bool> foreignFilter;
 
             internal bool IsForeignLem(ProjectileController pc)
             {
                 // The bool conversion is Unity's check, which also rejects a destroyed controller
                 // before its fields are read.
-                return (bool)pc && ProjectileCatalog.GetProjectilePrefab(pc.catalogIndex) == lemPrefab && pc.owner != scene.asi.body.gameObject;
+                return (bool)pc && ProjectileCatalog.GetProjectilePrefab(pc.catalogIndex) == lemPrefab && pc.owner != scene.rig.body.gameObject;
             }
 
             internal bool IsOwnLem(ProjectileController pc)
             {
-                return (bool)pc && ProjectileCatalog.GetProjectilePrefab(pc.catalogIndex) == lemPrefab && pc.owner == scene.asi.body.gameObject;
+                return (bool)pc && ProjectileCatalog.GetProjectilePrefab(pc.catalogIndex) == lemPrefab && pc.owner == scene.rig.body.gameObject;
             }
         }
 
@@ -137,7 +137,7 @@ namespace ROUK.Debugging
             public int punchHits;
             public Vector3 targetAt;
             public bool hold;
-            public DebugTools.ey scene;
+            public DebugTools.PointRecorder scene;
 
             internal void OnHeal(float amount, float uk)
             {
@@ -170,7 +170,7 @@ namespace ROUK.Debugging
                         punchHits++;
                         // Damage as a percentage of the test body's damage stat: 30 damage against
                         // a stat of 12 logs 250%.
-                        DebugTools.Log(string.Format("R screwpunch hit: {0:F0}%", info.damage / scene.asi.body.damage * 100f));
+                        DebugTools.Log(string.Format("R screwpunch hit: {0:F0}%", info.damage / scene.rig.body.damage * 100f));
                     }
                 }
                 // Always passed on, so counting never changes the damage dealt.
@@ -209,14 +209,14 @@ namespace ROUK.Debugging
             public Vector3 beetleAt;
             public bool holdBeetle;
             public V1StyleStats stats;
-            public DebugTools.em station;
+            public DebugTools.TestRig station;
 
             internal void CountHits(On.RoR2.HealthComponent.orig_TakeDamageProcess orig, HealthComponent hc, DamageInfo info)
             {
                 // Every hit not on the test body is recorded, not only hits on the beetle.
-                if (hc != station.aqz.testV1.healthComponent)
+                if (hc != station.owner.testV1.healthComponent)
                 {
-                    hitsSeen.Add(info.damage / station.aqz.testV1.damage);
+                    hitsSeen.Add(info.damage / station.owner.testV1.damage);
                 }
                 orig(hc, info);
             }
@@ -246,10 +246,10 @@ namespace ROUK.Debugging
 
             internal IEnumerator Fire(string label, string gun, EntityState state, float distance, int rank)
             {
-                station.w.debugWeapon = DebugTools.ka(gun);
+                station.w.debugWeapon = DebugTools.FindWeapon(gun);
                 station.w.charges.RefillAll();
                 yield return new WaitForSeconds(0.8f);
-                yield return station.aqz.Home(station.home, station.look);
+                yield return station.owner.Home(station.home, station.look);
                 beetleAt = station.body.inputBank.GetAimRay().GetPoint(distance);
                 // A dead beetle is replaced, a living one reused; its health was already set on
                 // summoning.
@@ -259,7 +259,7 @@ namespace ROUK.Debugging
                 }
                 if (!beetle)
                 {
-                    beetle = station.aqz.Summon("BeetleMaster", beetleAt, true);
+                    beetle = station.owner.Summon("BeetleMaster", beetleAt, true);
                     beetle.healthComponent.godMode = false;
                     beetle.baseMaxHealth = 1e6f;
                     // With no per-level growth, the 1e6 base is the whole max health whatever the
@@ -274,12 +274,12 @@ namespace ROUK.Debugging
                 // are marked dirty and given 0.6s to recompute before firing.
                 stats.rank = rank;
                 V1StyleStats.debugRank = rank;
-                station.aqz.testV1.MarkAllStatsDirty();
+                station.owner.testV1.MarkAllStatsDirty();
                 yield return new WaitForSeconds(0.6f);
                 // Set to half so a heal has room to show; at full health any heal would be capped
                 // and log as no change.
-                station.aqz.testV1.healthComponent.health = station.aqz.testV1.healthComponent.fullHealth * 0.5f;
-                float healthBefore = station.aqz.testV1.healthComponent.health;
+                station.owner.testV1.healthComponent.health = station.owner.testV1.healthComponent.fullHealth * 0.5f;
+                float healthBefore = station.owner.testV1.healthComponent.health;
                 // Cleared only after setup, so the log holds just the hits and heals of this one
                 // shot.
                 hitsSeen.Clear();
@@ -289,7 +289,7 @@ namespace ROUK.Debugging
                 DebugTools.Log(string.Format("T {0} ({1}m, rank {2}): stats rank now {3}, fraction {4:F2}, components {5}, heal x{6:F2}; hits {7}; healed {8}; health {9:F0} -> {10:F0} of {11:F0}",
                     label, distance, rank, stats.rank, stats.Fraction, station.body.GetComponents<V1StyleStats>().Length, station.body.GetComponent<V1BloodHealing>().RankMultiplier,
                     string.Join(" ", hitsSeen.Select(h => h.ToString("F2") + "x")), string.Join(" ", heals),
-                    healthBefore, station.aqz.testV1.healthComponent.health, station.aqz.testV1.healthComponent.fullHealth));
+                    healthBefore, station.owner.testV1.healthComponent.health, station.owner.testV1.healthComponent.fullHealth));
             }
         }
 
@@ -305,13 +305,13 @@ namespace ROUK.Debugging
             public WeaponCharges charges;
             public V1Motor motor;
             public Inventory inv;
-            public DebugTools.em station;
+            public DebugTools.TestRig station;
 
             internal void CountHits(On.RoR2.HealthComponent.orig_TakeDamageProcess orig, HealthComponent hc, DamageInfo info)
             {
-                if (hc != station.aqz.testV1.healthComponent)
+                if (hc != station.owner.testV1.healthComponent)
                 {
-                    hitsSeen.Add(string.Format("{0:F2}x/proc{1:F1}", info.damage / station.aqz.testV1.damage, info.procCoefficient));
+                    hitsSeen.Add(string.Format("{0:F2}x/proc{1:F1}", info.damage / station.owner.testV1.damage, info.procCoefficient));
                 }
                 orig(hc, info);
             }
@@ -320,7 +320,7 @@ namespace ROUK.Debugging
             {
                 if (self.attacker == station.body.gameObject)
                 {
-                    blastsSeen.Add(string.Format("blast {0:F2}x/proc{1:F1}", self.baseDamage / station.aqz.testV1.damage, self.procCoefficient));
+                    blastsSeen.Add(string.Format("blast {0:F2}x/proc{1:F1}", self.baseDamage / station.owner.testV1.damage, self.procCoefficient));
                 }
                 return orig(self);
             }
@@ -407,7 +407,7 @@ namespace ROUK.Debugging
 
             internal IEnumerator Place(float distance)
             {
-                yield return station.aqz.Home(station.home, station.look);
+                yield return station.owner.Home(station.home, station.look);
                 beetleAt = station.body.inputBank.GetAimRay().GetPoint(distance);
                 // Only a dead or destroyed beetle is replaced; a living one is moved by HoldBeetle
                 // to the new beetleAt.
@@ -418,7 +418,7 @@ namespace ROUK.Debugging
                 }
                 if (!beetle)
                 {
-                    beetle = station.aqz.Summon("BeetleMaster", beetleAt, true);
+                    beetle = station.owner.Summon("BeetleMaster", beetleAt, true);
                 }
                 yield return new WaitForSeconds(0.6f);
             }
@@ -434,19 +434,19 @@ namespace ROUK.Debugging
             public bool holding;
             public Ray aimRay;
             public List<CharacterBody> line;
-            public DebugTools.em station;
+            public DebugTools.TestRig station;
             public Func<HurtBox, float> hitDistance;
 
             internal void CountHits(On.RoR2.HealthComponent.orig_TakeDamageProcess orig, HealthComponent hc, DamageInfo info)
             {
-                if (hc != station.aqz.testV1.healthComponent)
+                if (hc != station.owner.testV1.healthComponent)
                 {
                     int n;
                     // A health component not yet in the map leaves n at 0, so its first hit stores
                     // 1.
                     hitCounts.TryGetValue(hc, out n);
                     hitCounts[hc] = n + 1;
-                    lastRatio = info.damage / station.aqz.testV1.damage;
+                    lastRatio = info.damage / station.owner.testV1.damage;
                 }
                 orig(hc, info);
             }
@@ -476,7 +476,7 @@ namespace ROUK.Debugging
 
             internal CharacterBody Summon(Vector3 core)
             {
-                CharacterBody b = station.aqz.Summon("BeetleMaster", core, true);
+                CharacterBody b = station.owner.Summon("BeetleMaster", core, true);
                 // Only a body that actually spawned is held in place.
                 if (b)
                 {
@@ -516,10 +516,10 @@ namespace ROUK.Debugging
 
             internal IEnumerator Fire(string label, string gun, EntityState state, float holdFor)
             {
-                station.w.debugWeapon = DebugTools.ka(gun);
+                station.w.debugWeapon = DebugTools.FindWeapon(gun);
                 station.w.charges.RefillAll();
                 yield return new WaitForSeconds(1f);
-                yield return station.aqz.Home(station.home, station.look);
+                yield return station.owner.Home(station.home, station.look);
                 hitCounts.Clear();
                 bulletOrigins.Clear();
                 // A hold time of zero or less fires without holding; otherwise the secondary is
@@ -551,12 +551,12 @@ namespace ROUK.Debugging
         {
             public string lastShockwaveHit;
             public CharacterBody c;
-            public DebugTools.em station;
+            public DebugTools.TestRig station;
             public Func<RaycastHit, bool> hitsTargetFilter;
 
             internal void LogHits(On.RoR2.HealthComponent.orig_TakeDamageProcess orig, HealthComponent hc, DamageInfo info)
             {
-                if (hc.body == station.aqz.testV1)
+                if (hc.body == station.owner.testV1)
                 {
                     lastShockwaveHit = info.inflictor ? info.inflictor.name : "?";
                     DebugTools.Log(string.Format("T V1 hit: {0:F1} by {1}", info.damage, lastShockwaveHit));
@@ -607,7 +607,7 @@ namespace ROUK.Debugging
             public EntityStateMachine hookM;
             public FieldInfo phaseField;
             public float tStart;
-            public DebugTools.em station;
+            public DebugTools.TestRig station;
 
             internal string Phase()
             {
@@ -623,7 +623,7 @@ namespace ROUK.Debugging
 
             internal void LogHits(On.RoR2.HealthComponent.orig_TakeDamageProcess orig, HealthComponent hc, DamageInfo info)
             {
-                if (hc.body == station.aqz.testV1)
+                if (hc.body == station.owner.testV1)
                 {
                     // Timed with Time.time, which follows timeScale, unlike the real-time check
                     // after a stop.

@@ -1,14 +1,9 @@
 using BepInEx.Bootstrap;
-using ROUK.Camera;
 using ROUK.Enemies;
-using ROUK.Managers;
 using ROUK.Movement;
-using ROUK.Objectives;
 using ROUK.Music;
 using ROUK.Projectiles;
-using ROUK.Resources;
 using ROUK.Survivor;
-using ROUK.UI;
 using ROUK.Weapons;
 using RoR2;
 using RoR2.CharacterAI;
@@ -270,6 +265,164 @@ namespace ROUK.Debugging
             Application.Quit();
         }
 
+        // Runs each station once on V1's body. The rig comes first, as every station reads its
+        // body, weapons, home and look from it; then the rig's own trials against the dummy at its
+        // foe spot; then the beetle stations, from one held beetle to the line of four, each
+        // clearing its beetles so the next one's aim ray is free; the thrown saw comes last.
+        private IEnumerator UpdateTests(CharacterBody body)
+        {
+            testV1 = body;
+            StartCoroutine(QuitIfDead(body));
+            var look = Vector3.ProjectOnPlane(body.inputBank.aimDirection, Vector3.up).normalized;
+            if (look.sqrMagnitude < 0.01f) look = body.transform.forward;
+            var rig = new TestRig
+            {
+                owner = this,
+                body = body,
+                sl = body.skillLocator,
+                look = look,
+                w = body.GetComponent<V1WeaponController>(),
+                home = body.transform.position,
+                weaponMachine = body.GetComponents<EntityStateMachine>().FirstOrDefault(IsWeaponMachine),
+                foeSpot = StandAt(body.transform.position + look * 20f),
+            };
+            if (!rig.w || !rig.weaponMachine) { Log("T no weapon controller or weapon machine on V1"); yield break; }
+
+            // God mode goes off first, as in LineStation.KillHeld.
+            void Kill(CharacterBody b)
+            {
+                if (!b) return;
+                b.healthComponent.godMode = false;
+                b.healthComponent.Suicide(null, null, default);
+            }
+
+            // These two listen through every station and are read at the end.
+            var shake = new ShakeRecorder();
+            var circle = new CircleRecorder { circle = new List<string>() };
+            ROUK.Visuals.V1CameraShake.debugShake += shake.Add;
+            ROUK.Visuals.UkGroundShockwaveEffect.debugRing += circle.Add;
+
+            Log("T skills: " + string.Join("; ", new[] { rig.sl.primary, rig.sl.secondary, rig.sl.utility, rig.sl.special }.Where(g => g).Select(rig.DescribeSkill)));
+            Log("T max stocks: " + rig.ChargeSummary());
+
+            // The rig: a shot off hung coins at the dummy, then a held secondary with Luminous Shot.
+            var coinHits = new LineRecorder { lines = new List<string>() };
+            ROUK.Weapons.States.RevolverStates.debugCoinHit += coinHits.Add;
+            On.RoR2.HealthComponent.TakeDamageProcess += rig.CountDummyHits;
+            On.RoR2.BlastAttack.Fire += rig.LogBlast;
+            yield return rig.RunCoinTest("revolver off 2 coins", "RevolverMarksman", RevolverFire, 2, 0.5f, false, false);
+            On.RoR2.HealthComponent.TakeDamageProcess -= rig.CountDummyHits;
+            On.RoR2.BlastAttack.Fire -= rig.LogBlast;
+            ROUK.Weapons.States.RevolverStates.debugCoinHit -= coinHits.Add;
+            Log("T coin hits: " + string.Join("; ", coinHits.lines));
+            var oldDummy = dummy;
+            dummy = null;
+            Kill(oldDummy);
+            var luminous = DLC2Content.Items.IncreasePrimaryDamage.itemIndex;
+            body.inventory.GiveItemPermanent(luminous, 1);
+            yield return rig.ChargeSecondary("RevolverPiercer", 1f, "piercer charge");
+            body.inventory.RemoveItemPermanent(luminous, 1);
+
+            // One beetle, with the style rank forced to the top.
+            var rank = new RankStation
+            {
+                hitsSeen = new List<float>(),
+                heals = new List<string>(),
+                stats = body.GetComponent<ROUK.Style.V1StyleStats>(),
+                holdBeetle = true,
+                station = rig,
+            };
+            if (rank.stats && body.GetComponent<ROUK.Style.V1BloodHealing>())
+            {
+                On.RoR2.HealthComponent.TakeDamageProcess += rank.CountHits;
+                ROUK.Style.V1BloodHealing.debugHeal += rank.OnHeal;
+                StartCoroutine(rank.HoldBeetle());
+                yield return rank.Fire("revolver at the top rank", "RevolverPiercer", RevolverFire(), 10f, (int)ROUK.Style.V1StyleStats.TopRank);
+                On.RoR2.HealthComponent.TakeDamageProcess -= rank.CountHits;
+                ROUK.Style.V1BloodHealing.debugHeal -= rank.OnHeal;
+                ROUK.Style.V1StyleStats.debugRank = null;
+                rank.holdBeetle = false;
+                Kill(rank.beetle);
+            }
+            else Log("T rank: no style stats or blood healing on V1");
+
+            // One godmoded beetle, for a railcannon shot and the cooldowns an item gives.
+            var cool = new CooldownStation
+            {
+                hitsSeen = new List<string>(),
+                blastsSeen = new List<string>(),
+                pools = Enumerable.Range(0, (int)WeaponCharges.Pool.Count).Select(i => (WeaponCharges.Pool)i).Where(WeaponCharges.IsCooldown).ToArray(),
+                charges = rig.w.charges,
+                motor = body.GetComponent<V1Motor>(),
+                inv = body.inventory,
+                holdBeetle = true,
+                station = rig,
+            };
+            On.RoR2.HealthComponent.TakeDamageProcess += cool.CountHits;
+            On.RoR2.BlastAttack.Fire += cool.CountBlasts;
+            On.RoR2.HealthComponent.Suicide += cool.WatchSuicide;
+            rig.w.debugWeapon = FindWeapon("RailElectric");
+            rig.w.charges.RefillAll();
+            yield return cool.Place(15f);
+            StartCoroutine(cool.HoldBeetle());
+            yield return cool.Run("railcannon electric", rig.weaponMachine, FireElectricState(), 1f);
+            yield return cool.MeasureCooldowns("alien head", RoR2Content.Items.AlienHead.itemIndex);
+            On.RoR2.HealthComponent.TakeDamageProcess -= cool.CountHits;
+            On.RoR2.BlastAttack.Fire -= cool.CountBlasts;
+            On.RoR2.HealthComponent.Suicide -= cool.WatchSuicide;
+            cool.holdBeetle = false;
+            Kill(cool.beetle);
+
+            // Four beetles along the aim ray, built nearest first as Reading expects (8/12/16/20m).
+            var line = new LineStation
+            {
+                hitCounts = new Dictionary<HealthComponent, int>(),
+                bulletOrigins = new List<Vector3>(),
+                held = new List<(CharacterBody, Vector3)>(),
+                holding = true,
+                line = new List<CharacterBody>(),
+                station = rig,
+            };
+            yield return Home(rig.home, rig.look);
+            line.aimRay = body.inputBank.GetAimRay();
+            foreach (var d in new[] { 8f, 12f, 16f, 20f }) line.line.Add(line.At(d));
+            StartCoroutine(line.HoldLine());
+            On.RoR2.HealthComponent.TakeDamageProcess += line.CountHits;
+            On.RoR2.BulletAttack.Fire += line.WatchBullets;
+            yield return line.Fire("charged piercer", "RevolverPiercer", new ROUK.Weapons.States.RevolverStates.ChargePierce(), 1f);
+            On.RoR2.HealthComponent.TakeDamageProcess -= line.CountHits;
+            On.RoR2.BulletAttack.Fire -= line.WatchBullets;
+            line.holding = false;
+            line.KillHeld();
+
+            // The Sawed-On's saw, thrown along the look, with its events and sounds until it is gone.
+            var saw = new ChainsawRecorder
+            {
+                clips = new List<string>(),
+                events = new List<string>(),
+                K = V1Motor.Scale,
+                scoring = new PointRecorder { points = new List<string>(), rig = rig },
+            };
+            rig.w.debugWeapon = FindWeapon("ShotgunSawedOn");
+            yield return Home(rig.home, rig.look);
+            V1ChainsawState.debugEvent += saw.AddEvent;
+            ROUK.Common.V1Sound.debugClip += saw.AddClip;
+            saw.tEv = Time.time;
+            var thrown = saw.FireChainsaw();
+            bool fired = thrown;
+            while (thrown && Time.time - saw.tEv < 4f) yield return null;
+            V1ChainsawState.debugEvent -= saw.AddEvent;
+            ROUK.Common.V1Sound.debugClip -= saw.AddClip;
+            Log(string.Format("T chainsaw: fired {0}, gone {1}; events [{2}]; sounds [{3}]", fired, !thrown, string.Join("; ", saw.events), string.Join(" ", saw.clips)));
+            if (thrown) Destroy(thrown.gameObject);
+
+            ROUK.Visuals.V1CameraShake.debugShake -= shake.Add;
+            ROUK.Visuals.UkGroundShockwaveEffect.debugRing -= circle.Add;
+            Log(string.Format("T strongest camera shake {0:F2}; shockwave rings [{1}]", shake.shook, string.Join("; ", circle.circle)));
+            rig.w.debugWeapon = null;
+            yield return Home(rig.home, rig.look);
+        }
+
         // Pins the dummy in place for as long as it stays the current one.
         private IEnumerator HoldDummy(Vector3 at)
         {
@@ -375,7 +528,10 @@ namespace ROUK.Debugging
                 useSpeedOverride = true,
                 speedOverride = 0f,
             });
-            return null;
+            // The newest coin in the list is the one just fired; it is held where it appeared.
+            var coin = V1Coin.instances.LastOrDefault();
+            if (coin) StartCoroutine(HoldCoin(coin, typeof(V1Ballistic).GetField("velocity", BindingFlags.Instance | BindingFlags.NonPublic)));
+            return coin;
         }
 
         // Keeps gravity off and holds the body still, so the coin waits where it was fired.
@@ -485,10 +641,10 @@ namespace ROUK.Debugging
             return string.Join(" ", FindObjectsOfType<SpriteRenderer>().Where(r => r.enabled && r.transform.root.name.Contains("Flash") || r.transform.root.name.StartsWith("RocketLauncherFire") || r.transform.root.name.StartsWith("Revolver Beam")).Select(r => $"{r.transform.root.name}/{r.name} a{r.color.a:F2} s{r.transform.lossyScale.x:F2}"));
         }
 
-        private static string DescribeHitSprites(ref eu a)
+        private static string DescribeHitSprites(ref ImpactWatch a)
         {
-            if (!a.hit) return "none";
-            return string.Join(" ", a.hit.GetComponentsInChildren<SpriteRenderer>().Select(r => $"{r.name} a{r.color.a:F2} s{r.transform.lossyScale.x:F2}"));
+            if (!a.impactOn) return "none";
+            return string.Join(" ", a.impactOn.GetComponentsInChildren<SpriteRenderer>().Select(r => $"{r.name} a{r.color.a:F2} s{r.transform.lossyScale.x:F2}"));
         }
 
         /// <summary>

@@ -213,7 +213,7 @@ namespace ROUK.Projectiles {
                     if (coin && !coin.dead) {
                         coin.Die();
                         var coinIdentity = GetComponent<NetworkIdentity>();
-                        Net.NetMessages.Send(new Net.ClientCoinDead { coin = coinIdentity ? coinIdentity.netId : NetworkInstanceId.Invalid, position = point });
+                        Net.NetMessages.Send(new Net.ClientCoinDead { coin = coinIdentity ? coinIdentity.netId : NetworkInstanceId.Invalid, position = point }, false);
                         if (simple) {
                             simple.SetLifetime(5f);
                         } else {
@@ -294,7 +294,7 @@ namespace ROUK.Projectiles {
             if (simple) {
                 simple.lifetime += 5f;
             }
-            Net.NetMessages.Send(new Net.ClientPlaySound { position = transform.position, sound = "ROUK_CannonballHit" });
+            Net.NetMessages.Send(new Net.ClientPlaySound { position = transform.position, sound = "ROUK_CannonballHit" }, false);
         }
 
         void Break() {

@@ -216,7 +216,7 @@ public class V1Magnet : MonoBehaviour
 				magnet = ni.netId,
 				timer = time,
 				load = load
-			});
+			}, false);
 		}
 	}
 }

@@ -23,6 +23,15 @@ public class V1Rocket : MonoBehaviour
 	private float frozenTime;
 	public bool levelledUp => frozenTime >= 1f;
 	public bool wasFrozen { get; private set; }
+	// Riding: a rocket becomes rideable once frozen; the rider keeps its last position to read its
+	// vertical speed, and marks one it has just left so it isn't remounted at once.
+	public bool rideable;
+	public bool justDismounted;
+	public Vector3 lastPosition;
+	public bool hasLastPosition;
+	// Set when a beam or hammer blows the rocket up, so later searches skip it.
+	public bool detonated;
+	public GameObject owner => controller ? controller.owner : null;
 	private static readonly HashSet<GameObject> nextLevelled = new HashSet<GameObject>();
 
 	private void Awake()

@@ -82,7 +82,7 @@ public class V1RocketImpact : MonoBehaviour, IProjectileImpactBehavior
 				position = transform.position,
 				radius = r,
 				harmful = !burn
-			});
+			}, false);
 		}
 	}
 }

@@ -24,6 +24,7 @@ namespace ROUK.Survivor
         {
             CoinChargeback.Init();
             V1StyleServer.Init();
+            V1BloodPassives.Init();
 
             On.RoR2.CharacterMotor.PreMove += (orig, self, deltaTime) =>
             {

@@ -147,6 +147,14 @@ namespace ROUK.Survivor
 
             var commandoBody = V1Assets.Load<GameObject>("RoR2/Base/Commando/CommandoBody.prefab");
             dropPod = commandoBody ? commandoBody.GetComponent<CharacterBody>()?.preferredPodPrefab : null;
+            // The LandingIntroCue setting picks the pod: on, the meteor; off, the drop pod.
+            void UsePod()
+            {
+                var pod = V1Config.LandingIntroCue.Value ? meteorPod : dropPod;
+                if (pod) body.preferredPodPrefab = pod;
+            }
+            UsePod();
+            V1Config.LandingIntroCue.SettingChanged += (_, _) => UsePod();
 
             var icon = IconFactory.LoadEmbedded("ROUK.V1Icon.png");
             if (!icon)

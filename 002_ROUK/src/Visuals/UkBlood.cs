@@ -11,6 +11,9 @@ using UnityEngine.Networking;
 
 namespace ROUK.Visuals
 {
+    /// <summary>The blood templates, in the order of UkBlood.Paths.</summary>
+    internal enum UkGore : byte { Head, Limb, Body, Small, Smallest, Splatter }
+
     /// <summary>
     /// ULTRAKILL's blood particle prefabs, loaded from its assets, scaled to this
     /// game's bodies and played at hits and kills. Their materials are rebuilt with a

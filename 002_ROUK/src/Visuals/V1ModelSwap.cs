@@ -219,7 +219,7 @@ namespace ROUK.Visuals
         private void OnAltFired(WeaponDef w)
         {
             if (model == null || w == null) return;
-            if (w.type == WeaponType.ElectricRevolver || w.type == WeaponType.SlabRevolver)
+            if (w.type == WeaponType.Revolver || w.type == WeaponType.SlabRevolver)
             {
                 if (w.variant == WeaponVariant.Green)
                 {

@@ -849,10 +849,10 @@ namespace ROUK.Visuals
                 case WeaponType.Revolver:
                 case WeaponType.SlabRevolver:
                     if (shown.variant == WeaponVariant.Red) { anim?.Bool("Spinning", charge > 0f); Twirl(charge); }
-                    else if (shown.variant == WeaponVariant.Standard) chargeShake = charge * .4f * .05f;
+                    else if (shown.variant == WeaponVariant.Blue) chargeShake = charge * .4f * .05f;
                     break;
                 case WeaponType.Shotgun:
-                    if (shown.variant == WeaponVariant.Standard) chargeShake = charge * .05f;
+                    if (shown.variant == WeaponVariant.Blue) chargeShake = charge * .05f;
                     break;
                 case WeaponType.Jackhammer: if (weapons.hammerCharging) chargeShake = charge * .04f; break;
             }

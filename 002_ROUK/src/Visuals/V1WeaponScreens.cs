@@ -173,10 +173,10 @@ namespace ROUK.Visuals
                     {
                         foreach (var t in p.texts)
                         {
-                            // The Saw Launcher shows its ZapperCooling value and the Nailgun shows
+                            // The Saw Launcher shows its Zapper value and the Nailgun shows
                             // Magnets, both rounded to whole numbers.
                             t.text = Mathf.RoundToInt(charges.Value(
-                                saw ? WeaponCharges.Pool.ZapperCooling : WeaponCharges.Pool.Magnets)).ToString();
+                                saw ? WeaponCharges.Pool.Zapper : WeaponCharges.Pool.Magnets)).ToString();
                             t.color = main;
                         }
                         // Each meter shows one whole unit of Magnets; for example 2.4 fills two

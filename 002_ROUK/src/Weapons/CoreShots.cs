@@ -157,7 +157,7 @@ namespace ROUK.Weapons
                 {
                     requester = state.Body.networkIdentity.netId,
                     projectile = identity.netId,
-                }, sendToSelf: true);
+                }, toServer: true);
 
             state.BlastEnemiesAt(at, EnemyProjectileRadius, EnemyProjectileDamage, (int)TeamIndex.Player);
             V1Sound.Play("Play_merc_sword_impact", state.Go);
@@ -206,7 +206,7 @@ namespace ROUK.Weapons
                 {
                     requester = state.Body.networkIdentity.netId,
                     projectile = identity.netId,
-                }, sendToSelf: true);
+                }, toServer: true);
 
             // The radius is 9, or 18 when malicious. The damage coefficient is 5, doubled to 10
             // for a rocket that was frozen.
@@ -317,7 +317,7 @@ namespace ROUK.Weapons
                         {
                             requester = state.Body.networkIdentity.netId,
                             projectile = identity.netId,
-                        }, sendToSelf: true);
+                        }, toServer: true);
                     // The magnet is dropped from instances at once, so the next pass does not meet
                     // it again before the server removes it.
                     V1Magnet.instances.Remove(magnet);
@@ -396,7 +396,7 @@ namespace ROUK.Weapons
                 {
                     requester = state.Body.networkIdentity.netId,
                     projectile = identity.netId,
-                }, sendToSelf: true);
+                }, toServer: true);
 
             // A large blast has radius 28, coefficient 30 and force 6000 at Scale 1. A medium
             // blast has 14, 10 and 4000.

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using EntityStates;
 using R2API.Networking;
+using ROUK.Common;
 using ROUK.Net;
 using Rebindables;
 using RoR2;

@@ -1,5 +1,4 @@
 using ROUK.Common;
-using ROUK.Data;
 
 namespace ROUK.Weapons
 {

@@ -83,8 +83,8 @@ namespace ROUK.Weapons.States
             void Shoot()
             {
                 var w = weapons; bool green = def.variant == WeaponVariant.Green, burnout = w.nailBurnout, hot = w.charges.HasUnit(WeaponCharges.Pool.Heatsinks);
-                // Only the White variant draws ammo; other variants fire without a pool.
-                if (def.variant == WeaponVariant.White)
+                // Only the Blue variant draws ammo; other variants fire without a pool.
+                if (def.variant == WeaponVariant.Blue)
                 {
                     var pool = saw ? WeaponCharges.Pool.Saws : WeaponCharges.Pool.NailAmmo;
                     if (!w.charges.HasUnit(pool)) {

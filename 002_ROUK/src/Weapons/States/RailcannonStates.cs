@@ -10,6 +10,13 @@ using Object = UnityEngine.Object;
 
 namespace ROUK.Weapons.States
 {
+    /// <summary>V1's own damage flags: the electric railcannon's hit electrocutes, so V1Conductor
+    /// takes it as electric.</summary>
+    internal static class DamageTypes
+    {
+        public const DamageType ElectrocuteOnlyAlt = DamageType.Shock5s;
+    }
+
     /// <summary>Railcannon states. Electric fires a piercing hitscan rail. Screwdriver launches a ballistic harpoon that drills the target it hits; a second press punches it off. Malicious fires a beam that explodes where it lands.</summary>
     public static class RailcannonStates
     {

@@ -595,7 +595,7 @@ namespace ROUK.Weapons.States
                     if (charge < CoinBonusPerChain) { outer.SetNextStateToMain(); return; }
                     // 1 to 3 ricochets, since charge here is at least 0.25: charge 0.6 gives 2.
                     int ricochets = Mathf.Min(3, Mathf.FloorToInt(charge * 4f)); // More rotations, more ricochets.
-                    weapons.charges.ConsumeUnit(slab ? WeaponCharges.Pool.Slabs : WeaponCharges.Pool.Sharpener);
+                    weapons.charges.ConsumeUnit(slab ? WeaponCharges.Pool.SlabSharpshooter : WeaponCharges.Pool.Sharpshooter);
                     V1Sound.Play("Play_railgunner_m2_alt_fire", gameObject);
                     Muzzleflash(V1Assets.muzzleBig, "beam");
                     Recoil(2f);

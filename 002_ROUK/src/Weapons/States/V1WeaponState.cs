@@ -45,7 +45,7 @@ namespace ROUK.Weapons.States
         public float Coef(float coefficient) { return damageStat * coefficient * V1Config.DamageScale.Value; }
         protected static float K => V1Motor.Scale;
 
-        protected internal BulletAttack MakeBullet(Ray ray, float coefficient, GameObject tracer, GameObject hitEffect)
+        protected internal BulletAttack MakeBullet(Ray ray, float coefficient, GameObject tracer = null, GameObject impactVfx = null)
         {
             return new BulletAttack
             {
@@ -60,7 +60,7 @@ namespace ROUK.Weapons.States
                 damageType = DT.Primary,
                 falloffModel = BulletAttack.FalloffModel.None,
                 tracerEffectPrefab = tracer,
-                hitEffectPrefab = hitEffect,
+                hitEffectPrefab = impactVfx,
                 muzzleName = Muzzle,
                 maxDistance = 1000f,
                 radius = 0.3f,
@@ -163,7 +163,7 @@ namespace ROUK.Weapons.States
             // The self-push runs only on the authority, and only its radius gets the item bonus;
             // the radius sent to the server does not.
             if (hurtsSelf && isAuthority)
-                V1Explosions.HitSelf(v1, position, radius + ItemCompat.ExplosionBonus(characterBody));
+                V1Explosions.HitSelf(v1, position, radius + ItemCompat.ExplosionBonus(characterBody), false);
             // Damage and crit are worked out here and sent; the server applies them for the
             // attacker found by this netId.
             new ServerBlast
