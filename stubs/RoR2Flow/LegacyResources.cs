@@ -19,7 +19,7 @@ namespace RoR2
             if (path == null) return null;
             if (registry.TryGetValue(path, out var hosted) && hosted) return hosted as T;
             if (made.TryGetValue(path, out var old) && old && old is T known) return known;
-            var obj = Make(typeof(T), System.IO.Path.GetFileName(path)) as T;
+            var obj = (Stubs.HostContent.Build(path, typeof(T)) ?? Make(typeof(T), System.IO.Path.GetFileName(path))) as T;
             if (obj) made[path] = obj;
             return obj;
         }

@@ -177,7 +177,7 @@ namespace UnityEngine.AddressableAssets
                     return new AsyncOperationHandle<TObject>(hosted, AsyncOperationStatus.Succeeded, null);
                 if (made.TryGetValue(k, out var old) && Fits(old, out TObject known))
                     return new AsyncOperationHandle<TObject>(known, AsyncOperationStatus.Succeeded, null);
-                object obj = Make(typeof(TObject), k);
+                object obj = (object)Stubs.HostContent.Build(k, typeof(TObject)) ?? Make(typeof(TObject), k);
                 if (obj == null)
                     return new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed, new InvalidOperationException("No " + typeof(TObject).Name + " for key " + k));
                 made[k] = obj;

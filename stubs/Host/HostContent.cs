@@ -1,0 +1,188 @@
+// Stand-in for the game's own content (its prefabs and assets behind Addressables keys and legacy
+// resource paths): each key the plug-in loads gives a plain object of that kind carrying just the
+// components and fields the plug-in reads from it. Keys not listed here give the loaders' plain
+// object of the asked kind; keys the code treats as optional may give nothing.
+using System;
+using System.Collections.Generic;
+using EntityStates;
+using KinematicCharacterController;
+using RoR2;
+using RoR2.Projectile;
+using RoR2.Skills;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace Stubs
+{
+    public static class HostContent
+    {
+        static readonly Dictionary<string, Func<UnityEngine.Object>> builders = new Dictionary<string, Func<UnityEngine.Object>>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["RoR2/Base/Commando/CommandoBody.prefab"] = () => Body("CommandoBody", pod: Asset("SurvivorPod")),
+            ["RoR2/DLC2/FalseSon/FalseSonBody.prefab"] = () => Body("FalseSonBody", pod: Asset("FalseSonMeteorPod")),
+            ["RoR2/Base/Beetle/BeetleBody.prefab"] = () => Body("BeetleBody", pod: null),
+            ["RoR2/Base/Commando/CommandoMonsterMaster.prefab"] = () => Master("CommandoMonsterMaster"),
+            ["RoR2/Base/Beetle/BeetleMaster.prefab"] = () => Master("BeetleMaster"),
+            ["RoR2/Base/Commando/CommandoDisplay.prefab"] = () => Display("CommandoDisplay"),
+            ["RoR2/Base/Commando/CommandoGrenadeProjectile.prefab"] = () => Projectile("CommandoGrenadeProjectile", explodes: true),
+            ["RoR2/Base/Toolbot/ToolbotGrenadeLauncherProjectile.prefab"] = () => Projectile("ToolbotGrenadeLauncherProjectile", explodes: true),
+            ["RoR2/Base/Common/MissileProjectile.prefab"] = () => Projectile("MissileProjectile", explodes: true),
+            ["RoR2/Base/Treebot/SyringeProjectile.prefab"] = () => Projectile("SyringeProjectile", explodes: false),
+            ["RoR2/Base/Saw/Sawmerang.prefab"] = () => Boomerang(),
+            ["RoR2/Base/Loader/LoaderYankHook.prefab"] = () => Grapple(),
+            ["Prefabs/Projectiles/VendingMachineProjectile"] = () => Projectile("VendingMachineProjectile", explodes: false),
+            ["RoR2/Base/Loader/FireYankHook.asset"] = () => YankSkill(),
+        };
+
+        /// <summary>The game's object for this key, built once; null where the game has none listed here.</summary>
+        public static UnityEngine.Object Build(string key, Type type)
+        {
+            if (key == null || !builders.TryGetValue(key, out var build)) return null;
+            var made = build();
+            if (made is GameObject go && typeof(Component).IsAssignableFrom(type)) return go.GetComponent(type);
+            return made;
+        }
+
+        static GameObject Asset(string name) => new GameObject(name) { isAsset = true };
+
+        static GameObject Body(string name, GameObject pod)
+        {
+            var go = Asset(name);
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<Rigidbody>();
+            var capsule = go.AddComponent<CapsuleCollider>();
+            capsule.radius = 0.5f;
+            capsule.height = 1.82f;
+            go.AddComponent<KinematicCharacterMotor>();
+            go.AddComponent<CharacterDirection>();
+            go.AddComponent<CharacterMotor>();
+            go.AddComponent<InputBankTest>();
+            go.AddComponent<TeamComponent>();
+            var body = go.AddComponent<CharacterBody>();
+            body.baseMaxHealth = 110f;
+            body.baseDamage = 12f;
+            body.baseMoveSpeed = 7f;
+            body.preferredPodPrefab = pod;
+            go.AddComponent<HealthComponent>();
+            go.AddComponent<CameraTargetParams>();
+            go.AddComponent<SfxLocator>();
+            go.AddComponent<SetStateOnHurt>();
+            go.AddComponent<CharacterDeathBehavior>();
+            var main = Machine(go, "Body", typeof(GenericCharacterMain));
+            var weapon = Machine(go, "Weapon", typeof(Idle));
+            var network = go.AddComponent<NetworkStateMachine>();
+            typeof(NetworkStateMachine).GetField("stateMachines", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
+                ?.SetValue(network, new[] { main, weapon });
+            var skills = go.AddComponent<SkillLocator>();
+            skills.primary = Skill(go, "Primary");
+            skills.secondary = Skill(go, "Secondary");
+            skills.utility = Skill(go, "Utility");
+            skills.special = Skill(go, "Special");
+
+            var modelBase = new GameObject("ModelBase");
+            modelBase.transform.SetParent(go.transform, false);
+            var model = new GameObject("mdl" + name);
+            model.transform.SetParent(modelBase.transform, false);
+            model.AddComponent<CharacterModel>().body = body;
+            model.AddComponent<ChildLocator>();
+            model.AddComponent<HurtBoxGroup>();
+            model.AddComponent<Animator>();
+            var locator = go.AddComponent<ModelLocator>();
+            locator.modelBaseTransform = modelBase.transform;
+            locator.modelTransform = model.transform;
+            return go;
+        }
+
+        static EntityStateMachine Machine(GameObject go, string name, Type state)
+        {
+            var m = go.AddComponent<EntityStateMachine>();
+            m.customName = name;
+            m.initialStateType = new SerializableEntityStateType(state);
+            m.mainStateType = new SerializableEntityStateType(state);
+            return m;
+        }
+
+        static GenericSkill Skill(GameObject go, string name)
+        {
+            var s = go.AddComponent<GenericSkill>();
+            s.skillName = name;
+            var family = ScriptableObject.CreateInstance<SkillFamily>();
+            var def = ScriptableObject.CreateInstance<SkillDef>();
+            def.skillName = name;
+            def.activationStateMachineName = "Weapon";
+            family.variants = new[] { new SkillFamily.Variant { skillDef = def } };
+            typeof(GenericSkill).GetField("_skillFamily", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(s, family);
+            return s;
+        }
+
+        static GameObject Master(string name)
+        {
+            var go = Asset(name);
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<Inventory>();
+            go.AddComponent<CharacterMaster>();
+            Machine(go, "AI", typeof(Idle));
+            return go;
+        }
+
+        static GameObject Display(string name)
+        {
+            var go = Asset(name);
+            var model = new GameObject("mdlCommandoDisplay");
+            model.transform.SetParent(go.transform, false);
+            model.AddComponent<CharacterModel>();
+            model.AddComponent<ChildLocator>();
+            model.AddComponent<Animator>();
+            return go;
+        }
+
+        static GameObject Projectile(string name, bool explodes)
+        {
+            var go = Asset(name);
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<SphereCollider>();
+            go.AddComponent<TeamFilter>();
+            go.AddComponent<ProjectileController>();
+            go.AddComponent<ProjectileDamage>();
+            var simple = go.AddComponent<ProjectileSimple>();
+            simple.desiredForwardSpeed = 60f;
+            simple.lifetime = 5f;
+            if (explodes)
+            {
+                var blast = go.AddComponent<ProjectileImpactExplosion>();
+                blast.blastRadius = 6f;
+                blast.blastDamageCoefficient = 1f;
+                blast.lifetime = 5f;
+            }
+            return go;
+        }
+
+        static GameObject Boomerang()
+        {
+            var go = Projectile("Sawmerang", explodes: false);
+            go.AddComponent<BoomerangProjectile>();
+            go.AddComponent<ProjectileOverlapAttack>();
+            return go;
+        }
+
+        static GameObject Grapple()
+        {
+            var go = Projectile("LoaderYankHook", explodes: false);
+            go.AddComponent<ProjectileStickOnImpact>();
+            go.AddComponent<ProjectileGrappleController>();
+            return go;
+        }
+
+        static SkillDef YankSkill()
+        {
+            var def = ScriptableObject.CreateInstance<SkillDef>();
+            def.skillName = "FireYankHook";
+            def.activationState = new SerializableEntityStateType(typeof(EntityStates.Loader.FireYankHook));
+            def.activationStateMachineName = "Hook";
+            def.baseRechargeInterval = 5f;
+            def.baseMaxStock = 1;
+            return def;
+        }
+    }
+}
