@@ -49,7 +49,7 @@ namespace Stubs
         {
             var go = Asset(name);
             go.AddComponent<NetworkIdentity>();
-            go.AddComponent<Rigidbody>();
+            go.AddComponent<Rigidbody>().isKinematic = true;
             var capsule = go.AddComponent<CapsuleCollider>();
             capsule.radius = 0.5f;
             capsule.height = 1.82f;

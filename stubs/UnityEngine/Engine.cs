@@ -68,7 +68,6 @@ namespace UnityEngine
                 CallAll(MonoBehaviour.Msg.LateUpdate);
                 foreach (var c in Coroutines()) if (c.wait == Coroutine.Wait.EndOfFrame && Time.frameCount >= c.resumeFrame) c.Advance();
                 FlushDestroys();
-                SceneManagement.SceneManager.RunPendingLoad();
             }
             finally { InFrame = false; }
         }
@@ -113,20 +112,16 @@ namespace UnityEngine
         }
 
         // ---- Timers: Invoke, InvokeRepeating, Destroy(obj, t) ----
-        sealed class Timer { public MonoBehaviour owner; public string method; public Object target; public double at; public float repeat; public bool cancelled; }
+        sealed class Timer { public MonoBehaviour owner; public string method; public Object target; public double at; public bool cancelled; }
         static readonly List<Timer> s_Timers = new List<Timer>();
 
-        internal static void AddInvoke(MonoBehaviour owner, string method, float delay, float repeat)
+        internal static void AddInvoke(MonoBehaviour owner, string method, float delay)
         {
-            lock (s_Timers) s_Timers.Add(new Timer { owner = owner, method = method, at = Time.s_Time + Math.Max(0f, delay), repeat = repeat });
+            lock (s_Timers) s_Timers.Add(new Timer { owner = owner, method = method, at = Time.s_Time + Math.Max(0f, delay) });
         }
         internal static void CancelInvoke(MonoBehaviour owner, string method)
         {
             lock (s_Timers) foreach (var t in s_Timers) if (t.owner == (object)owner && (method == null || t.method == method)) t.cancelled = true;
-        }
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            lock (s_Timers) return s_Timers.Any(t => !t.cancelled && t.owner == (object)owner && (method == null || t.method == method));
         }
         internal static void DestroyLater(Object obj, float delay)
         {
@@ -144,7 +139,7 @@ namespace UnityEngine
             foreach (var t in due)
             {
                 if (t.cancelled || !t.owner) continue;
-                if (t.repeat > 0f) t.at += t.repeat; else t.cancelled = true;
+                t.cancelled = true;
                 if (!t.owner.gameObject.IsRunning) continue;
                 var m = Messages.Find(t.owner.GetType(), t.method);
                 if (m == null) { Debug.LogError("Trying to Invoke method: " + t.owner.GetType().Name + "." + t.method + " couldn't be called."); continue; }
@@ -178,7 +173,7 @@ namespace UnityEngine
 
     public static partial class Time
     {
-        internal static double s_Time, s_FixedTime, s_Unscaled, s_FixedUnscaled, s_Realtime, s_LevelLoad;
+        internal static double s_Time, s_FixedTime, s_Unscaled, s_FixedUnscaled, s_Realtime;
         internal static float s_Delta, s_UnscaledDelta;
         internal static bool s_InFixed;
         static float s_TimeScale = 1f;
@@ -195,22 +190,16 @@ namespace UnityEngine
         }
 
         public static float time => (float)(s_InFixed ? s_FixedTime : s_Time);
-        public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixed ? fixedDeltaTime : s_Delta;
         public static float unscaledTime => (float)(s_InFixed ? s_FixedUnscaled : s_Unscaled);
         public static float unscaledDeltaTime => s_InFixed ? fixedDeltaTime : s_UnscaledDelta;
         public static float fixedTime => (float)s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedUnscaled;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        internal const float maximumDeltaTime = 1f / 3f;
         public static float smoothDeltaTime => deltaTime;
         public static float timeScale { get => s_TimeScale; set => s_TimeScale = Math.Max(0f, value); }
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)s_Realtime;
-        public static double realtimeSinceStartupAsDouble => s_Realtime;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoad);
-        public static bool inFixedTimeStep => s_InFixed;
     }
 
     public partial class MonoBehaviour : Behaviour
@@ -220,8 +209,6 @@ namespace UnityEngine
         internal enum Msg { Update, FixedUpdate, LateUpdate }
         Action[] m_Handlers;
 
-        public bool useGUILayout { get; set; } = true;
-        public static void print(object message) => Debug.Log(message);
 
         // Live behaviours in execution order ([DefaultExecutionOrder], then creation).
         static readonly List<MonoBehaviour> s_All = new List<MonoBehaviour>();
@@ -292,15 +279,12 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.owner == this) routine.Stop(); }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in Engine.CoroutinesOf(this)) if (c.root == routine) c.Stop(); }
         public void StopCoroutine(string methodName) { foreach (var c in Engine.CoroutinesOf(this)) if (c.methodName == methodName) c.Stop(); }
-        public void StopAllCoroutines() { foreach (var c in Engine.CoroutinesOf(this)) c.Stop(); }
+        internal void StopAllCoroutines() { foreach (var c in Engine.CoroutinesOf(this)) c.Stop(); }
 
         // ---- Invoke ----
-        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, 0f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, Math.Max(repeatRate, 1e-5f));
+        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time);
         public void CancelInvoke() => Engine.CancelInvoke(this, null);
         public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
-        public bool IsInvoking() => Engine.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
     }
 
     public partial class YieldInstruction { }
@@ -393,7 +377,7 @@ namespace UnityEngine
     public partial class WaitForSecondsRealtime : CustomYieldInstruction
     {
         double m_Until = -1;
-        public float waitTime { get; set; }
+        readonly float waitTime;
         public WaitForSecondsRealtime(float time) { waitTime = time; }
         public override bool keepWaiting
         {
@@ -423,16 +407,6 @@ namespace UnityEngine
     // An operation the host finishes at once (the stand-ins load nothing in the background).
     public partial class AsyncOperation : YieldInstruction
     {
-        bool m_Done = true;
-        public bool isDone { get => m_Done; internal set { m_Done = value; if (value) m_Completed?.Invoke(this); } }
-        public float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-        Action<AsyncOperation> m_Completed;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) value?.Invoke(this); else m_Completed += value; }
-            remove => m_Completed -= value;
-        }
+        internal bool isDone { get; set; } = true;
     }
 }

@@ -1,53 +1,22 @@
-// Stand-in for the engine's device input and display (UnityEngine.Input, KeyCode, Cursor, Screen,
-// SystemInfo). The host says which keys are held and how far the wheel turned; the screen is a fixed size.
-using System.Collections.Generic;
-
+// Stand-in for the engine's device input and display (UnityEngine.Input, KeyCode, Screen, SystemInfo):
+// the host says how far the wheel turned; the screen is a fixed size.
 namespace UnityEngine
 {
     public static partial class Input
     {
-        static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>();
-        static readonly Dictionary<KeyCode, int> s_DownFrame = new Dictionary<KeyCode, int>(), s_UpFrame = new Dictionary<KeyCode, int>();
-
         /// <summary>The wheel's turn this frame; the host sets it.</summary>
         public static Vector2 mouseScrollDelta { get; set; }
-        /// <summary>The pointer in screen pixels; the host sets it.</summary>
-        public static Vector3 mousePosition { get; set; }
-
-        /// <summary>Host: press or release a key. GetKeyDown/GetKeyUp see the change during the frame it
-        /// happens in (the next frame when set between frames).</summary>
-        public static void SetKey(KeyCode key, bool held)
-        {
-            int frame = Engine.InFrame ? Time.frameCount : Time.frameCount + 1;
-            if (held ? s_Held.Add(key) : s_Held.Remove(key)) (held ? s_DownFrame : s_UpFrame)[key] = frame;
-        }
-        public static bool GetKey(KeyCode key) => s_Held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => s_DownFrame.TryGetValue(key, out var f) && f == Time.frameCount;
-        public static bool GetKeyUp(KeyCode key) => s_UpFrame.TryGetValue(key, out var f) && f == Time.frameCount;
-        public static bool anyKey => s_Held.Count > 0;
-    }
-
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
-
-    public static partial class Cursor
-    {
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
     }
 
     public static partial class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; } = true;
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
     public static partial class SystemInfo
     {
         public static bool usesReversedZBuffer => true;
-        public static string operatingSystem => System.Environment.OSVersion.ToString();
-        public static int processorCount => System.Environment.ProcessorCount;
     }
 
     public enum KeyCode

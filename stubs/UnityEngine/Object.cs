@@ -45,8 +45,6 @@ namespace UnityEngine
         public string name { get => GetName(); set => SetName(value); }
         internal virtual string GetName() => m_Name;
         internal virtual void SetName(string value) => m_Name = value ?? "";
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_InstanceId;
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static bool operator ==(Object a, Object b)
@@ -164,12 +162,7 @@ namespace UnityEngine
         }
     }
 
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public partial class GameObject : Object
     {
@@ -208,7 +201,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
-        public bool isStatic { get; set; }
 
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
@@ -226,7 +218,7 @@ namespace UnityEngine
         internal bool IsRunning => !destroyed && activeInHierarchy && inScene;
 
         public SceneManagement.Scene scene => inScene && !destroyed
-            ? (rootObject.dontDestroyOnLoad ? SceneManagement.SceneManager.DontDestroyScene : SceneManagement.SceneManager.GetActiveScene())
+            ? (rootObject.dontDestroyOnLoad ? SceneManagement.SceneManager.DontDestroyScene : SceneManagement.SceneManager.ActiveScene)
             : default;
 
         public void SetActive(bool value)
@@ -307,8 +299,10 @@ namespace UnityEngine
                 return null;
             }
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var rt in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (rt != null && GetComponent(rt) == null && !rt.IsAbstract && rt != componentType) AddComponent(rt);
+            {
+                var rt = req.m_Type0;
+                if (rt != null && GetComponent(rt) == null && !rt.IsAbstract && rt != componentType) AddComponent(rt);
+            }
             if (typeof(Transform).IsAssignableFrom(componentType))
             {
                 if (componentType.IsInstanceOfType(m_Transform)) return m_Transform;
@@ -330,8 +324,6 @@ namespace UnityEngine
         public T GetComponent<T>() { foreach (var c in components) if (c is T t && c) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in components) if (c && type.IsInstanceOfType(c)) return c; return null; }
         public Component GetComponent(string type) { foreach (var c in components) if (c && (c.GetType().Name == type || c.GetType().FullName == type)) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && !o); }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component; }
         public T[] GetComponents<T>() => components.Where(c => c).OfType<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public Component[] GetComponents(Type type) => components.Where(c => c && type.IsInstanceOfType(c)).ToArray();
@@ -351,10 +343,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) { foreach (var t in Ascend<T>(this, includeInactive)) return t; return default; }
         public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive) { foreach (var c in Ascend<Component>(this, includeInactive)) if (type.IsInstanceOfType(c)) return c; return null; }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => Ascend<T>(this, includeInactive).ToArray();
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(Ascend<T>(this, includeInactive)); }
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => Ascend<Component>(this, includeInactive).Where(type.IsInstanceOfType).ToArray();
 
         static IEnumerable<T> Descend<T>(GameObject go, bool includeInactive)
         {
@@ -383,45 +371,8 @@ namespace UnityEngine
             }
         }
 
-        // ---- Messages ----
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool any = false;
-            foreach (var c in components.ToArray()) if (c is MonoBehaviour mb && mb) any |= Messages.Send(mb, methodName, value);
-            if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var mb in GetComponentsInChildren<MonoBehaviour>(false)) Messages.Send(mb, methodName, parameter);
-        }
 
-        // ---- Static finders ----
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            string path = name.TrimStart('/');
-            foreach (var go in SceneObjects())
-            {
-                if (!go.activeInHierarchy) continue;
-                if (path.Contains("/"))
-                {
-                    if (go.m_Transform.parentInternal != null) continue;
-                    string first = path.Substring(0, path.IndexOf('/'));
-                    if (go.name != first) continue;
-                    var t = go.m_Transform.Find(path.Substring(first.Length + 1));
-                    if (t && t.gameObject.activeInHierarchy) return t.gameObject;
-                }
-                else if (go.name == path) return go;
-            }
-            return null;
-        }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag) => SceneObjects().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => SceneObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
-
+        // ---- Static makers ----
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -447,8 +398,6 @@ namespace UnityEngine
         internal bool awakeCalled;
 
         public Transform transform => gameObject != null ? gameObject.m_Transform : null;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string t) => gameObject.tag == t;
         internal override string GetName() => gameObject != null ? gameObject.name : base.GetName();
         internal override void SetName(string value) { if (gameObject != null) gameObject.name = value; else base.SetName(value); }
 
@@ -482,8 +431,6 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public Component GetComponent(string type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => gameObject.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
         public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
@@ -500,16 +447,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type type) => gameObject.GetComponentInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive) => gameObject.GetComponentInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInParent(includeInactive, results);
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => gameObject.GetComponentsInParent(type, includeInactive);
 
-        public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => gameObject.SendMessage(methodName, value);
-        public void SendMessage(string methodName, SendMessageOptions options) => gameObject.SendMessage(methodName, options);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => gameObject.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.BroadcastMessage(methodName, parameter, options);
     }
 
     public partial class Behaviour : Component
@@ -588,18 +526,6 @@ namespace UnityEngine
             return null;
         }
 
-        internal static bool Send(MonoBehaviour target, string name, object value)
-        {
-            var t = target.GetType();
-            MethodInfo m = null;
-            for (var bt = t; bt != null && m == null && bt != typeof(Object); bt = bt.BaseType)
-                foreach (var cand in bt.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (cand.Name == name && cand.GetParameters().Length <= 1) { m = cand; if (cand.GetParameters().Length == (value == null ? 0 : 1)) break; }
-            if (m == null) return false;
-            try { m.Invoke(target, m.GetParameters().Length == 0 ? null : new[] { value }); }
-            catch (TargetInvocationException e) { Engine.Report(e.InnerException ?? e, target); }
-            return true;
-        }
     }
 
     // Creating components and cloning hierarchies.
@@ -619,7 +545,7 @@ namespace UnityEngine
             GameObject Make(GameObject s, Transform parent)
             {
                 var d = new GameObject(s.name);
-                d.layer = s.layer; d.tag = s.tag; d.isStatic = s.isStatic; d.hideFlags = s.hideFlags;
+                d.layer = s.layer; d.tag = s.tag;
                 if (!s.activeSelf) d.SetActiveQuiet(false);
                 map[s] = d;
                 Transform st = s.transform;

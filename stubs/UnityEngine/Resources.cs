@@ -1,5 +1,5 @@
 // Stand-in for the engine's resource lookups (UnityEngine.Resources): every loaded object can be
-// found by kind; the game ships no Resources folder content the code reads, so Load gives null.
+// found by kind; a built-in asset is a plain object of its kind.
 using System;
 using System.Linq;
 
@@ -8,16 +8,11 @@ namespace UnityEngine
     public static partial class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.AllLoaded().OfType<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.AllLoaded().Where(type.IsInstanceOfType).ToArray();
-        public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
-        public static Object Load(string path, Type systemTypeInstance) => null;
-        public static T[] LoadAll<T>(string path) where T : Object => new T[0];
 
         // The engine's built-in assets (e.g. the "Arial.ttf" font): a plain object of the kind, made once.
         static readonly System.Collections.Generic.Dictionary<(Type, string), Object> s_Builtin = new System.Collections.Generic.Dictionary<(Type, string), Object>();
         public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
-        public static Object GetBuiltinResource(Type type, string path)
+        static Object GetBuiltinResource(Type type, string path)
         {
             if (s_Builtin.TryGetValue((type, path), out var o) && o) return o;
             if (type.IsAbstract) return null;
@@ -26,7 +21,5 @@ namespace UnityEngine
             s_Builtin[(type, path)] = o;
             return o;
         }
-        public static void UnloadAsset(Object assetToUnload) { }
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }
 }

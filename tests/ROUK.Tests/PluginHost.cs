@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Xunit;
+
+namespace ROUK.Tests
+{
+    /// <summary>Tests that touch the host's static state run one at a time.</summary>
+    [CollectionDefinition("host", DisableParallelization = true)]
+    public class HostCollection { }
+
+    /// <summary>
+    /// Starts the plug-in once for the whole test run, as the example does: a game folder in a
+    /// temporary directory (its globalgamemanagers with audio off, and V1's settings under the old
+    /// file name), the loader's folders pointed at it, the plug-in listed, its object created with
+    /// Plugin added, and a second of frames stepped.
+    /// </summary>
+    internal static class PluginHost
+    {
+        public static readonly string Game = Path.Combine(Path.GetTempPath(), "rouk-game-" + Guid.NewGuid().ToString("N"));
+        public static string Data => Path.Combine(Game, "Game_Data");
+        public static string Config => Path.Combine(Game, "BepInEx", "config");
+        public static GameObject Host { get; private set; }
+
+        public static void Start()
+        {
+            if (Host == null)
+            {
+                Directory.CreateDirectory(Path.Combine(Data, "Managed"));
+                Directory.CreateDirectory(Config);
+                File.WriteAllBytes(Path.Combine(Data, "globalgamemanagers"), PatcherTests.GameManagers(1));
+                File.WriteAllText(Path.Combine(Config, "com.oblalor.rouk.cfg"), "[General]\nUltrakillVolume = 0.25\n");
+            }
+            Paths.ManagedPath = Path.Combine(Data, "Managed");
+            Paths.ConfigPath = Config;
+            Application.dataPath = Data;
+            if (Host != null)
+            {
+                return;
+            }
+            var meta = MetadataHelper.GetMetadata(typeof(Plugin));
+            Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
+            Host = new GameObject("BepInEx_Manager");
+            Host.AddComponent<Plugin>();
+            Engine.Run(1f);
+        }
+    }
+}
