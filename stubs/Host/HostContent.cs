@@ -69,6 +69,7 @@ namespace Stubs
             go.AddComponent<SetStateOnHurt>();
             go.AddComponent<CharacterDeathBehavior>();
             var main = Machine(go, "Body", typeof(GenericCharacterMain));
+            main.initialStateType = new SerializableEntityStateType(typeof(GenericCharacterSpawnState));
             var weapon = Machine(go, "Weapon", typeof(Idle));
             var network = go.AddComponent<NetworkStateMachine>();
             typeof(NetworkStateMachine).GetField("stateMachines", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)

@@ -147,6 +147,16 @@ namespace EntityStates
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
     }
 
+    // A body's first state: it hands on to the machine's main state at the first step.
+    public partial class GenericCharacterSpawnState : BaseState
+    {
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (isAuthority) outer.SetNextStateToMain();
+        }
+    }
+
     // The body's default state: reads input, moves the body and starts skills.
     public partial class GenericCharacterMain : BaseState
     {

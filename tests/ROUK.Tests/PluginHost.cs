@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
+using RoR2;
+using ROUK.Survivor;
 using UnityEngine;
 using Xunit;
 
@@ -45,6 +47,38 @@ namespace ROUK.Tests
             Host = new GameObject("BepInEx_Manager");
             Host.AddComponent<Plugin>();
             Engine.Run(1f);
+        }
+
+        public static LocalUser User { get; private set; }
+        public static CharacterMaster Master { get; private set; }
+
+        /// <summary>
+        /// V1 as the local player's body, as the game spawns a survivor: the local user with its
+        /// network user, a player master whose body prefab is V1's, and the body it spawns. A
+        /// body spawned before is destroyed first.
+        /// </summary>
+        public static CharacterBody SpawnV1(Vector3 at = default)
+        {
+            Start();
+            if (User == null)
+            {
+                User = LocalUserManager.AddUser(new UserProfile { name = "Tester" });
+                User.currentNetworkUser = new GameObject("NetworkUser").AddComponent<NetworkUser>();
+            }
+            if (Master)
+            {
+                if (Master.GetBody()) UnityEngine.Object.DestroyImmediate(Master.GetBody().gameObject);
+                UnityEngine.Object.DestroyImmediate(Master.gameObject);
+            }
+            var go = new GameObject("PlayerMaster");
+            go.AddComponent<Inventory>();
+            Master = go.AddComponent<CharacterMaster>();
+            Master.teamIndex = TeamIndex.Player;
+            Master.bodyPrefab = V1Content.bodyPrefab;
+            go.AddComponent<PlayerCharacterMasterController>().networkUser = User.currentNetworkUser;
+            var body = Master.SpawnBody(at, Quaternion.identity);
+            Engine.Step();
+            return body;
         }
     }
 }

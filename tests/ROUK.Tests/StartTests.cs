@@ -46,6 +46,16 @@ namespace ROUK.Tests
         }
 
         [Fact]
+        public void V1SpawnsAsTheLocalPlayerInItsMainState()
+        {
+            var body = PluginHost.SpawnV1();
+            Engine.Run(0.2f);
+            Assert.Empty(Engine.Exceptions);
+            Assert.Same(body, PluginHost.User.cachedBody);
+            Assert.IsType<V1Main>(EntityStateMachine.FindByCustomName(body.gameObject, "Body").state);
+        }
+
+        [Fact]
         public void TheSettingsFileIsMovedFromItsOldNameWithItsValues()
         {
             Assert.False(File.Exists(Path.Combine(PluginHost.Config, "com.oblalor.rouk.cfg")));
