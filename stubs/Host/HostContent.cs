@@ -14,7 +14,7 @@ using UnityEngine.Networking;
 
 namespace Stubs
 {
-    public static class HostContent
+    public static partial class HostContent
     {
         static readonly Dictionary<string, Func<UnityEngine.Object>> builders = new Dictionary<string, Func<UnityEngine.Object>>(StringComparer.OrdinalIgnoreCase)
         {
@@ -22,16 +22,21 @@ namespace Stubs
             ["RoR2/DLC2/FalseSon/FalseSonBody.prefab"] = () => Body("FalseSonBody", pod: Asset("FalseSonMeteorPod")),
             ["RoR2/Base/Beetle/BeetleBody.prefab"] = () => Body("BeetleBody", pod: null),
             ["RoR2/Base/Commando/CommandoMonsterMaster.prefab"] = () => Master("CommandoMonsterMaster"),
-            ["RoR2/Base/Beetle/BeetleMaster.prefab"] = () => Master("BeetleMaster"),
+            ["RoR2/Base/Beetle/BeetleMaster.prefab"] = () => Master("BeetleMaster", "RoR2/Base/Beetle/BeetleBody.prefab"),
+            ["RoR2/Base/Lemurian/LemurianBody.prefab"] = () => Body("LemurianBody", pod: null),
+            ["RoR2/Base/Lemurian/LemurianMaster.prefab"] = () => Master("LemurianMaster", "RoR2/Base/Lemurian/LemurianBody.prefab"),
             ["RoR2/Base/Commando/CommandoDisplay.prefab"] = () => Display("CommandoDisplay"),
             ["RoR2/Base/Commando/CommandoGrenadeProjectile.prefab"] = () => Projectile("CommandoGrenadeProjectile", explodes: true),
             ["RoR2/Base/Toolbot/ToolbotGrenadeLauncherProjectile.prefab"] = () => Projectile("ToolbotGrenadeLauncherProjectile", explodes: true),
             ["RoR2/Base/Common/MissileProjectile.prefab"] = () => Projectile("MissileProjectile", explodes: true),
             ["RoR2/Base/Treebot/SyringeProjectile.prefab"] = () => Projectile("SyringeProjectile", explodes: false),
+            ["RoR2/DLC2/Chef/ChefImpactOil.prefab"] = () => OilPuddle(),
             ["RoR2/Base/Saw/Sawmerang.prefab"] = () => Boomerang(),
             ["RoR2/Base/Loader/LoaderYankHook.prefab"] = () => Grapple(),
             ["Prefabs/Projectiles/VendingMachineProjectile"] = () => Projectile("VendingMachineProjectile", explodes: false),
             ["RoR2/Base/Loader/FireYankHook.asset"] = () => YankSkill(),
+            ["RoR2/Base/UI/SettingsPanel.prefab"] = () => SettingsPanel("SettingsPanel"),
+            ["RoR2/Base/UI/SettingsPanelTitle.prefab"] = () => SettingsPanel("SettingsPanelTitle"),
         };
 
         /// <summary>The game's object for this key, built once; null where the game has none listed here.</summary>
@@ -116,12 +121,15 @@ namespace Stubs
             return s;
         }
 
-        static GameObject Master(string name)
+        // A monster master; with a body key, the body it spawns.
+        static GameObject Master(string name, string body = null)
         {
             var go = Asset(name);
             go.AddComponent<NetworkIdentity>();
             go.AddComponent<Inventory>();
-            go.AddComponent<CharacterMaster>();
+            var master = go.AddComponent<CharacterMaster>();
+            if (body != null) master.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(body).WaitForCompletion();
+            go.AddComponent<RoR2.CharacterAI.BaseAI>();
             Machine(go, "AI", typeof(Idle));
             return go;
         }
@@ -156,6 +164,21 @@ namespace Stubs
                 blast.blastDamageCoefficient = 1f;
                 blast.lifetime = 5f;
             }
+            return go;
+        }
+
+        // CHEF's oil puddle: a still projectile that can be lit, with its damage zone, and its ghost with the oil's look.
+        static GameObject OilPuddle()
+        {
+            var go = Projectile("ChefImpactOil", explodes: false);
+            go.GetComponent<Rigidbody>().isKinematic = true;
+            go.GetComponent<ProjectileSimple>().desiredForwardSpeed = 0f;
+            go.AddComponent<OilController>();
+            go.AddComponent<ProjectileDotZone>();
+            var ghost = Asset("ChefImpactOilGhost");
+            ghost.AddComponent<ProjectileGhostController>();
+            ghost.AddComponent<OilGhostController>().oilMat = new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = "matChefOil" };
+            go.GetComponent<ProjectileController>().ghostPrefab = ghost;
             return go;
         }
 

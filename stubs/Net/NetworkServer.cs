@@ -98,6 +98,8 @@ namespace UnityEngine.Networking
         public NetworkConnection connectionToServer => null;
     }
 
+    // As the engine's, a network behaviour brings its object's NetworkIdentity with it.
+    [RequireComponent(typeof(NetworkIdentity))]
     public partial class NetworkBehaviour : MonoBehaviour
     {
         public bool isServer => NetworkServer.active;

@@ -167,8 +167,8 @@ namespace RoR2
         {
             var hits = new List<BulletHit>();
             var casts = radius > 0f
-                ? Physics.SphereCastAll(new Ray(origin, dir), radius, maxDistance, ~0, queryTriggerInteraction)
-                : Physics.RaycastAll(new Ray(origin, dir), maxDistance, ~0, queryTriggerInteraction);
+                ? Physics.SphereCastAll(new Ray(origin, dir), radius, maxDistance, LayerIndex.CommonMasks.bullet, queryTriggerInteraction)
+                : Physics.RaycastAll(new Ray(origin, dir), maxDistance, LayerIndex.CommonMasks.bullet, queryTriggerInteraction);
             foreach (var rh in casts)
             {
                 if (!rh.collider) continue;

@@ -167,6 +167,8 @@ namespace RoR2
             attackSpeed = 1f;
             crit = baseCrit + levelCrit * l;
             armor = baseArmor;
+            // The master's luck is worked out anew from its items (Purity lowers it; luck-raising items are not modelled).
+            if (master) master.luck = -(inventory ? inventory.GetItemCountEffective(RoR2Content.Items.LunarBadLuck) : 0);
             if (healthComponent && oldMax > 0f && maxHealth > oldMax) healthComponent.health += maxHealth - oldMax;
         }
 

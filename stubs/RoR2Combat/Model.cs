@@ -32,7 +32,8 @@ namespace RoR2
             public Light light;
         }
 
-        public static Material clayGooMaterial;
+        // The game's tar overlay, which it loads at its start.
+        public static Material clayGooMaterial = new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = "matClayGooDebuff" };
 
         public VisibilityLevel visibility = VisibilityLevel.Visible;
         public bool forceUpdate;

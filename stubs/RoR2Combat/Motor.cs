@@ -1,6 +1,7 @@
 // Stand-in for the game's movement pieces (KinematicCharacterController.KinematicCharacterMotor, RoR2.CharacterMotor,
 // CharacterDirection, InputBankTest): the motor keeps its capsule in private fields, moves its transform by the
-// character motor's velocity each fixed step in an empty world (no ground is ever found), and input is plain values.
+// character motor's velocity each fixed step, stopping at world-layer colliders (a floor grounds it, a wall stops it;
+// in the empty world nothing does), and input is plain values.
 using UnityEngine;
 
 namespace KinematicCharacterController
@@ -34,6 +35,57 @@ namespace KinematicCharacterController
             CapsuleYOffset = yOffset;
             var capsule = GetComponent<CapsuleCollider>();
             if (capsule) { capsule.radius = radius; capsule.height = height; capsule.center = new Vector3(0f, yOffset, 0f); }
+        }
+
+        // The capsule, from its collider where it has one (the fields above otherwise).
+        void Capsule(out float radius, out float bottom, out float middle)
+        {
+            var c = GetComponent<CapsuleCollider>();
+            radius = c ? c.radius : CapsuleRadius;
+            float height = c ? c.height : CapsuleHeight, center = c ? c.center.y : CapsuleYOffset;
+            bottom = center - Mathf.Max(height, radius * 2f) * 0.5f;
+            middle = center;
+        }
+
+        const float Skin = 0.01f;
+
+        // One step of the sweep against the world layer's colliders: the capsule's middle sphere stops at a wall and
+        // the velocity into it is removed; its foot sphere stops on a floor below (normal up within 45 degrees), which
+        // grounds the body, unless ForceUnground holds or it rises. Nothing on the world layer: it moves freely.
+        internal void Move(ref Vector3 velocity, float dt)
+        {
+            Capsule(out float r, out float bottom, out float middle);
+            int mask = global::RoR2.LayerIndex.world.mask;
+            var pos = transform.position;
+            var flat = new Vector3(velocity.x, 0f, velocity.z) * dt;
+            float length = flat.magnitude;
+            if (length > 0f && Physics.SphereCast(pos + Vector3.up * middle, r, flat, out RaycastHit wall, length + Skin, mask, QueryTriggerInteraction.Ignore)
+                && Mathf.Abs(wall.normal.y) < 0.5f)
+            {
+                var n = new Vector3(wall.normal.x, 0f, wall.normal.z).normalized;
+                float reach = Mathf.Max(0f, wall.distance - Skin);
+                var rest = flat - flat.normalized * reach;
+                flat = flat.normalized * reach + (rest - n * Vector3.Dot(rest, n));
+                float into = Vector3.Dot(velocity, n);
+                if (into < 0f) velocity -= n * into;
+            }
+            pos += flat;
+
+            // The foot sphere is cast from half its radius higher, so a foot that sank into the floor (a capsule made
+            // shorter than its width) is lifted back onto it.
+            float dy = velocity.y * dt, lift = r * 0.5f;
+            GroundingStatus.IsStableOnGround = false;
+            // (A rise under a millimetre a second is a walk along the floor, not a leap.)
+            if (mustUngroundTime <= 0f && velocity.y <= 1e-3f
+                && Physics.SphereCast(pos + Vector3.up * (bottom + r + lift), r, Vector3.down, out RaycastHit ground, lift + Mathf.Max(0f, -dy) + Skin * 2f, mask, QueryTriggerInteraction.Ignore)
+                && ground.normal.y >= 0.7f)
+            {
+                dy = lift + Skin - ground.distance;
+                velocity.y = 0f;
+                GroundingStatus.IsStableOnGround = true;
+                GroundingStatus.GroundNormal = ground.normal;
+            }
+            transform.position = pos + Vector3.up * dy;
         }
 
         public Vector3 GetDirectionTangentToSurface(Vector3 direction, Vector3 surfaceNormal)
@@ -72,7 +124,11 @@ namespace RoR2
             float dt = Time.fixedDeltaTime;
             PreMove(dt);
             if (Motor && Motor.mustUngroundTime > 0f) Motor.mustUngroundTime -= dt;
-            transform.position += velocity * dt;
+            bool wasGrounded = isGrounded;
+            if (Motor) Motor.Move(ref velocity, dt);
+            else transform.position += velocity * dt;
+            // Landing gives the jumps back.
+            if (isGrounded && !wasGrounded) jumpCount = 0;
         }
 
         // Runs through On.RoR2.CharacterMotor.PreMove's hooks, then steers the velocity toward the wanted move and applies gravity.

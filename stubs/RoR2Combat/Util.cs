@@ -1,5 +1,5 @@
 // Stand-in for the game's helpers (RoR2.Util): safe look rotations, authority checks, crit rolls and sound calls
-// (the sound engine plays nothing; a call gives a fresh id).
+// (the sound engine plays nothing; a call gives a fresh id and is listed).
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -32,6 +32,14 @@ namespace RoR2
         internal static bool CheckRoll(float percentChance, CharacterMaster effectOriginMaster)
             => CheckRoll(percentChance, effectOriginMaster ? effectOriginMaster.luck : 0f, effectOriginMaster);
 
-        public static uint PlaySound(string soundString, GameObject gameObject) => string.IsNullOrEmpty(soundString) ? 0u : nextSoundId++;
+        // The sounds asked for, with the object each was played on, in order (the host reads them).
+        public static readonly System.Collections.Generic.List<(string sound, GameObject source)> playedSounds = new System.Collections.Generic.List<(string, GameObject)>();
+
+        public static uint PlaySound(string soundString, GameObject gameObject)
+        {
+            if (string.IsNullOrEmpty(soundString)) return 0u;
+            lock (playedSounds) playedSounds.Add((soundString, gameObject));
+            return nextSoundId++;
+        }
     }
 }

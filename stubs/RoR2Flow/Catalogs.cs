@@ -1,5 +1,6 @@
 // Stand-in for the game's body and master catalogs (RoR2.BodyIndex, BodyCatalog, MasterCatalog): bodies
-// and masters are the prefabs the host registers and those R2API's ContentAddition keeps.
+// and masters are the prefabs the host registers and those R2API's ContentAddition keeps; the game's own
+// masters are found by name too.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -66,7 +67,7 @@ namespace RoR2
                 if (prefab && prefab.name == masterName) return prefab;
             foreach (var prefab in R2API.ContentAddition.Masters)
                 if (prefab && prefab.name == masterName) return prefab;
-            return null;
+            return Stubs.HostContent.GameMaster(masterName);
         }
     }
 }

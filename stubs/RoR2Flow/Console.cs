@@ -40,7 +40,7 @@ namespace RoR2
 
         private readonly Dictionary<string, BaseConVar> allConVars = new Dictionary<string, BaseConVar>(StringComparer.OrdinalIgnoreCase);
 
-        private void Awake() { instance = this; }
+        private void Awake() { instance = this; RegisterGameConVars(); }
         private void OnDestroy() { if (instance == this) instance = null; }
 
         private void RegisterConVarInternal(BaseConVar conVar)
@@ -53,7 +53,7 @@ namespace RoR2
             name != null && allConVars.TryGetValue(name, out var conVar) ? conVar : null;
 
         // Runs one or more ';'-separated commands. "name value" sets a convar; other commands are
-        // the game's and do nothing here.
+        // the game's (those ConsoleGame.cs lists run, the rest do nothing here).
         public void SubmitCmd(NetworkUser sender, string cmd, bool recordSubmit = false)
         {
             foreach (var tokens in Split(cmd ?? ""))
@@ -61,6 +61,7 @@ namespace RoR2
                 if (tokens.Count == 0) continue;
                 var conVar = FindConVar(tokens[0]);
                 if (conVar != null && tokens.Count > 1) conVar.SetString(tokens[1]);
+                else if (conVar == null) RunGameCommand(sender, tokens);
             }
         }
 

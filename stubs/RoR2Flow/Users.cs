@@ -46,7 +46,10 @@ namespace RoR2
         // Signs a user in with a profile, as the game's title screen does (the host's part).
         public static LocalUser AddUser(UserProfile userProfile)
         {
-            var user = new LocalUser { userProfile = userProfile ?? new UserProfile() };
+            // Its input comes from the next Rewired player (the first user's is player 0).
+            var user = new LocalUser { userProfile = userProfile ?? new UserProfile(), inputPlayer = Rewired.ReInput.players.GetPlayer(localUsersList.Count) };
+            // The key-rebinding mod gives the loaded profile its keybinds' default keys where it has none.
+            Rebindables.RebindAPI.AddDefaults(user.userProfile.keyboardMap);
             localUsersList.Add(user);
             onUserSignIn?.Invoke(user);
             return user;

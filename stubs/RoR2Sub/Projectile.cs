@@ -283,7 +283,7 @@ namespace RoR2.Projectile
         public NetworkSoundEventDef lifetimeExpiredSound;
         public float offsetForLifetimeExpiredSound;
 
-        public void OnProjectileImpact(ProjectileImpactInfo impactInfo) { }
+        public void OnProjectileImpact(ProjectileImpactInfo impactInfo) => Impacted(impactInfo);
     }
 
     public partial class ProjectileSingleTargetImpact : MonoBehaviour, IProjectileImpactBehavior

@@ -275,6 +275,8 @@ namespace UnityEngine
             if (destroyed) return;
             if (IsRunning) Deactivate(this);
             foreach (var child in m_Transform.children.ToArray()) if (child) child.gameObject.DestroyGameObject();
+            // Every component hears OnDestroy while its siblings are still there, then all go.
+            foreach (var c in components.ToArray()) if (!(c is Transform) && c) c.CallOnDestroy();
             foreach (var c in components.ToArray())
             {
                 if (c is Transform || !c) continue;
@@ -415,15 +417,22 @@ namespace UnityEngine
             if (this is MonoBehaviour mb) mb.StopAllCoroutines();
             FinishDestroy();
         }
-        internal void FinishDestroy()
+        bool destroyCalled;
+        internal void CallOnDestroy()
         {
-            if (destroyed) return;
+            if (destroyed || destroyCalled) return;
+            destroyCalled = true;
             if (this is MonoBehaviour mb)
             {
                 mb.StopAllCoroutines();
                 mb.CancelInvoke();
                 if (awakeCalled) Messages.Call(this, "OnDestroy");
             }
+        }
+        internal void FinishDestroy()
+        {
+            if (destroyed) return;
+            CallOnDestroy();
             destroyed = true;
             gameObject?.components.Remove(this);
         }

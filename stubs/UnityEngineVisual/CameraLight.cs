@@ -18,7 +18,7 @@ namespace UnityEngine
     {
         static readonly List<Camera> all = new List<Camera>();
         public delegate void CameraCallback(Camera cam);
-        // Nothing renders, so these are never raised here.
+        // Raised only when a camera is rendered (Render, CameraRender.cs); the frame loop renders none.
         public static CameraCallback onPreCull;
         public static CameraCallback onPostRender;
 

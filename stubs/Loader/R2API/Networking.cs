@@ -59,6 +59,7 @@ namespace R2API.Networking
                 BepInEx.Logging.Logger.Write(BepInEx.Logging.LogLevel.Warning, "R2API.Networking",
                     typeName + ": Deserialize read " + reader.Position + " of the " + bytes.Length + " bytes Serialize wrote.");
             received.OnReceived();
+            Received?.Invoke(received, destination);
         }
     }
 }

@@ -1,0 +1,84 @@
+// Stand-in for the game's own console variables and commands (RoR2.Console's registered settings, the
+// commands transition_command, gamemode, host and pregame_start_run) and the lobby they lead to
+// (RoR2.PreGameController): the audio volumes and a damage-number toggle as plain text settings; "host"
+// leaves the main menu for a lobby of the local users; "pregame_start_run" starts the chosen game mode's run
+// with each lobby user as a player master of the survivor they chose, its body spawned.
+using System.Collections.Generic;
+using RoR2.ConVar;
+using UnityEngine;
+
+namespace RoR2
+{
+    public partial class Console
+    {
+        // A setting of the game's own, held as text.
+        sealed class GameConVar : BaseConVar
+        {
+            string value;
+            public GameConVar(string name, string defaultValue) : base(name, ConVarFlags.Archive, defaultValue, "") { value = defaultValue; }
+            public override void SetString(string newValue) => value = newValue;
+            public override string GetString() => value;
+        }
+
+        void RegisterGameConVars()
+        {
+            foreach (var name in new[] { "volume_master", "volume_sfx", "parent_volume_music" })
+                RegisterConVarInternal(new GameConVar(name, "100"));
+            RegisterConVarInternal(new GameConVar("enable_damage_numbers", "1"));
+        }
+
+        static string gameMode = "ClassicRun";
+
+        void RunGameCommand(NetworkUser sender, List<string> tokens)
+        {
+            switch (tokens[0].ToLowerInvariant())
+            {
+                // The game runs the command after its screen fade; there is no fade here.
+                case "transition_command":
+                    if (tokens.Count > 1) SubmitCmd(sender, tokens[1]);
+                    break;
+                case "gamemode":
+                    if (tokens.Count > 1) gameMode = tokens[1];
+                    break;
+                case "host":
+                    PreGameController.Host();
+                    break;
+                case "pregame_start_run":
+                    if (PreGameController.instance) PreGameController.instance.StartRun(gameMode);
+                    break;
+            }
+        }
+    }
+
+    public partial class PreGameController
+    {
+        // The lobby: the main menu goes, the local user gets its network user, and the lobby's controller comes.
+        internal static void Host()
+        {
+            foreach (var menu in FindObjectsOfType<global::RoR2.UI.MainMenu.MainMenuController>()) Destroy(menu.gameObject);
+            var user = LocalUserManager.GetFirstLocalUser();
+            if (user != null && !user.currentNetworkUser) user.currentNetworkUser = new GameObject("NetworkUser").AddComponent<NetworkUser>();
+            if (!instance) new GameObject("PreGameController").AddComponent<PreGameController>();
+        }
+
+        // The run of the mode starts; every lobby user becomes a player master of the survivor it chose, and
+        // its body spawns. The lobby goes.
+        internal void StartRun(string mode)
+        {
+            new GameObject(mode).AddComponent<Run>();
+            foreach (var user in NetworkUser.readOnlyInstancesList)
+            {
+                var bodyPrefab = BodyCatalog.GetBodyPrefab(user.bodyIndexPreference);
+                if (!bodyPrefab) continue;
+                var go = new GameObject("PlayerMaster");
+                go.AddComponent<Inventory>();
+                var master = go.AddComponent<CharacterMaster>();
+                master.teamIndex = TeamIndex.Player;
+                master.bodyPrefab = bodyPrefab;
+                go.AddComponent<PlayerCharacterMasterController>().networkUser = user;
+                master.SpawnBody(Vector3.zero, Quaternion.identity);
+            }
+            Destroy(gameObject);
+        }
+    }
+}

@@ -1,0 +1,326 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ProperSave;
+using R2API.Networking;
+using R2API.Networking.Interfaces;
+using RoR2;
+using RoR2.UI;
+using ROUK.Compat;
+using ROUK.Net;
+using ROUK.Survivor;
+using ROUK.Weapons;
+using TMPro;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace ROUK.Tests
+{
+    /// <summary>V1's guns per player: the start, boss unlocks, buying, equipping, the saved loadout,
+    /// run saves and the progression toggle at character select (issue 13).</summary>
+    [Collection("host")]
+    public class ArsenalTests : IDisposable
+    {
+        readonly int thrown;
+        readonly bool progression;
+        readonly string saved;
+
+        public ArsenalTests()
+        {
+            PluginHost.Start();
+            thrown = Engine.Exceptions.Count;
+            progression = V1Config.WeaponProgression.Value;
+            saved = V1Config.SavedLoadout.Value;
+            V1Config.SavedLoadout.Value = ""; // no saved preferences: the defaults
+        }
+
+        public void Dispose()
+        {
+            V1Config.WeaponProgression.Value = progression;
+            V1Config.SavedLoadout.Value = saved;
+            if (!run) return;
+            if (Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
+            Object.DestroyImmediate(run.gameObject);
+        }
+
+        Run run;
+
+        // A run, started as the game starts one: its first stage begins with it.
+        void StartRun()
+        {
+            run = new GameObject("Run").AddComponent<Run>();
+            Engine.Step();
+        }
+
+        // The messages of one kind that reached the clients while the action ran.
+        internal static List<T> ToClients<T>(Action action) where T : INetMessage
+        {
+            var got = new List<T>();
+            Action<INetMessage, NetworkDestination> on = (m, to) => { if (m is T t && to == NetworkDestination.Clients) got.Add(t); };
+            NetworkingAPI.Received += on;
+            try { action(); } finally { NetworkingAPI.Received -= on; }
+            return got;
+        }
+
+        static WeaponDef Gun(WeaponType type, WeaponVariant variant) => V1Arsenal.Find(type, variant);
+
+        static string[] Slot(CharacterBody body, int slot) => body.GetComponent<V1WeaponController>().Owned(slot).Select(w => w.id).ToArray();
+
+        // A boss group whose last member leaves, as the game's boss fight ends.
+        static void DefeatBoss()
+        {
+            var boss = new GameObject("BossGroup");
+            var squad = boss.AddComponent<CombatSquad>();
+            boss.AddComponent<BossGroup>();
+            var member = new GameObject("BossMaster").AddComponent<CharacterMaster>();
+            squad.AddMember(member);
+            squad.RemoveMember(member);
+            Object.DestroyImmediate(member.gameObject);
+            Object.DestroyImmediate(boss);
+        }
+
+        static bool Buy(CharacterBody body, WeaponDef gun)
+            => ToClients<ClientBuyResult>(() => NetMessages.Send(new ServerBuyWeapon { buyer = body.networkIdentity.netId, weapon = gun.index }, true)).Single().success;
+
+        static bool Equip(CharacterBody body, int slot, WeaponVariant variant, int value, bool move = false)
+            => ToClients<ClientBuyResult>(() => NetMessages.Send(new ServerEquipAlternate
+                { buyer = body.networkIdentity.netId, slot = slot, variant = (int)variant, value = value, move = move }, true)).Single().success;
+
+        [Fact]
+        public void EachPlayerStartsWithTheBlueRevolverAndABossUnlocksOneBlueGun()
+        {
+            V1Config.WeaponProgression.Value = true;
+            var body = PluginHost.SpawnV1();
+            Assert.Equal(new[] { "RevolverPiercer" }, Slot(body, 0));
+            Assert.All(new[] { 1, 2, 3, 4 }, s => Assert.Empty(Slot(body, s)));
+
+            DefeatBoss();
+
+            var unlocked = new[] { 1, 2, 3, 4 }.SelectMany(s => Slot(body, s)).ToArray();
+            var gun = WeaponCatalog.all.Single(w => w.id == Assert.Single(unlocked));
+            Assert.Equal(WeaponVariant.Blue, gun.variant);
+            Assert.Contains("unlocked the <color=#40e7ff>" + gun.name + "</color>!", Chat.readOnlyLog.Last());
+            Assert.Empty(Engine.Exceptions.Skip(thrown));
+        }
+
+        [Fact]
+        public void WithProgressionOffEveryGunIsOwnedAndNoBossUnlocks()
+        {
+            V1Config.WeaponProgression.Value = false;
+            var body = PluginHost.SpawnV1();
+            int chat = Chat.readOnlyLog.Count;
+
+            DefeatBoss();
+
+            Assert.Equal(new[] { 3, 3, 3, 3, 3 }, Enumerable.Range(0, 5).Select(s => Slot(body, s).Length));
+            Assert.Equal(chat, Chat.readOnlyLog.Count);
+            Assert.False(V1Arsenal.TryBuy(body.master, Gun(WeaponType.Shotgun, WeaponVariant.Red)));
+        }
+
+        [Fact]
+        public void BuyingAVariantTakesTheScaledPriceEquipsItAndSyncsTheClient()
+        {
+            V1Config.WeaponProgression.Value = true;
+            var body = PluginHost.SpawnV1();
+            var master = body.master;
+            master.money = 100;
+            var slab = Gun(WeaponType.SlabRevolver, WeaponVariant.Green);
+
+            var synced = ToClients<ClientArsenal>(() => Assert.True(Buy(body, slab)));
+
+            Assert.Equal(100u - 25u, master.money);
+            Assert.True(V1Arsenal.Owns(master, Gun(WeaponType.Revolver, WeaponVariant.Green)));
+            Assert.True(V1Arsenal.AlternateEquipped(master, 0, WeaponVariant.Green));
+            Assert.Equal(new[] { "RevolverPiercer", "SlabMarksman" }, Slot(body, 0));
+            var last = synced.Last();
+            Assert.Equal(master.netId, last.master);
+            Assert.Equal((1uL << Gun(WeaponType.Revolver, WeaponVariant.Blue).index) | (1uL << Gun(WeaponType.Revolver, WeaponVariant.Green).index), last.mask);
+            Assert.Equal(1 << 1, last.alternates);
+        }
+
+        [Theory]
+        [InlineData(WeaponType.Shotgun, WeaponVariant.Green, 1000u, false)] // the shotgun's blue gun isn't owned
+        [InlineData(WeaponType.Revolver, WeaponVariant.Red, 24u, false)]    // not enough money
+        [InlineData(WeaponType.Revolver, WeaponVariant.Blue, 1000u, false)] // blue guns aren't sold
+        [InlineData(WeaponType.Revolver, WeaponVariant.Red, 25u, true)]
+        public void ABuyNeedsTheFamilysBlueGunAndTheMoney(WeaponType type, WeaponVariant variant, uint money, bool bought)
+        {
+            V1Config.WeaponProgression.Value = true;
+            var body = PluginHost.SpawnV1();
+            body.master.money = money;
+
+            Assert.Equal(bought, Buy(body, Gun(type, variant)));
+
+            Assert.Equal(bought ? money - 25u : money, body.master.money);
+            Assert.Equal(bought || variant == WeaponVariant.Blue && type == WeaponType.Revolver, V1Arsenal.Owns(body.master, Gun(type, variant)));
+        }
+
+        [Theory]
+        [InlineData(0f, 25)]  // no run: the base price
+        [InlineData(0.5f, 25)] // clamped to a coefficient of 1
+        [InlineData(2f, 59)]
+        [InlineData(3f, 98)]
+        public void ThePriceScalesWithTheStagesEntryDifficulty(float coefficient, int price)
+        {
+            if (coefficient > 0f)
+            {
+                StartRun();
+                Stage.instance.entryDifficultyCoefficient = coefficient;
+            }
+            Assert.Equal(price, V1Arsenal.PriceOf(Gun(WeaponType.Nailgun, WeaponVariant.Red)));
+        }
+
+        [Fact]
+        public void TheTerminalsEquipMessageEquipsUnequipsFlipsAndReorders()
+        {
+            V1Config.WeaponProgression.Value = false;
+            var body = PluginHost.SpawnV1();
+            var master = body.master;
+
+            Assert.True(Equip(body, 1, WeaponVariant.Red, 1));  // alternate: the jackhammer
+            Assert.True(V1Arsenal.AlternateEquipped(master, 1, WeaponVariant.Red));
+            Assert.True(Equip(body, 1, WeaponVariant.Red, 0));  // back to the shotgun
+            Assert.False(V1Arsenal.AlternateEquipped(master, 1, WeaponVariant.Red));
+            Assert.True(Equip(body, 1, WeaponVariant.Blue, 2)); // unequip
+            Assert.True(V1Arsenal.Unequipped(master, 1, WeaponVariant.Blue));
+            Assert.True(Equip(body, 1, WeaponVariant.Blue, 0)); // equipped again
+            Assert.True(Equip(body, 3, WeaponVariant.Blue, 1, move: true));
+            Assert.Equal(new[] { 1, 0, 2 }, V1Arsenal.Order(master, 3));
+            Assert.Equal(new[] { "RailScrewdriver", "RailElectric", "RailMalicious" }, Slot(body, 3));
+
+            Assert.False(Equip(body, 3, WeaponVariant.Green, -1, move: true)); // past the top
+        }
+
+        [Fact]
+        public void UnequippingTheLastGunOfASlotMovesV1ToTheNextSlotWithOne()
+        {
+            V1Config.WeaponProgression.Value = true;
+            var body = PluginHost.SpawnV1();
+            V1Arsenal.DebugGive(body.master, Gun(WeaponType.Nailgun, WeaponVariant.Blue));
+            var weapons = body.GetComponent<V1WeaponController>();
+            Assert.Equal(0, weapons.slot);
+
+            Assert.True(Equip(body, 0, WeaponVariant.Blue, 2));
+            Engine.Run(0.1f);
+
+            Assert.Empty(Slot(body, 0));
+            Assert.Equal(2, weapons.slot);
+            Assert.Equal("NailgunAttractor", weapons.active.id);
+        }
+
+        [Fact]
+        public void TheFirstBodySendsItsSavedLoadoutOnceAndTheClientWritesBackWhatItGets()
+        {
+            V1Config.WeaponProgression.Value = true;
+            V1Config.SavedLoadout.Value = "1,2,4"; // the slab revolver, order green-blue-red, red unequipped
+            var body = PluginHost.SpawnV1();
+            var master = body.master;
+            Assert.Equal("owned [RevolverPiercer] alternates 1 orders 2 unequipped 4 prefs True", V1Arsenal.DebugDescribe(master));
+            Assert.Equal(new[] { "SlabPiercer" }, Slot(body, 0));
+
+            Assert.True(Equip(body, 0, WeaponVariant.Blue, 0));
+            Assert.Equal("0,2,4", V1Config.SavedLoadout.Value);
+
+            // Preferences sent again, as each later body of the run sends them: the server keeps its own.
+            V1Config.SavedLoadout.Value = "0,0,0";
+            V1Arsenal.SendPrefs(body);
+            Assert.Equal("0,2,4", V1Config.SavedLoadout.Value);
+        }
+
+        static bool properSave;
+
+        [Fact]
+        public void ARunSaveKeepsTheGunsAndLoadingItGivesThemBack()
+        {
+            // The start hooks ProperSave only when it is loaded; the test host doesn't list it.
+            if (!properSave) { ProperSaveCompat.Init(); properSave = true; }
+            V1Config.WeaponProgression.Value = true;
+            var body = PluginHost.SpawnV1();
+            V1Arsenal.DebugGive(body.master, Gun(WeaponType.Shotgun, WeaponVariant.Blue));
+            V1Arsenal.TryMove(body.master, 1, WeaponVariant.Blue, 1);
+
+            var save = SaveFile.Gather();
+            Assert.Contains("ShotgunCoreEject", save.ModdedData["ROUK_V1Arsenal"]);
+
+            try
+            {
+                Loading.Load(save);
+                StartRun();
+                body = PluginHost.SpawnV1();
+
+                Assert.Equal("owned [RevolverPiercer,ShotgunCoreEject] alternates 0 orders 16 unequipped 0 prefs True", V1Arsenal.DebugDescribe(body.master));
+                Assert.Equal(new[] { "ShotgunCoreEject" }, Slot(body, 1));
+            }
+            finally { V1Arsenal.SetPendingRestore(null); }
+        }
+
+        [Fact]
+        public void TheProgressionToggleShowsWithV1AtCharacterSelectAndWritesTheSetting()
+        {
+            V1Config.WeaponProgression.Value = true;
+            var console = RoR2.Console.instance ? null : new GameObject("Console").AddComponent<RoR2.Console>();
+            var lobby = new GameObject("PreGameController").AddComponent<PreGameController>();
+            PluginHost.SpawnV1();
+            var user = PluginHost.User.currentNetworkUser;
+            user.bodyIndexPreference = BodyCatalog.FindBodyIndex(V1Content.bodyPrefab);
+
+            // The game's character select screen: the tutorial row, and the Ready button in its column.
+            var holder = new GameObject("Holder");
+            holder.SetActive(false);
+            var screen = new GameObject("CharacterSelect");
+            screen.transform.SetParent(holder.transform, false);
+            var csc = screen.AddComponent<CharacterSelectController>();
+            var row = new GameObject("TutorialContainer");
+            row.transform.SetParent(screen.transform, false);
+            var carousel = row.AddComponent<CarouselController>();
+            typeof(CarouselController).GetField("_choices", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(carousel, new[] { new CarouselController.Choice { convarValue = "0" }, new CarouselController.Choice { convarValue = "1" } });
+            var label = new GameObject("ButtonText", typeof(RectTransform));
+            label.transform.SetParent(row.transform, false);
+            label.AddComponent<TextMeshProUGUI>();
+            label.AddComponent<LanguageTextMeshController>().token = "ENABLE_TUTORIAL";
+            var box = new GameObject("Checkbox");
+            box.transform.SetParent(row.transform, false);
+            box.AddComponent<HGButton>();
+            box.AddComponent<HGGamepadInputEvent>();
+            new GameObject("GenericGlyph").transform.SetParent(row.transform, false);
+            var column = new GameObject("Column");
+            column.transform.SetParent(screen.transform, false);
+            new GameObject("Back").transform.SetParent(column.transform, false);
+            var ready = new GameObject("ReadyButton").AddComponent<HGButton>();
+            ready.transform.SetParent(column.transform, false);
+            csc.tutorialContainer = row;
+            csc.readyButton = ready;
+            try
+            {
+                holder.SetActive(true);
+                Engine.Step();
+
+                var toggle = column.transform.Find("ROUK_WeaponProgressionContainer").gameObject;
+                Assert.Equal(ready.transform.GetSiblingIndex() - 1, toggle.transform.GetSiblingIndex());
+                Assert.True(toggle.activeSelf);
+                Assert.Equal("Weapon Progression", toggle.GetComponentInChildren<TMP_Text>().text);
+                Assert.Empty(toggle.GetComponentsInChildren<HGGamepadInputEvent>(true));
+                Assert.Null(toggle.transform.Find("GenericGlyph"));
+
+                toggle.GetComponentInChildren<HGButton>().onClick.Invoke();
+                Assert.False(V1Config.WeaponProgression.Value);
+                Assert.Equal("0", RoR2.Console.instance.FindConVar("rouk_v1_weapon_progression").GetString());
+
+                user.bodyIndexPreference = BodyCatalog.Register(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion());
+                Engine.Step();
+                Assert.False(toggle.activeSelf);
+                Assert.Empty(Engine.Exceptions.Skip(thrown));
+            }
+            finally
+            {
+                user.bodyIndexPreference = BodyIndex.None;
+                Object.DestroyImmediate(holder);
+                Object.DestroyImmediate(lobby.gameObject);
+                if (console) Object.DestroyImmediate(console.gameObject);
+            }
+        }
+    }
+}

@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using RoR2;
+using ROUK.Music;
+using ROUK.Survivor;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace ROUK.Tests
+{
+    /// <summary>
+    /// The music: the jukebox's playlist file and modes, and the character-select theme. Their
+    /// songs are the other game's clips, absent here, so neither ever plays on this machine; what
+    /// decides when they would runs.
+    /// </summary>
+    [Collection("host")]
+    public class MusicTests : IDisposable
+    {
+        static string PlaylistFile => Path.Combine(Paths.ConfigPath, "ROUK", "playlist.json");
+
+        readonly List<Object> made = new List<Object>();
+        readonly List<V1Jukebox.Entry> playlist;
+        readonly int selected;
+        readonly V1Jukebox.LoopMode loop;
+        readonly bool shuffled;
+        readonly V1Jukebox.Mode mode;
+        readonly string file;
+        readonly BodyIndex preference;
+
+        public MusicTests()
+        {
+            PluginHost.Start();
+            PluginHost.SpawnV1();
+            playlist = new List<V1Jukebox.Entry>(V1Jukebox.playlist);
+            selected = V1Jukebox.selected;
+            loop = V1Jukebox.loopMode;
+            shuffled = V1Jukebox.shuffled;
+            mode = V1Jukebox.mode;
+            file = File.Exists(PlaylistFile) ? File.ReadAllText(PlaylistFile) : null;
+            preference = PluginHost.User.currentNetworkUser.bodyIndexPreference;
+        }
+
+        public void Dispose()
+        {
+            if (made.Any(o => o is Run) && Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
+            foreach (var o in made) if (o) Object.DestroyImmediate(o is Component c ? c.gameObject : o);
+            V1Jukebox.SetMode(mode);
+            V1Jukebox.playlist.Clear();
+            V1Jukebox.playlist.AddRange(playlist);
+            V1Jukebox.selected = selected;
+            V1Jukebox.loopMode = loop;
+            V1Jukebox.shuffled = shuffled;
+            if (file != null) File.WriteAllText(PlaylistFile, file);
+            else File.Delete(PlaylistFile);
+            PluginHost.User.currentNetworkUser.bodyIndexPreference = preference;
+            Engine.Step();
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        T Keep<T>(T o) where T : Object { made.Add(o); return o; }
+
+        [Fact]
+        public void TheJukeboxReadsItsPlaylistFromPlaylistJsonOrStartsWithTheCyberGrind()
+        {
+            File.Delete(PlaylistFile);
+            V1Jukebox.DebugReload();
+            Assert.Equal(V1Soundtrack.folders[0].songs.Select(s => s.path), V1Jukebox.playlist.Select(e => e.path));
+
+            // An older file: a song the soundtrack no longer has is dropped, a file on disk is kept
+            // even when it is gone, an unknown loop mode is clamped, and without a mode the old
+            // on/off flag decides.
+            var song = V1Soundtrack.folders[1].songs[0].path;
+            File.WriteAllText(PlaylistFile, "{ \"paths\": [\"Assets/Data/Soundtrack/Gone.asset\", \"" + song + "\", \"/music/gone.ogg\"],"
+                + " \"files\": [false, false, true], \"selected\": 1, \"loopMode\": 7, \"shuffled\": false, \"enabled\": true }");
+            V1Jukebox.DebugReload();
+
+            Assert.Equal(new[] { song, "/music/gone.ogg" }, V1Jukebox.playlist.Select(e => e.path));
+            Assert.Equal(new[] { false, true }, V1Jukebox.playlist.Select(e => e.file));
+            Assert.Equal(1, V1Jukebox.selected);
+            Assert.Equal(V1Jukebox.LoopMode.LoopOne, V1Jukebox.loopMode);
+            Assert.False(V1Jukebox.shuffled);
+            Assert.Equal(V1Jukebox.Mode.Enabled, V1Jukebox.mode);
+            Assert.Equal(new[] { "Into the Fire", "gone.ogg" }, V1Jukebox.playlist.Select(V1Jukebox.DisplayName));
+        }
+
+        [Fact]
+        public void WithoutTheOtherGamesAudioTheJukeboxLeavesTheGamesMusicToV1InARun()
+        {
+            Keep(new GameObject("Run").AddComponent<Run>());
+            V1Jukebox.SetMode(V1Jukebox.Mode.Enabled);
+            AkSoundEngine.SetRTPCValue("Volume_MSX", 100f);
+            Engine.Run(1f);
+
+            Assert.False(V1Jukebox.playing);
+            Assert.Equal(100f, AkSoundEngine.GetRTPCValue("Volume_MSX"));
+            Assert.DoesNotContain(Object.FindObjectsOfType<AudioSource>(), s => s.isPlaying);
+        }
+
+        [Theory]
+        [InlineData(false, false, false)]
+        [InlineData(true, false, true)]     // the teleporter charging
+        [InlineData(false, true, true)]     // a boss up
+        public void TheEventModePlaysWhileTheTeleporterChargesOrABossIsUp(bool charging, bool boss, bool on)
+        {
+            var teleporter = Keep(new GameObject("Teleporter").AddComponent<TeleporterInteraction>());
+            teleporter.isCharging = charging;
+            var squad = Keep(new GameObject("BossGroup").AddComponent<CombatSquad>());
+            squad.gameObject.AddComponent<BossGroup>();
+            if (boss) squad.AddMember(Keep(new GameObject("Boss").AddComponent<CharacterMaster>()));
+
+            Assert.Equal(on, V1Jukebox.EventOn());
+        }
+
+        [Theory]
+        [InlineData(true, true, false, true)]
+        [InlineData(true, false, false, false)]   // another survivor picked
+        [InlineData(true, true, true, false)]     // a run under way
+        [InlineData(false, true, false, false)]   // out of the lobby
+        public void TheCharacterSelectThemeIsForV1PickedInTheLobby(bool lobby, bool v1, bool run, bool picked)
+        {
+            if (lobby) Keep(new GameObject("PreGameController").AddComponent<PreGameController>());
+            if (run) Keep(new GameObject("Run").AddComponent<Run>());
+            var commando = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion();
+            PluginHost.User.currentNetworkUser.bodyIndexPreference = v1 ? BodyCatalog.FindBodyIndex(V1Content.bodyPrefab) : BodyCatalog.Register(commando);
+
+            Assert.Equal(picked, V1CharacterSelectMusic.V1Picked());
+            // Without the other game's audio it never plays the theme nor mutes the game's music.
+            AkSoundEngine.SetRTPCValue("Volume_MSX", 100f);
+            Engine.Run(0.5f);
+            Assert.Equal(100f, AkSoundEngine.GetRTPCValue("Volume_MSX"));
+            Assert.Contains("playing nothing", V1CharacterSelectMusic.DebugState);
+        }
+    }
+}

@@ -1,0 +1,242 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Rebindables;
+using RoR2;
+using RoR2.PostProcess;
+using RoR2.UI;
+using R2API;
+using R2API.Networking;
+using R2API.Networking.Interfaces;
+using ROUK.Movement;
+using ROUK.Style;
+using ROUK.Survivor;
+using ROUK.Visuals;
+using ROUK.Weapons;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace ROUK.Tests
+{
+    /// <summary>
+    /// The local V1's camera, HUD and effects: V1 spawned as the local player with the game's
+    /// camera rig and HUD on him, and a floor. The view model, the blood and the effect prefabs
+    /// come from the other game's install, absent here.
+    /// </summary>
+    [Collection("host")]
+    public class VisualTests : IDisposable
+    {
+        readonly List<Object> made = new List<Object>();
+        readonly CharacterBody v1;
+        readonly Camera camera;
+        readonly HUD hud;
+        readonly float shake;
+
+        public VisualTests()
+        {
+            PluginHost.Start();
+            shake = V1Config.ScreenShake.Value;
+            v1 = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
+            var floor = Keep(new GameObject("Floor") { layer = LayerIndex.world.intVal });
+            floor.AddComponent<BoxCollider>().size = new Vector3(600f, 1f, 600f);
+            floor.transform.position = new Vector3(0f, -0.5f, 0f);
+            camera = Keep(new GameObject("Scene Camera") { tag = "MainCamera" }.AddComponent<Camera>());
+            var rig = Keep(new GameObject("CameraRig").AddComponent<CameraRigController>());
+            rig.sceneCam = camera;
+            rig.target = v1.gameObject;
+            hud = Keep(new GameObject("HUD").AddComponent<HUD>());
+            hud.targetBodyObject = v1.gameObject;
+            hud.healthBar = new GameObject("HealthBar", typeof(RectTransform)).AddComponent<HealthBar>();
+            hud.healthBar.transform.SetParent(hud.transform, false);
+            hud.healthBar.source = v1.healthComponent;
+            Engine.Run(0.2f);
+        }
+
+        T Keep<T>(T o) where T : Object { made.Add(o); return o; }
+
+        public void Dispose()
+        {
+            foreach (var o in made) if (o) Object.DestroyImmediate(o is Component c ? c.gameObject : o);
+            if (v1) Object.DestroyImmediate(v1.gameObject);
+            V1Config.ScreenShake.Value = shake;
+            Engine.Step();
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        CameraTargetParams View => v1.GetComponent<CameraTargetParams>();
+
+        static void Press(ModKeybind key)
+        {
+            RebindAPI.SetHeld(key, true);
+            Engine.Step();
+            RebindAPI.SetHeld(key, false);
+            Engine.Step();
+        }
+
+        [Fact]
+        public void TheCameraKeyAndThePodSwitchV1BetweenFirstAndThirdPerson()
+        {
+            var fp = v1.GetComponent<V1FirstPerson>();
+            Assert.True(View.currentCameraParamsData.isFirstPerson.value);
+
+            Press(V1Keybinds.ToggleCamera);
+            Engine.Run(0.3f);
+            Assert.True(fp.thirdPerson);
+            Assert.False(View.currentCameraParamsData.isFirstPerson.value);
+            Assert.True(View.currentCameraParamsData.idealLocalCameraPos.value.z < 0f);
+            Press(V1Keybinds.ToggleCamera);
+            Engine.Run(0.3f);
+            Assert.False(fp.thirdPerson);
+            Assert.True(View.currentCameraParamsData.isFirstPerson.value);
+
+            // Riding in a drop pod, he is seen from behind.
+            var pod = Keep(new GameObject("SurvivorPod"));
+            pod.AddComponent<SurvivorPodController>();
+            pod.AddComponent<VehicleSeat>().AssignPassenger(v1.gameObject);
+            Engine.Step();
+            Assert.True(fp.arriving);
+            Assert.True(fp.thirdPerson);
+        }
+
+        [Fact]
+        public void StrafingRollsTheViewZoomNarrowsItAndSlidingLowersIt()
+        {
+            var fp = v1.GetComponent<V1FirstPerson>();
+            var pivot = View.cameraPivotTransform.localPosition;
+            var standing = v1.GetComponent<CapsuleCollider>().height;
+            for (int i = 0; i < 30; i++) { v1.inputBank.moveVector = Vector3.right; Engine.Step(); }
+            Assert.Equal(-1f, fp.tilt, 2);
+
+            // The roll goes on the scene camera's view as it renders, and comes off after.
+            Matrix4x4 during = default;
+            Camera.CameraCallback look = cam => { if (cam == camera) during = cam.worldToCameraMatrix; };
+            Camera.onPreCull += look;
+            try { camera.Render(); }
+            finally { Camera.onPreCull -= look; }
+            Vector3 Up(Matrix4x4 view) => view.inverse.MultiplyPoint(Vector3.up) - view.inverse.MultiplyPoint(Vector3.zero);
+            Assert.InRange(Vector3.Angle(Up(during), Up(camera.worldToCameraMatrix)), 0.9f, 1.1f);
+            Assert.Equal(0f, Vector3.Angle(Up(camera.worldToCameraMatrix), camera.transform.up), 3);
+
+            v1.GetComponent<V1WeaponController>().zoomAmount = 1f;
+            Engine.Run(0.3f);
+            Assert.Equal(V1Config.Fov.Value / 3f, View.currentCameraParamsData.fov.value, 1);
+
+            RebindAPI.SetHeld(V1Keybinds.Slide, true);
+            try { for (int i = 0; i < 20; i++) { v1.inputBank.moveVector = Vector3.forward; Engine.Step(); } }
+            finally { RebindAPI.SetHeld(V1Keybinds.Slide, false); }
+            Assert.Equal(pivot.y - standing * 0.5f, View.cameraPivotTransform.localPosition.y, 2);
+        }
+
+        [Fact]
+        public void TheArmIconBesideTheHealthBarEmptiesOnAPunchAndFillsAgain()
+        {
+            var icon = hud.healthBar.transform.Find("V1ArmIcon");
+            Assert.NotNull(icon);
+            var fill = icon.Find("Fill").GetComponent<Image>();
+            Assert.Equal(1f, fill.fillAmount);
+
+            Press(V1Keybinds.Punch);
+            Assert.InRange(fill.fillAmount, 0f, 0.5f);
+            Engine.Run(3f);
+            Assert.Equal(1f, fill.fillAmount);
+        }
+
+        [Theory]
+        [InlineData("V1BloodHealing", 12.341f, "12.35", "100.00")]
+        [InlineData("V1BloodHealing", 12.5f, "12.50", "100.00")]
+        [InlineData("V1BloodDamage", 12.341f, "13", "100")]
+        public void WithBloodHealingTheHealthBarReadsToTheHundredth(string passive, float health, string current, string full)
+        {
+            var bar = hud.healthBar;
+            bar.currentHealthText = Keep(new GameObject("Current").AddComponent<TextMeshProUGUI>());
+            bar.fullHealthText = Keep(new GameObject("Full").AddComponent<TextMeshProUGUI>());
+            v1.GetComponent<SkillLocator>().FindSkill(V1BloodPassives.SlotName)
+                .SetBaseSkill(ContentAddition.SkillDefs.Single(d => d.skillName == passive));
+            v1.healthComponent.health = health;
+            v1.GetComponent<CharacterBody>().baseRegen = v1.GetComponent<CharacterBody>().levelRegen = 0f;
+            v1.GetComponent<CharacterBody>().MarkAllStatsDirty();
+            Engine.Step();
+            v1.healthComponent.health = health;
+            Engine.Step();
+
+            Assert.Equal(current, bar.currentHealthText.text);
+            Assert.Equal(full, bar.fullHealthText.text);
+        }
+
+        static readonly FieldInfo sobelBuffer = typeof(SobelCommandBuffer).GetField("sobelCommandBuffer", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly FieldInfo commands = typeof(CommandBuffer).GetField("commands", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        [Theory]
+        [InlineData(false, 4f)]
+        [InlineData(true, 1f)]
+        public void InFirstPersonTheOutlinePassReadsDepthNearer(bool thirdPerson, float scale)
+        {
+            if (thirdPerson) { Press(V1Keybinds.ToggleCamera); Engine.Run(0.3f); }
+            var sobel = camera.gameObject.AddComponent<SobelCommandBuffer>();
+            camera.Render();
+
+            var list = ((System.Collections.IEnumerable)commands.GetValue(sobelBuffer.GetValue(sobel))).Cast<object>()
+                .Select(c => ((string command, object[] args))c).ToList();
+            Assert.Equal(scale == 1f ? new[] { "Blit", "SetGlobalTexture", "SetRenderTarget" }
+                : new[] { "SetGlobalVector", "Blit", "SetGlobalVector", "SetGlobalTexture", "SetRenderTarget" }, list.Select(c => c.command));
+            if (scale != 1f) Assert.Equal((Vector4)list[2].args[1] / scale, (Vector4)list[0].args[1]);
+        }
+
+        [Theory]
+        [InlineData(2f, 1f, false, 100f, 1.5f)]     // point blank
+        [InlineData(20f, 1f, false, 100f, 0.25f)]
+        [InlineData(90f, 1f, false, 100f, 0f)]      // past 85: nothing
+        [InlineData(2f, 1f, true, 100f, 0.375f)]    // a harmless blast shakes a quarter
+        [InlineData(20f, 1f, false, 50f, 0.125f)]   // the setting halves it
+        public void AnExplosionShakesTheCameraByItsDistanceAndTheSetting(float range, float size, bool harmless, float setting, float amount)
+        {
+            V1Config.ScreenShake.Value = setting;
+            var shakes = new List<float>();
+            V1CameraShake.debugShake = shakes.Add;
+            try { V1CameraShake.FromExplosion(camera.transform.position + Vector3.forward * range * V1Motor.Scale, size, harmless); }
+            finally { V1CameraShake.debugShake = null; }
+            Assert.Equal(amount, shakes.DefaultIfEmpty(0f).Single(), 3);
+        }
+
+        [Fact]
+        public void AV1HitThrowsBloodToEveryClient()
+        {
+            var beetle = Keep(Object.Instantiate(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleBody.prefab").WaitForCompletion(),
+                new Vector3(0f, 2f, 5f), Quaternion.identity)).GetComponent<CharacterBody>();
+            beetle.teamComponent.teamIndex = TeamIndex.Monster;
+            Engine.Step();
+            var sent = new List<ClientBlood>();
+            Action<INetMessage, NetworkDestination> got = (m, to) => { if (m is ClientBlood blood && to == NetworkDestination.Clients) sent.Add(blood); };
+            NetworkingAPI.Received += got;
+            try
+            {
+                beetle.healthComponent.TakeDamage(new DamageInfo { attacker = v1.gameObject, inflictor = v1.gameObject, damage = 1f, position = beetle.corePosition });
+                beetle.healthComponent.TakeDamage(new DamageInfo { attacker = v1.gameObject, inflictor = v1.gameObject, damage = 1000f, position = beetle.corePosition });
+            }
+            finally { NetworkingAPI.Received -= got; }
+            Assert.Equal(new[] { (byte)UkGore.Small, (byte)UkGore.Body }, sent.Select(m => m.hitGore));
+            Assert.Equal(new byte[] { 0, 1 }, sent.Select(m => m.deathSets));
+        }
+
+        [Fact]
+        public void WithoutTheOtherGamesAssetsV1KeepsTheGamesLooksAndOnlyEffectsThatNeedNoTemplateAreMade()
+        {
+            var display = Keep(Object.Instantiate(V1Content.displayPrefab));
+            Engine.Step();
+            Assert.Null(display.transform.Find("V1DisplayHolder"));
+            Assert.NotNull(display.GetComponentInChildren<CharacterModel>());
+            Assert.False(v1.GetComponent<V1MovementFx>().enabled);
+
+            Assert.Null(UkEffects.explosion ?? UkEffects.revolverBeam ?? UkEffects.railHit ?? UkEffects.filthImpact ?? UkEffects.shotgunPellet ?? UkEffects.groundShockwave);
+            Assert.All(UkEffects.hammerHit, Assert.Null);
+            foreach (var fx in new[] { UkEffects.nailHitWall, UkEffects.electricLine })
+                Assert.Contains(fx, ContentAddition.Effects);
+            Assert.Null(v1.GetComponent<V1FirstPerson>().viewModel);
+        }
+    }
+}
