@@ -164,13 +164,14 @@ namespace ROUK.Tests
         // ---- 1. Feedbacker ----
 
         [Fact]
-        public void TheFeedbackerPunchHitsAheadPunchesV1sCannonballAndSendsAnEnemyShotBackAsV1sCrit()
+        public void TheFeedbackerPunchHitsAheadReflectsV1sSawAndCannonballAndSendsAnEnemyShotBackAsV1sCrit()
         {
             var enemy = Enemy(Eye + Vector3.forward * 3f);
             var center = Eye + Vector3.forward * ArmStates.Reach * 0.6f;
             var grenade = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoGrenadeProjectile.prefab").WaitForCompletion();
             var shot = Fire(grenade, center + Vector3.up * 2f, Vector3.back, enemy.gameObject, 5f);
             var ball = Fire(V1Projectiles.cannonball, center + Vector3.left * 2f, Vector3.forward, v1.gameObject).GetComponent<V1Ballistic>();
+            var saw = Fire(V1Projectiles.saw, center + Vector3.right * 2f, Vector3.right, v1.gameObject, 10f).GetComponent<ProjectileDamage>();
             Hurt();
             float full = enemy.healthComponent.fullHealth;
 
@@ -178,6 +179,7 @@ namespace ROUK.Tests
             Assert.IsType<FeedbackerPunch>(Machine(v1.gameObject, "Arm").state);
             Assert.Equal(full - Coef(2.5f), enemy.healthComponent.health, 0.01f);
             Assert.Equal(Coef(10f) * 2f, ball.GetComponent<ProjectileDamage>().damage, 0.01f);
+            Assert.Equal(20f, saw.damage, 0.01f);
             Assert.True(Common.HitStop.active);
             Until(() => !Common.HitStop.active, 1f);
 

@@ -513,6 +513,24 @@ namespace ROUK.Tests
         }
 
         [Fact]
+        public void APunchedChainsawIsRelaunchedFromTheHand()
+        {
+            using var world = new ProjectileWorld();
+            var saw = world.Fire(V1Projectiles.chainsaw, world.V1.aimOrigin + Vector3.forward, Vector3.forward);
+            Engine.Run(0.3f);
+            new ServerReflectProjectiles
+            {
+                owner = world.V1.networkIdentity.netId, origin = saw.transform.position, direction = Vector3.right,
+                radius = 3f, hitter = ServerReflectProjectiles.Feedbacker,
+            }.Send(NetworkDestination.Server);
+            Assert.Equal(1, saw.GetComponent<V1ChainsawState>().punches);
+            Assert.Equal(world.V1.aimOrigin + Vector3.right * K, saw.transform.position);
+            Engine.Run(0.1f);
+            Assert.True(saw.transform.position.x > 3f, saw.transform.position.ToString());
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void AChainsawCutOffFromV1ByAWallBreaksFree()
         {
             using var world = new ProjectileWorld();

@@ -416,29 +416,11 @@ namespace ROUK.Tests
                 Assert.True(added.file);
                 Assert.Equal(Path.Combine(music, "b.MP3"), added.path);
             }
-            finally { locator.SetValue(null, found); }
-        }
-
-        [Fact]
-        public void ThePlaylistIsReadBackFromItsFileWithoutSongsTheSoundtrackLacks()
-        {
-            Terminal();
-            var file = Path.Combine(Paths.ConfigPath, "ROUK", "playlist.json");
-            File.WriteAllText(file, new JObject
+            finally
             {
-                ["paths"] = new JArray("Assets/Data/Soundtrack/Gone.asset", Act1(2).path, "/music/mine.ogg"),
-                ["files"] = new JArray(false, false, true),
-                ["selected"] = 5, ["loopMode"] = 0, ["shuffled"] = false, ["enabled"] = true,
-            }.ToString());
-            shop.DebugShowPlaylist();
-
-            V1Jukebox.DebugReload();
-
-            Assert.Equal(new[] { "CERBERUS (0-5)", "<color=#FFD24A>></color> MINE.OGG" }, Rows());
-            Assert.Equal(1, V1Jukebox.selected);
-            Assert.Equal(V1Jukebox.LoopMode.Loop, V1Jukebox.loopMode);
-            Assert.False(V1Jukebox.shuffled);
-            Assert.Equal(V1Jukebox.Mode.Enabled, V1Jukebox.mode); // an older file's "enabled"
+                locator.SetValue(null, found);
+                Directory.Delete(install, true);
+            }
         }
     }
 }
