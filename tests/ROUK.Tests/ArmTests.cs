@@ -388,7 +388,8 @@ namespace ROUK.Tests
                 Until(() => hook.IsInMainState());
                 Assert.True((enemy.corePosition - v1.corePosition).magnitude < 3f * K + 2f);
                 Assert.True((v1.transform.position - standing).magnitude < 0.1f);
-                Engine.Run(1f);
+                // the caught-back state clears itself after 0.8 s
+                Assert.Equal(0.8f, Until(() => states[states.Count - 1] == 0), 0.05f);
                 Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 0 }, states);
             }
             finally { R2API.Networking.NetworkingAPI.Received -= seen; }
