@@ -26,59 +26,42 @@ namespace ROUK.Tests
     [Collection("host")]
     public class ArmTests : IDisposable
     {
-        readonly List<GameObject> made = new List<GameObject>();
-        readonly bool progression;
-        readonly string loadout;
+        readonly Made made = new Made();
+        readonly GunSettings settings;
         readonly CharacterBody v1;
         readonly int exceptions = Engine.Exceptions.Count;
         readonly V1ArmController arms;
-        readonly List<FireProjectileInfo> fired = new List<FireProjectileInfo>();
-        readonly List<BulletAttack> bullets = new List<BulletAttack>();
-        readonly List<BlastAttack> blasts = new List<BlastAttack>();
-        readonly On.RoR2.Projectile.ProjectileManager.hook_FireProjectile_FireProjectileInfo onProjectile;
-        readonly On.RoR2.BulletAttack.hook_Fire onBullet;
-        readonly On.RoR2.BlastAttack.hook_Fire onBlast;
+        readonly Shots shots;
 
         public ArmTests()
         {
             PluginHost.Start();
-            progression = V1Config.WeaponProgression.Value;
-            loadout = V1Config.SavedLoadout.Value;
+            settings = new GunSettings();
             V1Config.WeaponProgression.Value = false;
             V1Config.SavedLoadout.Value = "0,0,0";
-            var floor = Keep(new GameObject("Floor") { layer = LayerIndex.world.intVal });
-            floor.AddComponent<BoxCollider>().size = new Vector3(600f, 1f, 600f);
-            floor.transform.position = new Vector3(0f, -0.5f, 0f);
+            Keep(TestWorld.Floor());
             v1 = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
             arms = v1.GetComponent<V1ArmController>();
             Engine.Run(1f);
-            onProjectile = (orig, self, info) => { fired.Add(info); orig(self, info); };
-            onBullet = (orig, self) => { bullets.Add(self); orig(self); };
-            onBlast = (orig, self) => { blasts.Add(self); return orig(self); };
-            On.RoR2.Projectile.ProjectileManager.FireProjectile_FireProjectileInfo += onProjectile;
-            On.RoR2.BulletAttack.Fire += onBullet;
-            On.RoR2.BlastAttack.Fire += onBlast;
+            shots = new Shots();
         }
 
         public void Dispose()
         {
-            On.RoR2.Projectile.ProjectileManager.FireProjectile_FireProjectileInfo -= onProjectile;
-            On.RoR2.BulletAttack.Fire -= onBullet;
-            On.RoR2.BlastAttack.Fire -= onBlast;
+            shots.Dispose();
             foreach (var bind in new[] { V1Keybinds.Punch, V1Keybinds.PunchFeedbacker, V1Keybinds.PunchKnuckleblaster, V1Keybinds.SwitchArm })
                 RebindAPI.SetHeld(bind, false);
             Engine.Run(0.3f); // a hit stop still running lets go
             foreach (var p in Object.FindObjectsOfType<ProjectileController>())
                 if (p && (p.owner == v1.gameObject || made.Contains(p.owner))) Object.DestroyImmediate(p.gameObject);
-            foreach (var go in made) if (go) Object.DestroyImmediate(go);
+            made.DestroyAll();
             if (v1) Object.DestroyImmediate(v1.gameObject);
-            V1Config.WeaponProgression.Value = progression;
-            V1Config.SavedLoadout.Value = loadout;
+            settings.Restore();
             Engine.Step();
             Assert.Equal(exceptions, Engine.Exceptions.Count);
         }
 
-        GameObject Keep(GameObject go) { made.Add(go); return go; }
+        GameObject Keep(GameObject go) => made.Keep(go);
 
         static float K => V1Motor.Scale;
         Vector3 Eye => v1.inputBank.aimOrigin;
@@ -89,52 +72,21 @@ namespace ROUK.Tests
         /// given point, with no regeneration.</summary>
         CharacterBody Enemy(Vector3 center, float health = 10000f)
         {
-            var prefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleBody.prefab").WaitForCompletion();
-            var go = Keep(Object.Instantiate(prefab, center + Vector3.down * 0.9f, Quaternion.identity));
-            go.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
-            var body = go.GetComponent<CharacterBody>();
-            body.baseMaxHealth = health;
-            body.levelMaxHealth = 0f;
-            body.baseRegen = body.levelRegen = 0f;
-            var model = body.modelLocator.modelTransform;
-            var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
-            box.transform.SetParent(model, false);
-            var capsule = box.AddComponent<CapsuleCollider>();
-            capsule.radius = 0.6f;
-            capsule.height = 1.8f;
-            capsule.center = new Vector3(0f, 0.9f, 0f);
-            var hurt = box.AddComponent<HurtBox>();
-            hurt.healthComponent = body.healthComponent;
-            hurt.isBullseye = true;
-            var group = model.GetComponent<HurtBoxGroup>();
-            group.hurtBoxes = new[] { hurt };
-            group.mainHurtBox = hurt;
-            body.hurtBoxGroup = group;
-            body.mainHurtBox = hurt;
-            Engine.Step();
+            var body = TestWorld.Beetle(center + Vector3.down * 0.9f, health, regen: false, centre: 0.9f);
+            Keep(body.gameObject);
             return body;
         }
 
         /// <summary>A projectile of this prefab fired standing still through the projectile manager; gives the clone.</summary>
         GameObject Fire(GameObject prefab, Vector3 at, Vector3 direction, GameObject owner, float damage = 10f)
         {
-            var before = new HashSet<ProjectileController>(Object.FindObjectsOfType<ProjectileController>());
-            ProjectileManager.instance.FireProjectile(new FireProjectileInfo
+            var shot = TestWorld.Launch(new FireProjectileInfo
             {
                 projectilePrefab = prefab, position = at, rotation = Quaternion.LookRotation(direction),
                 owner = owner, damage = damage, useSpeedOverride = true, speedOverride = 0f,
             });
-            fired.Clear();
-            return Object.FindObjectsOfType<ProjectileController>().Single(p => !before.Contains(p)).gameObject;
-        }
-
-        /// <summary>A key held for some frames, then let go for one.</summary>
-        static void Key(ModKeybind bind, int frames = 1)
-        {
-            RebindAPI.SetHeld(bind, true);
-            for (int i = 0; i < frames; i++) Engine.Step();
-            RebindAPI.SetHeld(bind, false);
-            Engine.Step();
+            shots.Projectiles.Clear();
+            return shot;
         }
 
         /// <summary>Steps until the condition holds (at most the given seconds); gives the seconds it took.</summary>
@@ -175,7 +127,7 @@ namespace ROUK.Tests
             Hurt();
             float full = enemy.healthComponent.fullHealth;
 
-            Key(V1Keybinds.Punch);
+            TestWorld.Key(V1Keybinds.Punch);
             Assert.IsType<FeedbackerPunch>(Machine(v1.gameObject, "Arm").state);
             Assert.Equal(full - Coef(2.5f), enemy.healthComponent.health, 0.01f);
             Assert.Equal(Coef(10f) * 2f, ball.GetComponent<ProjectileDamage>().damage, 0.01f);
@@ -184,7 +136,7 @@ namespace ROUK.Tests
             Until(() => !Common.HitStop.active, 1f);
 
             Assert.False(shot);
-            var back = Assert.Single(fired, f => f.projectilePrefab == grenade);
+            var back = Assert.Single(shots.Projectiles, f => f.projectilePrefab == grenade);
             Assert.Same(v1.gameObject, back.owner);
             Assert.True(back.crit);
             Assert.Equal(Coef(8f), back.damage, 0.01f);
@@ -203,9 +155,9 @@ namespace ROUK.Tests
             var from = coin.transform.position;
             float full = enemy.healthComponent.fullHealth;
 
-            Key(V1Keybinds.Punch);
+            TestWorld.Key(V1Keybinds.Punch);
 
-            var shot = Assert.Single(bullets, b => b.origin == from);
+            var shot = Assert.Single(shots.Bullets, b => b.origin == from);
             Assert.True(Vector3.Angle(enemy.mainHurtBox.transform.position - from, shot.aimVector) < 1f);
             Assert.Equal(full - Coef(2.5f * 2f), enemy.healthComponent.health, 0.01f);
             Assert.Equal(3f, coin.power);
@@ -220,7 +172,7 @@ namespace ROUK.Tests
         [InlineData(0.4f, false)]
         public void APunchWithinAQuarterSecondOfAShotgunShotFiresTheBoostSlug(float after, bool slug)
         {
-            Key(V1Keybinds.Weapons[1]);
+            TestWorld.Key(V1Keybinds.Weapons[1]);
             var weapons = v1.GetComponent<V1WeaponController>();
             Assert.Equal(WeaponType.Shotgun, weapons.active.type);
             Engine.Run(WeaponTiming.Equip(weapons.active) + 0.1f);
@@ -228,12 +180,12 @@ namespace ROUK.Tests
             Until(() => weapons.lastShotgunTime > 0f, 0.5f);
             v1.inputBank.skill1.PushState(false);
             Engine.Run(after);
-            fired.Clear();
+            shots.Projectiles.Clear();
 
-            Key(V1Keybinds.Punch);
+            TestWorld.Key(V1Keybinds.Punch);
 
             Assert.True(V1Projectiles.boostSlug);
-            var boost = fired.Where(f => f.projectilePrefab == V1Projectiles.boostSlug).ToList();
+            var boost = shots.Projectiles.Where(f => f.projectilePrefab == V1Projectiles.boostSlug).ToList();
             Assert.Equal(slug ? 1 : 0, boost.Count);
             if (slug) Assert.Equal(Coef(4f), boost[0].damage, 0.01f);
         }
@@ -245,7 +197,7 @@ namespace ROUK.Tests
         [InlineData(true, 0.489f + 1.391f)]
         public void TheKnuckleblasterStunsAndAHeldKeySetsOffTheBlastWithALongerLockout(bool held, float lockout)
         {
-            Key(V1Keybinds.SwitchArm);
+            TestWorld.Key(V1Keybinds.SwitchArm);
             Assert.Equal(ArmType.Knuckleblaster, arms.arm);
             var enemy = Enemy(Eye + Vector3.forward * 3f);
             var arm = Machine(v1.gameObject, "Arm");
@@ -257,11 +209,11 @@ namespace ROUK.Tests
             float took = Until(() => arm.IsInMainState()) + 1f / 60f;
             RebindAPI.SetHeld(V1Keybinds.Punch, false);
 
-            var hit = Assert.Single(bullets);
+            var hit = Assert.Single(shots.Bullets);
             Assert.Equal(Coef(3f), hit.damage, 0.01f);
             Assert.True((hit.damageType.damageType & DamageType.Stun1s) != 0);
-            Assert.Equal(held ? 1 : 0, blasts.Count);
-            if (held) Assert.Equal(10f * K + 2f, blasts[0].radius, 0.01f);
+            Assert.Equal(held ? 1 : 0, shots.Blasts.Count);
+            if (held) Assert.Equal(10f * K + 2f, shots.Blasts[0].radius, 0.01f);
             Assert.Equal(lockout, took, 0.05f);
             Assert.True(enemy.healthComponent.health < enemy.healthComponent.fullHealth - Coef(3f) * (held ? 1.5f : 0.5f));
         }
@@ -273,18 +225,18 @@ namespace ROUK.Tests
         {
             var changes = new List<ArmType>();
             arms.onArmChanged += changes.Add;
-            Key(V1Keybinds.Punch);
+            TestWorld.Key(V1Keybinds.Punch);
             Assert.True(arms.fistCooldown > 0.4f);
 
-            Key(V1Keybinds.SwitchArm);
+            TestWorld.Key(V1Keybinds.SwitchArm);
             Assert.Equal(ArmType.Knuckleblaster, arms.arm);
             Assert.True(arms.fistCooldown <= 0.1f);
-            Key(V1Keybinds.SwitchArm);
+            TestWorld.Key(V1Keybinds.SwitchArm);
             Assert.Equal(new[] { ArmType.Knuckleblaster, ArmType.Feedbacker }, changes);
 
             // the Knuckleblaster's own key switches to it before punching
             Engine.Run(1f);
-            Key(V1Keybinds.PunchKnuckleblaster);
+            TestWorld.Key(V1Keybinds.PunchKnuckleblaster);
             Assert.Equal(ArmType.Knuckleblaster, arms.arm);
             Assert.IsType<KnucklePunch>(Machine(v1.gameObject, "Arm").state);
             arms.onArmChanged -= changes.Add;
@@ -304,13 +256,13 @@ namespace ROUK.Tests
             // the punch itself locks out longest: 0.33 s
             Assert.Equal(0.33f, arms.NextPunchIn(), 0.05f);
             Engine.Step();
-            Key(V1Keybinds.Punch);
+            TestWorld.Key(V1Keybinds.Punch);
             Assert.Same(first, arm.state);
 
             Until(() => arms.NextPunchIn() <= 0f);
             Assert.Equal(0.33f, Time.time - pressed, 0.05f);
             Engine.Step(); // the ended punch leaves the arm's machine
-            Key(V1Keybinds.Punch);
+            TestWorld.Key(V1Keybinds.Punch);
             Assert.IsType<FeedbackerPunch>(arm.state);
             Assert.NotSame(first, arm.state);
             // now the stamina is short of a fist: it refills at 1.25 a second
@@ -319,10 +271,10 @@ namespace ROUK.Tests
             float wait = (1f - stamina) / 1.25f;
             Assert.Equal(wait, arms.NextPunchIn(), 0.05f);
             Until(() => arm.IsInMainState());
-            Key(V1Keybinds.Punch);
+            TestWorld.Key(V1Keybinds.Punch);
             Assert.True(arm.IsInMainState());
             Until(() => arms.NextPunchIn() <= 0f);
-            Key(V1Keybinds.Punch);
+            TestWorld.Key(V1Keybinds.Punch);
             Assert.IsType<FeedbackerPunch>(arm.state);
         }
 
@@ -346,7 +298,7 @@ namespace ROUK.Tests
                 Hurt();
                 float full = enemy.healthComponent.fullHealth;
 
-                Key(V1Keybinds.Punch);
+                TestWorld.Key(V1Keybinds.Punch);
                 Engine.Run(0.4f);
 
                 float parry = midMelee ? v1.damage * 10f * 1.5f : 0f;
@@ -473,7 +425,7 @@ namespace ROUK.Tests
                 string loaderSound = EntityStates.Loader.FireYankHook.fireSoundString;
 
                 Whip(1);
-                var throwInfo = Assert.Single(fired);
+                var throwInfo = Assert.Single(shots.Projectiles);
                 Assert.Equal(WhiplashState.HandPosition(v1.inputBank.GetAimRay()), throwInfo.position);
                 var fist = Object.FindObjectsOfType<SpikedWhiplash>().Single().gameObject;
                 Assert.Same(v1.gameObject, fist.GetComponent<ProjectileController>().owner);

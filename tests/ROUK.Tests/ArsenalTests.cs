@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using ProperSave;
-using R2API.Networking;
-using R2API.Networking.Interfaces;
 using RoR2;
 using RoR2.UI;
 using ROUK.Compat;
@@ -24,22 +21,19 @@ namespace ROUK.Tests
     public class ArsenalTests : IDisposable
     {
         readonly int thrown;
-        readonly bool progression;
-        readonly string saved;
+        readonly GunSettings settings;
 
         public ArsenalTests()
         {
             PluginHost.Start();
             thrown = Engine.Exceptions.Count;
-            progression = V1Config.WeaponProgression.Value;
-            saved = V1Config.SavedLoadout.Value;
+            settings = new GunSettings();
             V1Config.SavedLoadout.Value = ""; // no saved preferences: the defaults
         }
 
         public void Dispose()
         {
-            V1Config.WeaponProgression.Value = progression;
-            V1Config.SavedLoadout.Value = saved;
+            settings.Restore();
             if (!run) return;
             if (Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
             Object.DestroyImmediate(run.gameObject);
@@ -52,16 +46,6 @@ namespace ROUK.Tests
         {
             run = new GameObject("Run").AddComponent<Run>();
             Engine.Step();
-        }
-
-        // The messages of one kind that reached the clients while the action ran.
-        internal static List<T> ToClients<T>(Action action) where T : INetMessage
-        {
-            var got = new List<T>();
-            Action<INetMessage, NetworkDestination> on = (m, to) => { if (m is T t && to == NetworkDestination.Clients) got.Add(t); };
-            NetworkingAPI.Received += on;
-            try { action(); } finally { NetworkingAPI.Received -= on; }
-            return got;
         }
 
         static WeaponDef Gun(WeaponType type, WeaponVariant variant) => V1Arsenal.Find(type, variant);
@@ -82,10 +66,10 @@ namespace ROUK.Tests
         }
 
         static bool Buy(CharacterBody body, WeaponDef gun)
-            => ToClients<ClientBuyResult>(() => NetMessages.Send(new ServerBuyWeapon { buyer = body.networkIdentity.netId, weapon = gun.index }, true)).Single().success;
+            => TestWorld.ToClients<ClientBuyResult>(() => NetMessages.Send(new ServerBuyWeapon { buyer = body.networkIdentity.netId, weapon = gun.index }, true)).Single().success;
 
         static bool Equip(CharacterBody body, int slot, WeaponVariant variant, int value, bool move = false)
-            => ToClients<ClientBuyResult>(() => NetMessages.Send(new ServerEquipAlternate
+            => TestWorld.ToClients<ClientBuyResult>(() => NetMessages.Send(new ServerEquipAlternate
                 { buyer = body.networkIdentity.netId, slot = slot, variant = (int)variant, value = value, move = move }, true)).Single().success;
 
         [Fact]
@@ -128,7 +112,7 @@ namespace ROUK.Tests
             master.money = 100;
             var slab = Gun(WeaponType.SlabRevolver, WeaponVariant.Green);
 
-            var synced = ToClients<ClientArsenal>(() => Assert.True(Buy(body, slab)));
+            var synced = TestWorld.ToClients<ClientArsenal>(() => Assert.True(Buy(body, slab)));
 
             Assert.Equal(100u - 25u, master.money);
             Assert.True(V1Arsenal.Owns(master, Gun(WeaponType.Revolver, WeaponVariant.Green)));

@@ -27,32 +27,30 @@ namespace ROUK.Tests
     [Collection("host")]
     public class EnemyTests : IDisposable
     {
-        readonly List<GameObject> made = new List<GameObject>();
+        readonly Made made = new Made();
         readonly CharacterBody v1;
 
         public EnemyTests()
         {
             PluginHost.Start();
             v1 = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
-            var floor = Keep(new GameObject("Floor") { layer = LayerIndex.world.intVal });
-            floor.AddComponent<BoxCollider>().size = new Vector3(600f, 1f, 600f);
-            floor.transform.position = new Vector3(0f, -0.5f, 0f);
+            Keep(TestWorld.Floor());
         }
 
-        GameObject Keep(GameObject go) { made.Add(go); return go; }
+        GameObject Keep(GameObject go) => made.Keep(go);
 
         public void Dispose()
         {
             foreach (var p in Object.FindObjectsOfType<ProjectileController>())
                 if (p.owner && (made.Contains(p.owner) || p.owner == v1.gameObject)) Object.DestroyImmediate(p.gameObject);
-            foreach (var go in made) if (go) Object.DestroyImmediate(go);
+            made.DestroyAll();
             if (v1) Object.DestroyImmediate(v1.gameObject);
             HideousMass.shotPrefab = HideousMass.spearPrefab = null;
             Engine.Step();
             Assert.Empty(Engine.Exceptions);
         }
 
-        static GameObject Beetle() => Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleBody.prefab").WaitForCompletion();
+        static GameObject Beetle() => TestWorld.BeetlePrefab;
 
         /// <summary>The body as UkHeavy.Build leaves it for the machine: spawn state first, then the main state.</summary>
         static GameObject Body(string name, Type spawn, Type death)
@@ -252,9 +250,7 @@ namespace ROUK.Tests
                 filthMaster = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleMaster.prefab").WaitForCompletion(), "ROUKFilthMaster", true);
                 filthMaster.GetComponent<CharacterMaster>().bodyPrefab = filthBody;
             }
-            var ledge = Keep(new GameObject("Ledge") { layer = LayerIndex.world.intVal });
-            ledge.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 2f);
-            ledge.transform.position = new Vector3(0f, height - 0.5f, 0f);
+            Keep(TestWorld.Box("Ledge", new Vector3(0f, height - 0.5f, 0f), new Vector3(2f, 1f, 2f)));
             v1.transform.position = new Vector3(0f, height + 2f, 0f);
             var filth = Spawn(filthMaster, new Vector3(0f, 2f, distance), v1);
             Engine.Step();

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using R2API.Networking;
-using R2API.Networking.Interfaces;
 using RoR2;
 using RoR2.Projectile;
 using ROUK.Net;
@@ -15,49 +13,13 @@ using Object = UnityEngine.Object;
 
 namespace ROUK.Tests
 {
-    /// <summary>What V1's guns fire, seen where the game takes it: bullets and blasts through their Fire hooks,
-    /// projectiles through the projectile manager.</summary>
-    internal sealed class Shots : IDisposable
-    {
-        public readonly List<BulletAttack> Bullets = new List<BulletAttack>();
-        public readonly List<BlastAttack> Blasts = new List<BlastAttack>();
-        public readonly List<FireProjectileInfo> Projectiles = new List<FireProjectileInfo>();
-        public readonly List<float> BulletTimes = new List<float>();
-        public readonly List<float> ProjectileTimes = new List<float>();
-        /// <summary>The shooter's velocity as each projectile was fired (a throw adds it).</summary>
-        public readonly List<Vector3> ShooterVelocities = new List<Vector3>();
-        readonly On.RoR2.BulletAttack.hook_Fire bullet;
-        readonly On.RoR2.BlastAttack.hook_Fire blast;
-        readonly On.RoR2.Projectile.ProjectileManager.hook_FireProjectile_FireProjectileInfo projectile;
-
-        public Shots()
-        {
-            bullet = (orig, self) => { Bullets.Add(self); BulletTimes.Add(Time.time); orig(self); };
-            blast = (orig, self) => { Blasts.Add(self); return orig(self); };
-            projectile = (orig, self, info) => { Projectiles.Add(info); ProjectileTimes.Add(Time.time); ShooterVelocities.Add(info.owner ? info.owner.GetComponent<CharacterMotor>().velocity : default); orig(self, info); };
-            On.RoR2.BulletAttack.Fire += bullet;
-            On.RoR2.BlastAttack.Fire += blast;
-            On.RoR2.Projectile.ProjectileManager.FireProjectile_FireProjectileInfo += projectile;
-        }
-
-        public void Clear() { Bullets.Clear(); Blasts.Clear(); Projectiles.Clear(); BulletTimes.Clear(); ProjectileTimes.Clear(); ShooterVelocities.Clear(); }
-
-        public void Dispose()
-        {
-            On.RoR2.BulletAttack.Fire -= bullet;
-            On.RoR2.BlastAttack.Fire -= blast;
-            On.RoR2.Projectile.ProjectileManager.FireProjectile_FireProjectileInfo -= projectile;
-        }
-    }
-
     /// <summary>V1 as the local player owning every gun (progression off), with its weapon controller, held still
     /// in the air where it spawned (the world has no floor); what it spawns is destroyed and the setting restored
     /// at the end.</summary>
     internal sealed class Gunner : IDisposable
     {
-        readonly bool progression = V1Config.WeaponProgression.Value;
-        readonly string loadout = V1Config.SavedLoadout.Value;
-        readonly List<GameObject> made = new List<GameObject>();
+        readonly GunSettings settings = new GunSettings();
+        readonly Made made = new Made();
         readonly int errors = Engine.Exceptions.Count;
         public readonly CharacterBody Body;
         public readonly V1WeaponController Weapons;
@@ -128,29 +90,12 @@ namespace ROUK.Tests
         /// <summary>A beetle on the monster team standing where asked, with one hurt box the casts and searches find.</summary>
         public CharacterBody Enemy(Vector3 at, float health = 0f)
         {
-            var prefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleBody.prefab").WaitForCompletion();
-            var go = Keep(Object.Instantiate(prefab, at, Quaternion.identity));
-            go.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
-            go.GetComponent<CharacterMotor>().useGravity = false;
-            var body = go.GetComponent<CharacterBody>();
-            if (health > 0f) { body.baseMaxHealth = health; body.levelMaxHealth = 0f; }
-            var model = body.modelLocator.modelTransform;
-            var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
-            box.transform.SetParent(model, false);
-            box.AddComponent<SphereCollider>().radius = 0.8f;
-            var hurt = box.AddComponent<HurtBox>();
-            hurt.healthComponent = body.healthComponent;
-            hurt.isBullseye = true;
-            var group = model.GetComponent<HurtBoxGroup>();
-            group.hurtBoxes = new[] { hurt };
-            hurt.hurtBoxGroup = group;
-            body.hurtBoxGroup = group;
-            body.mainHurtBox = hurt;
-            Engine.Step();
+            var body = TestWorld.Beetle(at, health > 0f ? health : null, gravity: false, sphere: 0.8f);
+            Keep(body.gameObject);
             return body;
         }
 
-        public GameObject Keep(GameObject go) { made.Add(go); return go; }
+        public GameObject Keep(GameObject go) => made.Keep(go);
 
         /// <summary>No behaviour threw since V1 spawned.</summary>
         public void NoneThrew() => Assert.Empty(Engine.Exceptions.Skip(errors));
@@ -160,11 +105,10 @@ namespace ROUK.Tests
             Shots.Dispose();
             // A hit-stop still holding the game ends first.
             for (int i = 0; i < 120 && ROUK.Common.HitStop.active; i++) Engine.Step();
-            foreach (var go in made) if (go) Object.DestroyImmediate(go);
+            made.DestroyAll();
             foreach (var pc in Object.FindObjectsOfType<ProjectileController>()) if (pc && pc.owner == Body.gameObject) Object.DestroyImmediate(pc.gameObject);
             if (Body) Object.DestroyImmediate(Body.gameObject);
-            V1Config.WeaponProgression.Value = progression;
-            V1Config.SavedLoadout.Value = loadout;
+            settings.Restore();
         }
     }
 
@@ -173,16 +117,6 @@ namespace ROUK.Tests
     public class GunTests
     {
         public GunTests() => PluginHost.Start();
-
-        // The weapon visuals that reached the clients while the action ran.
-        static List<SyncWeaponVisual> Visuals(Action action)
-        {
-            var got = new List<SyncWeaponVisual>();
-            Action<INetMessage, NetworkDestination> on = (m, to) => { if (m is SyncWeaponVisual v && to == NetworkDestination.Clients) got.Add(v); };
-            NetworkingAPI.Received += on;
-            try { action(); } finally { NetworkingAPI.Received -= on; }
-            return got;
-        }
 
         static void Key(Gunner g, Rebindables.ModKeybind bind)
         {
@@ -197,7 +131,7 @@ namespace ROUK.Tests
         {
             using var g = new Gunner();
             string Active() => g.Weapons.active.id;
-            var sent = Visuals(() => Key(g, V1Keybinds.Weapons[1]));
+            var sent = TestWorld.ToClients<SyncWeaponVisual>(() => Key(g, V1Keybinds.Weapons[1]));
             Assert.Equal("ShotgunCoreEject", Active());
             var visual = Assert.Single(sent);
             Assert.Equal(g.Body.networkIdentity.netId, visual.body);
@@ -233,7 +167,7 @@ namespace ROUK.Tests
 
             // A hit-stop holds the game's steps, not the switch keys.
             ROUK.Common.HitStop.TrueStop(0.5f);
-            sent = Visuals(() => Key(g, V1Keybinds.Weapons[0]));
+            sent = TestWorld.ToClients<SyncWeaponVisual>(() => Key(g, V1Keybinds.Weapons[0]));
             Assert.True(ROUK.Common.HitStop.active);
             Assert.Equal("RevolverPiercer", Active());
             Assert.Equal(Gunner.Gun("RevolverPiercer").index, Assert.Single(sent).weaponIndex);
@@ -376,10 +310,8 @@ namespace ROUK.Tests
         /// <summary>A wall on the world layer across V1's aim line at this distance.</summary>
         static void Wall(Gunner g, float distance)
         {
-            var wall = g.Keep(new GameObject("Wall") { layer = LayerIndex.world.intVal });
-            wall.transform.position = g.AimRay.GetPoint(distance + Math.Sign(distance) * 0.5f);
+            var wall = g.Keep(TestWorld.Box("Wall", g.AimRay.GetPoint(distance + Math.Sign(distance) * 0.5f), new Vector3(40f, 40f, 1f)));
             wall.transform.rotation = Quaternion.LookRotation(g.AimRay.direction);
-            wall.AddComponent<BoxCollider>().size = new Vector3(40f, 40f, 1f);
         }
 
         [Fact]

@@ -1,9 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
-using R2API.Networking;
-using R2API.Networking.Interfaces;
 using RoR2;
 using RoR2.Projectile;
 using ROUK.Net;
@@ -24,43 +19,21 @@ namespace ROUK.Tests
     {
         public MendTests() => PluginHost.Start();
 
-        // The messages of one kind that reached the clients' side while the action ran.
-        static List<T> ToClients<T>(Action action) where T : INetMessage
-        {
-            var got = new List<T>();
-            Action<INetMessage, NetworkDestination> on = (m, to) => { if (m is T t && to == NetworkDestination.Clients) got.Add(t); };
-            NetworkingAPI.Received += on;
-            try { action(); } finally { NetworkingAPI.Received -= on; }
-            return got;
-        }
-
         static CharacterBody Beetle()
         {
-            var go = Object.Instantiate(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleBody.prefab").WaitForCompletion(), new Vector3(0f, 0f, 10f), Quaternion.identity);
-            go.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
+            var body = TestWorld.Monster(new Vector3(0f, 0f, 10f));
             Engine.Step();
-            return go.GetComponent<CharacterBody>();
+            return body;
         }
 
         // A projectile fired by V1 through the projectile manager, as its guns do: from a metre up, forward.
         static GameObject Fire(GameObject prefab, CharacterBody v1)
         {
-            var before = Object.FindObjectsOfType<ProjectileController>();
-            ProjectileManager.instance.FireProjectile(new FireProjectileInfo
+            return TestWorld.Launch(new FireProjectileInfo
             {
                 projectilePrefab = prefab, owner = v1.gameObject, damage = v1.damage,
                 position = Vector3.up, rotation = Quaternion.LookRotation(Vector3.forward),
             });
-            return Object.FindObjectsOfType<ProjectileController>().Except(before).Single().gameObject;
-        }
-
-        // A box of the world's layer.
-        static GameObject Block(Vector3 at, Vector3 size)
-        {
-            var go = new GameObject("Block") { layer = LayerIndex.world.intVal };
-            go.transform.position = at;
-            go.AddComponent<BoxCollider>().size = size;
-            return go;
         }
 
         [Fact]
@@ -70,7 +43,7 @@ namespace ROUK.Tests
             var beetle = Beetle();
             V1Gasoline.Soak(beetle);
 
-            var sent = ToClients<ClientBurnFx>(() => V1Gasoline.IgniteBody(v1.gameObject, beetle));
+            var sent = TestWorld.ToClients<ClientBurnFx>(() => V1Gasoline.IgniteBody(v1.gameObject, beetle));
 
             Assert.Equal(beetle.networkIdentity.netId, Assert.Single(sent).victim);
             Object.DestroyImmediate(beetle.gameObject);
@@ -111,10 +84,10 @@ namespace ROUK.Tests
         public void AMagnetStuckInAWallSendsItsStateToTheClients()
         {
             var v1 = PluginHost.SpawnV1();
-            var wall = Block(new Vector3(0f, 1f, 5f), new Vector3(4f, 4f, 0.5f));
+            var wall = TestWorld.Box("Block", new Vector3(0f, 1f, 5f), new Vector3(4f, 4f, 0.5f));
             var magnet = Fire(V1Projectiles.magnet, v1);
 
-            var sent = ToClients<ClientMagnetState>(() => Engine.Run(0.3f));
+            var sent = TestWorld.ToClients<ClientMagnetState>(() => Engine.Run(0.3f));
 
             Assert.True(magnet.GetComponent<V1Ballistic>().isStuck);
             Assert.Contains(sent, m => m.magnet == magnet.GetComponent<NetworkIdentity>().netId && m.timer > 0f);
@@ -126,10 +99,10 @@ namespace ROUK.Tests
         public void ALandingCoinSendsItsDeathToTheClients()
         {
             var v1 = PluginHost.SpawnV1();
-            var ground = Block(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            var ground = TestWorld.Box("Block", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
             var coin = Fire(V1Projectiles.coin, v1);
 
-            var sent = ToClients<ClientCoinDead>(() => Engine.Run(0.5f));
+            var sent = TestWorld.ToClients<ClientCoinDead>(() => Engine.Run(0.5f));
 
             Assert.True(coin.GetComponent<V1Coin>().dead);
             Assert.Equal(coin.GetComponent<NetworkIdentity>().netId, Assert.Single(sent).coin);
@@ -148,7 +121,7 @@ namespace ROUK.Tests
             hurt.AddComponent<HurtBox>().healthComponent = beetle.healthComponent;
             var ball = Fire(V1Projectiles.cannonball, v1);
 
-            var sent = ToClients<ClientPlaySound>(() => Engine.Run(0.3f));
+            var sent = TestWorld.ToClients<ClientPlaySound>(() => Engine.Run(0.3f));
 
             Assert.True(beetle.healthComponent.health < beetle.maxHealth);
             Assert.Equal("ROUK_CannonballHit", Assert.Single(sent).sound);
@@ -161,10 +134,10 @@ namespace ROUK.Tests
         {
             var v1 = PluginHost.SpawnV1();
             var rocket = Fire(V1Projectiles.rocket, v1);
-            var ground = Block(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            var ground = TestWorld.Box("Block", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
             Engine.Step();
 
-            var sent = ToClients<ClientRocketExploded>(() => rocket.GetComponent<V1RocketImpact>().OnProjectileImpact(
+            var sent = TestWorld.ToClients<ClientRocketExploded>(() => rocket.GetComponent<V1RocketImpact>().OnProjectileImpact(
                 new ProjectileImpactInfo { collider = ground.GetComponent<Collider>(), estimatedPointOfImpact = rocket.transform.position, estimatedImpactNormal = Vector3.up }));
 
             var blast = Assert.Single(sent);

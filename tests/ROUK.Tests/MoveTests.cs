@@ -10,7 +10,6 @@ using ROUK.Net;
 using ROUK.Projectiles;
 using ROUK.States;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -25,7 +24,7 @@ namespace ROUK.Tests
     {
         const float Dt = 1f / 60f;
         static float K => V1Motor.Scale;
-        readonly List<Object> made = new();
+        readonly Made made = new Made();
         readonly GameObject floor;
 
         public MoveTests()
@@ -39,18 +38,12 @@ namespace ROUK.Tests
         {
             RebindAPI.SetHeld(V1Keybinds.Slide, false);
             foreach (var r in V1Rocket.instances.ToArray()) if (r) Object.DestroyImmediate(r.gameObject);
-            foreach (var o in made) if (o) Object.DestroyImmediate(o);
+            made.DestroyAll();
         }
 
-        T Keep<T>(T o) where T : Object { made.Add(o); return o; }
+        T Keep<T>(T o) where T : Object => made.Keep(o);
 
-        GameObject Box(string name, Vector3 at, Vector3 size)
-        {
-            var go = Keep(new GameObject(name) { layer = LayerIndex.world.intVal });
-            go.transform.position = at;
-            go.AddComponent<BoxCollider>().size = size;
-            return go;
-        }
+        GameObject Box(string name, Vector3 at, Vector3 size) => Keep(TestWorld.Box(name, at, size));
 
         /// <summary>V1 with its feet at the height given, settled for a few frames (so also past the coyote time
         /// when in the air), and its motor.</summary>
@@ -88,21 +81,8 @@ namespace ROUK.Tests
         /// <summary>A light enemy (a beetle) standing where asked, with one hurt box on the precise layer.</summary>
         CharacterBody Beetle(Vector3 feet)
         {
-            var prefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleBody.prefab").WaitForCompletion();
-            var go = Keep(Object.Instantiate(prefab, feet + Vector3.up * 0.95f, Quaternion.identity));
-            go.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
-            var body = go.GetComponent<CharacterBody>();
-            var model = body.modelLocator.modelTransform;
-            var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
-            box.transform.SetParent(model, false);
-            var capsule = box.AddComponent<CapsuleCollider>();
-            capsule.radius = 0.6f;
-            capsule.height = 1.8f;
-            var hurt = box.AddComponent<HurtBox>();
-            hurt.healthComponent = body.healthComponent;
-            model.GetComponent<HurtBoxGroup>().hurtBoxes = new[] { hurt };
-            body.mainHurtBox = hurt;
-            Engine.Step();
+            var body = TestWorld.Beetle(feet + Vector3.up * 0.95f, bullseye: false, grouped: false);
+            Keep(body.gameObject);
             return body;
         }
 

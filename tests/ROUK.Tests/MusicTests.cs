@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -23,12 +22,8 @@ namespace ROUK.Tests
     {
         static string PlaylistFile => Path.Combine(Paths.ConfigPath, "ROUK", "playlist.json");
 
-        readonly List<Object> made = new List<Object>();
-        readonly List<V1Jukebox.Entry> playlist;
-        readonly int selected;
-        readonly V1Jukebox.LoopMode loop;
-        readonly bool shuffled;
-        readonly V1Jukebox.Mode mode;
+        readonly Made made = new Made();
+        readonly JukeboxState jukebox;
         readonly string file;
         readonly BodyIndex preference;
 
@@ -36,11 +31,7 @@ namespace ROUK.Tests
         {
             PluginHost.Start();
             PluginHost.SpawnV1();
-            playlist = new List<V1Jukebox.Entry>(V1Jukebox.playlist);
-            selected = V1Jukebox.selected;
-            loop = V1Jukebox.loopMode;
-            shuffled = V1Jukebox.shuffled;
-            mode = V1Jukebox.mode;
+            jukebox = new JukeboxState();
             file = File.Exists(PlaylistFile) ? File.ReadAllText(PlaylistFile) : null;
             preference = PluginHost.User.currentNetworkUser.bodyIndexPreference;
         }
@@ -48,13 +39,8 @@ namespace ROUK.Tests
         public void Dispose()
         {
             if (made.Any(o => o is Run) && Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
-            foreach (var o in made) if (o) Object.DestroyImmediate(o is Component c ? c.gameObject : o);
-            V1Jukebox.SetMode(mode);
-            V1Jukebox.playlist.Clear();
-            V1Jukebox.playlist.AddRange(playlist);
-            V1Jukebox.selected = selected;
-            V1Jukebox.loopMode = loop;
-            V1Jukebox.shuffled = shuffled;
+            made.DestroyAll();
+            jukebox.Restore();
             if (file != null) File.WriteAllText(PlaylistFile, file);
             else File.Delete(PlaylistFile);
             PluginHost.User.currentNetworkUser.bodyIndexPreference = preference;
@@ -62,7 +48,7 @@ namespace ROUK.Tests
             Assert.Empty(Engine.Exceptions);
         }
 
-        T Keep<T>(T o) where T : Object { made.Add(o); return o; }
+        T Keep<T>(T o) where T : Object => made.Keep(o);
 
         [Fact]
         public void TheJukeboxReadsItsPlaylistFromPlaylistJsonOrStartsWithTheCyberGrind()

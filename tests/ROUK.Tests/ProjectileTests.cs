@@ -13,7 +13,6 @@ using ROUK.Projectiles;
 using ROUK.Weapons;
 using ROUK.Weapons.States;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -27,7 +26,7 @@ namespace ROUK.Tests
     /// </summary>
     internal sealed class ProjectileWorld : IDisposable
     {
-        readonly List<GameObject> made = new List<GameObject>();
+        readonly Made made = new Made();
         public readonly CharacterBody V1;
         public readonly List<BlastAttack> Blasts = new List<BlastAttack>();
         public readonly List<GameObject> Effects = new List<GameObject>();
@@ -61,48 +60,21 @@ namespace ROUK.Tests
             body.characterMotor.velocity = Vector3.zero;
         }
 
-        public GameObject Keep(GameObject go) { made.Add(go); return go; }
+        public GameObject Keep(GameObject go) => made.Keep(go);
 
-        public GameObject Wall(Vector3 center, Vector3 size)
-        {
-            var go = Keep(new GameObject("Wall") { layer = LayerIndex.world.intVal });
-            go.AddComponent<BoxCollider>().size = size;
-            go.transform.position = center;
-            return go;
-        }
+        public GameObject Wall(Vector3 center, Vector3 size) => Keep(TestWorld.Box("Wall", center, size));
 
         /// <summary>A beetle standing still where asked, with one hurt box (a capsule on the precise layer) around its position.</summary>
         public CharacterBody Enemy(Vector3 at, float health = 10000f)
         {
-            var prefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleBody.prefab").WaitForCompletion();
-            var go = Keep(Object.Instantiate(prefab, at, Quaternion.identity));
-            go.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
-            go.GetComponent<CharacterMotor>().useGravity = false;
-            var body = go.GetComponent<CharacterBody>();
-            body.baseMaxHealth = health;
-            body.levelMaxHealth = 0f;
-            body.baseRegen = body.levelRegen = 0f;
-            var model = body.modelLocator.modelTransform;
-            var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
-            box.transform.SetParent(model, false);
-            var capsule = box.AddComponent<CapsuleCollider>();
-            capsule.radius = 0.6f;
-            capsule.height = 1.8f;
-            var hurt = box.AddComponent<HurtBox>();
-            hurt.healthComponent = body.healthComponent;
-            var group = model.GetComponent<HurtBoxGroup>();
-            group.hurtBoxes = new[] { hurt };
-            group.mainHurtBox = hurt;
-            body.hurtBoxGroup = group;
-            body.mainHurtBox = hurt;
-            Engine.Step();
+            var body = TestWorld.Beetle(at, health, regen: false, gravity: false, bullseye: false);
+            Keep(body.gameObject);
             return body;
         }
 
         /// <summary>Fires a projectile through the projectile manager (V1's unless another owner is given) and gives the clone.</summary>
         public GameObject Fire(GameObject prefab, Vector3 at, Vector3 direction, float speed = -1f, float damage = 10f, GameObject owner = null, float force = 100f)
         {
-            var before = new HashSet<ProjectileController>(Object.FindObjectsOfType<ProjectileController>());
             var info = new FireProjectileInfo
             {
                 projectilePrefab = prefab,
@@ -113,9 +85,7 @@ namespace ROUK.Tests
                 force = force,
             };
             if (speed >= 0f) info.speedOverride = speed;
-            ProjectileManager.instance.FireProjectile(info);
-            var index = ProjectileCatalog.GetProjectileIndex(prefab);
-            return Keep(Object.FindObjectsOfType<ProjectileController>().Single(p => !before.Contains(p) && p.catalogIndex == index).gameObject);
+            return Keep(TestWorld.Launch(info, p => p.catalogIndex == ProjectileCatalog.GetProjectileIndex(prefab)));
         }
 
         public IEnumerable<T> Sent<T>() => Messages.OfType<T>();
@@ -127,7 +97,7 @@ namespace ROUK.Tests
             On.RoR2.BlastAttack.Fire -= onBlast;
             On.RoR2.EffectManager.SpawnEffect_GameObject_EffectData_bool -= onEffect;
             NetworkingAPI.Received -= onMessage;
-            foreach (var go in made) if (go) Object.DestroyImmediate(go);
+            made.DestroyAll();
             foreach (var pc in Object.FindObjectsOfType<ProjectileController>()) Object.DestroyImmediate(pc.gameObject);
             Engine.Step();
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -30,15 +29,10 @@ namespace ROUK.Tests
         static readonly FieldInfo template = typeof(V1Shop).GetField("template", BindingFlags.NonPublic | BindingFlags.Static);
         static readonly MethodInfo build = typeof(V1Shop).GetMethod("Build", BindingFlags.NonPublic | BindingFlags.Instance);
 
-        readonly List<Object> made = new List<Object>();
-        readonly List<V1Jukebox.Entry> playlist;
-        readonly int selected;
-        readonly V1Jukebox.LoopMode loop;
-        readonly bool shuffled;
-        readonly V1Jukebox.Mode mode;
+        readonly Made made = new Made();
         readonly int thrown;
-        readonly bool progression;
-        readonly string saved;
+        readonly GunSettings settings;
+        readonly JukeboxState jukebox;
         V1Shop shop;
         CharacterBody body;
         Camera camera;
@@ -47,32 +41,21 @@ namespace ROUK.Tests
         {
             PluginHost.Start();
             thrown = Engine.Exceptions.Count;
-            progression = V1Config.WeaponProgression.Value;
-            saved = V1Config.SavedLoadout.Value;
+            settings = new GunSettings();
             V1Config.SavedLoadout.Value = "";
-            playlist = new List<V1Jukebox.Entry>(V1Jukebox.playlist);
-            selected = V1Jukebox.selected;
-            loop = V1Jukebox.loopMode;
-            shuffled = V1Jukebox.shuffled;
-            mode = V1Jukebox.mode;
+            jukebox = new JukeboxState();
         }
 
         public void Dispose()
         {
             foreach (var terminal in Object.FindObjectsOfType<V1Shop>()) Object.DestroyImmediate(terminal.gameObject);
-            foreach (var o in made) if (o) Object.DestroyImmediate(o is Component c ? c.gameObject : o);
+            made.DestroyAll();
             template.SetValue(null, null);
-            V1Config.WeaponProgression.Value = progression;
-            V1Config.SavedLoadout.Value = saved;
-            V1Jukebox.playlist.Clear();
-            V1Jukebox.playlist.AddRange(playlist);
-            V1Jukebox.selected = selected;
-            V1Jukebox.loopMode = loop;
-            V1Jukebox.shuffled = shuffled;
-            V1Jukebox.SetMode(mode);
+            settings.Restore();
+            jukebox.Restore();
         }
 
-        T Keep<T>(T o) where T : Object { made.Add(o); return o; }
+        T Keep<T>(T o) where T : Object => made.Keep(o);
 
         // ---- the other game's shop layout, as far as the terminal reads it ----
 
@@ -146,13 +129,8 @@ namespace ROUK.Tests
         }
 
         // A floor of the world layer, its top at height 0.
-        BoxCollider Ground(Vector3 centre, float size)
-        {
-            var ground = Keep(new GameObject("Ground") { layer = LayerIndex.world.intVal }.AddComponent<BoxCollider>());
-            ground.size = new Vector3(size, 1f, size);
-            ground.transform.position = centre + Vector3.down * 0.5f;
-            return ground;
-        }
+        BoxCollider Ground(Vector3 centre, float size) =>
+            Keep(TestWorld.Box("Ground", centre + Vector3.down * 0.5f, new Vector3(size, 1f, size)).GetComponent<BoxCollider>());
 
         // V1 standing on the ground at the origin, a terminal 4 ahead facing him, built on the layout
         // as the template Prewarm keeps (under an inactive holder), and the player's camera.
@@ -288,7 +266,7 @@ namespace ROUK.Tests
             var status = Named(green + "Equipment/Equipment Status").GetComponentInChildren<TMP_Text>();
             Assert.Equal("<color=#FFD24A>Standard\nBuy</color>", status.text);
 
-            var results = ArsenalTests.ToClients<ClientBuyResult>(() =>
+            var results = TestWorld.ToClients<ClientBuyResult>(() =>
             {
                 Click(Named(green + "Equipment/Equipment Status"));                    // buy
                 Assert.Equal(75u, master.money);

@@ -6,7 +6,6 @@ using ROUK.Net;
 using ROUK.Style;
 using ROUK.Weapons;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Xunit;
 
 namespace ROUK.Tests
@@ -27,7 +26,7 @@ namespace ROUK.Tests
 
         static HealthComponent Beetle(bool boss = false)
         {
-            var go = Object.Instantiate(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleBody.prefab").WaitForCompletion());
+            var go = Object.Instantiate(TestWorld.BeetlePrefab);
             go.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
             go.GetComponent<CharacterBody>().isBoss = boss;
             Engine.Step();

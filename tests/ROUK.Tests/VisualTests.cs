@@ -7,8 +7,6 @@ using RoR2;
 using RoR2.PostProcess;
 using RoR2.UI;
 using R2API;
-using R2API.Networking;
-using R2API.Networking.Interfaces;
 using ROUK.Movement;
 using ROUK.Style;
 using ROUK.Survivor;
@@ -31,7 +29,7 @@ namespace ROUK.Tests
     [Collection("host")]
     public class VisualTests : IDisposable
     {
-        readonly List<Object> made = new List<Object>();
+        readonly Made made = new Made();
         readonly CharacterBody v1;
         readonly Camera camera;
         readonly HUD hud;
@@ -42,9 +40,7 @@ namespace ROUK.Tests
             PluginHost.Start();
             shake = V1Config.ScreenShake.Value;
             v1 = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
-            var floor = Keep(new GameObject("Floor") { layer = LayerIndex.world.intVal });
-            floor.AddComponent<BoxCollider>().size = new Vector3(600f, 1f, 600f);
-            floor.transform.position = new Vector3(0f, -0.5f, 0f);
+            Keep(TestWorld.Floor());
             camera = Keep(new GameObject("Scene Camera") { tag = "MainCamera" }.AddComponent<Camera>());
             var rig = Keep(new GameObject("CameraRig").AddComponent<CameraRigController>());
             rig.sceneCam = camera;
@@ -57,11 +53,11 @@ namespace ROUK.Tests
             Engine.Run(0.2f);
         }
 
-        T Keep<T>(T o) where T : Object { made.Add(o); return o; }
+        T Keep<T>(T o) where T : Object => made.Keep(o);
 
         public void Dispose()
         {
-            foreach (var o in made) if (o) Object.DestroyImmediate(o is Component c ? c.gameObject : o);
+            made.DestroyAll();
             if (v1) Object.DestroyImmediate(v1.gameObject);
             V1Config.ScreenShake.Value = shake;
             Engine.Step();
@@ -70,26 +66,18 @@ namespace ROUK.Tests
 
         CameraTargetParams View => v1.GetComponent<CameraTargetParams>();
 
-        static void Press(ModKeybind key)
-        {
-            RebindAPI.SetHeld(key, true);
-            Engine.Step();
-            RebindAPI.SetHeld(key, false);
-            Engine.Step();
-        }
-
         [Fact]
         public void TheCameraKeyAndThePodSwitchV1BetweenFirstAndThirdPerson()
         {
             var fp = v1.GetComponent<V1FirstPerson>();
             Assert.True(View.currentCameraParamsData.isFirstPerson.value);
 
-            Press(V1Keybinds.ToggleCamera);
+            TestWorld.Key(V1Keybinds.ToggleCamera);
             Engine.Run(0.3f);
             Assert.True(fp.thirdPerson);
             Assert.False(View.currentCameraParamsData.isFirstPerson.value);
             Assert.True(View.currentCameraParamsData.idealLocalCameraPos.value.z < 0f);
-            Press(V1Keybinds.ToggleCamera);
+            TestWorld.Key(V1Keybinds.ToggleCamera);
             Engine.Run(0.3f);
             Assert.False(fp.thirdPerson);
             Assert.True(View.currentCameraParamsData.isFirstPerson.value);
@@ -140,7 +128,7 @@ namespace ROUK.Tests
             var fill = icon.Find("Fill").GetComponent<Image>();
             Assert.Equal(1f, fill.fillAmount);
 
-            Press(V1Keybinds.Punch);
+            TestWorld.Key(V1Keybinds.Punch);
             Assert.InRange(fill.fillAmount, 0f, 0.5f);
             Engine.Run(3f);
             Assert.Equal(1f, fill.fillAmount);
@@ -176,7 +164,7 @@ namespace ROUK.Tests
         [InlineData(true, 1f)]
         public void InFirstPersonTheOutlinePassReadsDepthNearer(bool thirdPerson, float scale)
         {
-            if (thirdPerson) { Press(V1Keybinds.ToggleCamera); Engine.Run(0.3f); }
+            if (thirdPerson) { TestWorld.Key(V1Keybinds.ToggleCamera); Engine.Run(0.3f); }
             var sobel = camera.gameObject.AddComponent<SobelCommandBuffer>();
             camera.Render();
 
@@ -206,19 +194,14 @@ namespace ROUK.Tests
         [Fact]
         public void AV1HitThrowsBloodToEveryClient()
         {
-            var beetle = Keep(Object.Instantiate(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleBody.prefab").WaitForCompletion(),
-                new Vector3(0f, 2f, 5f), Quaternion.identity)).GetComponent<CharacterBody>();
-            beetle.teamComponent.teamIndex = TeamIndex.Monster;
+            var beetle = TestWorld.Monster(new Vector3(0f, 2f, 5f));
+            Keep(beetle.gameObject);
             Engine.Step();
-            var sent = new List<ClientBlood>();
-            Action<INetMessage, NetworkDestination> got = (m, to) => { if (m is ClientBlood blood && to == NetworkDestination.Clients) sent.Add(blood); };
-            NetworkingAPI.Received += got;
-            try
+            var sent = TestWorld.ToClients<ClientBlood>(() =>
             {
                 beetle.healthComponent.TakeDamage(new DamageInfo { attacker = v1.gameObject, inflictor = v1.gameObject, damage = 1f, position = beetle.corePosition });
                 beetle.healthComponent.TakeDamage(new DamageInfo { attacker = v1.gameObject, inflictor = v1.gameObject, damage = 1000f, position = beetle.corePosition });
-            }
-            finally { NetworkingAPI.Received -= got; }
+            });
             Assert.Equal(new[] { (byte)UkGore.Small, (byte)UkGore.Body }, sent.Select(m => m.hitGore));
             Assert.Equal(new byte[] { 0, 1 }, sent.Select(m => m.deathSets));
         }
