@@ -76,7 +76,8 @@ namespace UnityEngine
 
     public static partial class Random
     {
-        static readonly System.Random rng = new System.Random();
+        // One fixed seed, so that a run of the host is repeatable.
+        static readonly System.Random rng = new System.Random(1);
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         // The int form's maximum is exclusive (and min when max <= min).
