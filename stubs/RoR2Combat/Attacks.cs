@@ -60,7 +60,7 @@ namespace RoR2
 
         // Runs through On.RoR2.BlastAttack.Fire's hooks, then damages what the engine's overlap finds.
         public Result Fire()
-            => On.R1HookChain.Build(On.RoR2.BlastAttack._Fire, (On.RoR2.BlastAttack.orig_Fire)(s => s.FireBody()),
+            => On.HookChain.Build(On.RoR2.BlastAttack._Fire, (On.RoR2.BlastAttack.orig_Fire)(s => s.FireBody()),
                 (h, next) => s => h(next, s))(this);
 
         Result FireBody()
@@ -144,7 +144,7 @@ namespace RoR2
 
         // Runs through On.RoR2.BulletAttack.Fire's hooks, then fires each bullet.
         public void Fire()
-            => On.R1HookChain.Build(On.RoR2.BulletAttack._Fire, (On.RoR2.BulletAttack.orig_Fire)(s => s.FireBody()),
+            => On.HookChain.Build(On.RoR2.BulletAttack._Fire, (On.RoR2.BulletAttack.orig_Fire)(s => s.FireBody()),
                 (h, next) => s => h(next, s))(this);
 
         void FireBody()

@@ -148,7 +148,7 @@ namespace RoR2
 
         // Runs through On.RoR2.CharacterBody.RecalculateStats's hooks, then computes the live stats from level and buffs.
         public void RecalculateStats()
-            => On.R1HookChain.Build(On.RoR2.CharacterBody._RecalculateStats, (On.RoR2.CharacterBody.orig_RecalculateStats)(s => s.RecalculateStatsBody()),
+            => On.HookChain.Build(On.RoR2.CharacterBody._RecalculateStats, (On.RoR2.CharacterBody.orig_RecalculateStats)(s => s.RecalculateStatsBody()),
                 (h, next) => s => h(next, s))(this);
 
         void RecalculateStatsBody()

@@ -53,7 +53,7 @@ namespace RoR2
         // Runs through On.RoR2.DotController.InflictDot_refInflictDotInfo's hooks, then adds a stack to the victim's controller.
         public static void InflictDot(ref InflictDotInfo inflictDotInfo)
         {
-            var chain = On.R1HookChain.Build(On.RoR2.DotController._InflictDot_refInflictDotInfo,
+            var chain = On.HookChain.Build(On.RoR2.DotController._InflictDot_refInflictDotInfo,
                 (On.RoR2.DotController.orig_InflictDot_refInflictDotInfo)InflictDotBody,
                 (h, next) => (ref InflictDotInfo i) => h(next, ref i));
             chain(ref inflictDotInfo);

@@ -39,7 +39,7 @@ namespace RoR2
     public static partial class EffectManager
     {
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
-            => On.R1HookChain.Build(On.RoR2.EffectManager._SpawnEffect_GameObject_EffectData_bool,
+            => On.HookChain.Build(On.RoR2.EffectManager._SpawnEffect_GameObject_EffectData_bool,
                 (On.RoR2.EffectManager.orig_SpawnEffect_GameObject_EffectData_bool)SpawnEffectBody,
                 (h, next) => (p, d, t) => h(next, p, d, t))(effectPrefab, effectData, transmit);
 

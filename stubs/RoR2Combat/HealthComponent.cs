@@ -32,12 +32,12 @@ namespace RoR2
 
         // Runs through On.RoR2.HealthComponent.TakeDamage's hooks, then TakeDamageProcess.
         public void TakeDamage(DamageInfo damageInfo)
-            => On.R1HookChain.Build(On.RoR2.HealthComponent._TakeDamage, (On.RoR2.HealthComponent.orig_TakeDamage)((s, i) => s.TakeDamageProcess(i)),
+            => On.HookChain.Build(On.RoR2.HealthComponent._TakeDamage, (On.RoR2.HealthComponent.orig_TakeDamage)((s, i) => s.TakeDamageProcess(i)),
                 (h, next) => (s, i) => h(next, s, i))(this, damageInfo);
 
         // Runs through On.RoR2.HealthComponent.TakeDamageProcess's hooks, then does the damage.
         public void TakeDamageProcess(DamageInfo damageInfo)
-            => On.R1HookChain.Build(On.RoR2.HealthComponent._TakeDamageProcess, (On.RoR2.HealthComponent.orig_TakeDamageProcess)((s, i) => s.TakeDamageBody(i)),
+            => On.HookChain.Build(On.RoR2.HealthComponent._TakeDamageProcess, (On.RoR2.HealthComponent.orig_TakeDamageProcess)((s, i) => s.TakeDamageBody(i)),
                 (h, next) => (s, i) => h(next, s, i))(this, damageInfo);
 
         void TakeDamageBody(DamageInfo damageInfo)
@@ -101,7 +101,7 @@ namespace RoR2
 
         // Runs through On.RoR2.HealthComponent.Suicide's hooks, then kills the body outright.
         public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default)
-            => On.R1HookChain.Build(On.RoR2.HealthComponent._Suicide, (On.RoR2.HealthComponent.orig_Suicide)((s, k, i, t) => s.SuicideBody(k, i, t)),
+            => On.HookChain.Build(On.RoR2.HealthComponent._Suicide, (On.RoR2.HealthComponent.orig_Suicide)((s, k, i, t) => s.SuicideBody(k, i, t)),
                 (h, next) => (s, k, i, t) => h(next, s, k, i, t))(this, killerOverride, inflictorOverride, damageType);
 
         void SuicideBody(GameObject killer, GameObject inflictor, DamageTypeCombo damageType)
@@ -137,12 +137,12 @@ namespace RoR2
 
         // Runs through On.RoR2.GlobalEventManager.OnHitEnemy's hooks; the game's item procs are not modelled.
         public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
-            => On.R1HookChain.Build(On.RoR2.GlobalEventManager._OnHitEnemy, (On.RoR2.GlobalEventManager.orig_OnHitEnemy)((s, i, v) => { }),
+            => On.HookChain.Build(On.RoR2.GlobalEventManager._OnHitEnemy, (On.RoR2.GlobalEventManager.orig_OnHitEnemy)((s, i, v) => { }),
                 (h, next) => (s, i, v) => h(next, s, i, v))(this, damageInfo, victim);
 
         // Runs through On.RoR2.GlobalEventManager.OnHitAll's hooks; the game's item procs are not modelled.
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
-            => On.R1HookChain.Build(On.RoR2.GlobalEventManager._OnHitAll, (On.RoR2.GlobalEventManager.orig_OnHitAll)((s, i, v) => { }),
+            => On.HookChain.Build(On.RoR2.GlobalEventManager._OnHitAll, (On.RoR2.GlobalEventManager.orig_OnHitAll)((s, i, v) => { }),
                 (h, next) => (s, i, v) => h(next, s, i, v))(this, damageInfo, hitObject);
     }
 

@@ -120,7 +120,7 @@ namespace RoR2
 
         // Runs through On.RoR2.CharacterMaster.GiveMoney_uint_bool's hooks, then adds the money.
         public void GiveMoney(uint amount, bool bypassMultipliers)
-            => On.R1HookChain.Build(On.RoR2.CharacterMaster._GiveMoney_uint_bool, (On.RoR2.CharacterMaster.orig_GiveMoney_uint_bool)((s, a, b) => s.money += a),
+            => On.HookChain.Build(On.RoR2.CharacterMaster._GiveMoney_uint_bool, (On.RoR2.CharacterMaster.orig_GiveMoney_uint_bool)((s, a, b) => s.money += a),
                 (h, next) => (s, a, b) => h(next, s, a, b))(this, amount, bypassMultipliers);
     }
 }

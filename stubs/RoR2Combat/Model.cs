@@ -56,7 +56,7 @@ namespace RoR2
 
         // Runs through On.RoR2.CharacterModel.UpdateOverlays's hooks, then lists the overlays the body's buffs show.
         void UpdateOverlays()
-            => On.R1HookChain.Build(On.RoR2.CharacterModel._UpdateOverlays, (On.RoR2.CharacterModel.orig_UpdateOverlays)(s => s.UpdateOverlaysBody()),
+            => On.HookChain.Build(On.RoR2.CharacterModel._UpdateOverlays, (On.RoR2.CharacterModel.orig_UpdateOverlays)(s => s.UpdateOverlaysBody()),
                 (h, next) => s => h(next, s))(this);
 
         void UpdateOverlaysBody()

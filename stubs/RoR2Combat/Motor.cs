@@ -133,7 +133,7 @@ namespace RoR2
 
         // Runs through On.RoR2.CharacterMotor.PreMove's hooks, then steers the velocity toward the wanted move and applies gravity.
         public void PreMove(float deltaTime)
-            => On.R1HookChain.Build(On.RoR2.CharacterMotor._PreMove, (On.RoR2.CharacterMotor.orig_PreMove)((s, dt) => s.PreMoveBody(dt)),
+            => On.HookChain.Build(On.RoR2.CharacterMotor._PreMove, (On.RoR2.CharacterMotor.orig_PreMove)((s, dt) => s.PreMoveBody(dt)),
                 (h, next) => (s, dt) => h(next, s, dt))(this, deltaTime);
 
         void PreMoveBody(float deltaTime)

@@ -83,12 +83,12 @@ namespace RoR2
 
         // Runs through On.RoR2.GenericSkill.Reset's hooks, then refills the stock.
         public void Reset()
-            => On.R1HookChain.Build(On.RoR2.GenericSkill._Reset, (On.RoR2.GenericSkill.orig_Reset)(s => { s.rechargeStopwatch = 0f; s.stock = s.maxStock; }),
+            => On.HookChain.Build(On.RoR2.GenericSkill._Reset, (On.RoR2.GenericSkill.orig_Reset)(s => { s.rechargeStopwatch = 0f; s.stock = s.maxStock; }),
                 (h, next) => s => h(next, s))(this);
 
         // Runs through On.RoR2.GenericSkill.ApplyAmmoPack's hooks, then adds a stock.
         public void ApplyAmmoPack()
-            => On.R1HookChain.Build(On.RoR2.GenericSkill._ApplyAmmoPack, (On.RoR2.GenericSkill.orig_ApplyAmmoPack)(s =>
+            => On.HookChain.Build(On.RoR2.GenericSkill._ApplyAmmoPack, (On.RoR2.GenericSkill.orig_ApplyAmmoPack)(s =>
                 {
                     if (s.stock >= s.maxStock) return;
                     s.stock = Mathf.Min(s.maxStock, s.stock + (s.skillDef ? Mathf.Max(1, s.skillDef.GetRechargeStock(s)) : 1));

@@ -329,13 +329,7 @@ namespace On.RoR2
 
         internal static void Invoke_GenerateCameraModeContext(global::RoR2.CameraRigController self, out global::RoR2.CameraModes.CameraModeBase.CameraModeContext result)
         {
-            orig_GenerateCameraModeContext chain = (global::RoR2.CameraRigController s, out global::RoR2.CameraModes.CameraModeBase.CameraModeContext r) => s.GenerateCameraModeContext_Body(out r);
-            for (int i = generateHooks.Count - 1; i >= 0; i--)
-            {
-                var hook = generateHooks[i];
-                var next = chain;
-                chain = (global::RoR2.CameraRigController s, out global::RoR2.CameraModes.CameraModeBase.CameraModeContext r) => hook(next, s, out r);
-            }
+            orig_GenerateCameraModeContext chain = HookChain.Build(generateHooks, (orig_GenerateCameraModeContext)((global::RoR2.CameraRigController s, out global::RoR2.CameraModes.CameraModeBase.CameraModeContext r) => s.GenerateCameraModeContext_Body(out r)), (hook, next) => (global::RoR2.CameraRigController s, out global::RoR2.CameraModes.CameraModeBase.CameraModeContext r) => hook(next, s, out r));
             chain(self, out result);
         }
     }
@@ -350,13 +344,7 @@ namespace On.RoR2
 
         internal static global::RoR2.CameraTargetParams.AimRequest Invoke_RequestAimType(global::RoR2.CameraTargetParams self, global::RoR2.CameraTargetParams.AimType aimType)
         {
-            orig_RequestAimType chain = (s, a) => s.RequestAimType_Body(a);
-            for (int i = requestAimTypeHooks.Count - 1; i >= 0; i--)
-            {
-                var hook = requestAimTypeHooks[i];
-                var next = chain;
-                chain = (s, a) => hook(next, s, a);
-            }
+            orig_RequestAimType chain = HookChain.Build(requestAimTypeHooks, (orig_RequestAimType)((s, a) => s.RequestAimType_Body(a)), (hook, next) => (s, a) => hook(next, s, a));
             return chain(self, aimType);
         }
     }

@@ -218,13 +218,7 @@ namespace On.RoR2
 
         internal static void Invoke_BeginStage(global::RoR2.Run self)
         {
-            orig_BeginStage chain = s => s.BeginStage_Body();
-            for (int i = beginStageHooks.Count - 1; i >= 0; i--)
-            {
-                var hook = beginStageHooks[i];
-                var next = chain;
-                chain = s => hook(next, s);
-            }
+            orig_BeginStage chain = HookChain.Build(beginStageHooks, (orig_BeginStage)(s => s.BeginStage_Body()), (hook, next) => s => hook(next, s));
             chain(self);
         }
     }

@@ -59,13 +59,7 @@ namespace On.RoR2
 
         internal static bool Invoke_DoActionElementMapsHaveOverlappingElementOrAction(global::Rewired.ActionElementMap a, global::Rewired.ActionElementMap b)
         {
-            orig_DoActionElementMapsHaveOverlappingElementOrAction chain = (x, y) => global::RoR2.InputMapperHelper.DoActionElementMapsHaveOverlappingElementOrAction_Body(x, y);
-            for (int i = hooks.Count - 1; i >= 0; i--)
-            {
-                var hook = hooks[i];
-                var next = chain;
-                chain = (x, y) => hook(next, x, y);
-            }
+            orig_DoActionElementMapsHaveOverlappingElementOrAction chain = HookChain.Build(hooks, (orig_DoActionElementMapsHaveOverlappingElementOrAction)((x, y) => global::RoR2.InputMapperHelper.DoActionElementMapsHaveOverlappingElementOrAction_Body(x, y)), (hook, next) => (x, y) => hook(next, x, y));
             return chain(a, b);
         }
     }

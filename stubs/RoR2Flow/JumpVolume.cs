@@ -32,13 +32,7 @@ namespace On.RoR2
 
         internal static void Invoke_OnTriggerStay(global::RoR2.JumpVolume self, Collider other)
         {
-            orig_OnTriggerStay chain = (s, o) => s.OnTriggerStay_Body(o);
-            for (int i = hooks.Count - 1; i >= 0; i--)
-            {
-                var hook = hooks[i];
-                var next = chain;
-                chain = (s, o) => hook(next, s, o);
-            }
+            orig_OnTriggerStay chain = HookChain.Build(hooks, (orig_OnTriggerStay)((s, o) => s.OnTriggerStay_Body(o)), (hook, next) => (s, o) => hook(next, s, o));
             chain(self, other);
         }
     }

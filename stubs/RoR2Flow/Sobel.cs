@@ -39,13 +39,7 @@ namespace On.RoR2.PostProcess
 
         internal static void Invoke_OnPreRender(global::RoR2.PostProcess.SobelCommandBuffer self)
         {
-            orig_OnPreRender chain = s => s.OnPreRender_Body();
-            for (int i = hooks.Count - 1; i >= 0; i--)
-            {
-                var hook = hooks[i];
-                var next = chain;
-                chain = s => hook(next, s);
-            }
+            orig_OnPreRender chain = HookChain.Build(hooks, (orig_OnPreRender)(s => s.OnPreRender_Body()), (hook, next) => s => hook(next, s));
             chain(self);
         }
     }

@@ -118,13 +118,7 @@ namespace On.RoR2
 
         internal static global::RoR2.WeightedSelection<global::RoR2.DirectorCard> Invoke_GenerateDirectorCardWeightedSelection(global::RoR2.DirectorCardCategorySelection self)
         {
-            orig_GenerateDirectorCardWeightedSelection chain = s => s.GenerateDirectorCardWeightedSelection_Body();
-            for (int i = hooks.Count - 1; i >= 0; i--)
-            {
-                var hook = hooks[i];
-                var next = chain;
-                chain = s => hook(next, s);
-            }
+            orig_GenerateDirectorCardWeightedSelection chain = HookChain.Build(hooks, (orig_GenerateDirectorCardWeightedSelection)(s => s.GenerateDirectorCardWeightedSelection_Body()), (hook, next) => s => hook(next, s));
             return chain(self);
         }
     }

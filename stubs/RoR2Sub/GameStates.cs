@@ -200,11 +200,7 @@ namespace On.EntityStates.Loader
 
         internal static void Run_OnEnter(Host.FireHook self, orig_OnEnter body)
         {
-            var call = body;
-            var hooks = _OnEnter?.GetInvocationList();
-            if (hooks != null)
-                for (int i = hooks.Length - 1; i >= 0; i--) { var h = (hook_OnEnter)hooks[i]; var next = call; call = s => h(next, s); }
-            call(self);
+            HookChain.Build(_OnEnter, body, (h, next) => s => h(next, s))(self);
         }
     }
 }
@@ -222,11 +218,7 @@ namespace On.EntityStates.FalseSon
 
         internal static void Run_OnEnter(Host.PostSpawn self, orig_OnEnter body)
         {
-            var call = body;
-            var hooks = _OnEnter?.GetInvocationList();
-            if (hooks != null)
-                for (int i = hooks.Length - 1; i >= 0; i--) { var h = (hook_OnEnter)hooks[i]; var next = call; call = s => h(next, s); }
-            call(self);
+            HookChain.Build(_OnEnter, body, (h, next) => s => h(next, s))(self);
         }
     }
 }
@@ -244,11 +236,7 @@ namespace On.EntityStates.GolemMonster
 
         internal static void Run_OnEnter(Host.FireLaser self, orig_OnEnter body)
         {
-            var call = body;
-            var hooks = _OnEnter?.GetInvocationList();
-            if (hooks != null)
-                for (int i = hooks.Length - 1; i >= 0; i--) { var h = (hook_OnEnter)hooks[i]; var next = call; call = s => h(next, s); }
-            call(self);
+            HookChain.Build(_OnEnter, body, (h, next) => s => h(next, s))(self);
         }
     }
 }

@@ -381,11 +381,7 @@ namespace On.RoR2.Projectile
 
         internal static void Run_FireProjectile_FireProjectileInfo(Host.ProjectileManager self, Host.FireProjectileInfo info, orig_FireProjectile_FireProjectileInfo body)
         {
-            var call = body;
-            var hooks = _FireProjectile_FireProjectileInfo?.GetInvocationList();
-            if (hooks != null)
-                for (int i = hooks.Length - 1; i >= 0; i--) { var h = (hook_FireProjectile_FireProjectileInfo)hooks[i]; var next = call; call = (s, a) => h(next, s, a); }
-            call(self, info);
+            HookChain.Build(_FireProjectile_FireProjectileInfo, body, (h, next) => (s, a) => h(next, s, a))(self, info);
         }
 
         public delegate void orig_InitializeProjectile(Host.ProjectileController projectileController, Host.FireProjectileInfo fireProjectileInfo);
@@ -396,11 +392,7 @@ namespace On.RoR2.Projectile
 
         internal static void Run_InitializeProjectile(Host.ProjectileController controller, Host.FireProjectileInfo info, orig_InitializeProjectile body)
         {
-            var call = body;
-            var hooks = _InitializeProjectile?.GetInvocationList();
-            if (hooks != null)
-                for (int i = hooks.Length - 1; i >= 0; i--) { var h = (hook_InitializeProjectile)hooks[i]; var next = call; call = (c, a) => h(next, c, a); }
-            call(controller, info);
+            HookChain.Build(_InitializeProjectile, body, (h, next) => (c, a) => h(next, c, a))(controller, info);
         }
     }
 
@@ -413,11 +405,7 @@ namespace On.RoR2.Projectile
 
         internal static void Run_Start(Host.ProjectileController self, orig_Start body)
         {
-            var call = body;
-            var hooks = _Start?.GetInvocationList();
-            if (hooks != null)
-                for (int i = hooks.Length - 1; i >= 0; i--) { var h = (hook_Start)hooks[i]; var next = call; call = s => h(next, s); }
-            call(self);
+            HookChain.Build(_Start, body, (h, next) => s => h(next, s))(self);
         }
     }
 
@@ -430,11 +418,7 @@ namespace On.RoR2.Projectile
 
         internal static bool Run_Reel(Host.BoomerangProjectile self, orig_Reel body)
         {
-            var call = body;
-            var hooks = _Reel?.GetInvocationList();
-            if (hooks != null)
-                for (int i = hooks.Length - 1; i >= 0; i--) { var h = (hook_Reel)hooks[i]; var next = call; call = s => h(next, s); }
-            return call(self);
+            return HookChain.Build(_Reel, body, (h, next) => s => h(next, s))(self);
         }
     }
 }

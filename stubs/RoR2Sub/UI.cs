@@ -290,11 +290,7 @@ namespace On.RoR2.UI
 
         internal static void Run_Update(Host.HealthBar self, orig_Update body)
         {
-            var call = body;
-            var hooks = _Update?.GetInvocationList();
-            if (hooks != null)
-                for (int i = hooks.Length - 1; i >= 0; i--) { var h = (hook_Update)hooks[i]; var next = call; call = s => h(next, s); }
-            call(self);
+            HookChain.Build(_Update, body, (h, next) => s => h(next, s))(self);
         }
     }
 
@@ -307,11 +303,7 @@ namespace On.RoR2.UI
 
         internal static void Run_Awake(Host.SettingsPanelController self, orig_Awake body)
         {
-            var call = body;
-            var hooks = _Awake?.GetInvocationList();
-            if (hooks != null)
-                for (int i = hooks.Length - 1; i >= 0; i--) { var h = (hook_Awake)hooks[i]; var next = call; call = s => h(next, s); }
-            call(self);
+            HookChain.Build(_Awake, body, (h, next) => s => h(next, s))(self);
         }
     }
 
@@ -324,11 +316,7 @@ namespace On.RoR2.UI
 
         internal static void Run_Awake(Host.CharacterSelectController self, orig_Awake body)
         {
-            var call = body;
-            var hooks = _Awake?.GetInvocationList();
-            if (hooks != null)
-                for (int i = hooks.Length - 1; i >= 0; i--) { var h = (hook_Awake)hooks[i]; var next = call; call = s => h(next, s); }
-            call(self);
+            HookChain.Build(_Awake, body, (h, next) => s => h(next, s))(self);
         }
     }
 }
@@ -346,11 +334,7 @@ namespace On.RoR2.UI.MainMenu
 
         internal static void Run_StartManaged(Host.MainMenuController self, orig_StartManaged body)
         {
-            var call = body;
-            var hooks = _StartManaged?.GetInvocationList();
-            if (hooks != null)
-                for (int i = hooks.Length - 1; i >= 0; i--) { var h = (hook_StartManaged)hooks[i]; var next = call; call = s => h(next, s); }
-            call(self);
+            HookChain.Build(_StartManaged, body, (h, next) => s => h(next, s))(self);
         }
     }
 }
