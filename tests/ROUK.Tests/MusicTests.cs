@@ -67,7 +67,7 @@ namespace ROUK.Tests
 
             Assert.Equal(new[] { song, "/music/gone.ogg" }, V1Jukebox.playlist.Select(e => e.path));
             Assert.Equal(new[] { false, true }, V1Jukebox.playlist.Select(e => e.file));
-            Assert.Equal(1, V1Jukebox.selected);
+            Assert.Equal(song, V1Jukebox.playlist[V1Jukebox.selected].path);
             Assert.Equal(V1Jukebox.LoopMode.LoopOne, V1Jukebox.loopMode);
             Assert.False(V1Jukebox.shuffled);
             Assert.Equal(V1Jukebox.Mode.Enabled, V1Jukebox.mode);

@@ -90,6 +90,7 @@ namespace ROUK.Music
                     Saved saved = JsonUtility.FromJson<Saved>(File.ReadAllText(SavePath));
                     if (saved != null)
                     {
+                        int droppedBefore = 0;
                         for (int i = 0; i < saved.paths.Count; i++)
                         {
                             // A files list shorter than paths counts the extra entries as
@@ -98,13 +99,14 @@ namespace ROUK.Music
                             // Soundtrack entries the soundtrack no longer knows are dropped. Disk
                             // entries are kept even if the file is gone, and LoadFile copes when
                             // it is missing.
-                            if (!file && V1Soundtrack.Find(saved.paths[i]) == null) continue;
+                            // The selection stays on its song: entries dropped before it move it back.
+                            if (!file && V1Soundtrack.Find(saved.paths[i]) == null) { if (i < saved.selected) droppedBefore++; continue; }
                             playlist.Add(new Entry { path = saved.paths[i], file = file });
                         }
                         // Values out of range are clamped into the two LoopMode values.
                         loopMode = (LoopMode)Mathf.Clamp(saved.loopMode, 0, 1);
                         shuffled = saved.shuffled;
-                        selected = saved.selected;
+                        selected = saved.selected - droppedBefore;
                         // A mode below 0 (the field's default) means the save has no mode, so the
                         // legacy enabled flag decides.
                         mode = saved.mode >= 0 ? (Mode)Mathf.Clamp(saved.mode, 0, 2) : saved.enabled ? Mode.Enabled : Mode.Disabled; // an old playlist keeps its state

@@ -133,7 +133,7 @@ namespace ROUK.Shop
 
         private static string Name(V1Jukebox.Entry e) {
             var song = e.file ? null : V1Soundtrack.Find(e.path);
-            return (V1Jukebox.DisplayName(e) + (song != null ? " " + song.ExtraLevelBit : "")).ToUpperInvariant();
+            return (V1Jukebox.DisplayName(e) + (song != null && song.ExtraLevelBit.Length > 0 ? " " + song.ExtraLevelBit : "")).ToUpperInvariant();
         }
 
         private void Redraw() {
