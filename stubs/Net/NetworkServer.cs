@@ -2,7 +2,7 @@
 // ClientScene, NetworkIdentity, NetworkBehaviour, NetworkConnection and the networking attributes).
 // This one process is both host and client: NetworkServer.active and NetworkClient.active are true
 // by default (the host may set them). NetworkServer.Spawn gives an object's NetworkIdentity a netId
-// and FindLocalObject finds it again.
+// and FindLocalObject finds it again. An object spawned for a client's connection is that client's.
 using System;
 using System.Collections.Generic;
 
@@ -90,11 +90,13 @@ namespace UnityEngine.Networking
         public bool localPlayerAuthority { get; set; }
         public bool isServer => NetworkServer.active;
         public bool isClient => NetworkClient.active;
-        /// <summary>One process is host and every player: it has authority over every object.</summary>
-        public bool hasAuthority => true;
+        /// <summary>One process is host and the local player: it has authority over every object but those a client's connection owns.</summary>
+        public bool hasAuthority => clientAuthorityOwner == null;
         public bool isLocalPlayer { get; set; }
-        public NetworkConnection clientAuthorityOwner => null;
-        public NetworkConnection connectionToClient => null;
+        /// <summary>The client connection the object was spawned for (NetworkServer.SpawnWithClientAuthority); null for the host's own.</summary>
+        public NetworkConnection clientAuthorityOwner { get; internal set; }
+        /// <summary>The client connection a player object came from (NetworkServer.AddPlayerForConnection); null for the local player's.</summary>
+        public NetworkConnection connectionToClient { get; internal set; }
         public NetworkConnection connectionToServer => null;
     }
 

@@ -1,4 +1,5 @@
-// Stand-in for the engine's network spawning (UnityEngine.Networking.NetworkServer.Spawn / Destroy)
+// Stand-in for the engine's network spawning (UnityEngine.Networking.NetworkServer.Spawn / Destroy,
+// with a client's authority, a player added for a connection)
 // and for writing game objects into messages by their NetworkIdentity's netId.
 namespace UnityEngine.Networking
 {
@@ -14,11 +15,30 @@ namespace UnityEngine.Networking
             Register(identity);
             if (!fresh) return;
             foreach (var nb in obj.GetComponents<NetworkBehaviour>()) if (nb && active) nb.OnStartServer();
-            foreach (var nb in obj.GetComponents<NetworkBehaviour>()) if (nb && NetworkClient.active) { nb.OnStartClient(); nb.OnStartAuthority(); }
+            foreach (var nb in obj.GetComponents<NetworkBehaviour>()) if (nb && NetworkClient.active) { nb.OnStartClient(); if (identity.hasAuthority) nb.OnStartAuthority(); }
         }
 
-        public static bool SpawnWithClientAuthority(GameObject obj, GameObject player) { Spawn(obj); return obj; }
-        public static bool SpawnWithClientAuthority(GameObject obj, NetworkConnection conn) { Spawn(obj); return obj; }
+        /// <summary>Spawns the object owned by the connection the player object came from; false (and not spawned) when it came from none.</summary>
+        public static bool SpawnWithClientAuthority(GameObject obj, GameObject player)
+            => SpawnWithClientAuthority(obj, player && player.GetComponent<NetworkIdentity>() is NetworkIdentity p ? p.connectionToClient : null);
+        public static bool SpawnWithClientAuthority(GameObject obj, NetworkConnection conn)
+        {
+            var identity = obj ? obj.GetComponent<NetworkIdentity>() : null;
+            if (!identity || conn == null) return false;
+            identity.clientAuthorityOwner = conn;
+            Spawn(obj);
+            return true;
+        }
+
+        /// <summary>A player object joins from a client's connection (the host's part): it is spawned with that connection.</summary>
+        public static bool AddPlayerForConnection(NetworkConnection conn, GameObject player, short playerControllerId)
+        {
+            var identity = player ? player.GetComponent<NetworkIdentity>() : null;
+            if (!identity || conn == null) return false;
+            identity.connectionToClient = conn;
+            Spawn(player);
+            return true;
+        }
 
         /// <summary>Unspawns the object and destroys it.</summary>
         public static void Destroy(GameObject obj)

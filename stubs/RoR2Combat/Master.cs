@@ -115,6 +115,9 @@ namespace RoR2
                 body.MarkAllStatsDirty();
             }
             bodyInstanceObject = go;
+            // A player who joined from a client's connection owns its body; the local user's stays the host's.
+            var user = playerCharacterMasterController ? playerCharacterMasterController.networkUser : null;
+            if (user) NetworkServer.SpawnWithClientAuthority(go, user.gameObject);
             return body;
         }
 

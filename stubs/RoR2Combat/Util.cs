@@ -14,9 +14,10 @@ namespace RoR2
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards)
             => forward.sqrMagnitude > 1e-10f && upwards.sqrMagnitude > 1e-10f ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
 
-        // One process is both host and client here, so the host (or an object with no network identity) has authority.
+        // One process is both host and client here: the host (or an object with no network identity) has authority,
+        // but not over an object a client's connection owns.
         public static bool HasEffectiveAuthority(NetworkIdentity networkIdentity)
-            => !networkIdentity || networkIdentity.hasAuthority || NetworkServer.active;
+            => !networkIdentity || networkIdentity.hasAuthority || NetworkServer.active && networkIdentity.clientAuthorityOwner == null;
         public static bool HasEffectiveAuthority(GameObject gameObject)
             => gameObject && HasEffectiveAuthority(gameObject.GetComponent<NetworkIdentity>());
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using R2API.Networking;
+using R2API.Networking.Interfaces;
 using RoR2;
 using RoR2.Projectile;
 using ROUK.Net;
@@ -8,6 +10,7 @@ using ROUK.Projectiles;
 using ROUK.Weapons;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.Networking;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -174,6 +177,34 @@ namespace ROUK.Tests
             g.Run(0.6f);
             Assert.False(ROUK.Common.HitStop.active);
             Assert.Equal("RevolverPiercer", Active());
+            g.NoneThrew();
+        }
+
+        [Fact]
+        public void TheHostShowsTheGunsAnotherPlayersClientSwitchesTo()
+        {
+            using var g = new Gunner();
+            // A second player joins from a client's connection and spawns as V1.
+            var user = g.Keep(new GameObject("NetworkUser")).AddComponent<NetworkUser>();
+            NetworkServer.AddPlayerForConnection(new NetworkConnection { connectionId = 1, address = "client" }, user.gameObject, 0);
+            var other = PluginHost.SpawnPlayer(user, new Vector3(5f, 10f, 0f));
+            g.Keep(other.master.gameObject);
+            g.Keep(other.gameObject);
+            Assert.False(other.hasEffectiveAuthority);
+            var weapons = other.GetComponent<V1WeaponController>();
+            var shown = new List<WeaponDef>();
+            weapons.onWeaponChanged += shown.Add;
+
+            // Its client switches and sends the visual; the host relays it to every client, this one too.
+            var guns = new[] { Gunner.Gun("ShotgunCoreEject"), Gunner.Gun("RocketFreezeframe") };
+            foreach (var gun in guns) new SyncWeaponVisual { body = other.networkIdentity.netId, weaponIndex = gun.index }.Send(NetworkDestination.Server);
+            Assert.Equal(guns, shown);
+            Assert.Same(guns[1], weapons.visibleWeapon);
+
+            // The host's own V1 still switches by its keys.
+            Key(g, V1Keybinds.Weapons[1]);
+            Assert.Equal("ShotgunCoreEject", g.Weapons.active.id);
+            Assert.Same(guns[1], weapons.visibleWeapon);
             g.NoneThrew();
         }
 

@@ -70,13 +70,22 @@ namespace ROUK.Tests
                 if (Master.GetBody()) UnityEngine.Object.DestroyImmediate(Master.GetBody().gameObject);
                 UnityEngine.Object.DestroyImmediate(Master.gameObject);
             }
+            var body = SpawnPlayer(User.currentNetworkUser, at);
+            Master = body.master;
+            return body;
+        }
+
+        /// <summary>V1 as the body of this network user's player, as the game spawns a survivor: a player
+        /// master whose body prefab is V1's, linked to the user, and the body it spawns, stepped a frame.</summary>
+        public static CharacterBody SpawnPlayer(NetworkUser user, Vector3 at = default)
+        {
             var go = new GameObject("PlayerMaster");
             go.AddComponent<Inventory>();
-            Master = go.AddComponent<CharacterMaster>();
-            Master.teamIndex = TeamIndex.Player;
-            Master.bodyPrefab = V1Content.bodyPrefab;
-            go.AddComponent<PlayerCharacterMasterController>().networkUser = User.currentNetworkUser;
-            var body = Master.SpawnBody(at, Quaternion.identity);
+            var master = go.AddComponent<CharacterMaster>();
+            master.teamIndex = TeamIndex.Player;
+            master.bodyPrefab = V1Content.bodyPrefab;
+            go.AddComponent<PlayerCharacterMasterController>().networkUser = user;
+            var body = master.SpawnBody(at, Quaternion.identity);
             Engine.Step();
             return body;
         }
