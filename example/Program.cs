@@ -44,6 +44,11 @@ var host = new GameObject("BepInEx_Manager");
 UnityEngine.Object.DontDestroyOnLoad(host);
 host.AddComponent<ROUK.Plugin>();
 
+// The game's own start, which follows the loader's: its console, the local user signed in, the title's main menu.
+new GameObject("Console").AddComponent<RoR2.Console>();
+RoR2.LocalUserManager.AddUser(new RoR2.UserProfile { name = "Player" });
+new GameObject("MainMenu").AddComponent<RoR2.UI.MainMenu.MainMenuController>();
+
 int at = Array.IndexOf(args, "--seconds");
 Engine.Run(at >= 0 && at + 1 < args.Length ? float.Parse(args[at + 1]) : 3f);
 Console.WriteLine($"[Example] ran {Time.frameCount} frames, {Engine.Exceptions.Count} exception(s)");

@@ -26,6 +26,7 @@ namespace Stubs
             ["RoR2/Base/Lemurian/LemurianBody.prefab"] = () => Body("LemurianBody", pod: null),
             ["RoR2/Base/Lemurian/LemurianMaster.prefab"] = () => Master("LemurianMaster", "RoR2/Base/Lemurian/LemurianBody.prefab"),
             ["RoR2/Base/Commando/CommandoDisplay.prefab"] = () => Display("CommandoDisplay"),
+            ["RoR2/Base/Lemurian/Fireball.prefab"] = () => Projectile("Fireball", explodes: true),
             ["RoR2/Base/Commando/CommandoGrenadeProjectile.prefab"] = () => Projectile("CommandoGrenadeProjectile", explodes: true),
             ["RoR2/Base/Toolbot/ToolbotGrenadeLauncherProjectile.prefab"] = () => Projectile("ToolbotGrenadeLauncherProjectile", explodes: true),
             ["RoR2/Base/Common/MissileProjectile.prefab"] = () => Projectile("MissileProjectile", explodes: true),

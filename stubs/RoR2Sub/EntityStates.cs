@@ -127,8 +127,10 @@ namespace EntityStates
     {
         public GenericSkill activatorSkillSlot { get; set; }
 
-        // Whether the button of the skill slot that started this state is held.
-        protected bool IsKeyDownAuthority()
+        // Whether the button of the skill slot that started this state is held; through its hooks.
+        protected bool IsKeyDownAuthority() => global::On.EntityStates.BaseSkillState.Run_IsKeyDownAuthority(this, self => self.IsKeyDownAuthorityBody());
+
+        bool IsKeyDownAuthorityBody()
         {
             var slot = activatorSkillSlot;
             var locator = skillLocator;

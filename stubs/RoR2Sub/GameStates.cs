@@ -246,5 +246,11 @@ namespace On.EntityStates
     public static partial class BaseSkillState
     {
         public delegate bool orig_IsKeyDownAuthority(global::EntityStates.BaseSkillState self);
+        public delegate bool hook_IsKeyDownAuthority(orig_IsKeyDownAuthority orig, global::EntityStates.BaseSkillState self);
+        static hook_IsKeyDownAuthority _IsKeyDownAuthority;
+        public static event hook_IsKeyDownAuthority IsKeyDownAuthority { add => _IsKeyDownAuthority += value; remove => _IsKeyDownAuthority -= value; }
+
+        internal static bool Run_IsKeyDownAuthority(global::EntityStates.BaseSkillState self, orig_IsKeyDownAuthority body)
+            => HookChain.Build(_IsKeyDownAuthority, body, (h, next) => s => h(next, s))(self);
     }
 }

@@ -1,10 +1,16 @@
 using BepInEx.Bootstrap;
+using ROUK.Arms;
+using ROUK.Common;
 using ROUK.Enemies;
+using ROUK.Hook;
 using ROUK.Movement;
 using ROUK.Music;
 using ROUK.Projectiles;
+using ROUK.Style;
 using ROUK.Survivor;
+using ROUK.Visuals;
 using ROUK.Weapons;
+using ROUK.Weapons.States;
 using RoR2;
 using RoR2.CharacterAI;
 using RoR2.Projectile;
@@ -288,22 +294,19 @@ namespace ROUK.Debugging
             };
             if (!rig.w || !rig.weaponMachine) { Log("T no weapon controller or weapon machine on V1"); yield break; }
 
-            // God mode goes off first, as in LineStation.KillHeld.
-            void Kill(CharacterBody b)
-            {
-                if (!b) return;
-                b.healthComponent.godMode = false;
-                b.healthComponent.Suicide(null, null, default);
-            }
-
-            // These two listen through every station and are read at the end.
+            // These listen through every station and are read at the end.
+            var written = new WriteTimeFilter { started = DateTime.Now };
             var shake = new ShakeRecorder();
             var circle = new CircleRecorder { circle = new List<string>() };
+            var styled = new StyleTally { styled = new List<string>() };
             ROUK.Visuals.V1CameraShake.debugShake += shake.Add;
             ROUK.Visuals.UkGroundShockwaveEffect.debugRing += circle.Add;
+            V1Style.debugPoints += styled.OnStyle;
 
             Log("T skills: " + string.Join("; ", new[] { rig.sl.primary, rig.sl.secondary, rig.sl.utility, rig.sl.special }.Where(g => g).Select(rig.DescribeSkill)));
             Log("T max stocks: " + rig.ChargeSummary());
+            LogKeys();
+            yield return CutsceneShot(rig);
 
             // The rig: a shot off hung coins at the dummy, then a held secondary with Luminous Shot.
             var coinHits = new LineRecorder { lines = new List<string>() };
@@ -395,6 +398,12 @@ namespace ROUK.Debugging
             line.holding = false;
             line.KillHeld();
 
+            yield return DrillTrial(rig);
+            yield return HammerTrial(rig);
+            yield return WhipTrial(rig);
+            yield return EnemyTrial(rig);
+            yield return MoneyTrial(rig);
+
             // The Sawed-On's saw, thrown along the look, with its events and sounds until it is gone.
             var saw = new ChainsawRecorder
             {
@@ -419,8 +428,230 @@ namespace ROUK.Debugging
             ROUK.Visuals.V1CameraShake.debugShake -= shake.Add;
             ROUK.Visuals.UkGroundShockwaveEffect.debugRing -= circle.Add;
             Log(string.Format("T strongest camera shake {0:F2}; shockwave rings [{1}]", shake.shook, string.Join("; ", circle.circle)));
+            V1Style.debugPoints -= styled.OnStyle;
+            var fresh = new FreshnessProbe { tracked = new[] { "RevolverMarksman", "RevolverPiercer", "RailElectric", "RailScrewdriver", "HammerCoreEject", "ShotgunSawedOn" }.Select(FindWeapon).ToList(), style = body.GetComponent<V1Style>() };
+            Log(string.Format("T style freshness {0}; points [{1}]", fresh.style ? fresh.Describe() : "(no style meter)", string.Join(" ", styled.styled)));
+            string shots = V1Config.DebugScreenshotDir.Value;
+            Log("T screenshots written in the test: " + (Directory.Exists(shots) ? Directory.GetFiles(shots).Count(written.IsNewer) : 0));
             rig.w.debugWeapon = null;
             yield return Home(rig.home, rig.look);
+        }
+
+        // God mode goes off first, as in LineStation.KillHeld.
+        private static void Kill(CharacterBody b)
+        {
+            if (!b) return;
+            b.healthComponent.godMode = false;
+            b.healthComponent.Suicide(null, null, default);
+        }
+
+        // The arm's punch, forced on V1's arm machine as the stations force their attacks.
+        private static void Punch(CharacterBody body)
+        {
+            var arm = body.GetComponents<EntityStateMachine>().First(m => m.customName == "Arm");
+            arm.SetInterruptState(ArmStates.For(body.GetComponent<V1ArmController>().arm), StationInterruptPriority);
+        }
+
+        // The local player's keys as the profile holds them: V1's own, and the sprint key beside
+        // the other game's actions.
+        private static void LogKeys()
+        {
+            var capture = new ProfileCapture { user = LocalUserManager.GetFirstLocalUser() };
+            capture.profile = capture.user?.userProfile;
+            var sprint = new SprintBinding { sprint = Rewired.ReInput.mapping.GetAction("Sprint") };
+            if (capture.profile == null || sprint.sprint == null) { Log("T keys: no profile or no sprint action"); return; }
+            var maps = capture.profile.keyboardMap.AllMaps.ToList();
+            Log(string.Format("T keys: {0}; sprint on [{1}]; other game actions bound {2}", kq(k => kp(capture.profile, k)),
+                string.Join(" ", maps.Where(sprint.IsSprint).Select(m => m.keyCode)), maps.Count(sprint.IsOtherGameAction)));
+        }
+
+        // A cutscene camera behind and above V1, facing it, for a screenshot.
+        private IEnumerator CutsceneShot(TestRig rig)
+        {
+            var cam = new CutsceneCam { at = rig.home + Vector3.up * 3f - rig.look * 6f };
+            var cameraRig = CameraRigController.readOnlyInstancesList.FirstOrDefault(r => r && r.target == rig.body.gameObject);
+            if (!cameraRig) { Log("T cutscene camera: no camera follows V1"); yield break; }
+            cameraRig.SetOverrideCam(cam, 0f);
+            yield return new WaitForSeconds(0.3f);
+            var state = new CameraState();
+            cam.GetCameraState(cameraRig, ref state);
+            Shot("cutscene");
+            Log(string.Format("T cutscene camera at {0} looking {1}: cutscene {2}, hud {3}, user look {4}", Vector1(state.position),
+                Vector1(state.rotation * Vector3.forward), cameraRig.isCutscene, cameraRig.isHudAllowed, cam.IsUserLookAllowed(cameraRig)));
+            cameraRig.SetOverrideCam(null, 0f);
+        }
+
+        // The screwdriver's drill in a held beetle, then a punch into it (the screwpunch), with
+        // the heals and splatters they give and the code queued behind the punch's stop.
+        private IEnumerator DrillTrial(TestRig rig)
+        {
+            var drill = new DrillTarget { hold = true, scene = new PointRecorder { points = new List<string>(), rig = rig } };
+            rig.w.debugWeapon = FindWeapon("RailScrewdriver");
+            rig.w.charges.RefillAll();
+            yield return Home(rig.home, rig.look);
+            drill.targetAt = rig.body.inputBank.GetAimRay().GetPoint(5f);
+            drill.target = Summon("BeetleMaster", drill.targetAt, true);
+            MakeSponge(drill.target);
+            StartCoroutine(drill.HoldTarget());
+            On.RoR2.HealthComponent.TakeDamageProcess += drill.CountDrillHits;
+            V1BloodHealing.debugHeal += drill.OnHeal;
+            V1BloodHealing.debugSplatter += drill.OnSplatter;
+            rig.weaponMachine.SetInterruptState(FireScrewdriverState(), StationInterruptPriority);
+            yield return new WaitForSeconds(1f);
+            var after = new AfterStopCheck { stopAt = Time.realtimeSinceStartup };
+            Punch(rig.body);
+            HitStop.AfterStop(after.OnAfterStop);
+            yield return new WaitForSecondsRealtime(1f);
+            On.RoR2.HealthComponent.TakeDamageProcess -= drill.CountDrillHits;
+            V1BloodHealing.debugHeal -= drill.OnHeal;
+            V1BloodHealing.debugSplatter -= drill.OnSplatter;
+            if (!after.ran) Log("R after-stop never ran");
+            Log(string.Format("R drill: {0} drill hits, {1} screwpunch hits; healed {2:F0} in {3} heals, {4} splatters", drill.drillHits, drill.punchHits, drill.healed, drill.healCount, drill.splatLogs));
+            drill.hold = false;
+            Kill(drill.target);
+        }
+
+        // The jackhammer smashed at a beetle with V1's own core just off the muzzle: the timed hit,
+        // the strikes on the core and the look of the blast after.
+        private IEnumerator HammerTrial(TestRig rig)
+        {
+            rig.w.debugWeapon = FindWeapon("HammerCoreEject");
+            rig.w.charges.RefillAll();
+            yield return Home(rig.home, rig.look);
+            var strike = new StrikeWatch { strikes = new List<string>(), ray = rig.body.inputBank.GetAimRay(), scene = new PointRecorder { points = new List<string>(), rig = rig } };
+            var times = new TimeRecorder { times = new List<string>() };
+            var beetle = Summon("BeetleMaster", strike.ray.GetPoint(4f), true);
+            ProjectileManager.instance.FireProjectile(new FireProjectileInfo
+            {
+                projectilePrefab = V1Projectiles.core, position = strike.ray.GetPoint(2.75f), rotation = Quaternion.LookRotation(rig.look),
+                owner = rig.body.gameObject, damage = 1f, useSpeedOverride = true, speedOverride = 0.1f,
+            });
+            yield return new WaitForFixedUpdate();
+            int atMuzzle = InstanceTracker.GetInstancesList<ProjectileController>().Count(strike.IsOwnShotAtMuzzle);
+            ShotgunStates.Hammer.debugStrike += strike.OnStrike;
+            ShotgunStates.Hammer.debugHammerHit += times.Add;
+            strike.t0 = Time.realtimeSinceStartup;
+            times.t0 = Time.time;
+            rig.weaponMachine.SetInterruptState(new ShotgunStates.Hammer(), StationInterruptPriority);
+            yield return new WaitForSecondsRealtime(2f);
+            ShotgunStates.Hammer.debugStrike -= strike.OnStrike;
+            ShotgunStates.Hammer.debugHammerHit -= times.Add;
+            var probe = new MaterialProbe { block = new MaterialPropertyBlock() };
+            var blast = UkExplosionEffect.debugLast;
+            Log(string.Format("T hammer: own shots at the muzzle {0}; hits [{1}]; strikes [{2}]; blast look [{3}]", atMuzzle, string.Join("; ", times.times),
+                string.Join("; ", strike.strikes), blast ? string.Join("; ", blast.GetComponentsInChildren<MeshRenderer>(true).Select(probe.Describe)) : "no blast"));
+            Kill(beetle);
+        }
+
+        // The whip thrown at a beetle past a hung coin, with a punch while it is out; then the
+        // Spiked Fist's hook, its key held. Each phase and hit is timed from the throw.
+        private IEnumerator WhipTrial(TestRig rig)
+        {
+            yield return Home(rig.home, rig.look);
+            var hook = new HookWatch
+            {
+                hookM = rig.body.GetComponents<EntityStateMachine>().First(m => m.customName == "Hook"),
+                phaseField = typeof(WhiplashState).GetField("phase", BindingFlags.Instance | BindingFlags.NonPublic),
+                station = rig,
+            };
+            var coins = new CoinLog { coinLog = new List<string>() };
+            var arms = rig.body.GetComponent<V1ArmController>();
+            var beetle = Summon("BeetleMaster", rig.body.inputBank.GetAimRay().GetPoint(15f), true);
+            rig.SpawnCoin(EyePosition() + rig.look * 4f, typeof(V1Ballistic).GetField("velocity", BindingFlags.Instance | BindingFlags.NonPublic));
+            On.RoR2.HealthComponent.TakeDamageProcess += hook.LogHits;
+            ROUK.Weapons.States.RevolverStates.debugCoinHit += coins.Add;
+            arms.onPunch += hook.OnPunch;
+            arms.onParry += hook.OnParry;
+            hook.tStart = Time.time;
+            holdHook = true;
+            hook.hookM.SetInterruptState(new WhiplashState(), StationInterruptPriority);
+            string phase = null;
+            bool punched = false;
+            while (Time.time - hook.tStart < 2f)
+            {
+                if (hook.Phase() != phase) Log(string.Format("T+{0:F1} hook: {1}", Time.time - hook.tStart, phase = hook.Phase()));
+                if (!punched && Time.time - hook.tStart > 0.3f) { punched = true; Punch(rig.body); }
+                yield return null;
+            }
+            holdHook = false;
+            Log("T whip coin: [" + string.Join("; ", coins.coinLog) + "]");
+            var chain = new ChainFilter { chainIdx = ProjectileCatalog.GetProjectileIndex(ROUK.Common.V1Assets.Load<GameObject>("RoR2/Base/Loader/LoaderYankHook.prefab")) };
+            On.EntityStates.BaseSkillState.IsKeyDownAuthority += HoldHookKey;
+            hook.hookM.SetInterruptState(new EntityStates.Loader.FireYankHook(), StationInterruptPriority);
+            yield return new WaitForSeconds(0.5f);
+            Log(string.Format("T+{0:F1} spiked fist: hooks out {1}, hook machine in {2}", Time.time - hook.tStart, InstanceTracker.GetInstancesList<ProjectileController>().Count(chain.IsChain), hook.hookM.state?.GetType().Name));
+            On.EntityStates.BaseSkillState.IsKeyDownAuthority -= HoldHookKey;
+            hook.hookM.SetNextStateToMain();
+            On.RoR2.HealthComponent.TakeDamageProcess -= hook.LogHits;
+            ROUK.Weapons.States.RevolverStates.debugCoinHit -= coins.Add;
+            arms.onPunch -= hook.OnPunch;
+            arms.onParry -= hook.OnParry;
+            Kill(beetle);
+        }
+
+        // An enemy before V1: a stomp's shockwave from its feet, its shot with the sounds around
+        // it, and a Lemurian fireball of its punched back.
+        private IEnumerator EnemyTrial(TestRig rig)
+        {
+            yield return Home(rig.home, rig.look);
+            var wave = new ShockwaveWatch { station = rig, c = Summon(Cerberus.masterPrefab ? Cerberus.masterPrefab.name : "LemurianMaster", rig.home + rig.look * 8f, true) };
+            if (!wave.c) yield break;
+            wave.hitsTargetFilter = wave.HitsTarget;
+            var eye = EyePosition();
+            bool inSight = Physics.RaycastAll(eye, wave.c.corePosition - eye, 50f).Any(wave.hitsTargetFilter);
+            On.RoR2.HealthComponent.TakeDamageProcess += wave.LogHits;
+            UkShockwave.Spawn(wave.c, wave.c.footPosition, Vector3.up, 35f, 50f, 25f, 1f, 0.75f, 0.5f);
+            yield return new WaitForSeconds(1.5f);
+            On.RoR2.HealthComponent.TakeDamageProcess -= wave.LogHits;
+            Log(string.Format("T shockwave from {0} (in sight {1}): last hit on V1 by {2}", wave.c.name, inSight, wave.lastShockwaveHit ?? "nothing"));
+
+            var orb = Cerberus.orbPrefab ? Cerberus.orbPrefab : HideousMass.shotPrefab;
+            if (orb)
+            {
+                ProjectileManager.instance.FireProjectile(new FireProjectileInfo
+                {
+                    projectilePrefab = orb, position = wave.c.corePosition + Vector3.up, rotation = Quaternion.LookRotation(-rig.look),
+                    owner = wave.c.gameObject, damage = 1f,
+                });
+                yield return new WaitForSeconds(0.3f);
+                var sound = new ShotSound { shot = FindObjectsOfType<UkEnemyProjectileSounds>().LastOrDefault() };
+                Log("T enemy shot sounds: " + (sound.shot ? string.Join(" ", FindObjectsOfType<AudioSource>().Where(sound.IsPlayingNearShot).Select(DescribeAudio)) : "(gone)"));
+                if (sound.shot) Destroy(sound.shot.gameObject);
+            }
+            else Log("T enemy shot sounds: no enemy shot (the enemies need the other game's models)");
+
+            var lem = new LemFilter { lemPrefab = ROUK.Common.V1Assets.Load<GameObject>("RoR2/Base/Lemurian/Fireball.prefab"), scene = new PointRecorder { points = new List<string>(), rig = rig } };
+            lem.foreignFilter = lem.IsForeignLem;
+            ProjectileManager.instance.FireProjectile(new FireProjectileInfo
+            {
+                projectilePrefab = lem.lemPrefab, position = EyePosition() + rig.look * 2f, rotation = Quaternion.LookRotation(-rig.look),
+                owner = wave.c.gameObject, damage = 1f, useSpeedOverride = true, speedOverride = 0.1f,
+            });
+            yield return new WaitForFixedUpdate();
+            int foreign = InstanceTracker.GetInstancesList<ProjectileController>().Count(lem.foreignFilter);
+            Punch(rig.body);
+            yield return new WaitForSeconds(0.3f);
+            Log(string.Format("T lemurian fireball: {0} foreign before the punch, {1} own after", foreign, InstanceTracker.GetInstancesList<ProjectileController>().Count(lem.IsOwnLem)));
+            Kill(wave.c);
+        }
+
+        // Money given to V1's master at the lowest and the top style rank, as a kill pays it.
+        private IEnumerator MoneyTrial(TestRig rig)
+        {
+            var money = new MoneyTally { gains = new List<string>(), master = rig.body.master };
+            if (!money.master) yield break;
+            V1BloodPassives.debugGain += money.AddGain;
+            foreach (int rank in new[] { 0, (int)V1StyleStats.TopRank })
+            {
+                V1StyleStats.debugRank = rank;
+                rig.body.MarkAllStatsDirty();
+                yield return new WaitForSeconds(0.3f);
+                money.BeginPhase("kill at rank " + rank);
+                money.master.GiveMoney(25u, false);
+                money.LogPhase();
+            }
+            V1StyleStats.debugRank = null;
+            V1BloodPassives.debugGain -= money.AddGain;
         }
 
         // Pins the dummy in place for as long as it stays the current one.

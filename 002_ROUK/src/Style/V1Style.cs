@@ -48,14 +48,14 @@ namespace ROUK.Style {
       if (boss) pts *= BossMultiplier;
       if (coin == ClientStyleEvent.Ricoshot) pts += RicoshotPoints;
       else if (coin == ClientStyleEvent.CoinPunch) pts += CoinPunchPoints;
-      Add(pts, weapon);
+      Add(pts, weapon, hitter);
     }
 
     // Nails set off by the conductor, counted in sparks.
-    public void Conductor(float amount) => Add(ConductorPoints * Mathf.Max(0f, amount), -1);
+    public void Conductor(float amount) => Add(ConductorPoints * Mathf.Max(0f, amount), -1, "conductor");
 
     // A punch-boosted shotgun shot that hits.
-    public void ProjectileBoost() => Add(BoostPoints, -1);
+    public void ProjectileBoost() => Add(BoostPoints, -1, "boost");
 
     public float DebugFreshness(WeaponDef def) {
       Fill();
@@ -90,7 +90,10 @@ namespace ROUK.Style {
       for (int i = 0; i < freshness.Length; i++) freshness[i] = old != null && i < old.Length ? old[i] : 1f;
     }
 
-    void Add(float pts, int weapon) {
+    // Each award, in whole points, with what earned it (for the debug auto test).
+    internal static System.Action<int, string> debugPoints;
+
+    void Add(float pts, int weapon, string id) {
       if (pts <= 0f) return;
       Fill();
       if (weapon >= 0 && weapon < freshness.Length) {
@@ -100,6 +103,7 @@ namespace ROUK.Style {
           freshness[i] = Mathf.Clamp01(freshness[i] + (i == weapon ? -UseCost : OthersRecover) * pts);
       }
       points = Mathf.Min(MaxPoints, points + pts);
+      debugPoints?.Invoke(Mathf.RoundToInt(pts), id);
     }
 
     void Update() {
