@@ -309,7 +309,7 @@ namespace ROUK.Debugging
             yield return CutsceneShot(rig);
 
             // The rig: a shot off hung coins at the dummy, then a held secondary with Luminous Shot.
-            var coinHits = new LineRecorder { lines = new List<string>() };
+            var coinHits = new CoinLog { coinLog = new List<string>() };
             ROUK.Weapons.States.RevolverStates.debugCoinHit += coinHits.Add;
             On.RoR2.HealthComponent.TakeDamageProcess += rig.CountDummyHits;
             On.RoR2.BlastAttack.Fire += rig.LogBlast;
@@ -317,7 +317,7 @@ namespace ROUK.Debugging
             On.RoR2.HealthComponent.TakeDamageProcess -= rig.CountDummyHits;
             On.RoR2.BlastAttack.Fire -= rig.LogBlast;
             ROUK.Weapons.States.RevolverStates.debugCoinHit -= coinHits.Add;
-            Log("T coin hits: " + string.Join("; ", coinHits.lines));
+            Log("T coin hits: " + string.Join("; ", coinHits.coinLog));
             var oldDummy = dummy;
             dummy = null;
             Kill(oldDummy);
@@ -543,8 +543,8 @@ namespace ROUK.Debugging
             Kill(beetle);
         }
 
-        // The whip thrown at a beetle past a hung coin, with a punch while it is out; then the
-        // Spiked Fist's hook, its key held. Each phase and hit is timed from the throw.
+        // The whip thrown at a beetle, and a punch once it is back; then the Spiked Fist's hook,
+        // its key held. Each phase and hit is timed from the throw.
         private IEnumerator WhipTrial(TestRig rig)
         {
             yield return Home(rig.home, rig.look);
@@ -554,27 +554,24 @@ namespace ROUK.Debugging
                 phaseField = typeof(WhiplashState).GetField("phase", BindingFlags.Instance | BindingFlags.NonPublic),
                 station = rig,
             };
-            var coins = new CoinLog { coinLog = new List<string>() };
             var arms = rig.body.GetComponent<V1ArmController>();
             var beetle = Summon("BeetleMaster", rig.body.inputBank.GetAimRay().GetPoint(15f), true);
-            rig.SpawnCoin(EyePosition() + rig.look * 4f, typeof(V1Ballistic).GetField("velocity", BindingFlags.Instance | BindingFlags.NonPublic));
             On.RoR2.HealthComponent.TakeDamageProcess += hook.LogHits;
-            ROUK.Weapons.States.RevolverStates.debugCoinHit += coins.Add;
             arms.onPunch += hook.OnPunch;
             arms.onParry += hook.OnParry;
             hook.tStart = Time.time;
-            holdHook = true;
             hook.hookM.SetInterruptState(new WhiplashState(), StationInterruptPriority);
-            string phase = null;
-            bool punched = false;
-            while (Time.time - hook.tStart < 2f)
+            // Held until it has caught or flown out, then let go; the punch once it is back.
+            string phase = "none";
+            while (Time.time - hook.tStart < 3f && (phase == "none" || hook.Phase() != "none"))
             {
                 if (hook.Phase() != phase) Log(string.Format("T+{0:F1} hook: {1}", Time.time - hook.tStart, phase = hook.Phase()));
-                if (!punched && Time.time - hook.tStart > 0.3f) { punched = true; Punch(rig.body); }
+                holdHook = phase == "Throwing" && Time.time - hook.tStart < 0.5f;
                 yield return null;
             }
             holdHook = false;
-            Log("T whip coin: [" + string.Join("; ", coins.coinLog) + "]");
+            Punch(rig.body);
+            yield return new WaitForSeconds(0.3f);
             var chain = new ChainFilter { chainIdx = ProjectileCatalog.GetProjectileIndex(ROUK.Common.V1Assets.Load<GameObject>("RoR2/Base/Loader/LoaderYankHook.prefab")) };
             On.EntityStates.BaseSkillState.IsKeyDownAuthority += HoldHookKey;
             hook.hookM.SetInterruptState(new EntityStates.Loader.FireYankHook(), StationInterruptPriority);
@@ -583,7 +580,6 @@ namespace ROUK.Debugging
             On.EntityStates.BaseSkillState.IsKeyDownAuthority -= HoldHookKey;
             hook.hookM.SetNextStateToMain();
             On.RoR2.HealthComponent.TakeDamageProcess -= hook.LogHits;
-            ROUK.Weapons.States.RevolverStates.debugCoinHit -= coins.Add;
             arms.onPunch -= hook.OnPunch;
             arms.onParry -= hook.OnParry;
             Kill(beetle);
@@ -629,9 +625,13 @@ namespace ROUK.Debugging
             });
             yield return new WaitForFixedUpdate();
             int foreign = InstanceTracker.GetInstancesList<ProjectileController>().Count(lem.foreignFilter);
+            var straight = new LineRecorder { lines = new List<string>() };
+            ROUK.Net.ServerReflectProjectiles.debugStraight += straight.Add;
             Punch(rig.body);
             yield return new WaitForSeconds(0.3f);
-            Log(string.Format("T lemurian fireball: {0} foreign before the punch, {1} own after", foreign, InstanceTracker.GetInstancesList<ProjectileController>().Count(lem.IsOwnLem)));
+            ROUK.Net.ServerReflectProjectiles.debugStraight -= straight.Add;
+            Log(string.Format("T lemurian fireball: {0} foreign before the punch, {1} own after; sent straight [{2}]", foreign,
+                InstanceTracker.GetInstancesList<ProjectileController>().Count(lem.IsOwnLem), string.Join(" ", straight.lines)));
             Kill(wave.c);
         }
 
