@@ -272,9 +272,11 @@ namespace ROUK.Debugging
         }
 
         // Runs each station once on V1's body. The rig comes first, as every station reads its
-        // body, weapons, home and look from it; then the rig's own trials against the dummy at its
-        // foe spot; then the beetle stations, from one held beetle to the line of four, each
-        // clearing its beetles so the next one's aim ray is free; the thrown saw comes last.
+        // body, weapons, home and look from it; then, after the keys and a cutscene shot, the rig's
+        // own trials against the dummy at its foe spot; then the beetle stations, from one held
+        // beetle to the line of four, each clearing its beetles so the next one's aim ray is free;
+        // then the drill, the jackhammer, the whip, an enemy's attacks and the money; the thrown
+        // saw comes last.
         private IEnumerator UpdateTests(CharacterBody body)
         {
             testV1 = body;
@@ -561,7 +563,7 @@ namespace ROUK.Debugging
             arms.onParry += hook.OnParry;
             hook.tStart = Time.time;
             hook.hookM.SetInterruptState(new WhiplashState(), StationInterruptPriority);
-            // Held until it has caught or flown out, then let go; the punch once it is back.
+            // Held through its first half second out, then let go; the punch once it is back.
             string phase = "none";
             while (Time.time - hook.tStart < 3f && (phase == "none" || hook.Phase() != "none"))
             {
@@ -572,7 +574,7 @@ namespace ROUK.Debugging
             holdHook = false;
             Punch(rig.body);
             yield return new WaitForSeconds(0.3f);
-            var chain = new ChainFilter { chainIdx = ProjectileCatalog.GetProjectileIndex(ROUK.Common.V1Assets.Load<GameObject>("RoR2/Base/Loader/LoaderYankHook.prefab")) };
+            var chain = new ChainFilter { chainIdx = ProjectileCatalog.GetProjectileIndex(V1Assets.Load<GameObject>("RoR2/Base/Loader/LoaderYankHook.prefab")) };
             On.EntityStates.BaseSkillState.IsKeyDownAuthority += HoldHookKey;
             hook.hookM.SetInterruptState(new EntityStates.Loader.FireYankHook(), StationInterruptPriority);
             yield return new WaitForSeconds(0.5f);
@@ -616,7 +618,7 @@ namespace ROUK.Debugging
             }
             else Log("T enemy shot sounds: no enemy shot (the enemies need the other game's models)");
 
-            var lem = new LemFilter { lemPrefab = ROUK.Common.V1Assets.Load<GameObject>("RoR2/Base/Lemurian/Fireball.prefab"), scene = new PointRecorder { points = new List<string>(), rig = rig } };
+            var lem = new LemFilter { lemPrefab = V1Assets.Load<GameObject>("RoR2/Base/Lemurian/Fireball.prefab"), scene = new PointRecorder { points = new List<string>(), rig = rig } };
             lem.foreignFilter = lem.IsForeignLem;
             ProjectileManager.instance.FireProjectile(new FireProjectileInfo
             {
