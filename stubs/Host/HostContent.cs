@@ -1,7 +1,7 @@
 // Stand-in for the game's own content (its prefabs and assets behind Addressables keys and legacy
 // resource paths): each key the plug-in loads gives a plain object of that kind carrying just the
-// components and fields the plug-in reads from it. Keys not listed here give the loaders' plain
-// object of the asked kind; keys the code treats as optional may give nothing.
+// components and fields the plug-in reads from it. A key not listed here (or in the other HostContent
+// files) gives nothing, as in the game.
 using System;
 using System.Collections.Generic;
 using EntityStates;
@@ -39,13 +39,24 @@ namespace Stubs
             ["RoR2/Base/UI/SettingsPanelTitle.prefab"] = () => SettingsPanel("SettingsPanelTitle"),
         };
 
-        /// <summary>The game's object for this key, built once; null where the game has none listed here.</summary>
+        static readonly Dictionary<string, UnityEngine.Object> built = new Dictionary<string, UnityEngine.Object>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The game's object for this key (a component of it, if one is asked for), built once; null
+        /// where the game has none.</summary>
         public static UnityEngine.Object Build(string key, Type type)
         {
-            if (key == null || !builders.TryGetValue(key, out var build)) return null;
-            var made = build();
-            if (made is GameObject go && typeof(Component).IsAssignableFrom(type)) return go.GetComponent(type);
-            return made;
+            if (key == null) return null;
+            lock (built)
+            {
+                if (!built.TryGetValue(key, out var made) || !made)
+                {
+                    var build = builders.TryGetValue(key, out var b) ? b : GameAsset(key);
+                    if (build == null) return null;
+                    built[key] = made = build();
+                }
+                if (made is GameObject go && typeof(Component).IsAssignableFrom(type)) return go.GetComponent(type);
+                return made;
+            }
         }
 
         static GameObject Asset(string name) => new GameObject(name) { isAsset = true };

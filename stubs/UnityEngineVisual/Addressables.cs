@@ -1,9 +1,8 @@
 // Stand-in for the engine's asset systems (UnityEngine.AssetBundle; UnityEngine.AddressableAssets with
 // UnityEngine.ResourceManagement's AsyncOperationHandle): a bundle that cannot be read gives no assets;
-// an Addressables key gives what the host registered for it in Addressables.registry, else a plain new
-// object of the asked kind (kept, so the same key gives the same object); loads complete at once.
+// an Addressables key gives the host's object for it (stubs/Host), and a key the host doesn't hold fails;
+// loads complete at once.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using UnityEngine.ResourceManagement.AsyncOperations;
 
@@ -62,73 +61,16 @@ namespace UnityEngine.AddressableAssets
 
     public static partial class Addressables
     {
-        // Where loaded keys are looked up first: the host puts its content here (key -> object).
-        public static readonly Dictionary<string, object> registry = new Dictionary<string, object>();
-        // Plain objects made for keys the host gave nothing for, so one key always gives one object.
-        static readonly Dictionary<string, object> made = new Dictionary<string, object>();
-
         static string KeyOf(object key) => key is AssetReference r ? Convert.ToString(r.RuntimeKey) : Convert.ToString(key);
 
-        static bool Fits<TObject>(object held, out TObject result)
-        {
-            result = default;
-            if (held == null || held is Object o && !o) return false;
-            if (held is TObject t) { result = t; return true; }
-            if (held is GameObject g && typeof(Component).IsAssignableFrom(typeof(TObject)) && g.GetComponent(typeof(TObject)) is TObject c) { result = c; return true; }
-            return false;
-        }
-
+        // The host's object for the key, if it holds one of the asked kind; else the load fails, as for a key the
+        // game doesn't have.
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
             string k = KeyOf(key);
-            if (string.IsNullOrEmpty(k))
-                return new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed, new ArgumentException("Invalid key: " + k));
-            lock (registry)
-            {
-                if (registry.TryGetValue(k, out var held) && Fits(held, out TObject hosted))
-                    return new AsyncOperationHandle<TObject>(hosted, AsyncOperationStatus.Succeeded, null);
-                if (made.TryGetValue(k, out var old) && Fits(old, out TObject known))
-                    return new AsyncOperationHandle<TObject>(known, AsyncOperationStatus.Succeeded, null);
-                object obj = (object)Stubs.HostContent.Build(k, typeof(TObject)) ?? Make(typeof(TObject), k);
-                if (obj == null)
-                    return new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed, new InvalidOperationException("No " + typeof(TObject).Name + " for key " + k));
-                made[k] = obj;
-                return new AsyncOperationHandle<TObject>((TObject)obj, AsyncOperationStatus.Succeeded, null);
-            }
-        }
-
-        // A plain new object of the asked kind, named after the key's last path part. A made GameObject is an
-        // asset, as a loaded prefab is: outside the scene until cloned.
-        static object Make(Type type, string key)
-        {
-            string name = Path.GetFileNameWithoutExtension(key.Replace('\\', '/'));
-            if (type == typeof(GameObject) || type == typeof(Object) || type == typeof(object)) return new GameObject(name) { isAsset = true };
-            if (typeof(Component).IsAssignableFrom(type))
-            {
-                if (type.IsAbstract) return null;
-                var go = new GameObject(name) { isAsset = true };
-                return typeof(Transform).IsAssignableFrom(type) ? go.GetComponent(type) ?? go.AddComponent(type) : go.AddComponent(type);
-            }
-            if (type == typeof(Shader)) return Shader.Find(name);
-            if (type == typeof(Material)) return new Material(Shader.Find("Standard")) { name = name };
-            if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
-            if (type == typeof(Sprite))
-            {
-                var s = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name }, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
-                s.name = name;
-                return s;
-            }
-            if (type.IsAbstract || type.IsInterface) return null;
-            if (typeof(ScriptableObject).IsAssignableFrom(type))
-            {
-                var so = ScriptableObject.CreateInstance(type);
-                if (so) so.name = name;
-                return so;
-            }
-            if (type.GetConstructor(Type.EmptyTypes) == null) return null;
-            var o = Activator.CreateInstance(type);
-            if (o is Object uo) uo.name = name;
-            return o;
+            if (Stubs.HostContent.Build(k, typeof(TObject)) is TObject hosted)
+                return new AsyncOperationHandle<TObject>(hosted, AsyncOperationStatus.Succeeded, null);
+            return new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed, new InvalidOperationException("No " + typeof(TObject).Name + " for key " + k));
         }
     }
 }

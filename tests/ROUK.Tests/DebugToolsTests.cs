@@ -94,11 +94,11 @@ namespace ROUK.Tests
         }
 
         [Fact]
-        public void PrefabDumpLogsEachListedPrefabsTreeAndFieldsThenQuits()
+        public void PrefabDumpLogsEachListedPrefabsTreeAndFieldsAMisspeltOneNotFoundThenQuits()
         {
             var dir = UkInstall.NewDir("shots");
             Directory.CreateDirectory(dir);
-            File.WriteAllLines(Path.Combine(dir, "dump"), new[] { "Prefabs/Projectiles/VendingMachineProjectile", "", "RoR2/Base/Commando/CommandoBody.prefab" });
+            File.WriteAllLines(Path.Combine(dir, "dump"), new[] { "Prefabs/Projectiles/VendingMachineProjectile", "", "RoR2/Base/Commando/CommandoBody.prefab", "RoR2/Base/Commando/ComandoBody.prefab" });
             string shots = V1Config.DebugScreenshotDir.Value;
             V1Config.DebugScreenshotDir.Value = dir;
             int quits = Application.quitCount;
@@ -111,12 +111,13 @@ namespace ROUK.Tests
                 {
                     Engine.Step();
                     var dumps = log.Where(l => l.Contains("DUMP ")).ToList();
-                    Assert.Equal(2, dumps.Count);
+                    Assert.Equal(3, dumps.Count);
                     Assert.Contains("[VendingMachineProjectile]", dumps[0]);
                     Assert.Contains("<ProjectileController>", dumps[0]);
                     Assert.Contains("[CommandoBody]", dumps[1]);
                     Assert.Contains("  [ModelBase]", dumps[1]);
                     Assert.Contains(" baseMaxHealth=110;", dumps[1]);
+                    Assert.EndsWith("ComandoBody.prefab\n  (not found)\n", dumps[2]);
                     Assert.Contains(log, l => l.Contains("dump done"));
                     Assert.Equal(quits + 1, Application.quitCount);
                 }
