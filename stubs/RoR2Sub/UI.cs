@@ -2,7 +2,7 @@
 // MPEventSystem, BaseSettingsControl, SettingsSlider, CarouselController, SettingsPanelController,
 // InputBindingControl, RoR2.InputBindingDisplayController, LanguageTextMeshController, HGHeaderNavigationController,
 // HGGamepadInputEvent, CharacterSelectController, SimpleDialogBox, MainMenu.MainMenuController): components
-// holding what the screens show; settings controls read and write their console variables, a language label
+// holding what the screens show; settings controls read and write their console variables (a slider when moved), a language label
 // shows its token's text, and a header bar shows the page of the chosen header.
 using System;
 using System.Collections.Generic;
@@ -158,6 +158,26 @@ namespace RoR2.UI
         public float minValue;
         public float maxValue = 1f;
         public string formatString = "{0:0.00}";
+
+        // As the game's slider: on showing, it takes its setting's range and value; moved, it submits the new value.
+        void Awake() { if (slider) slider.onValueChanged.AddListener(OnSliderValueChanged); }
+
+        void OnEnable()
+        {
+            if (!slider) return;
+            slider.minValue = minValue;
+            slider.maxValue = maxValue;
+            if (float.TryParse(GetCurrentValue(), NumberStyles.Float, CultureInfo.InvariantCulture, out float current)) slider.SetValueWithoutNotify(current);
+            ShowValue(slider.value);
+        }
+
+        void OnSliderValueChanged(float newValue)
+        {
+            SubmitSetting(newValue.ToString(CultureInfo.InvariantCulture));
+            ShowValue(newValue);
+        }
+
+        void ShowValue(float shown) { if (valueText) valueText.text = string.Format(CultureInfo.InvariantCulture, formatString, shown); }
     }
 
     public partial class CarouselController : BaseSettingsControl

@@ -1,6 +1,6 @@
 // Stand-in for the engine's UI library (UnityEngine.UI: Graphic, Image, Text, Selectable, Button, Slider,
 // CanvasScaler, HorizontalLayoutGroup) and its event system (UnityEngine.EventSystems): controls hold their
-// values (a slider keeps its value within its range and whole if asked, an image its fill within 0..1) and a button's click
+// values (a slider keeps its value within its range and whole if asked and tells its listeners of a change, an image its fill within 0..1) and a button's click
 // event runs its listeners; nothing is drawn.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -77,7 +77,18 @@ namespace UnityEngine.UI
         public bool wholeNumbers { get => whole; set { whole = value; v = Clamp(v); } }
         public float minValue { get => min; set { min = value; v = Clamp(v); } }
         public float maxValue { get => max; set { max = value; v = Clamp(v); } }
-        public virtual float value { get => v; set => v = Clamp(value); }
+        public class SliderEvent : UnityEvent<float> { }
+        // Told of each change of value; each slider (and each clone) has its own.
+        public SliderEvent onValueChanged { get; } = new SliderEvent();
+        public virtual float value { get => v; set => Set(value, true); }
+        public void SetValueWithoutNotify(float input) => Set(input, false);
+        void Set(float x, bool notify)
+        {
+            x = Clamp(x);
+            if (x == v) return;
+            v = x;
+            if (notify) onValueChanged.Invoke(v);
+        }
         // Kept within the range, and whole when wholeNumbers is on.
         float Clamp(float x)
         {

@@ -126,6 +126,29 @@ namespace ROUK.Tests
         }
 
         [Fact]
+        public void MovingTheTabsFovSliderWritesItsSetting()
+        {
+            var window = OpenSettings();
+            float before = V1Config.Fov.Value;
+            try
+            {
+                window.GetComponent<HGHeaderNavigationController>().headers[3].headerButton.onClick.Invoke();
+                var fov = Layout(window, "SettingsSubPanel, V1 Settings").Find("SettingsEntryButton, Slider (V1 FOV)").GetComponent<SettingsSlider>();
+                Assert.Equal(before, fov.slider.value);
+                fov.slider.value = 120.4f;
+                Assert.Equal(120f, V1Config.Fov.Value);
+                Assert.Equal("120", fov.valueText.text);
+                Assert.Contains("FirstPersonFov = 120", File.ReadAllText(V1Config.Fov.ConfigFile.ConfigFilePath));
+            }
+            finally
+            {
+                V1Config.Fov.Value = before;
+                Object.Destroy(window);
+                Engine.Step();
+            }
+        }
+
+        [Fact]
         public void V1sNineteenKeysAreRegisteredWithTheirLabelsAndAPressReachesGet()
         {
             Assert.Equal(19, V1Keybinds.All.Length);
