@@ -32,6 +32,10 @@ namespace UnityEngine
             };
         }
 
+        // A clip read from a file: its length as the file's header gives it, its samples not decoded.
+        internal static AudioClip Read(string name, int samples, int channels, int frequency)
+            => new AudioClip { name = name, samples = Math.Max(0, samples), channels = Math.Max(1, channels), frequency = Math.Max(0, frequency) };
+
         public bool LoadAudioData() { if (loadState != AudioDataLoadState.Failed) loadState = AudioDataLoadState.Loaded; return loadState == AudioDataLoadState.Loaded; }
 
         // Interleaved samples from offsetSamples on, wrapping round the clip, as the engine reads them.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -13,9 +14,9 @@ using Object = UnityEngine.Object;
 namespace ROUK.Tests
 {
     /// <summary>
-    /// The music: the jukebox's playlist file and modes, and the character-select theme. Their
-    /// songs are the other game's clips, absent here, so neither ever plays on this machine; what
-    /// decides when they would runs.
+    /// The music: the jukebox's playlist file and modes, its songs from the custom folder, and the
+    /// character-select theme. The soundtrack's songs are the other game's clips, absent here, so
+    /// they never play on this machine; what decides when they would runs.
     /// </summary>
     [Collection("host")]
     public class MusicTests : IDisposable
@@ -72,6 +73,45 @@ namespace ROUK.Tests
             Assert.False(V1Jukebox.shuffled);
             Assert.Equal(V1Jukebox.Mode.Enabled, V1Jukebox.mode);
             Assert.Equal(new[] { "Into the Fire", "gone.ogg" }, V1Jukebox.playlist.Select(V1Jukebox.DisplayName));
+        }
+
+        // A mono 16-bit WAV file of silence this long, at 8 kHz.
+        static string Wav(string folder, string name, float seconds)
+        {
+            int bytes = (int)(seconds * 8000) * 2;
+            var w = new BinaryWriter(new MemoryStream());
+            w.Write("RIFF".ToCharArray()); w.Write(36 + bytes); w.Write("WAVEfmt ".ToCharArray()); w.Write(16);
+            w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+            w.Write("data".ToCharArray()); w.Write(bytes); w.Write(new byte[bytes]);
+            string path = Path.Combine(folder, name);
+            File.WriteAllBytes(path, ((MemoryStream)w.BaseStream).ToArray());
+            return path;
+        }
+
+        [Fact]
+        public void TheJukeboxPlaysSongsFromTheCustomFolderEachToItsEndThenTheNext()
+        {
+            var root = UkInstall.Make(UkInstall.NewDir("uk"));
+            using (UkInstall.Use(root))
+            {
+                var music = Directory.CreateDirectory(V1Jukebox.CustomMusicFolder).FullName;
+                var songs = new[] { Wav(music, "first.wav", 1.5f), Wav(music, "second.wav", 1f) };
+                File.WriteAllText(PlaylistFile, "{ \"paths\": [\"" + string.Join("\", \"", songs).Replace("\\", "\\\\") + "\"], \"files\": [true, true],"
+                    + " \"loopMode\": 0, \"shuffled\": false, \"mode\": 0 }");
+                V1Jukebox.DebugReload();
+                Keep(new GameObject("Run").AddComponent<Run>());
+
+                var started = new List<(string clip, float at)>();
+                for (float t = 0f; t < 3f; t += 0.05f)
+                {
+                    Engine.Run(0.05f);
+                    var playing = Object.FindObjectsOfType<AudioSource>().FirstOrDefault(s => s.isPlaying && s.gameObject.name == "ROUK_Jukebox");
+                    if (playing && (started.Count == 0 || started[^1].clip != playing.clip.name)) started.Add((playing.clip.name, Time.unscaledTime));
+                }
+                Assert.Equal(new[] { "first", "second", "first" }, started.Select(s => s.clip));
+                Assert.InRange(started[1].at - started[0].at, 1.5f, 1.6f);
+                Assert.InRange(started[2].at - started[1].at, 1f, 1.1f);
+            }
         }
 
         [Fact]
