@@ -18,8 +18,8 @@ namespace Stubs
     {
         static readonly Dictionary<string, Func<UnityEngine.Object>> builders = new Dictionary<string, Func<UnityEngine.Object>>(StringComparer.OrdinalIgnoreCase)
         {
-            ["RoR2/Base/Commando/CommandoBody.prefab"] = () => Body("CommandoBody", pod: Asset("SurvivorPod")),
-            ["RoR2/DLC2/FalseSon/FalseSonBody.prefab"] = () => Body("FalseSonBody", pod: Asset("FalseSonMeteorPod")),
+            ["RoR2/Base/Commando/CommandoBody.prefab"] = () => Body("CommandoBody", pod: Pod("SurvivorPod")),
+            ["RoR2/DLC2/FalseSon/FalseSonBody.prefab"] = () => Body("FalseSonBody", pod: Pod("FalseSonMeteorPod")),
             ["RoR2/Base/Beetle/BeetleBody.prefab"] = () => Body("BeetleBody", pod: null),
             ["RoR2/Base/Commando/CommandoMonsterMaster.prefab"] = () => Master("CommandoMonsterMaster"),
             ["RoR2/Base/Beetle/BeetleMaster.prefab"] = () => Master("BeetleMaster", "RoR2/Base/Beetle/BeetleBody.prefab"),
@@ -61,6 +61,16 @@ namespace Stubs
 
         static GameObject Asset(string name) => new GameObject(name) { isAsset = true };
 
+        // A survivor's pod: a seat for its passenger, opened by the pod's controller.
+        static GameObject Pod(string name)
+        {
+            var go = Asset(name);
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<VehicleSeat>();
+            go.AddComponent<SurvivorPodController>();
+            return go;
+        }
+
         static GameObject Body(string name, GameObject pod)
         {
             var go = Asset(name);
@@ -73,6 +83,7 @@ namespace Stubs
             go.AddComponent<CharacterDirection>();
             go.AddComponent<CharacterMotor>();
             go.AddComponent<InputBankTest>();
+            go.AddComponent<Interactor>();
             go.AddComponent<TeamComponent>();
             var body = go.AddComponent<CharacterBody>();
             body.baseMaxHealth = 110f;

@@ -262,7 +262,7 @@ namespace On.RoR2
 
 namespace RoR2
 {
-    // Stand-in for the game's seats (RoR2.VehicleSeat): a seat holds a passenger body until it is left.
+    // Stand-in for the game's seats (RoR2.VehicleSeat): a seat holds a passenger body until it is let out.
     public partial class VehicleSeat : NetworkBehaviour
     {
         public CharacterBody currentPassengerBody { get; private set; }
@@ -276,11 +276,14 @@ namespace RoR2
             body.currentVehicle = this;
         }
 
-        // Interacting with the seat lets its passenger out.
+        // Interacting with the seat lets its passenger out (from a pod, once it has opened), its body machine
+        // back in its main state.
         public void OnInteractionBegin(Interactor activator)
         {
-            if (!currentPassengerBody) return;
+            var pod = GetComponent<SurvivorPodController>();
+            if (!currentPassengerBody || pod && !pod.exitAllowed) return;
             currentPassengerBody.currentVehicle = null;
+            EntityStateMachine.FindByCustomName(currentPassengerBody.gameObject, "Body")?.SetNextStateToMain();
             currentPassengerBody = null;
         }
     }

@@ -2,7 +2,7 @@
 // commands transition_command, gamemode, host and pregame_start_run) and the lobby they lead to
 // (RoR2.PreGameController): the audio volumes and a damage-number toggle as plain text settings; "host"
 // leaves the main menu for a lobby of the local users; "pregame_start_run" starts the chosen game mode's run
-// with each lobby user as a player master of the survivor they chose, its body spawned.
+// with each lobby user as a player master of the survivor they chose, its body spawned in its preferred pod.
 using System.Collections.Generic;
 using RoR2.ConVar;
 using UnityEngine;
@@ -62,7 +62,7 @@ namespace RoR2
         }
 
         // The run of the mode starts; every lobby user becomes a player master of the survivor it chose, and
-        // its body spawns. The lobby goes.
+        // its body spawns in its preferred pod. The lobby goes.
         internal void StartRun(string mode)
         {
             new GameObject(mode).AddComponent<Run>();
@@ -76,7 +76,10 @@ namespace RoR2
                 master.teamIndex = TeamIndex.Player;
                 master.bodyPrefab = bodyPrefab;
                 go.AddComponent<PlayerCharacterMasterController>().networkUser = user;
-                master.SpawnBody(Vector3.zero, Quaternion.identity);
+                var body = master.SpawnBody(Vector3.zero, Quaternion.identity);
+                // The body arrives seated in its preferred pod, placed where it spawned.
+                var pod = body ? body.preferredPodPrefab : null;
+                if (pod) Instantiate(pod, body.transform.position, Quaternion.identity).GetComponent<VehicleSeat>()?.AssignPassenger(body.gameObject);
             }
             Destroy(gameObject);
         }

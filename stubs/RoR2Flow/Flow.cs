@@ -186,8 +186,13 @@ namespace RoR2
 
     public partial class SurvivorPodController : NetworkBehaviour
     {
-        // Whether the pod has landed and opened so its passenger may leave (the pod's landing is the host's).
+        // Whether the pod has landed and opened so its passenger may leave.
         public bool exitAllowed;
+        // The pod comes down and opens this long after it is placed (its descent is not drawn).
+        const float OpensAfter = 3f;
+        float age;
+
+        void FixedUpdate() { if ((age += Time.fixedDeltaTime) >= OpensAfter) exitAllowed = true; }
     }
 
     public partial interface IInteractable

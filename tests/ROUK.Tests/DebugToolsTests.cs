@@ -47,6 +47,7 @@ namespace ROUK.Tests
                     RunUntil(log, "[test] done", 120f);
                     Assert.Contains(log, l => l.Contains("[debug] starting singleplayer run"));
                     Assert.Contains(log, l => l.Contains("[debug] pregame_start_run"));
+                    Assert.Contains(log, l => l.Contains("[test] pressing E to leave the drop pod"));
                     Assert.Same(V1Content.survivorDef, user.userProfile.survivorPreference);
                     var body = user.cachedBody;
                     Assert.True(body && body.GetComponent<V1Motor>());
@@ -64,14 +65,7 @@ namespace ROUK.Tests
                 V1Config.DebugAutoStart.Value = false;
                 V1Config.DebugAutoTest.Value = false;
                 Time.timeScale = 1f;
-                foreach (var master in Object.FindObjectsOfType<CharacterMaster>())
-                {
-                    if (master.GetBody()) Object.DestroyImmediate(master.GetBody().gameObject);
-                    Object.DestroyImmediate(master.gameObject);
-                }
-                if (Run.instance) Object.DestroyImmediate(Run.instance.gameObject);
-                if (Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
-                if (PreGameController.instance) Object.DestroyImmediate(PreGameController.instance.gameObject);
+                TestWorld.EndRun();
                 UkInstall.CloseDialogs();
                 Engine.Step();
             }

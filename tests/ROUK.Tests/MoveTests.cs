@@ -9,6 +9,7 @@ using ROUK.Movement;
 using ROUK.Net;
 using ROUK.Projectiles;
 using ROUK.States;
+using ROUK.Survivor;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -312,25 +313,36 @@ namespace ROUK.Tests
         // ---- 5. landing intro ----------------------------------------------------------------------------
 
         [Fact]
-        public void ArrivingFromThePodPlaysTheLandingIntroInvincibleThenHandsBackControl()
+        public void ARunStartedFromTheLobbyLandsV1ByPodIntoItsLandingIntroInvincibleThenHandsBackControl()
         {
-            var v1 = V1();
-            var machine = EntityStateMachine.FindByCustomName(v1.gameObject, "Body");
-            var pod = Keep(new GameObject("SurvivorPod"));
-            pod.AddComponent<SurvivorPodController>();
-            var seat = pod.AddComponent<VehicleSeat>();
-            seat.AssignPassenger(v1.gameObject);
-            Engine.Step();
-            // The pod lets V1 out, and the body's machine goes back to its main state.
-            seat.OnInteractionBegin(null);
-            machine.SetNextStateToMain();
-            Engine.Run(2 * Dt);
+            Object.DestroyImmediate(PluginHost.SpawnV1().gameObject);          // the player signed in, with no body yet
+            Object.DestroyImmediate(PluginHost.Master.gameObject);
+            var user = PluginHost.User;
+            var console = UkInstall.Console();
+            console.SubmitCmd(null, "host 0");
+            user.currentNetworkUser.SetSurvivorPreferenceClient(V1Content.survivorDef);
+            console.SubmitCmd(null, "pregame_start_run");
+            try
+            {
+                var body = user.cachedBody;
+                var seat = body.currentVehicle;
+                var machine = EntityStateMachine.FindByCustomName(body.gameObject, "Body");
+                Assert.StartsWith(V1Content.meteorPod.name, seat.name);
+                Engine.Run(1f);
+                seat.OnInteractionBegin(body.GetComponent<Interactor>());     // the pod is still shut
+                Assert.Same(seat, body.currentVehicle);
+                Engine.Run(2.5f);
+                seat.OnInteractionBegin(body.GetComponent<Interactor>());
+                Engine.Run(2 * Dt);
 
-            Assert.IsType<V1Landing>(machine.state);
-            Assert.True(v1.body.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
-            Engine.Run(1.1f);
-            Assert.IsType<V1Main>(machine.state);
-            Assert.False(v1.body.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
+                Assert.Null(body.currentVehicle);
+                Assert.IsType<V1Landing>(machine.state);
+                Assert.True(body.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
+                Engine.Run(1.1f);
+                Assert.IsType<V1Main>(machine.state);
+                Assert.False(body.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
+            }
+            finally { TestWorld.EndRun(); }
         }
 
         [Fact]

@@ -87,6 +87,20 @@ namespace ROUK.Tests
             return body;
         }
 
+        /// <summary>Ends a run started from the lobby: its masters with their bodies, the pods, stage, run and lobby go.</summary>
+        public static void EndRun()
+        {
+            foreach (var master in Object.FindObjectsOfType<CharacterMaster>())
+            {
+                if (master.GetBody()) Object.DestroyImmediate(master.GetBody().gameObject);
+                Object.DestroyImmediate(master.gameObject);
+            }
+            foreach (var pod in Object.FindObjectsOfType<SurvivorPodController>()) Object.DestroyImmediate(pod.gameObject);
+            if (Run.instance) Object.DestroyImmediate(Run.instance.gameObject);
+            if (Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
+            if (PreGameController.instance) Object.DestroyImmediate(PreGameController.instance.gameObject);
+        }
+
         /// <summary>Fires a projectile through the projectile manager and gives the one new projectile (of those
         /// <paramref name="which"/> admits, if given).</summary>
         public static GameObject Launch(FireProjectileInfo info, Func<ProjectileController, bool> which = null)

@@ -82,10 +82,8 @@ namespace ROUK.Tests
             Assert.False(fp.thirdPerson);
             Assert.True(View.currentCameraParamsData.isFirstPerson.value);
 
-            // Riding in a drop pod, he is seen from behind.
-            var pod = Keep(new GameObject("SurvivorPod"));
-            pod.AddComponent<SurvivorPodController>();
-            pod.AddComponent<VehicleSeat>().AssignPassenger(v1.gameObject);
+            // Riding in his pod, he is seen from behind.
+            Keep(Object.Instantiate(V1Content.meteorPod)).GetComponent<VehicleSeat>().AssignPassenger(v1.gameObject);
             Engine.Step();
             Assert.True(fp.arriving);
             Assert.True(fp.thirdPerson);
