@@ -1,7 +1,7 @@
 // Stand-in for the game's own content (its prefabs and assets behind Addressables keys and legacy
 // resource paths): each key the plug-in loads gives a plain object of that kind carrying just the
-// components and fields the plug-in reads from it. Keys not listed here give the loaders' plain
-// object of the asked kind; keys the code treats as optional may give nothing.
+// components and fields the plug-in reads from it. A key not listed here (or in the other HostContent
+// files) gives nothing, as in the game.
 using System;
 using System.Collections.Generic;
 using EntityStates;
@@ -18,8 +18,8 @@ namespace Stubs
     {
         static readonly Dictionary<string, Func<UnityEngine.Object>> builders = new Dictionary<string, Func<UnityEngine.Object>>(StringComparer.OrdinalIgnoreCase)
         {
-            ["RoR2/Base/Commando/CommandoBody.prefab"] = () => Body("CommandoBody", pod: Asset("SurvivorPod")),
-            ["RoR2/DLC2/FalseSon/FalseSonBody.prefab"] = () => Body("FalseSonBody", pod: Asset("FalseSonMeteorPod")),
+            ["RoR2/Base/Commando/CommandoBody.prefab"] = () => Body("CommandoBody", pod: Pod("SurvivorPod")),
+            ["RoR2/DLC2/FalseSon/FalseSonBody.prefab"] = () => Body("FalseSonBody", pod: Pod("FalseSonMeteorPod")),
             ["RoR2/Base/Beetle/BeetleBody.prefab"] = () => Body("BeetleBody", pod: null),
             ["RoR2/Base/Commando/CommandoMonsterMaster.prefab"] = () => Master("CommandoMonsterMaster"),
             ["RoR2/Base/Beetle/BeetleMaster.prefab"] = () => Master("BeetleMaster", "RoR2/Base/Beetle/BeetleBody.prefab"),
@@ -40,16 +40,37 @@ namespace Stubs
             ["RoR2/Base/UI/SettingsPanelTitle.prefab"] = () => SettingsPanel("SettingsPanelTitle"),
         };
 
-        /// <summary>The game's object for this key, built once; null where the game has none listed here.</summary>
+        static readonly Dictionary<string, UnityEngine.Object> built = new Dictionary<string, UnityEngine.Object>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The game's object for this key (a component of it, if one is asked for), built once; null
+        /// where the game has none.</summary>
         public static UnityEngine.Object Build(string key, Type type)
         {
-            if (key == null || !builders.TryGetValue(key, out var build)) return null;
-            var made = build();
-            if (made is GameObject go && typeof(Component).IsAssignableFrom(type)) return go.GetComponent(type);
-            return made;
+            if (key == null) return null;
+            lock (built)
+            {
+                if (!built.TryGetValue(key, out var made) || !made)
+                {
+                    var build = builders.TryGetValue(key, out var b) ? b : GameAsset(key);
+                    if (build == null) return null;
+                    built[key] = made = build();
+                }
+                if (made is GameObject go && typeof(Component).IsAssignableFrom(type)) return go.GetComponent(type);
+                return made;
+            }
         }
 
         static GameObject Asset(string name) => new GameObject(name) { isAsset = true };
+
+        // A survivor's pod: a seat for its passenger, opened by the pod's controller.
+        static GameObject Pod(string name)
+        {
+            var go = Asset(name);
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<VehicleSeat>();
+            go.AddComponent<SurvivorPodController>();
+            return go;
+        }
 
         static GameObject Body(string name, GameObject pod)
         {
@@ -63,6 +84,7 @@ namespace Stubs
             go.AddComponent<CharacterDirection>();
             go.AddComponent<CharacterMotor>();
             go.AddComponent<InputBankTest>();
+            go.AddComponent<Interactor>();
             go.AddComponent<TeamComponent>();
             var body = go.AddComponent<CharacterBody>();
             body.baseMaxHealth = 110f;
