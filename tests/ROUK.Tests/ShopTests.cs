@@ -217,6 +217,22 @@ namespace ROUK.Tests
         }
 
         [Fact]
+        public void TheTerminalIsNotPlacedOverACrate()
+        {
+            // A crate, lower than the sight lines, beside the ring's first point ahead of V1.
+            Ground(Vector3.zero, 200f);
+            var crate = Keep(TestWorld.Box("Crate", new Vector3(-0.7f, 0.5f, 9f), Vector3.one));
+            Keep(new GameObject("Stage").AddComponent<Stage>());
+            Engine.Step();
+
+            body = PluginHost.SpawnV1(Vector3.up * 3f);
+            Engine.Run(1.3f);
+
+            var terminal = Assert.Single(Object.FindObjectsOfType<V1Shop>()).transform;
+            Assert.True((terminal.position - crate.transform.position).magnitude > 4f);
+        }
+
+        [Fact]
         public void WithNoGroundAroundHimTheTerminalGoesOnTheNearestGroundNode()
         {
             Ground(new Vector3(40f, 0f, 0f), 40f);
