@@ -1,6 +1,6 @@
 // Stand-in for the engine's player loop (no single engine type; UnityEngine.Time, MonoBehaviour,
 // Coroutine and the yield instructions): the host (the example or a test) calls Engine.Step to run one
-// frame: pending Start, FixedUpdate (at the fixed rate), Update, coroutines and Invoke timers,
+// frame: pending Start, FixedUpdate and the trigger messages (at the fixed rate), Update, coroutines and Invoke timers,
 // LateUpdate, end-of-frame coroutines, then the destroys queued during the frame. Time advances.
 using System;
 using System.Collections;
@@ -54,6 +54,7 @@ namespace UnityEngine
                     {
                         CallAll(MonoBehaviour.Msg.FixedUpdate);
                         Physics.Simulate(Time.fixedDeltaTime);
+                        Physics.SendTriggers();
                         FixedStepCount++;
                         foreach (var c in Coroutines()) if (c.wait == Coroutine.Wait.Fixed && FixedStepCount > c.fixedIndex) c.Advance();
                     }

@@ -1,6 +1,7 @@
 // Stand-in for the engine's physics (UnityEngine.Physics, Collider and its kinds, Rigidbody, joints,
 // RaycastHit): the rays, sphere casts and sphere overlaps test the scene's colliders (PhysicsQueries.cs), and so
-// do the capsule and box overlaps (PhysicsCapsule.cs); colliders hold their shapes; a non-kinematic rigidbody moves by its velocity (and gravity) at each fixed step.
+// do the capsule and box overlaps (PhysicsCapsule.cs); colliders hold their shapes; a non-kinematic rigidbody moves by its velocity (and gravity) at each fixed step,
+// after which trigger colliders send their message for what is inside them.
 using System;
 using System.Collections.Generic;
 
@@ -60,6 +61,31 @@ namespace UnityEngine
                 if (rb.drag > 0f) v *= Math.Max(0f, 1f - rb.drag * dt);
                 rb.velocity = v;
                 rb.transform.position += v * dt;
+            }
+        }
+
+        // Sends OnTriggerStay (the one trigger message a built behaviour or stand-in takes) to the behaviours of each
+        // trigger collider, disabled ones too, for each collider of another object inside it, where either side has a
+        // rigidbody (called by the frame loop after each fixed step).
+        internal static void SendTriggers()
+        {
+            foreach (var trigger in SceneColliders(AllLayers, QueryTriggerInteraction.Collide))
+            {
+                if (!trigger.isTrigger) continue;
+                var receivers = new List<(MonoBehaviour, System.Reflection.MethodInfo)>();
+                foreach (var mb in trigger.GetComponents<MonoBehaviour>())
+                    if (Messages.Find(mb.GetType(), "OnTriggerStay", typeof(Collider)) is System.Reflection.MethodInfo m) receivers.Add((mb, m));
+                if (receivers.Count == 0) continue;
+                foreach (var other in OverlapConvex(trigger.bounds.center, trigger.ClosestPoint, 1e-3f, AllLayers, QueryTriggerInteraction.Collide))
+                {
+                    if (other.gameObject == trigger.gameObject || (!other.GetComponentInParent<Rigidbody>() && !trigger.GetComponentInParent<Rigidbody>())) continue;
+                    foreach (var (mb, m) in receivers)
+                    {
+                        if (!mb || !trigger.gameObject.IsRunning) break;
+                        try { m.Invoke(mb, new object[] { other }); }
+                        catch (System.Reflection.TargetInvocationException e) { Engine.Report(e.InnerException ?? e, mb); }
+                    }
+                }
             }
         }
     }

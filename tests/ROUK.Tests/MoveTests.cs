@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using Rebindables;
 using RoR2;
 using RoR2.Projectile;
@@ -275,15 +274,18 @@ namespace ROUK.Tests
         public void AJumpPadSendsV1IntoPadFlightUnderTheScenesGravity()
         {
             var v1 = V1();
-            var pad = Keep(new GameObject("JumpPad")).AddComponent<JumpVolume>();
-            pad.jumpVelocity = new Vector3(0f, 30f, 5f);
-            // The engine sends the pad's trigger message while V1's collider is inside it.
-            typeof(JumpVolume).GetMethod("OnTriggerStay", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(pad, new object[] { v1.GetComponent<CapsuleCollider>() });
-            Assert.Equal(pad.jumpVelocity, v1.motor.velocity);
+            var pad = Box("JumpPad", new Vector3(0f, 0.5f, 4f), new Vector3(2f, 1f, 2f));
+            pad.GetComponent<BoxCollider>().isTrigger = true;
+            pad.AddComponent<JumpVolume>().jumpVelocity = new Vector3(0f, 30f, 5f);
 
-            v1.inputBank.moveVector = Vector3.right;        // no steering in pad flight
-            Engine.Step();
+            // V1 walks into the pad.
+            v1.inputBank.moveVector = Vector3.forward;
+            for (int i = 0; i < 60 && v1.motor.velocity.y <= 0f; i++) Engine.Step();
+            Assert.Equal(pad.GetComponent<JumpVolume>().jumpVelocity, v1.motor.velocity);
+
+            // Out of the pad: no steering in pad flight.
+            v1.inputBank.moveVector = Vector3.right;
+            for (int i = 0; i < 60 && v1.motor.velocity.y >= 30f; i++) Engine.Step();
             Assert.False(v1.grounded);
             Assert.Equal(30f + Physics.gravity.y * Dt, v1.motor.velocity.y, 3);
             Assert.Equal(new Vector2(0f, 5f), new Vector2(v1.motor.velocity.x, v1.motor.velocity.z));
