@@ -166,13 +166,18 @@ namespace RoR2
         void FireSingle(Vector3 dir)
         {
             var hits = new List<BulletHit>();
-            var casts = radius > 0f
-                ? Physics.SphereCastAll(new Ray(origin, dir), radius, maxDistance, LayerIndex.CommonMasks.bullet, queryTriggerInteraction)
-                : Physics.RaycastAll(new Ray(origin, dir), maxDistance, LayerIndex.CommonMasks.bullet, queryTriggerInteraction);
-            foreach (var rh in casts)
+            var ray = new Ray(origin, dir);
+            bool split = smartCollision && radius > 0f;
+            var casts = new List<RaycastHit>();
+            if (radius > 0f) casts.AddRange(Physics.SphereCastAll(ray, radius, maxDistance, LayerIndex.CommonMasks.bullet, queryTriggerInteraction));
+            int thick = casts.Count;
+            if (radius <= 0f || split) casts.AddRange(Physics.RaycastAll(ray, maxDistance, LayerIndex.CommonMasks.bullet, queryTriggerInteraction));
+            for (int i = 0; i < casts.Count; i++)
             {
-                if (!rh.collider) continue;
-                var hb = rh.collider.GetComponent<HurtBox>();
+                var rh = casts[i];
+                var hb = rh.collider ? rh.collider.GetComponent<HurtBox>() : null;
+                // With smartCollision the radius is used only for hurt boxes, and the world is tested with the thin ray.
+                if (!rh.collider || (split && (bool)hb != i < thick)) continue;
                 hits.Add(new BulletHit
                 {
                     direction = dir, point = rh.distance > 0f ? rh.point : origin, distance = rh.distance,

@@ -357,6 +357,20 @@ namespace ROUK.Tests
             g.NoneThrew();
         }
 
+        [Fact]
+        public void TheSharpshootersWallRicochetHitsAnEnemyOffTheLine()
+        {
+            using var g = new Gunner();
+            g.Equip("RevolverSharpshooter");
+            Wall(g, 20f);
+            Wall(g, -20f);
+            var enemy = g.Enemy(g.AimRay.GetPoint(12f) + Vector3.Cross(g.AimRay.direction, Vector3.up).normalized * 2.5f);
+            g.Press(false, 1.5f);
+            g.Run(0.5f);
+            Assert.True(Hurt(enemy));
+            g.NoneThrew();
+        }
+
         /// <summary>A coin toss: V1's coin projectile thrown up and forward along the aim (farther by the factor).</summary>
         static void Coin(Gunner g, float farther)
         {
