@@ -100,7 +100,8 @@ namespace RoR2
 
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
 
-        // Host side: creates the body from bodyPrefab and ties it to this master.
+        // Host side: creates the body from bodyPrefab, its feet at the position (a spawn point or node on the ground), and
+        // ties it to this master.
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
             if (!bodyPrefab) return null;
@@ -109,6 +110,7 @@ namespace RoR2
             var body = go.GetComponent<CharacterBody>();
             if (body)
             {
+                go.transform.position += position - body.footPosition;
                 body.master = this;
                 var team = go.GetComponent<TeamComponent>();
                 if (team) team.teamIndex = teamIndex;

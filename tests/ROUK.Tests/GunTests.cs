@@ -14,8 +14,8 @@ using Object = UnityEngine.Object;
 namespace ROUK.Tests
 {
     /// <summary>V1 as the local player owning every gun (progression off), with its weapon controller, held still
-    /// in the air where it spawned (the world has no floor); what it spawns is destroyed and the setting restored
-    /// at the end.</summary>
+    /// in the air where it spawned (the world has no floor) unless spawned with its feet at a point; what it spawns
+    /// is destroyed and the setting restored at the end.</summary>
     internal sealed class Gunner : IDisposable
     {
         readonly GunSettings settings = new GunSettings();
@@ -28,13 +28,15 @@ namespace ROUK.Tests
         /// <summary>The velocity V1 is held at each frame (zero: standing still).</summary>
         public Vector3 Velocity;
         bool primaryHeld, secondaryHeld;
+        readonly bool held;
 
-        public Gunner(bool ownsAll = true)
+        public Gunner(bool ownsAll = true, Vector3? feet = null)
         {
             V1Config.WeaponProgression.Value = !ownsAll;
             // The standard guns in every slot, as a first start has them.
             V1Config.SavedLoadout.Value = "0,0,0";
-            Body = PluginHost.SpawnV1(At);
+            held = !feet.HasValue;
+            Body = PluginHost.SpawnV1(feet ?? At);
             Weapons = Body.GetComponent<V1WeaponController>();
             Run(0.5f);
         }
@@ -66,8 +68,11 @@ namespace ROUK.Tests
             {
                 Body.inputBank.skill1.PushState(primaryHeld);
                 Body.inputBank.skill2.PushState(secondaryHeld);
-                Body.transform.position = At;
-                Body.characterMotor.velocity = Velocity;
+                if (held)
+                {
+                    Body.transform.position = At;
+                    Body.characterMotor.velocity = Velocity;
+                }
                 Engine.Step();
             }
         }
@@ -300,6 +305,24 @@ namespace ROUK.Tests
             Assert.True(secondary.skillDef.IsReady(secondary));
             g.Press(false, 0.1f);
             Assert.Equal(2, g.Shots.Projectiles.Count);
+        }
+
+        [Fact]
+        public void V1SpawnedOnTheFloorStandsOnItAndThrowsItsCoreIntoAnEnemy()
+        {
+            var floor = TestWorld.Floor();
+            using var g = new Gunner(feet: Vector3.zero);
+            g.Keep(floor);
+            Assert.True(g.Body.characterMotor.isGrounded);
+            Assert.Equal(0f, g.Body.footPosition.y, 1);
+
+            g.Equip("ShotgunCoreEject");
+            var enemy = g.Enemy(new Vector3(0f, 1f, 15f));
+            g.Aim(enemy.corePosition);
+            g.Press(false, 1.1f);
+            g.Run(1f);
+            Assert.True(Hurt(enemy));
+            g.NoneThrew();
         }
 
         /// <summary>Enemies standing on V1's aim line at these distances.</summary>

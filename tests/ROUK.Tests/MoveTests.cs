@@ -48,9 +48,7 @@ namespace ROUK.Tests
         /// when in the air), and its motor.</summary>
         static V1Motor V1(float x = 0f, float feet = 0.05f, float z = 0f)
         {
-            var body = PluginHost.SpawnV1(new Vector3(x, 0f, z));
-            var motor = body.GetComponent<V1Motor>();
-            motor.motor.Motor.SetPosition(new Vector3(x, feet + (body.transform.position.y - body.footPosition.y), z));
+            var motor = PluginHost.SpawnV1(new Vector3(x, feet, z)).GetComponent<V1Motor>();
             Engine.Run(0.2f);
             return motor;
         }

@@ -53,7 +53,7 @@ namespace ROUK.Tests
         public static CharacterMaster Master { get; private set; }
 
         /// <summary>
-        /// V1 as the local player's body, as the game spawns a survivor: the local user with its
+        /// V1 as the local player's body, its feet at the point, as the game spawns a survivor: the local user with its
         /// network user, a player master whose body prefab is V1's, and the body it spawns. A
         /// body spawned before is destroyed first.
         /// </summary>
