@@ -1,6 +1,7 @@
 // Stand-in for the engine's physics (UnityEngine.Physics, Collider and its kinds, Rigidbody, joints,
 // RaycastHit): the rays, sphere casts and sphere overlaps test the scene's colliders (PhysicsQueries.cs), and so
-// does the capsule overlap (PhysicsCapsule.cs); the other overlaps hit nothing; colliders hold their shapes; a non-kinematic rigidbody moves by its velocity (and gravity) at each fixed step.
+// do the capsule and box overlaps (PhysicsCapsule.cs); colliders hold their shapes; a non-kinematic rigidbody moves by its velocity (and gravity) at each fixed step,
+// after which trigger colliders send their message for what is inside them.
 using System;
 using System.Collections.Generic;
 
@@ -45,8 +46,8 @@ namespace UnityEngine
             return n;
         }
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = G) => OverlapCapsuleAll(point0, point1, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = G) => new Collider[0];
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = G) => false;
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = G) => OverlapBoxAll(center, halfExtents, orientation, layerMask, queryTriggerInteraction).ToArray();
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = G) => OverlapBoxAll(center, halfExtents, orientation, layermask, queryTriggerInteraction).Count > 0;
 
 
         // Moves the live non-kinematic rigidbodies by one fixed step (called by the frame loop).
@@ -60,6 +61,31 @@ namespace UnityEngine
                 if (rb.drag > 0f) v *= Math.Max(0f, 1f - rb.drag * dt);
                 rb.velocity = v;
                 rb.transform.position += v * dt;
+            }
+        }
+
+        // Sends OnTriggerStay (the one trigger message a built behaviour or stand-in takes) to the behaviours of each
+        // trigger collider, disabled ones too, for each collider of another object inside it, where either side has a
+        // rigidbody (called by the frame loop after each fixed step).
+        internal static void SendTriggers()
+        {
+            foreach (var trigger in SceneColliders(AllLayers, QueryTriggerInteraction.Collide))
+            {
+                if (!trigger.isTrigger) continue;
+                var receivers = new List<(MonoBehaviour, System.Reflection.MethodInfo)>();
+                foreach (var mb in trigger.GetComponents<MonoBehaviour>())
+                    if (Messages.Find(mb.GetType(), "OnTriggerStay", typeof(Collider)) is System.Reflection.MethodInfo m) receivers.Add((mb, m));
+                if (receivers.Count == 0) continue;
+                foreach (var other in OverlapConvex(trigger.bounds.center, trigger.ClosestPoint, 1e-3f, AllLayers, QueryTriggerInteraction.Collide))
+                {
+                    if (other.gameObject == trigger.gameObject || (!other.GetComponentInParent<Rigidbody>() && !trigger.GetComponentInParent<Rigidbody>())) continue;
+                    foreach (var (mb, m) in receivers)
+                    {
+                        if (!mb || !trigger.gameObject.IsRunning) break;
+                        try { m.Invoke(mb, new object[] { other }); }
+                        catch (System.Reflection.TargetInvocationException e) { Engine.Report(e.InnerException ?? e, mb); }
+                    }
+                }
             }
         }
     }
