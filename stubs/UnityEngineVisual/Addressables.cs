@@ -1,5 +1,6 @@
 // Stand-in for the engine's asset systems (UnityEngine.AssetBundle; UnityEngine.AddressableAssets with
-// UnityEngine.ResourceManagement's AsyncOperationHandle): a bundle that cannot be read gives no assets;
+// UnityEngine.ResourceManagement's AsyncOperationHandle): a bundle is read from a stand-in bundle file (the
+// plain form of stubs/OtherGameContent/OtherGame.cs) and gives an object of the asked kind for each id it holds;
 // an Addressables key gives what the host registered for it in Addressables.registry, else a plain new
 // object of the asked kind (kept, so the same key gives the same object); loads complete at once.
 using System;
@@ -11,11 +12,22 @@ namespace UnityEngine
 {
     public partial class AssetBundle : Object
     {
-        // The file's bytes cannot be read as a bundle here: a file that exists gives a bundle with no assets.
+        Dictionary<string, Stubs.OtherGame.Asset> held;
+        // One object per id and kind, as the engine gives the same loaded asset again.
+        readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
+
         public static AssetBundle LoadFromFile(string path)
-            => string.IsNullOrEmpty(path) || !File.Exists(path) ? null : new AssetBundle { name = Path.GetFileName(path) };
-        public T LoadAsset<T>(string name) where T : Object => null;
-        public T[] LoadAssetWithSubAssets<T>(string name) where T : Object => new T[0];
+            => string.IsNullOrEmpty(path) || !File.Exists(path) ? null : new AssetBundle { name = Path.GetFileName(path), held = Stubs.OtherGame.Read(path) };
+
+        public T LoadAsset<T>(string name) where T : Object
+        {
+            if (name == null || !held.TryGetValue(name, out var asset)) return null;
+            if (!loaded.TryGetValue((name, typeof(T)), out var o) || !o) loaded[(name, typeof(T))] = o = Stubs.OtherGame.Make(asset, typeof(T));
+            return (T)o;
+        }
+
+        // An asset's sub-assets of the kind: the asset itself where it is of that kind.
+        public T[] LoadAssetWithSubAssets<T>(string name) where T : Object => LoadAsset<T>(name) is T t ? new[] { t } : new T[0];
     }
 }
 
@@ -99,7 +111,7 @@ namespace UnityEngine.AddressableAssets
 
         // A plain new object of the asked kind, named after the key's last path part. A made GameObject is an
         // asset, as a loaded prefab is: outside the scene until cloned.
-        static object Make(Type type, string key)
+        internal static object Make(Type type, string key)
         {
             string name = Path.GetFileNameWithoutExtension(key.Replace('\\', '/'));
             if (type == typeof(GameObject) || type == typeof(Object) || type == typeof(object)) return new GameObject(name) { isAsset = true };

@@ -17,8 +17,8 @@ namespace ROUK.Tests
     /// <summary>
     /// The other game's install, as the user has it: a folder holding its Addressables catalog
     /// (ULTRAKILL_Data/StreamingAssets/aa/catalog.json, in the binary key/bucket/entry form UkCatalog
-    /// reads), the one bundle its entries name (any bytes: the engine stand-in reads no assets from a
-    /// bundle) and, when given, Preferences/Binds.json.
+    /// reads), the one bundle its entries name (bytes holding no asset line of the stand-in bundle form,
+    /// so it opens and gives nothing) and, when given, Preferences/Binds.json.
     /// </summary>
     internal static class UkInstall
     {
@@ -148,39 +148,35 @@ namespace ROUK.Tests
         public SoundTests() => PluginHost.Start();
 
         [Theory]
-        [InlineData(true, true, true, "Play_bandit2_m1_rifle", "Shoot1c4", null)]
-        [InlineData(true, true, false, "Play_bandit2_m1_rifle#SlabShot", null, "Play_bandit2_m1_rifle")]
-        [InlineData(false, true, true, "Play_bandit2_m1_rifle", null, "Play_bandit2_m1_rifle")]
-        [InlineData(true, false, true, "Play_bandit2_m1_rifle", null, "Play_bandit2_m1_rifle")]
-        [InlineData(true, true, false, "ROUK_CoinSpin", null, null)]
-        public void ACueKeyPlaysItsClipElseAPlayKeyFallsBackToTheGamesSound(bool installed, bool audioOn, bool clipLoads, string key, string plays, string gameSound)
+        [InlineData(true, true, "Shoot1c4", null)]
+        [InlineData(true, false, null, "Play_bandit2_m1_rifle")]
+        [InlineData(false, true, null, "Play_bandit2_m1_rifle")]
+        public void ACueKeyPlaysItsClipFromTheInstallElseThePlayKeyFallsBackToTheGamesSound(bool installed, bool audioOn, string plays, string gameSound)
         {
-            var clips = clipLoads ? new[] { "Shoot1c4", "AltRevolverShoot1D", "coinspin" }.Select(n => AudioClip.Create(n, 4410, 1, 44100, false)).ToList() : new List<AudioClip>();
             var source = new GameObject("Shooter");
             bool audio = V1Config.EnableUltrakillAudio.Value;
             V1Config.EnableUltrakillAudio.Value = audioOn;
             int before = Util.playedSounds.Count;
+            // Installed: the stand-in install the test host's settings point at.
+            var start = installed ? null : UkInstall.Use(null);
             try
             {
-                using (UkInstall.Use(installed ? UkInstall.Make(UkInstall.NewDir("uk")) : null))
+                var played = V1Sound.Play("Play_bandit2_m1_rifle", source);
+                Assert.Equal(plays, played ? played.clip.name : null);
+                if (played)
                 {
-                    var played = V1Sound.Play(key, source);
-                    Assert.Equal(plays, played ? played.clip.name : null);
-                    if (played)
-                    {
-                        Assert.True(played.isPlaying);
-                        Assert.Equal(0.55f, played.volume, 3);
-                        Assert.InRange(played.pitch, 0.9f, 1.1f);
-                        UnityEngine.Object.Destroy(played.gameObject);
-                    }
-                    var game = Util.playedSounds.Skip(before).Where(s => s.source == source).Select(s => s.sound).ToList();
-                    Assert.Equal(gameSound == null ? new string[0] : new[] { gameSound }, game);
+                    Assert.True(played.isPlaying);
+                    Assert.Equal(0.55f, played.volume, 3);
+                    Assert.InRange(played.pitch, 0.9f, 1.1f);
+                    UnityEngine.Object.Destroy(played.gameObject);
                 }
+                var game = Util.playedSounds.Skip(before).Where(s => s.source == source).Select(s => s.sound).ToList();
+                Assert.Equal(gameSound == null ? new string[0] : new[] { gameSound }, game);
             }
             finally
             {
+                start?.Dispose();
                 V1Config.EnableUltrakillAudio.Value = audio;
-                foreach (var clip in clips) UnityEngine.Object.Destroy(clip);
                 UnityEngine.Object.Destroy(source);
                 Engine.Step();
             }
@@ -257,13 +253,12 @@ namespace ROUK.Tests
                 Assert.Equal("Assets/Prefabs/V1.prefab", UkAssetLoader.FindPath("v1"));
                 Assert.Equal("Assets/Sounds/Shoot1c4.wav", UkAssetLoader.FindPath("Shoot1c4", ".wav", "sounds"));
                 Assert.Null(UkAssetLoader.FindPath("V1", ".wav"));
-                // The bundle opens, and holds no asset the stand-in can read.
+                // The bundle opens, and holds no asset.
                 Assert.Null(UkAssetLoader.LoadByName<GameObject>("V1"));
                 Assert.Contains(log, l => l.Contains("ULTRAKILL asset not found: Assets/Prefabs/V1.prefab (GameObject)"));
                 Assert.DoesNotContain(log, l => l.Contains("Could not open ULTRAKILL bundle " + UkInstall.Bundle));
                 Assert.Contains(log, l => l.Contains("Could not open ULTRAKILL bundle StandaloneWindows64/monoscript_monoscripts.bundle"));
             }
-            Assert.False(UkAssetLoader.available);
         }
 
         [Fact]

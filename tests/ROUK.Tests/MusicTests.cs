@@ -13,9 +13,8 @@ using Object = UnityEngine.Object;
 namespace ROUK.Tests
 {
     /// <summary>
-    /// The music: the jukebox's playlist file and modes, and the character-select theme. Their
-    /// songs are the other game's clips, absent here, so neither ever plays on this machine; what
-    /// decides when they would runs.
+    /// The music: the jukebox's playlist file and modes, and the character-select theme, playing the
+    /// other game's songs out of its stand-in install.
     /// </summary>
     [Collection("host")]
     public class MusicTests : IDisposable
@@ -75,16 +74,25 @@ namespace ROUK.Tests
         }
 
         [Fact]
-        public void WithoutTheOtherGamesAudioTheJukeboxLeavesTheGamesMusicToV1InARun()
+        public void InARunTheJukeboxPlaysTheSongsIntroThenItsLoopWithItsIconAndSilencesTheGamesMusic()
         {
             Keep(new GameObject("Run").AddComponent<Run>());
+            var song = V1Soundtrack.folders[0].songs[0];
+            V1Jukebox.playlist.Clear();
+            V1Jukebox.Add(new V1Jukebox.Entry { path = song.path });
+            V1Jukebox.Select(0);
+            V1Jukebox.loopMode = V1Jukebox.LoopMode.LoopOne;
             V1Jukebox.SetMode(V1Jukebox.Mode.Enabled);
             AkSoundEngine.SetRTPCValue("Volume_MSX", 100f);
-            Engine.Run(1f);
+            Engine.Run(0.5f);
 
-            Assert.False(V1Jukebox.playing);
-            Assert.Equal(100f, AkSoundEngine.GetRTPCValue("Volume_MSX"));
-            Assert.DoesNotContain(Object.FindObjectsOfType<AudioSource>(), s => s.isPlaying);
+            Assert.True(V1Jukebox.playing);
+            var playing = Assert.Single(Object.FindObjectsOfType<AudioSource>(), s => s.isPlaying);
+            Assert.Equal(song.intro, playing.clip.name);
+            Assert.Equal("meganeko", V1Jukebox.DisplayIcon(V1Jukebox.playlist[0]).name);
+            Engine.Run(1f);
+            Assert.Equal(song.clips[0], playing.clip.name);
+            Assert.Equal(0f, AkSoundEngine.GetRTPCValue("Volume_MSX"));
         }
 
         [Theory]
@@ -115,11 +123,11 @@ namespace ROUK.Tests
             PluginHost.User.currentNetworkUser.bodyIndexPreference = v1 ? BodyCatalog.FindBodyIndex(V1Content.bodyPrefab) : BodyCatalog.Register(commando);
 
             Assert.Equal(picked, V1CharacterSelectMusic.V1Picked());
-            // Without the other game's audio it never plays the theme nor mutes the game's music.
+            // Picked, the theme plays and the game's music is muted.
             AkSoundEngine.SetRTPCValue("Volume_MSX", 100f);
             Engine.Run(0.5f);
-            Assert.Equal(100f, AkSoundEngine.GetRTPCValue("Volume_MSX"));
-            Assert.Contains("playing nothing", V1CharacterSelectMusic.DebugState);
+            Assert.Equal(picked ? 0f : 100f, AkSoundEngine.GetRTPCValue("Volume_MSX"));
+            Assert.Contains(picked ? "playing Theme on Piano and Horns" : "playing nothing", V1CharacterSelectMusic.DebugState);
         }
     }
 }

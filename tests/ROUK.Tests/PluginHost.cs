@@ -16,7 +16,8 @@ namespace ROUK.Tests
     /// <summary>
     /// Starts the plug-in once for the whole test run, as the example does: a game folder in a
     /// temporary directory (its globalgamemanagers with audio off, and V1's settings under the old
-    /// file name), the loader's folders pointed at it, the plug-in listed, its object created with
+    /// file name, with UltrakillPath set to the other game's stand-in install copied beside the
+    /// tests), the loader's folders pointed at it, the plug-in listed, its object created with
     /// Plugin added, and a second of frames stepped.
     /// </summary>
     internal static class PluginHost
@@ -25,6 +26,7 @@ namespace ROUK.Tests
         public static string Data => Path.Combine(Game, "Game_Data");
         public static string Config => Path.Combine(Game, "BepInEx", "config");
         public static GameObject Host { get; private set; }
+        public static readonly string Install = Path.Combine(AppContext.BaseDirectory, "OtherGame");
 
         public static void Start()
         {
@@ -33,7 +35,7 @@ namespace ROUK.Tests
                 Directory.CreateDirectory(Path.Combine(Data, "Managed"));
                 Directory.CreateDirectory(Config);
                 File.WriteAllBytes(Path.Combine(Data, "globalgamemanagers"), PatcherTests.GameManagers(1));
-                File.WriteAllText(Path.Combine(Config, "com.oblalor.rouk.cfg"), "[General]\nUltrakillVolume = 0.25\n");
+                File.WriteAllText(Path.Combine(Config, "com.oblalor.rouk.cfg"), "[General]\nUltrakillVolume = 0.25\nUltrakillPath = " + Install + "\n");
             }
             Paths.ManagedPath = Path.Combine(Data, "Managed");
             Paths.ConfigPath = Config;

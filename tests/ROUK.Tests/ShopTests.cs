@@ -21,13 +21,12 @@ namespace ROUK.Tests
     /// <summary>
     /// The shop terminal (issue 13) and its music page (issue 7). The terminal's visual is the other
     /// game's shop layout, which the stand-in bundles cannot give: these tests hand the terminal a
-    /// layout of their own with the parts it reads, as its template, and build it as Start would.
+    /// layout of their own with the parts it reads, as its template, which the terminal's Start builds on.
     /// </summary>
     [Collection("host")]
     public class ShopTests : IDisposable
     {
         static readonly FieldInfo template = typeof(V1Shop).GetField("template", BindingFlags.NonPublic | BindingFlags.Static);
-        static readonly MethodInfo build = typeof(V1Shop).GetMethod("Build", BindingFlags.NonPublic | BindingFlags.Instance);
 
         readonly Made made = new Made();
         readonly int thrown;
@@ -144,7 +143,6 @@ namespace ROUK.Tests
             layout.transform.SetParent(holder.transform, false);
             template.SetValue(null, layout);
             shop = V1Shop.DebugSpawn(new Vector3(0f, 0f, 4f), Vector3.back);
-            build.Invoke(shop, null);
             camera = Keep(new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>());
             Engine.Step();
         }
