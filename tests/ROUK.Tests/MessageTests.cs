@@ -10,6 +10,7 @@ using ROUK.Hook;
 using ROUK.Movement;
 using ROUK.Net;
 using ROUK.Projectiles;
+using ROUK.Visuals;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
@@ -76,7 +77,7 @@ namespace ROUK.Tests
             Assert.Equal(TeamIndex.Player, blast.teamIndex);
             Assert.Equal(4f, blast.radius);
             Assert.Equal(25f, ProjectileWorld.Lost(enemy), 2);
-            Assert.Equal(spawns, world.Effects.Contains(V1Assets.explosionSmall));
+            Assert.Equal(spawns, world.Effects.Contains(UkEffects.explosion));
             Assert.Equal(spawns ? 1 : 0, world.Effects.Count);
         }
 

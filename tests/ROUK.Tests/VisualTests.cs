@@ -24,7 +24,7 @@ namespace ROUK.Tests
     /// <summary>
     /// The local V1's camera, HUD and effects: V1 spawned as the local player with the game's
     /// camera rig and HUD on him, and a floor. The view model, the blood and the effect prefabs
-    /// come from the other game's install, absent here.
+    /// come from the other game's stand-in install.
     /// </summary>
     [Collection("host")]
     public class VisualTests : IDisposable
@@ -207,19 +207,20 @@ namespace ROUK.Tests
         }
 
         [Fact]
-        public void WithoutTheOtherGamesAssetsV1KeepsTheGamesLooksAndOnlyEffectsThatNeedNoTemplateAreMade()
+        public void WithoutTheOtherGamesInstallV1KeepsTheGamesLooksWithNoViewModelNorMovementParticles()
         {
-            var display = Keep(Object.Instantiate(V1Content.displayPrefab));
-            Engine.Step();
-            Assert.Null(display.transform.Find("V1DisplayHolder"));
-            Assert.NotNull(display.GetComponentInChildren<CharacterModel>());
-            Assert.False(v1.GetComponent<V1MovementFx>().enabled);
-
-            Assert.Null(UkEffects.explosion ?? UkEffects.revolverBeam ?? UkEffects.railHit ?? UkEffects.filthImpact ?? UkEffects.shotgunPellet ?? UkEffects.groundShockwave);
-            Assert.All(UkEffects.hammerHit, Assert.Null);
-            foreach (var fx in new[] { UkEffects.nailHitWall, UkEffects.electricLine })
-                Assert.Contains(fx, ContentAddition.Effects);
-            Assert.Null(v1.GetComponent<V1FirstPerson>().viewModel);
+            using (UkInstall.Use(null))
+            {
+                var display = Keep(Object.Instantiate(V1Content.displayPrefab));
+                var body = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
+                Object.FindObjectOfType<CameraRigController>().target = body.gameObject;
+                Engine.Run(0.2f);
+                Assert.Null(display.transform.Find("V1DisplayHolder"));
+                Assert.NotNull(display.GetComponentInChildren<CharacterModel>());
+                Assert.False(body.GetComponent<V1MovementFx>().enabled);
+                Assert.Null(body.GetComponent<V1FirstPerson>().viewModel);
+                Object.DestroyImmediate(body.gameObject);
+            }
         }
     }
 }
