@@ -34,6 +34,7 @@ namespace ROUK.Tests
         readonly Camera camera;
         readonly HUD hud;
         readonly float shake;
+        readonly CameraRigController rig;
 
         public VisualTests()
         {
@@ -42,7 +43,7 @@ namespace ROUK.Tests
             v1 = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
             Keep(TestWorld.Floor());
             camera = Keep(new GameObject("Scene Camera") { tag = "MainCamera" }.AddComponent<Camera>());
-            var rig = Keep(new GameObject("CameraRig").AddComponent<CameraRigController>());
+            rig = Keep(new GameObject("CameraRig").AddComponent<CameraRigController>());
             rig.sceneCam = camera;
             rig.target = v1.gameObject;
             hud = Keep(new GameObject("HUD").AddComponent<HUD>());
@@ -65,6 +66,15 @@ namespace ROUK.Tests
         }
 
         CameraTargetParams View => v1.GetComponent<CameraTargetParams>();
+
+        // V1 spawned again with the camera rig on him, kept to the end of the test.
+        CharacterBody Respawn()
+        {
+            var body = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
+            rig.target = body.gameObject;
+            Engine.Run(0.5f);
+            return Keep(body.gameObject).GetComponent<CharacterBody>();
+        }
 
         [Fact]
         public void TheCameraKeyAndThePodSwitchV1BetweenFirstAndThirdPerson()
@@ -127,6 +137,8 @@ namespace ROUK.Tests
             Assert.NotNull(icon);
             var fill = icon.Find("Fill").GetComponent<Image>();
             Assert.Equal(1f, fill.fillAmount);
+            // The other game's icon of the arm worn.
+            Assert.Equal("ArmFeedbacker", fill.sprite.name);
 
             TestWorld.Key(V1Keybinds.Punch);
             Assert.InRange(fill.fillAmount, 0f, 0.5f);
@@ -207,19 +219,45 @@ namespace ROUK.Tests
         }
 
         [Fact]
+        public void TheViewModelShowsTheDrawnGunSwitchesWithTheWeaponKeysAndShowsItsScreen()
+        {
+            var settings = new GunSettings();
+            V1Config.WeaponProgression.Value = false;
+            V1Config.SavedLoadout.Value = "0,0,0";
+            try
+            {
+                var body = Respawn();
+                var vm = body.GetComponent<V1FirstPerson>().viewModel;
+                Assert.NotNull(vm);
+                var weapons = body.GetComponent<V1WeaponController>();
+                GameObject Shown() => Assert.Single(vm.vmCamera.GetComponentsInChildren<Transform>(), t => t.parent && t.parent.name == "Guns").gameObject;
+                Assert.Same(weapons.active, vm.DebugShown);
+                Assert.Equal("Revolver Pierce(Clone)", Shown().name);
+                // The revolver's battery monitor, full, in the variation's colour.
+                var block = new MaterialPropertyBlock();
+                Shown().GetComponentInChildren<MeshRenderer>().GetPropertyBlock(block);
+                Assert.Equal(V1WeaponScreens.variantColors[0], block.GetColor("_Color"));
+
+                TestWorld.Key(V1Keybinds.Weapons[1]);
+                Engine.Run(0.5f);
+                Assert.Equal(WeaponType.Shotgun, vm.DebugShown.type);
+                Assert.Same(weapons.active, vm.DebugShown);
+                Assert.StartsWith("Shotgun", Shown().name);
+            }
+            finally { settings.Restore(); }
+        }
+
+        [Fact]
         public void WithoutTheOtherGamesInstallV1KeepsTheGamesLooksWithNoViewModelNorMovementParticles()
         {
             using (UkInstall.Use(null))
             {
                 var display = Keep(Object.Instantiate(V1Content.displayPrefab));
-                var body = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
-                Object.FindObjectOfType<CameraRigController>().target = body.gameObject;
-                Engine.Run(0.2f);
+                var body = Respawn();
                 Assert.Null(display.transform.Find("V1DisplayHolder"));
                 Assert.NotNull(display.GetComponentInChildren<CharacterModel>());
                 Assert.False(body.GetComponent<V1MovementFx>().enabled);
                 Assert.Null(body.GetComponent<V1FirstPerson>().viewModel);
-                Object.DestroyImmediate(body.gameObject);
             }
         }
     }
