@@ -1,8 +1,10 @@
 // Stand-in for the engine's asset systems (UnityEngine.AssetBundle; UnityEngine.AddressableAssets with
-// UnityEngine.ResourceManagement's AsyncOperationHandle): a bundle that cannot be read gives no assets;
+// UnityEngine.ResourceManagement's AsyncOperationHandle): a bundle is read from a stand-in bundle file (the
+// plain form of stubs/OtherGameContent/OtherGame.cs) and gives an object of the asked kind for each id it holds;
 // an Addressables key gives the host's object for it (stubs/Host), and a key the host doesn't hold fails;
 // loads complete at once.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine.ResourceManagement.AsyncOperations;
 
@@ -10,11 +12,22 @@ namespace UnityEngine
 {
     public partial class AssetBundle : Object
     {
-        // The file's bytes cannot be read as a bundle here: a file that exists gives a bundle with no assets.
+        Dictionary<string, Stubs.OtherGame.Asset> held;
+        // One object per id and kind, as the engine gives the same loaded asset again.
+        readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
+
         public static AssetBundle LoadFromFile(string path)
-            => string.IsNullOrEmpty(path) || !File.Exists(path) ? null : new AssetBundle { name = Path.GetFileName(path) };
-        public T LoadAsset<T>(string name) where T : Object => null;
-        public T[] LoadAssetWithSubAssets<T>(string name) where T : Object => new T[0];
+            => string.IsNullOrEmpty(path) || !File.Exists(path) ? null : new AssetBundle { name = Path.GetFileName(path), held = Stubs.OtherGame.Read(path) };
+
+        public T LoadAsset<T>(string name) where T : Object
+        {
+            if (name == null || !held.TryGetValue(name, out var asset)) return null;
+            if (!loaded.TryGetValue((name, typeof(T)), out var o) || !o) loaded[(name, typeof(T))] = o = Stubs.OtherGame.Make(asset, typeof(T));
+            return (T)o;
+        }
+
+        // An asset's sub-assets of the kind: the asset itself where it is of that kind.
+        public T[] LoadAssetWithSubAssets<T>(string name) where T : Object => LoadAsset<T>(name) is T t ? new[] { t } : new T[0];
     }
 }
 
@@ -71,6 +84,40 @@ namespace UnityEngine.AddressableAssets
             if (Stubs.HostContent.Build(k, typeof(TObject)) is TObject hosted)
                 return new AsyncOperationHandle<TObject>(hosted, AsyncOperationStatus.Succeeded, null);
             return new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed, new InvalidOperationException("No " + typeof(TObject).Name + " for key " + k));
+        }
+
+        // A plain new object of the asked kind, named after the key's last path part. A made GameObject is an
+        // asset, as a loaded prefab is: outside the scene until cloned.
+        internal static object Make(Type type, string key)
+        {
+            string name = Path.GetFileNameWithoutExtension(key.Replace('\\', '/'));
+            if (type == typeof(GameObject) || type == typeof(Object) || type == typeof(object)) return new GameObject(name) { isAsset = true };
+            if (typeof(Component).IsAssignableFrom(type))
+            {
+                if (type.IsAbstract) return null;
+                var go = new GameObject(name) { isAsset = true };
+                return typeof(Transform).IsAssignableFrom(type) ? go.GetComponent(type) ?? go.AddComponent(type) : go.AddComponent(type);
+            }
+            if (type == typeof(Shader)) return Shader.Find(name);
+            if (type == typeof(Material)) return new Material(Shader.Find("Standard")) { name = name };
+            if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
+            if (type == typeof(Sprite))
+            {
+                var s = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name }, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
+                s.name = name;
+                return s;
+            }
+            if (type.IsAbstract || type.IsInterface) return null;
+            if (typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                var so = ScriptableObject.CreateInstance(type);
+                if (so) so.name = name;
+                return so;
+            }
+            if (type.GetConstructor(Type.EmptyTypes) == null) return null;
+            var o = Activator.CreateInstance(type);
+            if (o is Object uo) uo.name = name;
+            return o;
         }
     }
 }
