@@ -18,7 +18,7 @@ namespace Stubs
     {
         static readonly Dictionary<string, Func<UnityEngine.Object>> builders = new Dictionary<string, Func<UnityEngine.Object>>(StringComparer.OrdinalIgnoreCase)
         {
-            ["RoR2/Base/Commando/CommandoBody.prefab"] = () => Body("CommandoBody", pod: Asset("SurvivorPod")),
+            ["RoR2/Base/Commando/CommandoBody.prefab"] = () => Hurtable(Body("CommandoBody", pod: Asset("SurvivorPod"))),
             ["RoR2/DLC2/FalseSon/FalseSonBody.prefab"] = () => Body("FalseSonBody", pod: Asset("FalseSonMeteorPod")),
             ["RoR2/Base/Beetle/BeetleBody.prefab"] = () => Body("BeetleBody", pod: null),
             ["RoR2/Base/Commando/CommandoMonsterMaster.prefab"] = () => Master("CommandoMonsterMaster"),
@@ -96,6 +96,28 @@ namespace Stubs
             var locator = go.AddComponent<ModelLocator>();
             locator.modelBaseTransform = modelBase.transform;
             locator.modelTransform = model.transform;
+            return go;
+        }
+
+        // The body's model gets its hurt box on the precise layer, the group's main box and bullseye: a capsule over the
+        // trunk and head (the legs, below the lower third of the body's height, are left out).
+        static GameObject Hurtable(GameObject go)
+        {
+            var body = go.GetComponent<CharacterBody>();
+            var group = body.modelLocator.modelTransform.GetComponent<HurtBoxGroup>();
+            var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
+            box.transform.SetParent(group.transform, false);
+            var capsule = box.AddComponent<CapsuleCollider>();
+            capsule.radius = 0.4f;
+            capsule.height = 1.3f;
+            capsule.center = new Vector3(0f, 0.25f, 0f);
+            var hurt = box.AddComponent<HurtBox>();
+            hurt.healthComponent = body.healthComponent;
+            hurt.hurtBoxGroup = group;
+            hurt.isBullseye = true;
+            group.hurtBoxes = new[] { hurt };
+            group.mainHurtBox = body.mainHurtBox = hurt;
+            body.hurtBoxGroup = group;
             return go;
         }
 

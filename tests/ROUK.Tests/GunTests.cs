@@ -777,26 +777,6 @@ namespace ROUK.Tests
             g.NoneThrew();
         }
 
-        /// <summary>An enemy's shot at a point, fired as its weapon state enters.</summary>
-        sealed class ShootAt : EntityStates.BaseState
-        {
-            public Vector3 at;
-            public BulletAttack shot;
-
-            public override void OnEnter()
-            {
-                base.OnEnter();
-                var from = characterBody.corePosition;
-                shot = new BulletAttack
-                {
-                    owner = gameObject, weapon = gameObject, origin = from, aimVector = at - from,
-                    damage = damageStat, maxDistance = 200f, radius = 0.3f,
-                };
-                shot.Fire();
-                outer.SetNextStateToMain();
-            }
-        }
-
         [Fact]
         public void AnEnemyBulletCrossingV1sCoinStopsThereAndTheCoinFiresBack()
         {
@@ -805,16 +785,18 @@ namespace ROUK.Tests
             g.Press(false, 1f / 60f);
             g.Run(0.2f);
             var coin = V1Coin.instances.Single(c => c.owner == g.Body.gameObject);
-            var enemy = g.Enemy(coin.transform.position + new Vector3(20f, 0f, 0f), 100000f);
+            // An enemy beyond the coin, shooting at V1 through it.
+            var from = coin.transform.position;
+            var enemy = g.Enemy(from + (from - g.Body.corePosition).normalized * 20f, 100000f);
             var main = EntityStateMachine.FindByCustomName(enemy.gameObject, "Body");
             enemy.GetComponent<SetStateOnHurt>().idleStateMachine = new[] { main };
             float health = g.Body.healthComponent.health;
-            var from = coin.transform.position;
-            var attack = new ShootAt { at = from };
+            var attack = new ShootAt { at = g.Body.corePosition };
             EntityStateMachine.FindByCustomName(enemy.gameObject, "Weapon").SetNextState(attack);
             g.Run(1f / 60f);
 
-            Assert.Equal((from - enemy.corePosition).magnitude, attack.shot.maxDistance, 0.3f);
+            // (The coin moves on for a frame before the shot.)
+            Assert.Equal((from - enemy.corePosition).magnitude, attack.shot.maxDistance, 0.5f);
             Assert.True(coin.consumed);
             var back = g.Shots.Bullets.Last();
             Assert.Equal((g.Body.gameObject, true), (back.owner, back.isCrit));

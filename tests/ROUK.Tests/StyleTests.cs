@@ -89,16 +89,20 @@ namespace ROUK.Tests
         }
 
         [Fact]
-        public void BeingHitCostsStyle()
+        public void AnEnemysShotHurtsV1AndCostsItsStyle()
         {
             var (body, _) = V1();
             KillABoss(body);
             Engine.Step();
             Assert.Equal(1, ServerRank(body));
+            float health = body.healthComponent.health;
 
-            var beetle = Beetle();
-            Hit(beetle, body.healthComponent, 10f);
+            var beetle = TestWorld.Monster(body.corePosition + Vector3.forward * 10f);
             Engine.Step();
+            EntityStateMachine.FindByCustomName(beetle.gameObject, "Weapon").SetNextState(new ShootAt { at = body.corePosition });
+            Engine.Step();
+            Engine.Step();
+            Assert.True(body.healthComponent.health < health);
             Assert.Equal(0, ServerRank(body));
             Object.DestroyImmediate(beetle.gameObject);
         }

@@ -202,4 +202,24 @@ namespace ROUK.Tests
             V1Jukebox.SetMode(mode);
         }
     }
+
+    /// <summary>An enemy's shot at a point, fired as its weapon state enters.</summary>
+    internal sealed class ShootAt : EntityStates.BaseState
+    {
+        public Vector3 at;
+        public BulletAttack shot;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            var from = characterBody.corePosition;
+            shot = new BulletAttack
+            {
+                owner = gameObject, weapon = gameObject, origin = from, aimVector = at - from,
+                damage = damageStat, maxDistance = 200f, radius = 0.3f,
+            };
+            shot.Fire();
+            outer.SetNextStateToMain();
+        }
+    }
 }
