@@ -217,6 +217,7 @@ namespace Stubs
             var go = Projectile("LoaderYankHook", explodes: false);
             go.AddComponent<ProjectileStickOnImpact>();
             go.AddComponent<ProjectileGrappleController>();
+            Machine(go, "Hook", typeof(ProjectileGrappleController.FlyState));
             return go;
         }
 

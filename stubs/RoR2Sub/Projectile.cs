@@ -340,7 +340,7 @@ namespace RoR2.Projectile
         public void ResetTotalStopWatchTime() => totalStopwatch = 0f;
     }
 
-    // A grapple: it tells its owner's hook-firing state that it is out.
+    // A grapple: it tells its owner's hook-firing state that it is out; its phases are in ProjectileGrapple.cs.
     public partial class ProjectileGrappleController : MonoBehaviour
     {
         public float maxTravelDistance = 100f;

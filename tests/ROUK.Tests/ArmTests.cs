@@ -410,6 +410,37 @@ namespace ROUK.Tests
 
         // ---- 6. Spiked Fist ----
 
+        /// <summary>The Spiked Fist picked for the special, as at character select.</summary>
+        void SpikedFist()
+        {
+            var special = v1.skillLocator.special;
+            special.SetBaseSkill(special.skillFamily.variants.Select(v => v.skillDef).Single(d => d.skillName == "V1SpikedFist"));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TheSpikedFistYanksALightEnemyInAndPullsV1ToAHeavyOne(bool heavy)
+        {
+            var enemy = Enemy(Eye + Vector3.forward * 15f);
+            enemy.isChampion = heavy;
+            SpikedFist();
+            Vector3 standing = v1.corePosition, enemyAt = enemy.corePosition;
+            var hook = Machine(v1.gameObject, "Hook");
+            var phases = new List<byte>();
+            Whip(1);
+            Until(() =>
+            {
+                byte phase = v1.GetComponent<WhiplashVisual>().localState;
+                if (phases.Count == 0 || phases[phases.Count - 1] != phase) phases.Add(phase);
+                return hook.IsInMainState();
+            });
+            Assert.Equal(new byte[] { 1, 3, 4, 5 }, phases);   // flying, pulling, returning, caught back
+            Assert.True((enemy.corePosition - v1.corePosition).magnitude < 6f);
+            Assert.Equal(heavy, (v1.corePosition - standing).magnitude > 5f);
+            Assert.Equal(!heavy, (enemy.corePosition - enemyAt).magnitude > 5f);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -419,8 +450,7 @@ namespace ROUK.Tests
             V1Config.SpikedFistGrabsRockets.Value = grabsRockets;
             try
             {
-                var special = v1.skillLocator.special;
-                special.SetBaseSkill(special.skillFamily.variants.Select(v => v.skillDef).Single(d => d.skillName == "V1SpikedFist"));
+                SpikedFist();
                 var rocket = Fire(V1Projectiles.rocket, Eye + Vector3.forward * 10f, Vector3.up, v1.gameObject);
                 string loaderSound = EntityStates.Loader.FireYankHook.fireSoundString;
 
