@@ -42,6 +42,9 @@ namespace ROUK.Tests
             Keep(TestWorld.Floor());
             v1 = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
             arms = v1.GetComponent<V1ArmController>();
+            // No critical hits, so each hit's damage is known.
+            v1.baseCrit = 0f;
+            v1.RecalculateStats();
             Engine.Run(1f);
             shots = new Shots();
         }
