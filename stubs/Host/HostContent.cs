@@ -209,6 +209,12 @@ namespace Stubs
             var go = Projectile("Sawmerang", explodes: false);
             go.AddComponent<BoomerangProjectile>();
             go.AddComponent<ProjectileOverlapAttack>();
+            // It passes through what it cuts: its collider is a trigger, its blade a hit box 2 across.
+            go.GetComponent<SphereCollider>().isTrigger = true;
+            var blade = new GameObject("HitBox");
+            blade.transform.SetParent(go.transform, false);
+            blade.transform.localScale = new Vector3(2f, 0.5f, 2f);
+            go.AddComponent<HitBoxGroup>().hitBoxes = new[] { blade.AddComponent<HitBox>() };
             return go;
         }
 

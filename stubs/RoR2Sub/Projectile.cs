@@ -317,13 +317,42 @@ namespace RoR2.Projectile
         }
     }
 
+    // Each fixed step on the server it damages what the projectile's hit boxes overlap: the projectile's damage times
+    // damageCoefficient, each victim once until resetInterval (if not negative) passes or ResetOverlapAttack is called.
     public partial class ProjectileOverlapAttack : MonoBehaviour
     {
         public float damageCoefficient = 1f;
         public float overlapProcCoefficient = 1f;
         public float resetInterval = -1f;
+        private OverlapAttack attack;
+        private float resetTimer;
 
-        public void ResetOverlapAttack() { }
+        void Start() => ResetOverlapAttack();
+
+        public void ResetOverlapAttack()
+        {
+            var controller = GetComponent<ProjectileController>();
+            var damage = GetComponent<ProjectileDamage>();
+            attack = new OverlapAttack
+            {
+                attacker = controller ? controller.owner : null,
+                inflictor = gameObject,
+                teamIndex = controller && controller.teamFilter ? controller.teamFilter.teamIndex : TeamIndex.None,
+                damage = damage ? damage.damage * damageCoefficient : 0f,
+                isCrit = damage && damage.crit,
+                damageType = damage ? damage.damageType : default,
+                procCoefficient = overlapProcCoefficient * (controller ? controller.procCoefficient : 1f),
+                hitBoxGroup = GetComponent<HitBoxGroup>(),
+            };
+            resetTimer = resetInterval;
+        }
+
+        void FixedUpdate()
+        {
+            if (!NetworkServer.active) return;
+            if (resetInterval >= 0f && (resetTimer -= Time.fixedDeltaTime) <= 0f) ResetOverlapAttack();
+            attack.Fire();
+        }
     }
 
     public partial class ProjectileDotZone : MonoBehaviour

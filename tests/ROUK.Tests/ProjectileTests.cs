@@ -483,6 +483,20 @@ namespace ROUK.Tests
         }
 
         [Fact]
+        public void AThrownChainsawCutsTheEnemyItPassesOutAndBack()
+        {
+            using var world = new ProjectileWorld();
+            var enemy = world.Enemy(world.V1.aimOrigin + Vector3.forward * 6f);
+            var saw = world.Fire(V1Projectiles.chainsaw, world.V1.aimOrigin + Vector3.forward, Vector3.forward, damage: 10f);
+            // Going out, the blade overlaps the enemy for some steps, within one reset interval: one cut.
+            Engine.Run(0.5f);
+            Assert.Equal(10f, ProjectileWorld.Lost(enemy), 3);
+            Engine.Run(2.5f);
+            Assert.False(saw);
+            Assert.True(ProjectileWorld.Lost(enemy) >= 20f);
+        }
+
+        [Fact]
         public void APunchedChainsawIsRelaunchedFromTheHand()
         {
             using var world = new ProjectileWorld();
