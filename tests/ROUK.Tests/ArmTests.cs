@@ -102,17 +102,25 @@ namespace ROUK.Tests
 
         V1Motor Motor => v1.GetComponent<V1Motor>();
 
-        /// <summary>V1 hurt to half health with its dash stamina spent.</summary>
-        void Hurt()
+        float hurtTo;
+
+        /// <summary>V1 shot by the enemy for about half its health, with its dash stamina spent.</summary>
+        void Hurt(CharacterBody enemy)
         {
-            v1.healthComponent.health = v1.healthComponent.fullHealth * 0.5f;
+            enemy.baseDamage = v1.healthComponent.fullHealth * 0.5f;
+            enemy.levelDamage = 0f;
+            enemy.RecalculateStats();
+            Machine(enemy.gameObject, "Body").SetNextState(new ShootAt { at = v1.corePosition });
+            Engine.Step();
+            hurtTo = v1.healthComponent.health;
+            Assert.InRange(hurtTo, 1f, v1.healthComponent.fullHealth * 0.6f);
             Motor.AddStamina(-Motor.staminaMax);
         }
 
-        /// <summary>V1's health is back up from half by this fraction of the full health, give or take its regeneration.</summary>
+        /// <summary>V1's health is back up from the hurt by this fraction of the full health, give or take its regeneration.</summary>
         void Healed(float fraction)
         {
-            float expected = v1.healthComponent.fullHealth * (0.5f + fraction);
+            float expected = hurtTo + v1.healthComponent.fullHealth * fraction;
             Assert.InRange(v1.healthComponent.health, expected, expected + 2f);
         }
 
@@ -127,7 +135,7 @@ namespace ROUK.Tests
             var shot = Fire(grenade, center + Vector3.up * 2f, Vector3.back, enemy.gameObject, 5f);
             var ball = Fire(V1Projectiles.cannonball, center + Vector3.left * 2f, Vector3.forward, v1.gameObject).GetComponent<V1Ballistic>();
             var saw = Fire(V1Projectiles.saw, center + Vector3.right * 2f, Vector3.right, v1.gameObject, 10f).GetComponent<ProjectileDamage>();
-            Hurt();
+            Hurt(enemy);
             float full = enemy.healthComponent.fullHealth;
 
             TestWorld.Key(V1Keybinds.Punch);
@@ -298,7 +306,7 @@ namespace ROUK.Tests
                 enemy.GetComponent<SetStateOnHurt>().idleStateMachine = new[] { weapon };
                 if (midMelee) weapon.SetNextState(new BasicMeleeAttack());
                 Engine.Step();
-                Hurt();
+                Hurt(enemy);
                 float full = enemy.healthComponent.fullHealth;
 
                 TestWorld.Key(V1Keybinds.Punch);
