@@ -42,6 +42,9 @@ namespace ROUK.Tests
             Keep(TestWorld.Floor());
             v1 = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
             arms = v1.GetComponent<V1ArmController>();
+            // No critical hits, so each hit's damage is known.
+            v1.baseCrit = 0f;
+            v1.RecalculateStats();
             Engine.Run(1f);
             shots = new Shots();
         }
@@ -99,17 +102,25 @@ namespace ROUK.Tests
 
         V1Motor Motor => v1.GetComponent<V1Motor>();
 
-        /// <summary>V1 hurt to half health with its dash stamina spent.</summary>
-        void Hurt()
+        float hurtTo;
+
+        /// <summary>V1 shot by the enemy for about half its health, with its dash stamina spent.</summary>
+        void Hurt(CharacterBody enemy)
         {
-            v1.healthComponent.health = v1.healthComponent.fullHealth * 0.5f;
+            enemy.baseDamage = v1.healthComponent.fullHealth * 0.5f;
+            enemy.levelDamage = 0f;
+            enemy.RecalculateStats();
+            Machine(enemy.gameObject, "Body").SetNextState(new ShootAt { at = v1.corePosition });
+            Engine.Step();
+            hurtTo = v1.healthComponent.health;
+            Assert.InRange(hurtTo, 1f, v1.healthComponent.fullHealth * 0.6f);
             Motor.AddStamina(-Motor.staminaMax);
         }
 
-        /// <summary>V1's health is back up from half by this fraction of the full health, give or take its regeneration.</summary>
+        /// <summary>V1's health is back up from the hurt by this fraction of the full health, give or take its regeneration.</summary>
         void Healed(float fraction)
         {
-            float expected = v1.healthComponent.fullHealth * (0.5f + fraction);
+            float expected = hurtTo + v1.healthComponent.fullHealth * fraction;
             Assert.InRange(v1.healthComponent.health, expected, expected + 2f);
         }
 
@@ -124,7 +135,7 @@ namespace ROUK.Tests
             var shot = Fire(grenade, center + Vector3.up * 2f, Vector3.back, enemy.gameObject, 5f);
             var ball = Fire(V1Projectiles.cannonball, center + Vector3.left * 2f, Vector3.forward, v1.gameObject).GetComponent<V1Ballistic>();
             var saw = Fire(V1Projectiles.saw, center + Vector3.right * 2f, Vector3.right, v1.gameObject, 10f).GetComponent<ProjectileDamage>();
-            Hurt();
+            Hurt(enemy);
             float full = enemy.healthComponent.fullHealth;
 
             TestWorld.Key(V1Keybinds.Punch);
@@ -295,7 +306,7 @@ namespace ROUK.Tests
                 enemy.GetComponent<SetStateOnHurt>().idleStateMachine = new[] { weapon };
                 if (midMelee) weapon.SetNextState(new BasicMeleeAttack());
                 Engine.Step();
-                Hurt();
+                Hurt(enemy);
                 float full = enemy.healthComponent.fullHealth;
 
                 TestWorld.Key(V1Keybinds.Punch);
@@ -410,6 +421,37 @@ namespace ROUK.Tests
 
         // ---- 6. Spiked Fist ----
 
+        /// <summary>The Spiked Fist picked for the special, as at character select.</summary>
+        void SpikedFist()
+        {
+            var special = v1.skillLocator.special;
+            special.SetBaseSkill(special.skillFamily.variants.Select(v => v.skillDef).Single(d => d.skillName == "V1SpikedFist"));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TheSpikedFistYanksALightEnemyInAndPullsV1ToAHeavyOne(bool heavy)
+        {
+            var enemy = Enemy(Eye + Vector3.forward * 15f);
+            enemy.isChampion = heavy;
+            SpikedFist();
+            Vector3 standing = v1.corePosition, enemyAt = enemy.corePosition;
+            var hook = Machine(v1.gameObject, "Hook");
+            var phases = new List<byte>();
+            Whip(1);
+            Until(() =>
+            {
+                byte phase = v1.GetComponent<WhiplashVisual>().localState;
+                if (phases.Count == 0 || phases[phases.Count - 1] != phase) phases.Add(phase);
+                return hook.IsInMainState();
+            });
+            Assert.Equal(new byte[] { 1, 3, 4, 5 }, phases);   // flying, pulling, returning, caught back
+            Assert.True((enemy.corePosition - v1.corePosition).magnitude < 6f);
+            Assert.Equal(heavy, (v1.corePosition - standing).magnitude > 5f);
+            Assert.Equal(!heavy, (enemy.corePosition - enemyAt).magnitude > 5f);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -419,8 +461,7 @@ namespace ROUK.Tests
             V1Config.SpikedFistGrabsRockets.Value = grabsRockets;
             try
             {
-                var special = v1.skillLocator.special;
-                special.SetBaseSkill(special.skillFamily.variants.Select(v => v.skillDef).Single(d => d.skillName == "V1SpikedFist"));
+                SpikedFist();
                 var rocket = Fire(V1Projectiles.rocket, Eye + Vector3.forward * 10f, Vector3.up, v1.gameObject);
                 string loaderSound = EntityStates.Loader.FireYankHook.fireSoundString;
 
