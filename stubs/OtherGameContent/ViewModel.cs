@@ -1,6 +1,6 @@
 // Stand-in for the other game's player prefab and first-person weapons (stubs/OtherGame, player_assets_all.bundle):
-// the player's camera with the places of the guns and the fists, and each weapon a model with its animator; the
-// revolver's battery monitor. Textures are plain.
+// the player's camera with the places of the guns and the fists (its V1 model is in Models.cs), and each weapon a
+// model with its animator; the revolver's battery monitor. Textures are plain.
 using UnityEngine;
 
 namespace Stubs
@@ -13,6 +13,7 @@ namespace Stubs
             var camera = Child(root.transform, "Main Camera").transform;
             Child(camera, "Guns").transform.localPosition = new Vector3(0.3f, -0.3f, 0.5f);
             Child(camera, "Punch").transform.localPosition = new Vector3(-0.3f, -0.3f, 0.4f);
+            V1Model(root.transform);
             return root;
         });
 

@@ -41,6 +41,9 @@ namespace ROUK.Tests
             V1Config.SavedLoadout.Value = "0,0,0";
             Keep(TestWorld.Floor());
             v1 = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
+            // No chance crits, so each hit's damage is exact whatever the random numbers drawn before.
+            v1.baseCrit = v1.levelCrit = 0f;
+            v1.MarkAllStatsDirty();
             arms = v1.GetComponent<V1ArmController>();
             Engine.Run(1f);
             shots = new Shots();

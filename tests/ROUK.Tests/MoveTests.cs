@@ -9,6 +9,7 @@ using ROUK.Movement;
 using ROUK.Net;
 using ROUK.Projectiles;
 using ROUK.States;
+using ROUK.Visuals;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -312,7 +313,7 @@ namespace ROUK.Tests
         // ---- 5. landing intro ----------------------------------------------------------------------------
 
         [Fact]
-        public void ArrivingFromThePodPlaysTheLandingIntroInvincibleThenHandsBackControl()
+        public void ArrivingFromThePodPlaysV2sIntroInvincibleAndItsEndHandsBackControl()
         {
             var v1 = V1();
             var machine = EntityStateMachine.FindByCustomName(v1.gameObject, "Body");
@@ -328,7 +329,11 @@ namespace ROUK.Tests
 
             Assert.IsType<V1Landing>(machine.state);
             Assert.True(v1.body.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
-            Engine.Run(1.1f);
+            // V2's intro clip (2 s at 0.69 speed) plays on the model; its end ends the landing.
+            Assert.True(v1.GetComponent<V1ModelSwap>().introPlaying);
+            Engine.Run(2.5f);
+            Assert.IsType<V1Landing>(machine.state);
+            Engine.Run(0.6f);
             Assert.IsType<V1Main>(machine.state);
             Assert.False(v1.body.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
         }

@@ -248,6 +248,27 @@ namespace ROUK.Tests
         }
 
         [Fact]
+        public void V1WearsTheOtherGamesModelInTheRunAndTheLobbyWithItsV2SkinAndLeavesParticlesAsHeMoves()
+        {
+            var display = Keep(Object.Instantiate(V1Content.displayPrefab));
+            Engine.Step();
+            Assert.NotNull(display.transform.Find("V1DisplayHolder"));
+
+            var model = v1.GetComponent<ModelLocator>().modelBaseTransform.Find("mdlV1");
+            Assert.True(model.GetComponentsInChildren<Transform>(true).Single(t => t.name == "StandardRevolver_NewArm").gameObject.activeSelf);
+            Texture Skin() => model.Find("v1").GetComponent<Renderer>().sharedMaterial.mainTexture;
+            Assert.Equal("v1colour_tex", Skin().name);
+            v1.skinIndex = (int)V1Skins.V2;
+            Engine.Step();
+            Assert.Equal("v2colour_tex 1", Skin().name);
+
+            RebindAPI.SetHeld(V1Keybinds.Slide, true);
+            try { for (int i = 0; i < 5; i++) { v1.inputBank.moveVector = Vector3.forward; Engine.Step(); } }
+            finally { RebindAPI.SetHeld(V1Keybinds.Slide, false); }
+            Assert.Contains(Object.FindObjectsOfType<ParticleSystem>(), p => p.name == "SlideParticle(Clone)" && p.isPlaying);
+        }
+
+        [Fact]
         public void WithoutTheOtherGamesInstallV1KeepsTheGamesLooksWithNoViewModelNorMovementParticles()
         {
             using (UkInstall.Use(null))
