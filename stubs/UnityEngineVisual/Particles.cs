@@ -1,6 +1,8 @@
 // Stand-in for the engine's particle systems (UnityEngine.ParticleSystem, its modules, ParticleSystemRenderer):
 // a system holds its settings (the struct modules write through to the system, as the engine's do) and
-// whether it plays; it simulates no particles, so it reports no collisions.
+// whether it plays; it simulates no particles, save that a system set to collide with the world and report
+// it has its particles fall, as it is played, onto the first collider of those layers below it, which it
+// reports (OnParticleCollision, one collision event there).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,11 +32,11 @@ namespace UnityEngine
 
     public static partial class ParticlePhysicsExtensions
     {
-        // No particles are simulated, so there are no collisions to report.
         public static int GetCollisionEvents(this ParticleSystem ps, GameObject go, List<ParticleCollisionEvent> collisionEvents)
         {
             collisionEvents.Clear();
-            return 0;
+            collisionEvents.AddRange(ps.hits);
+            return collisionEvents.Count;
         }
     }
 
@@ -188,9 +190,25 @@ namespace UnityEngine
         {
             foreach (var p in Family(withChildren))
             {
-                if (!p.isPlaying) p.started = Time.time;
+                bool starts = !p.isPlaying;
+                if (starts) p.started = Time.time;
                 p.told = true;
+                if (starts) p.Collide();
             }
+        }
+
+        // The collisions of the particles falling from here onto the world, as last played.
+        [NonSerialized] internal readonly List<ParticleCollisionEvent> hits = new List<ParticleCollisionEvent>();
+        void Collide()
+        {
+            hits.Clear();
+            var c = collisionD;
+            if (!c.enabled || !c.sendCollisionMessages || c.type != ParticleSystemCollisionType.World || !Live) return;
+            if (!Physics.Raycast(transform.position, Vector3.down, out var hit, 100f, c.collidesWith)) return;
+            hits.Add(new ParticleCollisionEvent { intersection = hit.point, normal = hit.normal });
+            foreach (var mb in GetComponents<MonoBehaviour>())
+                mb.GetType().GetMethod("OnParticleCollision", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
+                    null, new[] { typeof(GameObject) }, null)?.Invoke(mb, new object[] { hit.collider.gameObject });
         }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)

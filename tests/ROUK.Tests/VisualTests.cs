@@ -5,9 +5,14 @@ using System.Reflection;
 using Rebindables;
 using RoR2;
 using RoR2.PostProcess;
+using RoR2.Projectile;
 using RoR2.UI;
 using R2API;
+using R2API.Networking;
+using R2API.Networking.Interfaces;
 using ROUK.Movement;
+using ROUK.Net;
+using ROUK.Projectiles;
 using ROUK.Style;
 using ROUK.Survivor;
 using ROUK.Visuals;
@@ -266,6 +271,51 @@ namespace ROUK.Tests
             try { for (int i = 0; i < 5; i++) { v1.inputBank.moveVector = Vector3.forward; Engine.Step(); } }
             finally { RebindAPI.SetHeld(V1Keybinds.Slide, false); }
             Assert.Contains(Object.FindObjectsOfType<ParticleSystem>(), p => p.name == "SlideParticle(Clone)" && p.isPlaying);
+        }
+
+        [Fact]
+        public void V1sShotsHitsBlastsAndBurnsShowTheOtherGamesEffects()
+        {
+            var shakes = new List<float>();
+            V1CameraShake.debugShake = shakes.Add;
+            float chance = V1Config.BloodstainChance.Value;
+            V1Config.BloodstainChance.Value = 100f;
+            int stains = UkBloodStains.Count;
+            try
+            {
+                // In V1's sights, above the floor.
+                var beetle = TestWorld.Beetle(new Vector3(0f, 2f, 8f), gravity: false, sphere: 1.5f);
+                Keep(beetle.gameObject);
+                bool Shown(string name) => Object.FindObjectsOfType<Transform>().Any(t => t.name == name + "(Clone)");
+
+                // The revolver's beam, the blood of its hit and the stain that blood leaves on the floor.
+                v1.inputBank.skill1.down = true;
+                Engine.Step();
+                v1.inputBank.skill1.down = false;
+                Engine.Step();
+                var beam = Object.FindObjectsOfType<LineRenderer>().First(l => l.name == "Revolver Beam(Clone)");
+                Assert.True(beam.enabled);
+                Assert.Contains(new[] { "BS Body Small", "BS Body" }, Shown);
+                Assert.True(UkBloodStains.Count > stains);
+
+                // A blast: the other game's explosion, which shakes the camera.
+                new ServerBlast { attacker = v1.networkIdentity.netId, position = beetle.corePosition, radius = 4f, damage = 1f, effect = BlastEffects.Small }
+                    .Send(NetworkDestination.Server);
+                Engine.Step();
+                Assert.True(Shown("Explosion"));
+                Assert.NotEmpty(shakes);
+
+                // A burning enemy shows the fire's frames; a coin flies as the other game's coin.
+                DotController.InflictDot(beetle.gameObject, v1.gameObject, DotController.DotIndex.Burn, 2f, 1f);
+                Engine.Step();
+                Assert.Equal("fire1_32", Object.FindObjectsOfType<SpriteRenderer>().Single(r => r.name == "FireSprite").sprite.texture.name);
+                Assert.Equal("Coin(Clone)", V1Projectiles.coin.GetComponent<ProjectileController>().ghostPrefab.transform.GetChild(0).name);
+            }
+            finally
+            {
+                V1CameraShake.debugShake = null;
+                V1Config.BloodstainChance.Value = chance;
+            }
         }
 
         [Fact]
