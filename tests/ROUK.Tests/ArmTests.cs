@@ -411,6 +411,26 @@ namespace ROUK.Tests
             Assert.True((ball.transform.position - pop).magnitude < 1f);
         }
 
+        [Fact]
+        public void TheWhipCarriesBackV1sFrozenRocketAsTheOtherGamesRocketAndHeCatchesIt()
+        {
+            var rocket = Fire(V1Projectiles.rocket, Eye + Vector3.forward * 8f, Vector3.forward, v1.gameObject);
+            NetMessages.Send(new ServerFreezeRockets { owner = v1.networkIdentity.netId, frozen = true }, true);
+            Engine.Step();
+            var hook = Machine(v1.gameObject, "Hook");
+            Whip(2);
+            Until(() => !rocket);
+            // The rocket is taken off the world, and the other game's rocket rides the tip back.
+            var carried = Object.FindObjectsOfType<Transform>().Single(t => t.name == "Rocket(Clone)").gameObject;
+            Until(() => hook.IsInMainState());
+            Assert.False(carried);
+            // Caught ahead of him: it blows up on him and throws him up.
+            var blast = Assert.Single(shots.Blasts);
+            Assert.Same(v1.gameObject, blast.attacker);
+            Assert.Equal(6f, blast.radius);
+            Assert.True(v1.characterMotor.velocity.y > 0f);
+        }
+
         // ---- 6. Spiked Fist ----
 
         [Theory]
