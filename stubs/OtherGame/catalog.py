@@ -4,9 +4,9 @@
 #     python3 stubs/OtherGame/catalog.py
 # A bundle file holds one asset a line, "<asset path>" or "<asset path> = <part>; <part>"; '#' starts a note.
 # An asset's id is the MD5 of its path in hex, as stubs/OtherGameContent/OtherGame.cs reads it.
-import base64, hashlib, json, os, struct
+import base64, glob, hashlib, json, os, struct
 
-aa = os.path.join(os.path.dirname(os.path.abspath(__file__)), "ULTRAKILL_Data", "StreamingAssets", "aa")
+aa = glob.glob(os.path.join(os.path.dirname(os.path.abspath(__file__)), "*_Data", "StreamingAssets", "aa"))[0]
 bundles = sorted(os.path.relpath(os.path.join(d, f), aa).replace(os.sep, "/")
                  for d, _, fs in os.walk(aa) for f in fs if f.endswith(".bundle"))
 

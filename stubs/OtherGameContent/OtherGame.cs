@@ -2,9 +2,9 @@
 // its stand-in bundle files gives, a plain object of the asked kind, shaped where the plug-in reads its parts.
 //
 // How to add an asset:
-// 1. Put its path on a line of a bundle file under stubs/OtherGame/ULTRAKILL_Data/StreamingAssets/aa/ (best a
-//    file of your own area, e.g. StandaloneWindows64/enemies_assets_all.bundle). A line is "<asset path>", or
-//    "<asset path> = <part>; <part>" where the asset has named parts (a song's clips, say).
+// 1. Put its path on a line of a bundle file in the install's aa folder (stubs/OtherGame/*_Data/StreamingAssets/aa/),
+//    best a file of your own area (e.g. StandaloneWindows64/enemies_assets_all.bundle). A line is "<asset path>",
+//    or "<asset path> = <part>; <part>" where the asset has named parts (a song's clips, say).
 // 2. Run `python3 stubs/OtherGame/catalog.py` to write catalog.json again (also after a merge that touched it).
 // 3. If the plug-in reads parts of it (components, children, clips, ...), give it a shape in your area's file
 //    in this folder: `static readonly bool mine = Shape("Assets/...", (asset, kind) => ...);` (a path ending
