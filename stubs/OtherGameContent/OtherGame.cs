@@ -73,7 +73,7 @@ namespace Stubs
                 go.isAsset = true;
                 if (typeof(Component).IsAssignableFrom(kind)) made = go.GetComponent(kind);
             }
-            return made as Object is Object o && kind.IsInstanceOfType(o) ? o : null;
+            return made is Object o && kind.IsInstanceOfType(o) ? o : null;
         }
 
         // Helpers for the shapes: a prefab's root, a child under a parent, a clip of one second.

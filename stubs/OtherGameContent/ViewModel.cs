@@ -17,22 +17,22 @@ namespace Stubs
             return root;
         });
 
-        static readonly bool weapons = Shape("Assets/Prefabs/Weapons/", (asset, kind) =>
+        static GameObject Weapon(Asset asset)
         {
             var root = Prefab(asset);
             Child(root.transform, "Armature").AddComponent<Animator>();
             return root;
-        });
+        }
+
+        static readonly bool weapons = Shape("Assets/Prefabs/Weapons/", (asset, kind) => Weapon(asset));
 
         static readonly bool revolver = Shape("Assets/Prefabs/Weapons/Revolver Pierce.prefab", (asset, kind) =>
         {
-            var root = (GameObject)weaponsShape(asset, kind);
+            var root = Weapon(asset);
             var monitor = Child(root.transform, "MonitorScreen");
             monitor.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Monitor" };
             monitor.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Monitor" };
             return root;
         });
-
-        static Object weaponsShape(Asset asset, System.Type kind) => shapes["Assets/Prefabs/Weapons/"](asset, kind);
     }
 }

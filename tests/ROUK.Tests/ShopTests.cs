@@ -20,7 +20,7 @@ namespace ROUK.Tests
 {
     /// <summary>
     /// The shop terminal (issue 13) and its music page (issue 7). The terminal's visual is the other
-    /// game's shop layout, which the stand-in bundles cannot give: these tests hand the terminal a
+    /// game's shop layout, which the stand-in install does not hold yet: these tests hand the terminal a
     /// layout of their own with the parts it reads, as its template, which the terminal's Start builds on.
     /// </summary>
     [Collection("host")]
