@@ -9,6 +9,7 @@ using ROUK.Net;
 using ROUK.Projectiles;
 using ROUK.States;
 using ROUK.Survivor;
+using ROUK.Visuals;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -313,7 +314,7 @@ namespace ROUK.Tests
         // ---- 5. landing intro ----------------------------------------------------------------------------
 
         [Fact]
-        public void ARunStartedFromTheLobbyLandsV1ByPodIntoItsLandingIntroInvincibleThenHandsBackControl()
+        public void ARunStartedFromTheLobbyLandsV1ByPodIntoItsLandingIntroInvincibleUntilV2sIntroEnds()
         {
             Object.DestroyImmediate(PluginHost.SpawnV1().gameObject);          // the player signed in, with no body yet
             Object.DestroyImmediate(PluginHost.Master.gameObject);
@@ -338,7 +339,11 @@ namespace ROUK.Tests
                 Assert.Null(body.currentVehicle);
                 Assert.IsType<V1Landing>(machine.state);
                 Assert.True(body.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
-                Engine.Run(1.1f);
+                // V2's intro clip (2 s at 0.69 speed) plays on the model; its end ends the landing.
+                Assert.True(body.GetComponent<V1ModelSwap>().introPlaying);
+                Engine.Run(2.5f);
+                Assert.IsType<V1Landing>(machine.state);
+                Engine.Run(0.6f);
                 Assert.IsType<V1Main>(machine.state);
                 Assert.False(body.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
             }
