@@ -1,8 +1,10 @@
-// Stand-in for the game's camera rig (RoR2.CameraRigController, CameraTargetParams,
+// Stand-in for the game's camera rig (RoR2.CameraRigController, RunCameraManager, CameraTargetParams,
 // CharacterCameraParams, CharacterCameraParamsData, CameraState, ICameraStateProvider,
 // RoR2.CameraModes.CameraModeBase) and the hook classes On.RoR2.CameraRigController and
 // On.RoR2.CameraTargetParams, with HG.BlendableTypes' bool and vector kinds. A target's camera parameters are its base parameters with the
-// requested overrides laid over them by priority.
+// requested overrides laid over them by priority. A run makes the first local user's rig, its scene camera
+// tagged "MainCamera" and following that user's body; the camera looks along the body's aim from its aim origin
+// (in the game the player's look turns both).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -228,6 +230,13 @@ namespace RoR2
             GenerateCameraModeContext(out cameraModeContext);
         }
 
+        private void LateUpdate()
+        {
+            var bank = targetBody ? targetBody.inputBank : null;
+            if (sceneCam && bank && overrideCam == null)
+                sceneCam.transform.SetPositionAndRotation(bank.aimOrigin, Quaternion.LookRotation(bank.aimDirection));
+        }
+
         private void OnDestroy() { cameraMode = null; }
 
         public void GenerateCameraModeContext(out CameraModeBase.CameraModeContext result) =>
@@ -240,6 +249,30 @@ namespace RoR2
             result.targetInfo.body = targetBody;
             result.targetInfo.isSprinting = targetBody && targetBody.isSprinting;
         }
+    }
+}
+
+namespace RoR2
+{
+    public partial class RunCameraManager : MonoBehaviour
+    {
+        private CameraRigController rig;
+
+        private void Update()
+        {
+            var user = LocalUserManager.GetFirstLocalUser();
+            if (user == null) return;
+            if (!rig)
+            {
+                var go = new GameObject("Main Camera") { tag = "MainCamera" };
+                go.AddComponent<Camera>();
+                rig = go.AddComponent<CameraRigController>();
+            }
+            var body = user.cachedBody;
+            rig.target = body ? body.gameObject : null;
+        }
+
+        private void OnDestroy() { if (rig) Destroy(rig.gameObject); }
     }
 }
 

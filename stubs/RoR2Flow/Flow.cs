@@ -2,7 +2,7 @@
 // PauseManager, TeleporterInteraction, BossGroup, CombatSquad, IntroCutsceneController,
 // SurvivorPodController, IInteractable, ITeleportHandler, InstanceTracker) and the hook class On.RoR2.Run.
 // Run.instance is null until a Run object exists; starting it raises onRunStartGlobal and begins the
-// first stage, which raises the stage events.
+// first stage, which raises the stage events. A run's object carries its camera manager (Camera.cs).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -43,7 +43,11 @@ namespace RoR2
         public float fixedTime;
         public float difficultyCoefficient { get; private set; } = 1f;
 
-        protected virtual void Awake() { instance = this; }
+        protected virtual void Awake()
+        {
+            instance = this;
+            gameObject.AddComponent<RunCameraManager>();
+        }
 
         protected virtual void Start()
         {

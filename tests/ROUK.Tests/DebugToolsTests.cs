@@ -70,6 +70,7 @@ namespace ROUK.Tests
                     Object.DestroyImmediate(master.gameObject);
                 }
                 if (Run.instance) Object.DestroyImmediate(Run.instance.gameObject);
+                foreach (var shop in Object.FindObjectsOfType<ROUK.Shop.V1Shop>()) Object.DestroyImmediate(shop.gameObject);
                 if (Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
                 if (PreGameController.instance) Object.DestroyImmediate(PreGameController.instance.gameObject);
                 UkInstall.CloseDialogs();
