@@ -5,9 +5,14 @@ using System.Reflection;
 using Rebindables;
 using RoR2;
 using RoR2.PostProcess;
+using RoR2.Projectile;
 using RoR2.UI;
 using R2API;
+using R2API.Networking;
+using R2API.Networking.Interfaces;
 using ROUK.Movement;
+using ROUK.Net;
+using ROUK.Projectiles;
 using ROUK.Style;
 using ROUK.Survivor;
 using ROUK.Visuals;
@@ -24,7 +29,7 @@ namespace ROUK.Tests
     /// <summary>
     /// The local V1's camera, HUD and effects: V1 spawned as the local player with the game's
     /// camera rig and HUD on him, and a floor. The view model, the blood and the effect prefabs
-    /// come from the other game's install, absent here.
+    /// come from the other game's stand-in install.
     /// </summary>
     [Collection("host")]
     public class VisualTests : IDisposable
@@ -34,6 +39,7 @@ namespace ROUK.Tests
         readonly Camera camera;
         readonly HUD hud;
         readonly float shake;
+        readonly CameraRigController rig;
 
         public VisualTests()
         {
@@ -42,7 +48,7 @@ namespace ROUK.Tests
             v1 = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
             Keep(TestWorld.Floor());
             camera = Keep(new GameObject("Scene Camera") { tag = "MainCamera" }.AddComponent<Camera>());
-            var rig = Keep(new GameObject("CameraRig").AddComponent<CameraRigController>());
+            rig = Keep(new GameObject("CameraRig").AddComponent<CameraRigController>());
             rig.sceneCam = camera;
             rig.target = v1.gameObject;
             hud = Keep(new GameObject("HUD").AddComponent<HUD>());
@@ -65,6 +71,15 @@ namespace ROUK.Tests
         }
 
         CameraTargetParams View => v1.GetComponent<CameraTargetParams>();
+
+        // V1 spawned again with the camera rig on him, kept to the end of the test.
+        CharacterBody Respawn()
+        {
+            var body = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
+            rig.target = body.gameObject;
+            Engine.Run(0.5f);
+            return Keep(body.gameObject).GetComponent<CharacterBody>();
+        }
 
         [Fact]
         public void TheCameraKeyAndThePodSwitchV1BetweenFirstAndThirdPerson()
@@ -127,6 +142,8 @@ namespace ROUK.Tests
             Assert.NotNull(icon);
             var fill = icon.Find("Fill").GetComponent<Image>();
             Assert.Equal(1f, fill.fillAmount);
+            // The other game's icon of the arm worn.
+            Assert.Equal("ArmFeedbacker", fill.sprite.name);
 
             TestWorld.Key(V1Keybinds.Punch);
             Assert.InRange(fill.fillAmount, 0f, 0.5f);
@@ -207,19 +224,112 @@ namespace ROUK.Tests
         }
 
         [Fact]
-        public void WithoutTheOtherGamesAssetsV1KeepsTheGamesLooksAndOnlyEffectsThatNeedNoTemplateAreMade()
+        public void TheViewModelShowsTheDrawnGunSwitchesWithTheWeaponKeysAndShowsItsScreen()
+        {
+            var settings = new GunSettings();
+            V1Config.WeaponProgression.Value = false;
+            V1Config.SavedLoadout.Value = "0,0,0";
+            try
+            {
+                var body = Respawn();
+                var vm = body.GetComponent<V1FirstPerson>().viewModel;
+                Assert.NotNull(vm);
+                var weapons = body.GetComponent<V1WeaponController>();
+                GameObject Shown() => Assert.Single(vm.vmCamera.GetComponentsInChildren<Transform>(), t => t.parent && t.parent.name == "Guns").gameObject;
+                Assert.Same(weapons.active, vm.DebugShown);
+                Assert.Equal("Revolver Pierce(Clone)", Shown().name);
+                // The revolver's battery monitor, full, in the variation's colour.
+                var block = new MaterialPropertyBlock();
+                Shown().GetComponentInChildren<MeshRenderer>().GetPropertyBlock(block);
+                Assert.Equal(V1WeaponScreens.variantColors[0], block.GetColor("_Color"));
+
+                TestWorld.Key(V1Keybinds.Weapons[1]);
+                Engine.Run(0.5f);
+                Assert.Equal(WeaponType.Shotgun, vm.DebugShown.type);
+                Assert.Same(weapons.active, vm.DebugShown);
+                Assert.StartsWith("Shotgun", Shown().name);
+            }
+            finally { settings.Restore(); }
+        }
+
+        [Fact]
+        public void V1WearsTheOtherGamesModelInTheRunAndTheLobbyWithItsV2SkinAndLeavesParticlesAsHeMoves()
         {
             var display = Keep(Object.Instantiate(V1Content.displayPrefab));
             Engine.Step();
-            Assert.Null(display.transform.Find("V1DisplayHolder"));
-            Assert.NotNull(display.GetComponentInChildren<CharacterModel>());
-            Assert.False(v1.GetComponent<V1MovementFx>().enabled);
+            Assert.NotNull(display.transform.Find("V1DisplayHolder"));
 
-            Assert.Null(UkEffects.explosion ?? UkEffects.revolverBeam ?? UkEffects.railHit ?? UkEffects.filthImpact ?? UkEffects.shotgunPellet ?? UkEffects.groundShockwave);
-            Assert.All(UkEffects.hammerHit, Assert.Null);
-            foreach (var fx in new[] { UkEffects.nailHitWall, UkEffects.electricLine })
-                Assert.Contains(fx, ContentAddition.Effects);
-            Assert.Null(v1.GetComponent<V1FirstPerson>().viewModel);
+            var model = v1.GetComponent<ModelLocator>().modelBaseTransform.Find("mdlV1");
+            Assert.True(model.GetComponentsInChildren<Transform>(true).Single(t => t.name == "StandardRevolver_NewArm").gameObject.activeSelf);
+            Texture Skin() => model.Find("v1").GetComponent<Renderer>().sharedMaterial.mainTexture;
+            Assert.Equal("v1colour_tex", Skin().name);
+            v1.skinIndex = (int)V1Skins.V2;
+            Engine.Step();
+            Assert.Equal("v2colour_tex 1", Skin().name);
+
+            RebindAPI.SetHeld(V1Keybinds.Slide, true);
+            try { for (int i = 0; i < 5; i++) { v1.inputBank.moveVector = Vector3.forward; Engine.Step(); } }
+            finally { RebindAPI.SetHeld(V1Keybinds.Slide, false); }
+            Assert.Contains(Object.FindObjectsOfType<ParticleSystem>(), p => p.name == "SlideParticle(Clone)" && p.isPlaying);
+        }
+
+        [Fact]
+        public void V1sShotsHitsBlastsAndBurnsShowTheOtherGamesEffects()
+        {
+            var shakes = new List<float>();
+            V1CameraShake.debugShake = shakes.Add;
+            float chance = V1Config.BloodstainChance.Value;
+            V1Config.BloodstainChance.Value = 100f;
+            int stains = UkBloodStains.Count;
+            try
+            {
+                // In V1's sights, above the floor.
+                var beetle = TestWorld.Beetle(new Vector3(0f, 2f, 8f), gravity: false, sphere: 1.5f);
+                Keep(beetle.gameObject);
+                bool Shown(string name) => Object.FindObjectsOfType<Transform>().Any(t => t.name == name + "(Clone)");
+
+                // The revolver's beam, the blood of its hit and the stain that blood leaves on the floor.
+                v1.inputBank.skill1.down = true;
+                Engine.Step();
+                v1.inputBank.skill1.down = false;
+                Engine.Step();
+                var beam = Object.FindObjectsOfType<LineRenderer>().First(l => l.name == "Revolver Beam(Clone)");
+                Assert.True(beam.enabled);
+                Assert.Contains(new[] { "BS Body Small", "BS Body" }, Shown);
+                Assert.True(UkBloodStains.Count > stains);
+
+                // A blast: the other game's explosion, which shakes the camera.
+                new ServerBlast { attacker = v1.networkIdentity.netId, position = beetle.corePosition, radius = 4f, damage = 1f, effect = BlastEffects.Small }
+                    .Send(NetworkDestination.Server);
+                Engine.Step();
+                Assert.True(Shown("Explosion"));
+                Assert.NotEmpty(shakes);
+
+                // A burning enemy shows the fire's frames; a coin flies as the other game's coin.
+                DotController.InflictDot(beetle.gameObject, v1.gameObject, DotController.DotIndex.Burn, 2f, 1f);
+                Engine.Step();
+                Assert.Equal("fire1_32", Object.FindObjectsOfType<SpriteRenderer>().Single(r => r.name == "FireSprite").sprite.texture.name);
+                Assert.Equal("Coin(Clone)", V1Projectiles.coin.GetComponent<ProjectileController>().ghostPrefab.transform.GetChild(0).name);
+            }
+            finally
+            {
+                V1CameraShake.debugShake = null;
+                V1Config.BloodstainChance.Value = chance;
+            }
+        }
+
+        [Fact]
+        public void WithoutTheOtherGamesInstallV1KeepsTheGamesLooksWithNoViewModelNorMovementParticles()
+        {
+            using (UkInstall.Use(null))
+            {
+                var display = Keep(Object.Instantiate(V1Content.displayPrefab));
+                var body = Respawn();
+                Assert.Null(display.transform.Find("V1DisplayHolder"));
+                Assert.NotNull(display.GetComponentInChildren<CharacterModel>());
+                Assert.False(body.GetComponent<V1MovementFx>().enabled);
+                Assert.Null(body.GetComponent<V1FirstPerson>().viewModel);
+            }
         }
     }
 }
