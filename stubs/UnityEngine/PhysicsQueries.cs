@@ -14,7 +14,7 @@ namespace UnityEngine
         {
             foreach (var go in GameObject.SceneObjects())
             {
-                if (!go.IsRunning || (layerMask & (1 << go.layer)) == 0) continue;
+                if ((layerMask & (1 << go.layer)) == 0 || !go.IsRunning) continue;
                 foreach (var c in go.GetComponents<Collider>())
                 {
                     if (!c || !c.enabled || (c.isTrigger && query == QueryTriggerInteraction.Ignore)) continue;
