@@ -97,6 +97,7 @@ namespace ROUK.Tests
             }
             foreach (var pod in Object.FindObjectsOfType<SurvivorPodController>()) Object.DestroyImmediate(pod.gameObject);
             if (Run.instance) Object.DestroyImmediate(Run.instance.gameObject);
+            foreach (var shop in Object.FindObjectsOfType<ROUK.Shop.V1Shop>()) Object.DestroyImmediate(shop.gameObject);
             if (Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
             if (PreGameController.instance) Object.DestroyImmediate(PreGameController.instance.gameObject);
         }
