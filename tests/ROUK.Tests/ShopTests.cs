@@ -253,7 +253,7 @@ namespace ROUK.Tests
             Assert.Equal(V1Jukebox.LoopMode.Loop, V1Jukebox.loopMode);
             Assert.False(V1Jukebox.shuffled);
             Assert.Equal(V1Jukebox.Mode.Enabled, V1Jukebox.mode);
-            Assert.NotNull(Labelled("<color=#FFD24A>></color> INTO THE FIRE (0-1)"));
+            Assert.Equal(new[] { "VYLET PONY - N.I.4.N.I.", "<color=#FFD24A>></color> INTO THE FIRE (0-1)" }, Rows());
             var file = JObject.Parse(File.ReadAllText(Path.Combine(Paths.ConfigPath, "ROUK", "playlist.json")));
             Assert.Equal(V1Jukebox.playlist.Select(e => e.path), file["paths"].Values<string>());
             Assert.Equal(1, (int)file["selected"]);
