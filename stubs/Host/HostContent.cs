@@ -24,6 +24,10 @@ namespace Stubs
             ["RoR2/Base/Commando/CommandoMonsterMaster.prefab"] = () => Master("CommandoMonsterMaster"),
             ["RoR2/Base/Beetle/BeetleMaster.prefab"] = () => Master("BeetleMaster", "RoR2/Base/Beetle/BeetleBody.prefab"),
             ["RoR2/Base/Lemurian/LemurianBody.prefab"] = () => Body("LemurianBody", pod: null),
+            ["RoR2/Base/Titan/TitanBody.prefab"] = () => Stats(Body("TitanBody", pod: null), 2100f, 630f, 20f),
+            ["RoR2/Base/ClayBruiser/ClayBruiserBody.prefab"] = () => Stats(Body("ClayBruiserBody", pod: null), 800f, 240f, 20f),
+            ["RoR2/Base/Titan/cscTitanGolem.asset"] = () => Card("cscTitanGolem", HullClassification.BeetleQueen, 600),
+            ["RoR2/Base/ClayBruiser/cscClayBruiser.asset"] = () => Card("cscClayBruiser", HullClassification.Golem, 150),
             ["RoR2/Base/Lemurian/LemurianMaster.prefab"] = () => Master("LemurianMaster", "RoR2/Base/Lemurian/LemurianBody.prefab"),
             ["RoR2/Base/Commando/CommandoDisplay.prefab"] = () => Display("CommandoDisplay"),
             ["RoR2/Base/Commando/CommandoGrenadeProjectile.prefab"] = () => Projectile("CommandoGrenadeProjectile", explodes: true),
@@ -97,6 +101,25 @@ namespace Stubs
             locator.modelBaseTransform = modelBase.transform;
             locator.modelTransform = model.transform;
             return go;
+        }
+
+        static GameObject Stats(GameObject go, float health, float perLevel, float armor)
+        {
+            var body = go.GetComponent<CharacterBody>();
+            body.baseMaxHealth = health;
+            body.levelMaxHealth = perLevel;
+            body.baseArmor = armor;
+            return go;
+        }
+
+        // A monster's spawn card: the hull it needs and what the director pays for it.
+        static CharacterSpawnCard Card(string name, HullClassification hull, int cost)
+        {
+            var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+            card.name = name;
+            card.hullSize = hull;
+            card.directorCreditCost = cost;
+            return card;
         }
 
         static EntityStateMachine Machine(GameObject go, string name, Type state)

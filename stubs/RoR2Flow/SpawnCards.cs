@@ -1,6 +1,7 @@
 // Stand-in for the game's spawn cards and card pools (RoR2.SpawnCard, CharacterSpawnCard, DirectorCard,
 // DirectorCardCategorySelection, FamilyDirectorCardCategorySelection) and the hook class
-// On.RoR2.DirectorCardCategorySelection: pools of cards by category, weighted for the director.
+// On.RoR2.DirectorCardCategorySelection: pools of cards by category, weighted for the director; a character card
+// spawns as the director spawns it (its master on the monster team, the body standing on the point).
 using System;
 using System.Collections.Generic;
 using RoR2.Navigation;
@@ -22,6 +23,16 @@ namespace RoR2
 
     public partial class CharacterSpawnCard : SpawnCard
     {
+        // The director's spawn of this card at a point on the ground: a master of the monster team, its body's feet on the point.
+        public CharacterMaster DoSpawn(Vector3 position, Quaternion rotation)
+        {
+            var master = Instantiate(prefab).GetComponent<CharacterMaster>();
+            master.teamIndex = TeamIndex.Monster;
+            var capsule = master.bodyPrefab ? master.bodyPrefab.GetComponent<CapsuleCollider>() : null;
+            if (capsule) position.y -= capsule.center.y - capsule.height * 0.5f;
+            master.SpawnBody(position, rotation);
+            return master;
+        }
     }
 
     public partial class DirectorCard
