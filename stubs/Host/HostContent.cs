@@ -95,8 +95,9 @@ namespace Stubs
             model.transform.SetParent(modelBase.transform, false);
             model.AddComponent<CharacterModel>().body = body;
             model.AddComponent<ChildLocator>();
-            model.AddComponent<HurtBoxGroup>();
+            var group = model.AddComponent<HurtBoxGroup>();
             model.AddComponent<Animator>();
+            if (pod) HurtBox(model, body, group, capsule);
             var locator = go.AddComponent<ModelLocator>();
             locator.modelBaseTransform = modelBase.transform;
             locator.modelTransform = model.transform;
@@ -120,6 +121,22 @@ namespace Stubs
             card.hullSize = hull;
             card.directorCreditCost = cost;
             return card;
+        }
+
+        // A survivor's hurt box: a sphere around its core, on the precise layer, its group's main box.
+        static void HurtBox(GameObject model, CharacterBody body, HurtBoxGroup group, CapsuleCollider size)
+        {
+            var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
+            box.transform.SetParent(model.transform, false);
+            box.AddComponent<SphereCollider>().radius = size.radius * 0.8f;
+            var hurt = box.AddComponent<HurtBox>();
+            hurt.healthComponent = body.GetComponent<HealthComponent>();
+            hurt.hurtBoxGroup = group;
+            hurt.isBullseye = true;
+            group.hurtBoxes = new[] { hurt };
+            group.mainHurtBox = hurt;
+            body.hurtBoxGroup = group;
+            body.mainHurtBox = hurt;
         }
 
         static EntityStateMachine Machine(GameObject go, string name, Type state)

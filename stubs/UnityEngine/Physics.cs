@@ -1,6 +1,6 @@
 // Stand-in for the engine's physics (UnityEngine.Physics, Collider and its kinds, Rigidbody, joints,
-// RaycastHit): the rays, sphere casts and sphere overlaps test the scene's colliders (PhysicsQueries.cs), and so
-// does the capsule overlap (PhysicsCapsule.cs); the other overlaps hit nothing; colliders hold their shapes; a non-kinematic rigidbody moves by its velocity (and gravity) at each fixed step.
+// RaycastHit): the rays, sphere casts and sphere and box overlaps test the scene's colliders (PhysicsQueries.cs), and so
+// does the capsule overlap (PhysicsCapsule.cs); colliders hold their shapes; a non-kinematic rigidbody moves by its velocity (and gravity) at each fixed step.
 using System;
 using System.Collections.Generic;
 
@@ -45,7 +45,7 @@ namespace UnityEngine
             return n;
         }
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = G) => OverlapCapsuleAll(point0, point1, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = G) => new Collider[0];
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = G) => OverlapBoxAll(center, halfExtents, orientation, layerMask, queryTriggerInteraction).ToArray();
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = G) => false;
 
 

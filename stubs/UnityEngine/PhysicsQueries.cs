@@ -1,4 +1,4 @@
-// Stand-in for the engine's physics queries (UnityEngine.Physics casts and sphere overlaps): they test
+// Stand-in for the engine's physics queries (UnityEngine.Physics casts, sphere and box overlaps): they test
 // the enabled colliders of running scene objects on the asked layers, each by its own shape (box,
 // sphere, capsule; a collider with no shape is not hit). A sweep advances along its direction by the
 // gap to the shape's nearest point; the *All and NonAlloc casts also report colliders the sphere
@@ -85,6 +85,27 @@ namespace UnityEngine
             var found = new List<Collider>();
             foreach (var c in SceneColliders(layerMask, query))
                 if ((c.ClosestPoint(position) - position).magnitude <= radius) found.Add(c);
+            return found;
+        }
+    
+        // The colliders an oriented box touches: points moved in turn to the nearest of the collider and of the box
+        // meet where the two convex shapes share one.
+        static List<Collider> OverlapBoxAll(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction query)
+        {
+            var found = new List<Collider>();
+            if (orientation == default) orientation = Quaternion.identity;
+            var inverse = Quaternion.Inverse(orientation);
+            foreach (var c in SceneColliders(layerMask, query))
+            {
+                Vector3 p = center, q = p;
+                for (int i = 0; i < 16; i++)
+                {
+                    q = c.ClosestPoint(p);
+                    var local = inverse * (q - center);
+                    p = center + orientation * Vector3.Max(-halfExtents, Vector3.Min(halfExtents, local));
+                }
+                if ((p - q).magnitude <= 1e-3f) found.Add(c);
+            }
             return found;
         }
     }
