@@ -24,8 +24,9 @@ namespace Stubs
             ["RoR2/Base/Commando/CommandoMonsterMaster.prefab"] = () => Master("CommandoMonsterMaster"),
             ["RoR2/Base/Beetle/BeetleMaster.prefab"] = () => Master("BeetleMaster", "RoR2/Base/Beetle/BeetleBody.prefab"),
             ["RoR2/Base/Lemurian/LemurianBody.prefab"] = () => Body("LemurianBody", pod: null),
-            ["RoR2/Base/Titan/TitanBody.prefab"] = () => Stats(Body("TitanBody", pod: null), 2100f, 630f, 20f),
-            ["RoR2/Base/ClayBruiser/ClayBruiserBody.prefab"] = () => Stats(Body("ClayBruiserBody", pod: null), 800f, 240f, 20f),
+            ["RoR2/Base/Titan/TitanBody.prefab"] = () => Stats(Body("TitanBody", pod: null), 2100f, 630f, 15f),
+            ["RoR2/Base/ClayBruiser/ClayBruiserBody.prefab"] = () => Stats(Body("ClayBruiserBody", pod: null), 800f, 240f, 15f),
+            ["RoR2/Base/Beetle/cscBeetle.asset"] = () => Card("cscBeetle", HullClassification.Human, 10),
             ["RoR2/Base/Titan/cscTitanGolem.asset"] = () => Card("cscTitanGolem", HullClassification.BeetleQueen, 600),
             ["RoR2/Base/ClayBruiser/cscClayBruiser.asset"] = () => Card("cscClayBruiser", HullClassification.Golem, 150),
             ["RoR2/Base/Lemurian/LemurianMaster.prefab"] = () => Master("LemurianMaster", "RoR2/Base/Lemurian/LemurianBody.prefab"),
@@ -137,6 +138,24 @@ namespace Stubs
             group.mainHurtBox = hurt;
             body.hurtBoxGroup = group;
             body.mainHurtBox = hurt;
+        }
+
+        /// <summary>A stage's monster pool: its beetles, and its minibosses and champions, each category with its cards.</summary>
+        public static DirectorCardCategorySelection StageMonsters()
+        {
+            var pool = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
+            DirectorCardCategorySelection.Category Category(string name, string card) => new DirectorCardCategorySelection.Category
+            {
+                name = name, selectionWeight = 1f,
+                cards = new[] { new DirectorCard { spawnCard = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<CharacterSpawnCard>(card).WaitForCompletion(), selectionWeight = 1 } },
+            };
+            pool.categories = new[]
+            {
+                Category("Basic Monsters", "RoR2/Base/Beetle/cscBeetle.asset"),
+                Category("Minibosses", "RoR2/Base/ClayBruiser/cscClayBruiser.asset"),
+                Category("Champions", "RoR2/Base/Titan/cscTitanGolem.asset"),
+            };
+            return pool;
         }
 
         static EntityStateMachine Machine(GameObject go, string name, Type state)

@@ -1,5 +1,6 @@
 // Stand-in for the game's spawn director types (RoR2.HullClassification, HullMask, WeightedSelection,
-// DirectorCore) and ViewablesCatalog.Node: the weighted selection the director draws from.
+// DirectorCore, ClassicStageInfo) and ViewablesCatalog.Node: the weighted selection the director draws from, made
+// from the stage's monster pool (the host's) when the stage starts and when its cards are rebuilt.
 using System;
 using System.Collections.Generic;
 
@@ -56,6 +57,19 @@ namespace RoR2
         public static DirectorCore instance { get; private set; }
         private void Awake() { instance = this; }
         private void OnDestroy() { if (instance == this) instance = null; }
+    }
+
+    public partial class ClassicStageInfo : UnityEngine.MonoBehaviour
+    {
+        public static ClassicStageInfo instance { get; private set; }
+        public DirectorCardCategorySelection monsterCategories;
+        public WeightedSelection<DirectorCard> monsterSelection { get; private set; }
+
+        private void Awake() { instance = this; monsterCategories = Stubs.HostContent.StageMonsters(); }
+        private void Start() => RebuildCards();
+        private void OnDestroy() { if (instance == this) instance = null; }
+
+        public void RebuildCards() => monsterSelection = monsterCategories.GenerateDirectorCardWeightedSelection();
     }
 
     public static partial class ViewablesCatalog

@@ -83,6 +83,7 @@ namespace RoR2
         {
             if (Stage.instance) Destroy(Stage.instance.gameObject);
             var stage = new GameObject("Stage").AddComponent<Stage>();
+            stage.gameObject.AddComponent<ClassicStageInfo>();
             stage.entryDifficultyCoefficient = difficultyCoefficient;
         }
 

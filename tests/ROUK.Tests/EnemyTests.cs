@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using EntityStates;
-using R2API;
-using Rebindables;
 using RoR2;
-using RoR2.CharacterAI;
 using RoR2.Projectile;
 using ROUK.Enemies;
 using ROUK.Survivor;
@@ -18,294 +14,189 @@ using Object = UnityEngine.Object;
 namespace ROUK.Tests
 {
     /// <summary>
-    /// The three enemies. Their models come from the other game's install, which is absent here,
-    /// so their Init registers nothing; their brains run on a body that carries what their Init
-    /// gives it less the model (the beetle's clone, the "Body" machine in their states, their
-    /// model and brain components, the master, and the prefabs that need no model), with a plain
-    /// model holding the points the Mass's model is read for.
+    /// The three enemies, registered at the plug-in's start from the other game's stand-in install: a run on the
+    /// hardest difficulty, V1 spawned on a floor, each enemy spawned from the stage's card as the director spawns
+    /// it, fighting through its master's AI (issue 22).
     /// </summary>
     [Collection("host")]
     public class EnemyTests : IDisposable
     {
         readonly Made made = new Made();
+        readonly int errors = Engine.Exceptions.Count;
         readonly CharacterBody v1;
 
         public EnemyTests()
         {
             PluginHost.Start();
-            v1 = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
             Keep(TestWorld.Floor());
+            Keep(new GameObject("Run").AddComponent<Run>()).selectedDifficulty = DifficultyIndex.Hard;
+            v1 = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
+            Engine.Step();
         }
 
-        GameObject Keep(GameObject go) => made.Keep(go);
+        T Keep<T>(T o) where T : Object => made.Keep(o);
 
         public void Dispose()
         {
-            foreach (var p in Object.FindObjectsOfType<ProjectileController>())
-                if (p.owner && (made.Contains(p.owner) || p.owner == v1.gameObject)) Object.DestroyImmediate(p.gameObject);
+            foreach (var p in Object.FindObjectsOfType<ProjectileController>()) Object.DestroyImmediate(p.gameObject);
+            foreach (var b in CharacterBody.readOnlyInstancesList.ToArray()) if (b.teamComponent.teamIndex == TeamIndex.Monster) Object.DestroyImmediate(b.gameObject);
             made.DestroyAll();
-            if (v1) Object.DestroyImmediate(v1.gameObject);
-            HideousMass.shotPrefab = HideousMass.spearPrefab = null;
             Engine.Step();
-            Assert.Empty(Engine.Exceptions);
+            Assert.Empty(Engine.Exceptions.Skip(errors));
         }
 
-        static GameObject Beetle() => TestWorld.BeetlePrefab;
-
-        /// <summary>The body as UkHeavy.Build leaves it for the machine: spawn state first, then the main state.</summary>
-        static GameObject Body(string name, Type spawn, Type death)
+        /// <summary>The stage's card of this name, as the director draws it, spawned with its feet at this point.</summary>
+        CharacterBody Spawn(string card, Vector3 at)
         {
-            var body = PrefabAPI.InstantiateClone(Beetle(), name, true);
-            var machine = body.GetComponents<EntityStateMachine>().Single(m => m.customName == "Body");
-            machine.initialStateType = new SerializableEntityStateType(spawn);
-            machine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
-            body.GetComponent<CharacterDeathBehavior>().deathState = new SerializableEntityStateType(death);
-            return body;
+            var selection = ClassicStageInfo.instance.monsterSelection;
+            var choice = Enumerable.Range(0, selection.Count).Select(i => selection.GetChoice(i).value.spawnCard).Single(c => c.name == card);
+            var master = Keep(((CharacterSpawnCard)choice).DoSpawn(at, Quaternion.identity));
+            return master.GetBody();
         }
 
-        static GameObject massBody, massMaster, cerberusBody, cerberusMaster, filthBody, filthMaster, shot, spear;
-
-        static void MakeMass()
+        /// <summary>Steps the game until the condition holds (or the time runs out), noting each state each body's
+        /// "Body" machine enters.</summary>
+        static List<Type> Until(float seconds, Func<bool> done, params CharacterBody[] bodies)
         {
-            if (massBody) return;
-            massBody = Body("ROUKHideousMassBody", typeof(MassSpawn), typeof(MassDeath));
-            var model = massBody.GetComponent<ModelLocator>().modelTransform;
-            Point(model, "ShootPointR", new Vector3(3f, 8f, 0f));
-            Point(model, "ShootPointL", new Vector3(-3f, 8f, 0f));
-            Point(model, "ShootPointC", new Vector3(0f, 8f, 2f));
-            var tail = Point(model, "spine6", new Vector3(0f, 10f, -3f));
-            Point(tail, "TailBase", Vector3.zero);
-            Point(tail, "Spear", Vector3.zero);
-            massBody.AddComponent<MassModel>();
-            massBody.AddComponent<MassBrain>();
-            massMaster = UkHeavy.BuildMaster(massBody, "Hideous Mass", 0f, false);
-            shot = UkEnemyProjectiles.Make("ROUKMassShot", "Assets/Prefabs/Attacks and Projectiles/Projectile Explosive HH.prefab",
-                80f * UkHeavy.K, UkHeavy.U * 1f, 1f, 7.5f, 2, true);
-            spear = (GameObject)typeof(HideousMass).GetMethod("MakeSpear", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-        }
-
-        static Transform Point(Transform parent, string name, Vector3 at)
-        {
-            var t = new GameObject(name).transform;
-            t.SetParent(parent, false);
-            t.localPosition = at;
-            return t;
-        }
-
-        /// <summary>A monster of this master spawned where asked, its AI's enemy set to the target.</summary>
-        CharacterBody Spawn(GameObject masterPrefab, Vector3 at, CharacterBody target)
-        {
-            var master = Keep(Object.Instantiate(masterPrefab)).GetComponent<CharacterMaster>();
-            master.teamIndex = TeamIndex.Monster;
-            master.GetComponent<BaseAI>().currentEnemy.gameObject = target.gameObject;
-            var body = master.SpawnBody(at, Quaternion.identity);
-            Keep(body.gameObject);
-            return body;
-        }
-
-        CharacterBody Mass(Vector3 at)
-        {
-            MakeMass();
-            HideousMass.shotPrefab = shot;
-            HideousMass.spearPrefab = spear;
-            return Spawn(massMaster, at, v1);
-        }
-
-        /// <summary>Steps the game, noting each state the "Body" machine enters and each projectile of these prefabs fired (where it started).</summary>
-        static (List<Type> states, List<(GameObject prefab, Vector3 at)> fired) Watch(CharacterBody body, float seconds, params GameObject[] prefabs)
-        {
-            var machine = EntityStateMachine.FindByCustomName(body.gameObject, "Body");
             var states = new List<Type>();
-            var fired = new List<(GameObject, Vector3)>();
-            var seen = new HashSet<ProjectileController>(Object.FindObjectsOfType<ProjectileController>());
-            EntityState last = machine.state;
-            for (int i = 0; i < Mathf.CeilToInt(seconds * 60f); i++)
+            var last = new EntityState[bodies.Length];
+            for (int i = 0; ; i++)
             {
+                for (int b = 0; b < bodies.Length; b++)
+                {
+                    var state = bodies[b] ? State(bodies[b]) : null;
+                    if (state != null && state != last[b]) states.Add((last[b] = state).GetType());
+                }
+                if (i >= seconds * 60f || done()) return states;
                 Engine.Step();
-                if (machine.state != last && machine.state != null) { last = machine.state; states.Add(last.GetType()); }
-                foreach (var p in Object.FindObjectsOfType<ProjectileController>())
-                    if (seen.Add(p) && p.owner == body.gameObject)
-                        fired.Add((prefabs.FirstOrDefault(f => ProjectileCatalog.GetProjectileIndex(f) == p.catalogIndex), p.transform.position));
             }
-            return (states, fired);
+        }
+
+        static EntityState State(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Body").state;
+
+        static List<Type> Watch(float seconds, params CharacterBody[] bodies) => Until(seconds, () => false, bodies);
+
+        static IEnumerable<ProjectileController> Fired(CharacterBody by, GameObject prefab) =>
+            Object.FindObjectsOfType<ProjectileController>().Where(p => p.owner == by.gameObject && p.catalogIndex == ProjectileCatalog.GetProjectileIndex(prefab));
+
+        void Place(Vector3 feet)
+        {
+            v1.characterMotor.Motor.SetPosition(feet + (v1.transform.position - v1.footPosition));
+            v1.characterMotor.velocity = Vector3.zero;
         }
 
         [Fact]
-        public void WithoutTheOtherGamesModelsNoEnemyIsRegistered()
+        public void TheFilthWalksAtV1DivesWhenV1StandsAboveAndBitesWhenNear()
         {
-            Assert.Null(Filth.bodyPrefab);
-            Assert.Null(Cerberus.bodyPrefab);
-            Assert.Null(HideousMass.bodyPrefab);
-            Assert.Null(Filth.masterPrefab ?? Cerberus.masterPrefab ?? HideousMass.masterPrefab);
-            Assert.Equal(new[] { V1Content.BodyName }, ContentAddition.Bodies.Select(b => b.name));
+            Keep(TestWorld.Box("Ledge", new Vector3(0f, 7.5f, 0f), new Vector3(2f, 1f, 2f)));
+            Place(new Vector3(0f, 8f, 0f));
+            var filth = Spawn("cscROUKFilth", new Vector3(0f, 0f, 30f));
+            var states = Until(4f, () => filth.transform.position.z < 22f, filth);
+            Assert.Equal(new[] { typeof(FilthSpawn), typeof(GenericCharacterMain) }, states);
+            states.AddRange(Watch(2f, filth));
+            Assert.Contains(typeof(FilthJump), states);
+
+            Place(new Vector3(0f, 0f, -8f));
+            float full = v1.healthComponent.health;
+            states = Until(4f, () => v1.healthComponent.health < full, filth);
+            Assert.Contains(typeof(FilthBite), states);
+            Assert.True(v1.healthComponent.health < full);
         }
 
         [Fact]
-        public void TheMassBrainShootsAndThrowsItsSpearFromAfar()
+        public void TheCerberusThrowsItsOrbFromAfarTacklesWhenNearAndEnragesWhenAnotherDies()
         {
-            // Far off (past its battle range), the Mass stays in its scout stance and alternates
-            // its two ranged attacks: the explosive shots from both hands, and the tail spear.
-            var mass = Mass(new Vector3(0f, 2f, 80f));
-            var (states, fired) = Watch(mass, 8f, shot, spear);
+            // V1 stands on a step, higher than a stomp reaches yet not so high that a Cerberus would only throw.
+            Keep(TestWorld.Box("Step", new Vector3(0f, 5.5f, 0f), new Vector3(3f, 1f, 3f)));
+            Place(new Vector3(0f, 6f, 0f));
+            var far = Spawn("cscROUKCerberus", new Vector3(0f, 0f, 50f));
+            var near = Spawn("cscROUKCerberus", new Vector3(8f, 0f, 0f));
+            var farStates = Until(5f, () => Fired(far, Cerberus.orbPrefab).Any(), far);
+            Assert.Contains(typeof(CerberusThrow), farStates);
+            Assert.Contains(typeof(CerberusTackle), Until(6f, () => State(near) is CerberusTackle, near));
 
-            Assert.Equal(typeof(MassSpawn), states[0]);
-            var attacks = states.Where(s => s != typeof(GenericCharacterMain)).Skip(1).Take(2).ToHashSet();
-            Assert.Equal(new HashSet<Type> { typeof(MassExplosive), typeof(MassSpearWindup) }, attacks);
-            Assert.Contains(fired, f => f.prefab == spear);
-            var shots = fired.Where(f => f.prefab == shot).Select(f => f.at).ToList();
-            Assert.True(shots.Count >= 2);
-            Assert.Contains(shots, at => at.x > 0f);
-            Assert.Contains(shots, at => at.x < 0f);
+            // One dies (limp, its body removed); a second later the other enrages.
+            var statue = near.modelLocator.modelTransform;
+            near.healthComponent.TakeDamage(new DamageInfo { attacker = v1.gameObject, damage = 1e6f, position = near.corePosition });
+            Watch(1.2f);
+            Assert.False(near);
+            Assert.True(statue && !statue.parent);
+            Assert.True(far.HasBuff(Cerberus.enragedBuff));
+            Assert.True(far.GetComponent<CerberusBrain>().IsEnraged);
         }
 
         [Fact]
-        public void NoSpearIsThrownWhileOneIsOut()
+        public void TheMassSlamsWhenNearShootsAndThrowsItsSpearFromAfarAndAPunchedSpearHurtsItIntoCraziness()
         {
-            var mass = Mass(new Vector3(0f, 2f, 80f));
-            mass.GetComponent<MassBrain>().spearOut = true;
-            var (states, fired) = Watch(mass, 9f, shot, spear);
+            var mass = Spawn("cscROUKHideousMass", new Vector3(0f, 0f, 30f));
+            var states = Until(4f, () => Object.FindObjectOfType<UkShockwave>(), mass);
+            Assert.Contains(typeof(MassToBattle), states);
 
-            Assert.DoesNotContain(typeof(MassSpearWindup), states);
-            Assert.True(states.Count(s => s == typeof(MassExplosive)) >= 2);
-            Assert.DoesNotContain(fired, f => f.prefab == spear);
-        }
+            Place(new Vector3(0f, 0f, -50f));
+            UkMassSpear spear = null;
+            bool shot = false;
+            Func<bool> shooting = () => shot |= Fired(mass, HideousMass.shotPrefab).Any();
+            states = Until(15f, () => shooting() && false || (spear = Object.FindObjectOfType<UkMassSpear>()), mass);
+            Assert.Contains(typeof(MassSpearWindup), states);
 
-        [Fact]
-        public void BelowSevenTwelfthsOfItsHealthTheMassGoesCrazyShootingHandByHand()
-        {
-            var mass = Mass(new Vector3(0f, 2f, 80f));
-            Engine.Step();
-            mass.healthComponent.health = mass.healthComponent.fullHealth * 0.3f;
-            var (states, fired) = Watch(mass, 7f, shot, spear);
-
-            // Once crazy it only shoots, one hand after the other, and throws its spear.
-            var attacks = states.Where(s => s != typeof(GenericCharacterMain) && s != typeof(MassSpawn)).ToList();
-            Assert.Equal(typeof(MassCrazyStart), attacks[0]);
-            Assert.All(attacks.Skip(1), s => Assert.Equal(typeof(MassSpearWindup), s));
-            var hands = fired.Where(f => f.prefab == shot).Select(f => Math.Sign(f.at.x)).ToList();
-            Assert.True(hands.Count >= 4);
-            Assert.All(hands.Zip(hands.Skip(1)), pair => Assert.NotEqual(pair.First, pair.Second));
-        }
-
-        [Fact]
-        public void APunchedSpearFliesBackIntoTheMassAndHurtsIt()
-        {
-            var mass = Mass(new Vector3(0f, 2f, 40f));
-            var machine = EntityStateMachine.FindByCustomName(mass.gameObject, "Body");
-            var brain = mass.GetComponent<MassBrain>();
-            Engine.Run(1.1f);
-            machine.SetNextState(new MassSpearWindup());
-            UkMassSpear thrown = null;
-            for (int i = 0; i < 120 && !thrown; i++) { Engine.Step(); thrown = Object.FindObjectOfType<UkMassSpear>(); }
-            Assert.True(brain.spearOut);
-            Assert.Same(thrown, brain.spear);
-
-            // V1 punches as the spear comes within its reach.
+            // V1 punches as the spear comes within its reach; the spear flies back into the Mass.
             var reach = Arms.ArmStates.Reach;
             var center = v1.inputBank.aimOrigin + v1.inputBank.aimDirection * reach * 0.6f;
-            for (int i = 0; i < 60 && (thrown.transform.position - center).magnitude > reach * 0.8f; i++) Engine.Step();
-            RebindAPI.SetHeld(V1Keybinds.Punch, true);
-            Engine.Step();
-            RebindAPI.SetHeld(V1Keybinds.Punch, false);
-            Assert.False(thrown.canDeflect);
-            Assert.True(v1.GetComponent<Visuals.V1FirstPerson>().parryFlashShowing);
-            var full = mass.healthComponent.fullHealth;
-            Engine.Run(1.5f);
-
-            Assert.False(thrown);
-            Assert.False(brain.spearOut);
-            Assert.InRange(mass.healthComponent.health, full * 0.5f, full * 0.6f);
-            Assert.IsType<MassSpearParried>(machine.state);
-        }
-
-        [Theory]
-        [InlineData(40f, typeof(CerberusThrow))]
-        [InlineData(6f, typeof(CerberusStomp), typeof(CerberusTackle))]
-        public void TheCerberusThrowsFromAfarAndStompsOrTacklesUpClose(float distance, params Type[] first)
-        {
-            if (!cerberusBody)
-            {
-                cerberusBody = Body("ROUKCerberusBody", typeof(CerberusSpawn), typeof(CerberusDeath));
-                cerberusBody.AddComponent<CerberusModel>();
-                cerberusBody.AddComponent<CerberusBrain>();
-                cerberusMaster = UkHeavy.BuildMaster(cerberusBody, "Cerberus", 4.2f * UkHeavy.U, true);
-            }
-            var cerberus = Spawn(cerberusMaster, new Vector3(0f, 2f, distance), v1);
-            var (states, _) = Watch(cerberus, 2.5f);
-
-            Assert.Equal(new[] { typeof(CerberusSpawn), typeof(GenericCharacterMain) }, states.Take(2));
-            Assert.Contains(states[2], first);
-        }
-
-        [Theory]
-        [InlineData(12f, 8f, true)]     // well above and within 20: it dives
-        [InlineData(3f, 0f, false)]     // within its bite's reach: no dive
-        public void AFilthOnTheHighestDifficultyDivesAtATargetWellAbove(float distance, float height, bool dives)
-        {
-            if (!filthBody)
-            {
-                filthBody = Body("ROUKFilthBody", typeof(FilthSpawn), typeof(FilthDeath));
-                filthBody.AddComponent<FilthModel>();
-                filthBody.AddComponent<FilthBrain>();
-                filthMaster = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleMaster.prefab").WaitForCompletion(), "ROUKFilthMaster", true);
-                filthMaster.GetComponent<CharacterMaster>().bodyPrefab = filthBody;
-            }
-            Keep(TestWorld.Box("Ledge", new Vector3(0f, height - 0.5f, 0f), new Vector3(2f, 1f, 2f)));
-            v1.transform.position = new Vector3(0f, height + 2f, 0f);
-            var filth = Spawn(filthMaster, new Vector3(0f, 2f, distance), v1);
-            Engine.Step();
-            filth.GetComponent<FilthBrain>().difficulty = 4;
-            var (states, _) = Watch(filth, 2f);
-
-            Assert.Equal(dives, states.Contains(typeof(FilthJump)));
+            Until(1f, () => (spear.transform.position - center).magnitude < reach * 0.9f);
+            TestWorld.Key(V1Keybinds.Punch);
+            Assert.False(spear.canDeflect);
+            Assert.False(spear.stuckInTarget);
+            states.AddRange(Until(6f, () => shooting() && State(mass) is MassCrazyStart, mass));
+            Assert.True(shot);
+            Assert.Contains(typeof(MassSpearParried), states);
+            Assert.Contains(typeof(MassCrazyStart), states);
         }
 
         [Fact]
-        public void AnEnemyCardJoinsTheSpawnPoolOnlyWhileEveryPlayerIsV1()
+        public void EachEnemyKilledByV1sGunsDiesThroughItsDeathStateAndIsRemoved()
         {
-            var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
-            card.name = "cscROUKTest";
-            UkSpawnPool.Add(card, "Basic Monsters");
-            var other = Keep(new GameObject("OtherPlayer"));
-            try
+            using var gunner = new Gunner();
+            gunner.Equip("RailElectric");
+            foreach (var (card, ragdoll) in new[] { ("cscROUKFilth", true), ("cscROUKCerberus", true), ("cscROUKHideousMass", false) })
             {
-                var pool = Pool<DirectorCardCategorySelection>();
-                pool.GenerateDirectorCardWeightedSelection();
-                pool.GenerateDirectorCardWeightedSelection();
-                Assert.Single(pool.categories[0].cards, c => c.spawnCard == card);
-                Assert.DoesNotContain(pool.categories[1].cards, c => c.spawnCard == card);
-
-                var family = Pool<FamilyDirectorCardCategorySelection>();
-                family.GenerateDirectorCardWeightedSelection();
-                Assert.DoesNotContain(family.categories[0].cards, c => c.spawnCard == card);
-
-                // A second player who plays another survivor: the card leaves the pool.
-                var master = other.AddComponent<CharacterMaster>();
-                master.bodyPrefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion();
-                other.AddComponent<PlayerCharacterMasterController>();
-                var selection = pool.GenerateDirectorCardWeightedSelection();
-                Assert.DoesNotContain(pool.categories[0].cards, c => c.spawnCard == card);
-                Assert.Equal(1, selection.Count);
-            }
-            finally
-            {
-                // The pool's entries last the whole process; the test's card leaves them.
-                var entries = (System.Collections.IList)typeof(UkSpawnPool).GetField("entries", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                for (int i = entries.Count - 1; i >= 0; i--)
-                    if ((CharacterSpawnCard)entries[i].GetType().GetField("card").GetValue(entries[i]) == card) entries.RemoveAt(i);
+                var enemy = Spawn(card, new Vector3(0f, 0f, 30f));
+                var model = enemy.modelLocator.modelTransform;
+                var states = new List<Type>();
+                for (int shot = 0; shot < 120 && enemy && enemy.healthComponent.alive; shot++)
+                {
+                    gunner.Aim(model.GetComponent<HurtBoxGroup>().mainHurtBox.transform.position);
+                    gunner.Weapons.charges.RefillAll();
+                    gunner.Press(true);
+                }
+                states.AddRange(Until(4f, () => !enemy, enemy));
+                Assert.False(enemy);
+                // The Filth and the Cerberus die limp, leaving their ragdolls; the Mass bursts at the end of its death.
+                if (ragdoll) Assert.True(model && !model.parent);
+                else Assert.Contains(typeof(MassDeath), states);
             }
         }
 
-        static T Pool<T>() where T : DirectorCardCategorySelection
+        [Fact]
+        public void TheEnemyCardsJoinTheStagesPoolOnceOutsideFamilyPoolsWhileEveryPlayerIsV1()
         {
-            var pool = ScriptableObject.CreateInstance<T>();
-            var beetle = ScriptableObject.CreateInstance<CharacterSpawnCard>();
-            pool.categories = new[]
-            {
-                new DirectorCardCategorySelection.Category { name = "Basic Monsters", selectionWeight = 1f, cards = new[] { new DirectorCard { spawnCard = beetle, selectionWeight = 1 } } },
-                new DirectorCardCategorySelection.Category { name = "Champions", selectionWeight = 1f, cards = new DirectorCard[0] },
-            };
-            return pool;
+            var stage = ClassicStageInfo.instance;
+            stage.RebuildCards();
+            var categories = stage.monsterCategories.categories;
+            Assert.Equal(new[] { "cscBeetle", "cscROUKFilth" }, categories[0].cards.Select(c => c.spawnCard.name));
+            Assert.Equal(new[] { "cscClayBruiser", "cscROUKCerberus" }, categories[1].cards.Select(c => c.spawnCard.name));
+            Assert.Equal(new[] { "cscTitanGolem", "cscROUKHideousMass" }, categories[2].cards.Select(c => c.spawnCard.name));
+
+            var family = ScriptableObject.CreateInstance<FamilyDirectorCardCategorySelection>();
+            family.categories = new[] { new DirectorCardCategorySelection.Category { name = "Basic Monsters", selectionWeight = 1f, cards = categories[0].cards } };
+            family.GenerateDirectorCardWeightedSelection();
+            Assert.Equal(new[] { "cscBeetle" }, family.categories[0].cards.Select(c => c.spawnCard.name));
+
+            // A second player who plays another survivor: the cards leave the pool.
+            var other = Keep(new GameObject("OtherPlayer"));
+            other.AddComponent<CharacterMaster>().bodyPrefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion();
+            other.AddComponent<PlayerCharacterMasterController>();
+            stage.RebuildCards();
+            Assert.Equal(3, stage.monsterSelection.Count);
         }
     }
 }
