@@ -41,6 +41,7 @@ namespace ROUK.Tests
             foreach (var p in Object.FindObjectsOfType<ProjectileController>()) Object.DestroyImmediate(p.gameObject);
             foreach (var b in CharacterBody.readOnlyInstancesList.ToArray()) if (b.teamComponent.teamIndex == TeamIndex.Monster) Object.DestroyImmediate(b.gameObject);
             made.DestroyAll();
+            if (Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
             Engine.Step();
             Assert.Empty(Engine.Exceptions.Skip(errors));
         }
