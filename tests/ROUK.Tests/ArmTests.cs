@@ -41,6 +41,9 @@ namespace ROUK.Tests
             V1Config.SavedLoadout.Value = "0,0,0";
             Keep(TestWorld.Floor());
             v1 = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
+            // No chance crits, so each hit's damage is exact whatever the random numbers drawn before.
+            v1.baseCrit = v1.levelCrit = 0f;
+            v1.MarkAllStatsDirty();
             arms = v1.GetComponent<V1ArmController>();
             Engine.Run(1f);
             shots = new Shots();
@@ -406,6 +409,26 @@ namespace ROUK.Tests
             Until(() => hook.IsInMainState());
             var pop = v1.inputBank.GetAimRay().GetPoint(v1.radius + 1f);
             Assert.True((ball.transform.position - pop).magnitude < 1f);
+        }
+
+        [Fact]
+        public void TheWhipCarriesBackV1sFrozenRocketAsTheOtherGamesRocketAndHeCatchesIt()
+        {
+            var rocket = Fire(V1Projectiles.rocket, Eye + Vector3.forward * 8f, Vector3.forward, v1.gameObject);
+            NetMessages.Send(new ServerFreezeRockets { owner = v1.networkIdentity.netId, frozen = true }, true);
+            Engine.Step();
+            var hook = Machine(v1.gameObject, "Hook");
+            Whip(2);
+            Until(() => !rocket);
+            // The rocket is taken off the world, and the other game's rocket rides the tip back.
+            var carried = Object.FindObjectsOfType<Transform>().Single(t => t.name == "Rocket(Clone)").gameObject;
+            Until(() => hook.IsInMainState());
+            Assert.False(carried);
+            // Caught ahead of him: it blows up on him and throws him up.
+            var blast = Assert.Single(shots.Blasts);
+            Assert.Same(v1.gameObject, blast.attacker);
+            Assert.Equal(6f, blast.radius);
+            Assert.True(v1.characterMotor.velocity.y > 0f);
         }
 
         // ---- 6. Spiked Fist ----
