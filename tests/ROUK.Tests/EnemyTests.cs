@@ -114,6 +114,7 @@ namespace ROUK.Tests
             var near = Spawn("cscROUKCerberus", new Vector3(8f, 0f, 0f));
             var farStates = Until(5f, () => Fired(far, Cerberus.orbPrefab).Any(), far);
             Assert.Contains(typeof(CerberusThrow), farStates);
+            Assert.Single(Fired(far, Cerberus.orbPrefab));
             Assert.Contains(typeof(CerberusTackle), Until(6f, () => State(near) is CerberusTackle, near));
 
             // One dies (limp, its body removed); a second later the other enrages.
@@ -130,15 +131,18 @@ namespace ROUK.Tests
         public void TheMassSlamsWhenNearShootsAndThrowsItsSpearFromAfarAndAPunchedSpearHurtsItIntoCraziness()
         {
             var mass = Spawn("cscROUKHideousMass", new Vector3(0f, 0f, 30f));
+            // Near, it turns to battle with a slam that sends out its shockwave.
             var states = Until(4f, () => Object.FindObjectOfType<UkShockwave>(), mass);
             Assert.Contains(typeof(MassToBattle), states);
+            Assert.True(Object.FindObjectOfType<UkShockwave>());
 
             Place(new Vector3(0f, 0f, -50f));
             UkMassSpear spear = null;
             bool shot = false;
             Func<bool> shooting = () => shot |= Fired(mass, HideousMass.shotPrefab).Any();
-            states = Until(15f, () => shooting() && false || (spear = Object.FindObjectOfType<UkMassSpear>()), mass);
+            states = Until(15f, () => { shooting(); return spear = Object.FindObjectOfType<UkMassSpear>(); }, mass);
             Assert.Contains(typeof(MassSpearWindup), states);
+            Assert.True(spear);
 
             // V1 punches as the spear comes within its reach; the spear flies back into the Mass.
             var reach = Arms.ArmStates.Reach;
