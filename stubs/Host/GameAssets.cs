@@ -1,6 +1,5 @@
-// Stand-in for the game's effects, materials, shaders and spawn cards behind the keys the plug-in loads:
-// each effect a plain object with its EffectComponent, each material and shader a plain one, each spawn card
-// at the cost and hull the plug-in itself falls back on.
+// Stand-in for the game's effects, materials and shaders behind the keys the plug-in loads: each effect a
+// plain object with its EffectComponent, each material and shader a plain one.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,15 +41,6 @@ namespace Stubs
             ["RoR2/Base/Shaders/HGCloudRemap.shader"] = "Hopoo Games/FX/Cloud Remap",
         };
 
-        // Bodies whose health and armor heavier enemies take, and the spawn cards they are priced like.
-        static readonly Dictionary<string, Func<UnityEngine.Object>> others = new Dictionary<string, Func<UnityEngine.Object>>(StringComparer.OrdinalIgnoreCase)
-        {
-            ["RoR2/Base/ClayBruiser/ClayBruiserBody.prefab"] = () => Body("ClayBruiserBody", pod: null),
-            ["RoR2/Base/Titan/TitanBody.prefab"] = () => Body("TitanBody", pod: null),
-            ["RoR2/Base/ClayBruiser/cscClayBruiser.asset"] = () => SpawnCard("cscClayBruiser", 150),
-            ["RoR2/Base/Titan/cscTitanGolem.asset"] = () => SpawnCard("cscTitanGolem", 600),
-        };
-
         // How to build a key's object outside the builders list; null for a key the game doesn't have.
         static Func<UnityEngine.Object> GameAsset(string key)
         {
@@ -58,16 +48,7 @@ namespace Stubs
             if (effects.Contains(key)) return () => { var go = Asset(name); go.AddComponent<EffectComponent>(); return go; };
             if (materials.Contains(key)) return () => new Material(Shader.Find("Hopoo Games/Deferred/Standard")) { name = name };
             if (shaders.TryGetValue(key, out var shader)) return () => Shader.Find(shader);
-            return others.TryGetValue(key, out var build) ? build : null;
-        }
-
-        static CharacterSpawnCard SpawnCard(string name, int cost)
-        {
-            var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
-            card.name = name;
-            card.directorCreditCost = cost;
-            card.hullSize = HullClassification.Golem;
-            return card;
+            return null;
         }
     }
 }

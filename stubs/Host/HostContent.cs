@@ -24,6 +24,11 @@ namespace Stubs
             ["RoR2/Base/Commando/CommandoMonsterMaster.prefab"] = () => Master("CommandoMonsterMaster"),
             ["RoR2/Base/Beetle/BeetleMaster.prefab"] = () => Master("BeetleMaster", "RoR2/Base/Beetle/BeetleBody.prefab"),
             ["RoR2/Base/Lemurian/LemurianBody.prefab"] = () => Body("LemurianBody", pod: null),
+            ["RoR2/Base/Titan/TitanBody.prefab"] = () => Stats(Body("TitanBody", pod: null), 2100f, 630f, 15f),
+            ["RoR2/Base/ClayBruiser/ClayBruiserBody.prefab"] = () => Stats(Body("ClayBruiserBody", pod: null), 800f, 240f, 15f),
+            ["RoR2/Base/Beetle/cscBeetle.asset"] = () => Card("cscBeetle", HullClassification.Human, 10),
+            ["RoR2/Base/Titan/cscTitanGolem.asset"] = () => Card("cscTitanGolem", HullClassification.BeetleQueen, 600),
+            ["RoR2/Base/ClayBruiser/cscClayBruiser.asset"] = () => Card("cscClayBruiser", HullClassification.Golem, 150),
             ["RoR2/Base/Lemurian/LemurianMaster.prefab"] = () => Master("LemurianMaster", "RoR2/Base/Lemurian/LemurianBody.prefab"),
             ["RoR2/Base/Commando/CommandoDisplay.prefab"] = () => Display("CommandoDisplay"),
             ["RoR2/Base/Lemurian/Fireball.prefab"] = () => Projectile("Fireball", explodes: true),
@@ -142,6 +147,43 @@ namespace Stubs
             group.mainHurtBox = body.mainHurtBox = hurt;
             body.hurtBoxGroup = group;
             return go;
+        }
+
+        static GameObject Stats(GameObject go, float health, float perLevel, float armor)
+        {
+            var body = go.GetComponent<CharacterBody>();
+            body.baseMaxHealth = health;
+            body.levelMaxHealth = perLevel;
+            body.baseArmor = armor;
+            return go;
+        }
+
+        // A monster's spawn card: the hull it needs and what the director pays for it.
+        static CharacterSpawnCard Card(string name, HullClassification hull, int cost)
+        {
+            var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+            card.name = name;
+            card.hullSize = hull;
+            card.directorCreditCost = cost;
+            return card;
+        }
+
+        /// <summary>A stage's monster pool: its beetles, and its minibosses and champions, each category with its cards.</summary>
+        public static DirectorCardCategorySelection StageMonsters()
+        {
+            var pool = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
+            DirectorCardCategorySelection.Category Category(string name, string card) => new DirectorCardCategorySelection.Category
+            {
+                name = name, selectionWeight = 1f,
+                cards = new[] { new DirectorCard { spawnCard = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<CharacterSpawnCard>(card).WaitForCompletion(), selectionWeight = 1 } },
+            };
+            pool.categories = new[]
+            {
+                Category("Basic Monsters", "RoR2/Base/Beetle/cscBeetle.asset"),
+                Category("Minibosses", "RoR2/Base/ClayBruiser/cscClayBruiser.asset"),
+                Category("Champions", "RoR2/Base/Titan/cscTitanGolem.asset"),
+            };
+            return pool;
         }
 
         static EntityStateMachine Machine(GameObject go, string name, Type state)
