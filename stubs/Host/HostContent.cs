@@ -65,7 +65,7 @@ namespace Stubs
             }
         }
 
-        static GameObject Asset(string name) => new GameObject(name) { isAsset = true };
+        internal static GameObject Asset(string name) => new GameObject(name) { isAsset = true };
 
         // A survivor's pod: a seat for its passenger, opened by the pod's controller.
         static GameObject Pod(string name)

@@ -63,7 +63,7 @@ namespace Stubs
         }
 
         // A child made under the parent before it gets any component, so a prefab's parts get no messages.
-        static GameObject Child(GameObject parent, string name)
+        internal static GameObject Child(GameObject parent, string name)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent.transform, false);
@@ -84,9 +84,9 @@ namespace Stubs
             go.AddComponent<LanguageTextMeshController>().token = token;
         }
 
-        static Sprite Sprite(string name)
+        internal static Sprite Sprite(string name)
         {
-            var s = UnityEngine.Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
+            var s = UnityEngine.Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name }, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
             s.name = name;
             return s;
         }

@@ -16,7 +16,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Object = UnityEngine.Object;
 
 namespace Stubs
@@ -67,24 +66,28 @@ namespace Stubs
         {
             var shape = shapes?.Where(s => s.Key == asset.path || s.Key.EndsWith("/") && asset.path.StartsWith(s.Key, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(s => s.Key.Length).Select(s => s.Value).FirstOrDefault();
-            object made = shape?.Invoke(asset, kind) ?? Addressables.Make(kind, asset.path);
-            if (made is GameObject go)
-            {
-                go.isAsset = true;
-                if (typeof(Component).IsAssignableFrom(kind)) made = go.GetComponent(kind);
-            }
-            return made is Object o && kind.IsInstanceOfType(o) ? o : null;
+            var made = shape?.Invoke(asset, kind) ?? Plain(asset, kind);
+            return kind.IsInstanceOfType(made) ? made : null;
+        }
+
+        // A plain new object of the asked kind, named after the asset; a GameObject is an asset, as a loaded prefab
+        // is: outside the scene until cloned.
+        static Object Plain(Asset asset, Type kind)
+        {
+            if (kind == typeof(GameObject) || kind == typeof(Object)) return Prefab(asset);
+            if (kind == typeof(Material)) return new Material(Shader.Find("Standard")) { name = asset.name };
+            if (kind == typeof(Texture2D)) return new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = asset.name };
+            if (kind == typeof(Sprite)) return HostContent.Sprite(asset.name);
+            if (kind.GetConstructor(Type.EmptyTypes) == null) return null;
+            var o = (Object)Activator.CreateInstance(kind);
+            o.name = asset.name;
+            return o;
         }
 
         // Helpers for the shapes: a prefab's root, a child under a parent, a clip of one second.
-        internal static GameObject Prefab(Asset asset) => new GameObject(asset.name) { isAsset = true };
+        internal static GameObject Prefab(Asset asset) => HostContent.Asset(asset.name);
 
-        internal static GameObject Child(Transform parent, string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent, false);
-            return go;
-        }
+        internal static GameObject Child(Transform parent, string name) => HostContent.Child(parent.gameObject, name);
 
         internal static AudioClip Clip(string name) => AudioClip.Create(name, 44100, 1, 44100, false);
     }

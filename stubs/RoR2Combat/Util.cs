@@ -17,7 +17,7 @@ namespace RoR2
         // One process is both host and client here: the host (or an object with no network identity) has authority,
         // but not over an object a client's connection owns.
         public static bool HasEffectiveAuthority(NetworkIdentity networkIdentity)
-            => !networkIdentity || networkIdentity.hasAuthority || NetworkServer.active && networkIdentity.clientAuthorityOwner == null;
+            => !networkIdentity || networkIdentity.hasAuthority;
         public static bool HasEffectiveAuthority(GameObject gameObject)
             => gameObject && HasEffectiveAuthority(gameObject.GetComponent<NetworkIdentity>());
 

@@ -28,8 +28,6 @@ namespace RoR2
         {
             var master = Instantiate(prefab).GetComponent<CharacterMaster>();
             master.teamIndex = TeamIndex.Monster;
-            var capsule = master.bodyPrefab ? master.bodyPrefab.GetComponent<CapsuleCollider>() : null;
-            if (capsule) position.y -= capsule.center.y - capsule.height * 0.5f;
             master.SpawnBody(position, rotation);
             return master;
         }

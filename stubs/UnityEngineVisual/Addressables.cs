@@ -85,39 +85,5 @@ namespace UnityEngine.AddressableAssets
                 return new AsyncOperationHandle<TObject>(hosted, AsyncOperationStatus.Succeeded, null);
             return new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed, new InvalidOperationException("No " + typeof(TObject).Name + " for key " + k));
         }
-
-        // A plain new object of the asked kind, named after the key's last path part. A made GameObject is an
-        // asset, as a loaded prefab is: outside the scene until cloned.
-        internal static object Make(Type type, string key)
-        {
-            string name = Path.GetFileNameWithoutExtension(key.Replace('\\', '/'));
-            if (type == typeof(GameObject) || type == typeof(Object) || type == typeof(object)) return new GameObject(name) { isAsset = true };
-            if (typeof(Component).IsAssignableFrom(type))
-            {
-                if (type.IsAbstract) return null;
-                var go = new GameObject(name) { isAsset = true };
-                return typeof(Transform).IsAssignableFrom(type) ? go.GetComponent(type) ?? go.AddComponent(type) : go.AddComponent(type);
-            }
-            if (type == typeof(Shader)) return Shader.Find(name);
-            if (type == typeof(Material)) return new Material(Shader.Find("Standard")) { name = name };
-            if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
-            if (type == typeof(Sprite))
-            {
-                var s = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name }, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
-                s.name = name;
-                return s;
-            }
-            if (type.IsAbstract || type.IsInterface) return null;
-            if (typeof(ScriptableObject).IsAssignableFrom(type))
-            {
-                var so = ScriptableObject.CreateInstance(type);
-                if (so) so.name = name;
-                return so;
-            }
-            if (type.GetConstructor(Type.EmptyTypes) == null) return null;
-            var o = Activator.CreateInstance(type);
-            if (o is Object uo) uo.name = name;
-            return o;
-        }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the engine's audio (UnityEngine.AudioSource, AudioClip, AudioListener, AudioSettings, AudioType):
 // a source holds its clip and settings and keeps time while "playing" (for the clip's length at its pitch, or
-// forever when looping); Play/PlayOneShot are recorded; no sound is made. Clips hold real samples.
+// forever when looping); Play/PlayOneShot are recorded; no sound is made. A created clip holds real samples; one read from a file only its length.
 using System;
 using System.Collections.Generic;
 

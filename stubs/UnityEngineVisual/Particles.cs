@@ -207,8 +207,7 @@ namespace UnityEngine
             if (!Physics.Raycast(transform.position, Vector3.down, out var hit, 100f, c.collidesWith)) return;
             hits.Add(new ParticleCollisionEvent { intersection = hit.point, normal = hit.normal });
             foreach (var mb in GetComponents<MonoBehaviour>())
-                mb.GetType().GetMethod("OnParticleCollision", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
-                    null, new[] { typeof(GameObject) }, null)?.Invoke(mb, new object[] { hit.collider.gameObject });
+                Messages.Find(mb.GetType(), "OnParticleCollision", typeof(GameObject))?.Invoke(mb, new object[] { hit.collider.gameObject });
         }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
