@@ -47,9 +47,8 @@ namespace Stubs
 
         static readonly Dictionary<string, UnityEngine.Object> built = new Dictionary<string, UnityEngine.Object>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>The game's object for this key (a component of it, if one is asked for), built once; null
-        /// where the game has none.</summary>
-        public static UnityEngine.Object Build(string key, Type type)
+        /// <summary>The game's object for this key, built once; null where the game has none.</summary>
+        public static UnityEngine.Object Build(string key)
         {
             if (key == null) return null;
             lock (built)
@@ -60,7 +59,6 @@ namespace Stubs
                     if (build == null) return null;
                     built[key] = made = build();
                 }
-                if (made is GameObject go && typeof(Component).IsAssignableFrom(type)) return go.GetComponent(type);
                 return made;
             }
         }

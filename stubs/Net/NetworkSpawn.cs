@@ -20,10 +20,9 @@ namespace UnityEngine.Networking
 
         /// <summary>Spawns the object owned by the connection the player object came from; false (and not spawned) when it came from none.</summary>
         public static bool SpawnWithClientAuthority(GameObject obj, GameObject player)
-            => SpawnWithClientAuthority(obj, player && player.GetComponent<NetworkIdentity>() is NetworkIdentity p ? p.connectionToClient : null);
-        public static bool SpawnWithClientAuthority(GameObject obj, NetworkConnection conn)
         {
             var identity = obj ? obj.GetComponent<NetworkIdentity>() : null;
+            var conn = player && player.GetComponent<NetworkIdentity>() is NetworkIdentity p ? p.connectionToClient : null;
             if (!identity || conn == null) return false;
             identity.clientAuthorityOwner = conn;
             Spawn(obj);

@@ -4,6 +4,6 @@ namespace RoR2
 {
     public static partial class LegacyResourcesAPI
     {
-        public static T Load<T>(string path) where T : UnityEngine.Object => Stubs.HostContent.Build(path, typeof(T)) as T;
+        public static T Load<T>(string path) where T : UnityEngine.Object => Stubs.HostContent.Build(path) as T;
     }
 }

@@ -81,7 +81,7 @@ namespace UnityEngine.AddressableAssets
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
             string k = KeyOf(key);
-            if (Stubs.HostContent.Build(k, typeof(TObject)) is TObject hosted)
+            if (Stubs.HostContent.Build(k) is TObject hosted)
                 return new AsyncOperationHandle<TObject>(hosted, AsyncOperationStatus.Succeeded, null);
             return new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed, new InvalidOperationException("No " + typeof(TObject).Name + " for key " + k));
         }
