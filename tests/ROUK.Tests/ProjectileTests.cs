@@ -38,26 +38,16 @@ namespace ROUK.Tests
         /// <summary>V1 stands with his feet at <paramref name="v1At"/>, on a floor whose top is at height 0.</summary>
         public ProjectileWorld(Vector3 v1At = default)
         {
+            Keep(TestWorld.Floor(400f));
             V1 = PluginHost.SpawnV1(v1At);
-            var capsule = V1.GetComponent<CapsuleCollider>();
-            V1.transform.position = v1At + Vector3.up * (Mathf.Max(capsule.height, capsule.radius * 2f) * 0.5f - capsule.center.y + 0.01f);
             V1.baseCrit = 0f;
             V1.RecalculateStats();
-            Stand(V1);
-            Wall(new Vector3(0f, -0.5f, 0f), new Vector3(400f, 1f, 400f));
             onBlast = (orig, self) => { Blasts.Add(self); return orig(self); };
             onEffect = (orig, prefab, data, transmit) => { Effects.Add(prefab); orig(prefab, data, transmit); };
             onMessage = (message, _) => Messages.Add(message);
             On.RoR2.BlastAttack.Fire += onBlast;
             On.RoR2.EffectManager.SpawnEffect_GameObject_EffectData_bool += onEffect;
             NetworkingAPI.Received += onMessage;
-        }
-
-        /// <summary>The body stands where it is: the stand-in motor finds no ground of itself.</summary>
-        public static void Stand(CharacterBody body)
-        {
-            body.GetComponent<KinematicCharacterMotor>().GroundingStatus.IsStableOnGround = true;
-            body.characterMotor.velocity = Vector3.zero;
         }
 
         public GameObject Keep(GameObject go) => made.Keep(go);
