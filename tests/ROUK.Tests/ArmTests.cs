@@ -45,9 +45,6 @@ namespace ROUK.Tests
             v1.baseCrit = v1.levelCrit = 0f;
             v1.MarkAllStatsDirty();
             arms = v1.GetComponent<V1ArmController>();
-            // No critical hits, so each hit's damage is known.
-            v1.baseCrit = 0f;
-            v1.RecalculateStats();
             Engine.Run(1f);
             shots = new Shots();
         }

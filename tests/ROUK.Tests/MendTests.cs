@@ -99,7 +99,7 @@ namespace ROUK.Tests
         public void ALandingCoinSendsItsDeathToTheClients()
         {
             var v1 = PluginHost.SpawnV1();
-            var ground = TestWorld.Box("Block", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            var ground = TestWorld.Floor(100f);
             var coin = Fire(V1Projectiles.coin, v1);
 
             var sent = TestWorld.ToClients<ClientCoinDead>(() => Engine.Run(0.5f));
@@ -114,11 +114,7 @@ namespace ROUK.Tests
         public void ACannonballBouncingOffAnEnemySendsItsSoundToTheClients()
         {
             var v1 = PluginHost.SpawnV1();
-            var beetle = Beetle();
-            var hurt = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
-            hurt.transform.SetParent(beetle.transform, false);
-            hurt.AddComponent<SphereCollider>().radius = 1.5f;
-            hurt.AddComponent<HurtBox>().healthComponent = beetle.healthComponent;
+            var beetle = TestWorld.Beetle(new Vector3(0f, 0f, 10f), sphere: 1.5f);
             var ball = Fire(V1Projectiles.cannonball, v1);
 
             var sent = TestWorld.ToClients<ClientPlaySound>(() => Engine.Run(0.3f));
@@ -134,7 +130,7 @@ namespace ROUK.Tests
         {
             var v1 = PluginHost.SpawnV1();
             var rocket = Fire(V1Projectiles.rocket, v1);
-            var ground = TestWorld.Box("Block", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            var ground = TestWorld.Floor(100f);
             Engine.Step();
 
             var sent = TestWorld.ToClients<ClientRocketExploded>(() => rocket.GetComponent<V1RocketImpact>().OnProjectileImpact(
