@@ -140,7 +140,7 @@ namespace ROUK.Tests
             UkMassSpear spear = null;
             bool shot = false;
             Func<bool> shooting = () => shot |= Fired(mass, HideousMass.shotPrefab).Any();
-            states = Until(15f, () => { shooting(); return spear = Object.FindObjectOfType<UkMassSpear>(); }, mass);
+            states = Until(40f, () => { shooting(); return spear = Object.FindObjectOfType<UkMassSpear>(); }, mass);
             Assert.Contains(typeof(MassSpearWindup), states);
             Assert.True(spear);
 

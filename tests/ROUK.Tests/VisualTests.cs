@@ -27,8 +27,8 @@ using Object = UnityEngine.Object;
 namespace ROUK.Tests
 {
     /// <summary>
-    /// The local V1's camera, HUD and effects: V1 spawned as the local player with the game's
-    /// camera rig and HUD on him, and a floor. The view model, the blood and the effect prefabs
+    /// The local V1's camera, HUD and effects: V1 spawned as the local player in a run, with the
+    /// run's camera rig and the game's HUD on him, and a floor. The view model, the blood and the effect prefabs
     /// come from the other game's stand-in install.
     /// </summary>
     [Collection("host")]
@@ -39,24 +39,21 @@ namespace ROUK.Tests
         readonly Camera camera;
         readonly HUD hud;
         readonly float shake;
-        readonly CameraRigController rig;
 
         public VisualTests()
         {
             PluginHost.Start();
             shake = V1Config.ScreenShake.Value;
             Keep(TestWorld.Floor());
+            Keep(new GameObject("Run").AddComponent<Run>());
             v1 = PluginHost.SpawnV1();
-            camera = Keep(new GameObject("Scene Camera") { tag = "MainCamera" }.AddComponent<Camera>());
-            rig = Keep(new GameObject("CameraRig").AddComponent<CameraRigController>());
-            rig.sceneCam = camera;
-            rig.target = v1.gameObject;
             hud = Keep(new GameObject("HUD").AddComponent<HUD>());
             hud.targetBodyObject = v1.gameObject;
             hud.healthBar = new GameObject("HealthBar", typeof(RectTransform)).AddComponent<HealthBar>();
             hud.healthBar.transform.SetParent(hud.transform, false);
             hud.healthBar.source = v1.healthComponent;
             Engine.Run(0.2f);
+            camera = Object.FindObjectOfType<CameraRigController>().sceneCam;
         }
 
         T Keep<T>(T o) where T : Object => made.Keep(o);
@@ -64,7 +61,7 @@ namespace ROUK.Tests
         public void Dispose()
         {
             made.DestroyAll();
-            if (v1) Object.DestroyImmediate(v1.gameObject);
+            TestWorld.EndRun();
             V1Config.ScreenShake.Value = shake;
             Engine.Step();
             Assert.Empty(Engine.Exceptions);
@@ -72,13 +69,12 @@ namespace ROUK.Tests
 
         CameraTargetParams View => v1.GetComponent<CameraTargetParams>();
 
-        // V1 spawned again with the camera rig on him, kept to the end of the test.
+        // V1 spawned again, the run's camera rig on him.
         CharacterBody Respawn()
         {
             var body = PluginHost.SpawnV1(new Vector3(0f, 2f, 0f));
-            rig.target = body.gameObject;
             Engine.Run(0.5f);
-            return Keep(body.gameObject).GetComponent<CharacterBody>();
+            return body;
         }
 
         [Fact]
