@@ -39,9 +39,8 @@ namespace ROUK.Tests
         public void Dispose()
         {
             foreach (var p in Object.FindObjectsOfType<ProjectileController>()) Object.DestroyImmediate(p.gameObject);
-            foreach (var b in CharacterBody.readOnlyInstancesList.ToArray()) if (b.teamComponent.teamIndex == TeamIndex.Monster) Object.DestroyImmediate(b.gameObject);
             made.DestroyAll();
-            if (Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
+            TestWorld.EndRun();
             Engine.Step();
             Assert.Empty(Engine.Exceptions.Skip(errors));
         }

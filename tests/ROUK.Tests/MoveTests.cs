@@ -32,7 +32,7 @@ namespace ROUK.Tests
         {
             PluginHost.Start();
             for (int i = 0; i < 120 && HitStop.active; i++) Engine.Step();     // a stop left by an earlier hit runs out
-            floor = Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f));
+            floor = Keep(TestWorld.Floor(200f));
         }
 
         public void Dispose()

@@ -43,17 +43,13 @@ namespace ROUK.Tests
 
         public void Dispose()
         {
-            foreach (var terminal in Object.FindObjectsOfType<V1Shop>()) Object.DestroyImmediate(terminal.gameObject);
+            TestWorld.EndRun();
             made.DestroyAll();
             settings.Restore();
             jukebox.Restore();
         }
 
         T Keep<T>(T o) where T : Object => made.Keep(o);
-
-        // A floor of the world layer, its top at height 0.
-        void Ground(Vector3 centre, float size) =>
-            Keep(TestWorld.Box("Ground", centre + Vector3.down * 0.5f, new Vector3(size, 1f, size)));
 
         // A run begun (its first stage and the player's camera), and V1 spawned into it here.
         void Run(Vector3 at)
@@ -67,7 +63,7 @@ namespace ROUK.Tests
         // to it until he is in the shop.
         void Landed()
         {
-            Ground(Vector3.zero, 200f);
+            Keep(TestWorld.Floor(200f));
             Run(Vector3.up * 3f);
             Engine.Run(3f);
             shop = Assert.Single(Object.FindObjectsOfType<V1Shop>());
@@ -152,12 +148,9 @@ namespace ROUK.Tests
         public void TheTerminalIsNotPlacedOverACrate()
         {
             // A crate, lower than the sight lines, beside the ring's first point ahead of V1.
-            Ground(Vector3.zero, 200f);
+            Keep(TestWorld.Floor(200f));
             var crate = Keep(TestWorld.Box("Crate", new Vector3(-0.7f, 0.5f, 9f), Vector3.one));
-            Keep(new GameObject("Stage").AddComponent<Stage>());
-            Engine.Step();
-
-            body = PluginHost.SpawnV1(Vector3.up * 3f);
+            Run(Vector3.up * 3f);
             Engine.Run(1.3f);
 
             var terminal = Assert.Single(Object.FindObjectsOfType<V1Shop>()).transform;
@@ -167,8 +160,8 @@ namespace ROUK.Tests
         [Fact]
         public void WithNoGroundAroundHimTheTerminalGoesOnTheNearestGroundNode()
         {
-            Ground(new Vector3(40f, 0f, 0f), 40f);
-            Ground(new Vector3(0f, -20f, 0f), 4f); // a pillar's top out of reach below him
+            Keep(TestWorld.Floor(40f, new Vector3(40f, 0f, 0f)));
+            Keep(TestWorld.Floor(4f, new Vector3(0f, -20f, 0f))); // a pillar's top out of reach below him
             var nodes = Keep(ScriptableObject.CreateInstance<NodeGraph>());
             nodes.nodes = new[] { new NodeGraph.Node { position = new Vector3(44f, 0f, 0f) }, new NodeGraph.Node { position = new Vector3(38f, 0f, 0f) } };
             Keep(new GameObject("SceneInfo").AddComponent<SceneInfo>()).groundNodes = nodes;

@@ -30,8 +30,8 @@ namespace ROUK.Tests
             return go;
         }
 
-        /// <summary>A flat square floor of the World layer, its top at height 0.</summary>
-        public static GameObject Floor(float size = 600f) => Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(size, 1f, size));
+        /// <summary>A flat square floor of the World layer, its top's centre at <paramref name="top"/> (height 0 by default).</summary>
+        public static GameObject Floor(float size = 600f, Vector3 top = default) => Box("Floor", top + Vector3.down * 0.5f, new Vector3(size, 1f, size));
 
         /// <summary>A beetle of the monster team placed at this point, as its prefab has it; not yet stepped.</summary>
         public static CharacterBody Monster(Vector3 at)
@@ -87,7 +87,7 @@ namespace ROUK.Tests
             return body;
         }
 
-        /// <summary>Ends a run started from the lobby: its masters with their bodies, the pods, stage, run and lobby go.</summary>
+        /// <summary>Ends a run (one started from the lobby too): its masters with their bodies, the pods, terminals, stage, run and lobby go.</summary>
         public static void EndRun()
         {
             foreach (var master in Object.FindObjectsOfType<CharacterMaster>())
