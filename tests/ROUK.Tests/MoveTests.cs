@@ -330,6 +330,7 @@ namespace ROUK.Tests
                 var machine = EntityStateMachine.FindByCustomName(body.gameObject, "Body");
                 Assert.StartsWith(V1Content.meteorPod.name, seat.name);
                 Engine.Run(1f);
+                Assert.True(body.GetComponent<V1FirstPerson>().thirdPerson);    // seen from behind in the pod
                 seat.OnInteractionBegin(body.GetComponent<Interactor>());     // the pod is still shut
                 Assert.Same(seat, body.currentVehicle);
                 Engine.Run(2.5f);

@@ -78,7 +78,7 @@ namespace ROUK.Tests
         }
 
         [Fact]
-        public void TheCameraKeyAndThePodSwitchV1BetweenFirstAndThirdPerson()
+        public void TheCameraKeySwitchesV1BetweenFirstAndThirdPerson()
         {
             var fp = v1.GetComponent<V1FirstPerson>();
             Assert.True(View.currentCameraParamsData.isFirstPerson.value);
@@ -92,12 +92,6 @@ namespace ROUK.Tests
             Engine.Run(0.3f);
             Assert.False(fp.thirdPerson);
             Assert.True(View.currentCameraParamsData.isFirstPerson.value);
-
-            // Riding in his pod, he is seen from behind.
-            Keep(Object.Instantiate(V1Content.meteorPod)).GetComponent<VehicleSeat>().AssignPassenger(v1.gameObject);
-            Engine.Step();
-            Assert.True(fp.arriving);
-            Assert.True(fp.thirdPerson);
         }
 
         [Fact]
