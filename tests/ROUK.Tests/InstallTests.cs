@@ -119,6 +119,15 @@ namespace ROUK.Tests
             public void Dispose() { undo?.Invoke(); undo = null; }
         }
 
+        /// <summary>The custom music folder of the install in the settings, made with these empty files in it;
+        /// disposing removes it.</summary>
+        public static IDisposable CustomMusic(out string folder, params string[] files)
+        {
+            string music = folder = Directory.CreateDirectory(ROUK.Music.V1Jukebox.CustomMusicFolder).FullName;
+            foreach (var file in files) File.WriteAllText(Path.Combine(music, file), "");
+            return new Undo(() => Directory.Delete(music, true));
+        }
+
         /// <summary>The log lines written while the returned list is open.</summary>
         public static IDisposable Capture(out List<string> lines)
         {

@@ -90,10 +90,8 @@ namespace ROUK.Tests
         [Fact]
         public void TheJukeboxPlaysSongsFromTheCustomFolderEachToItsEndThenTheNext()
         {
-            var root = UkInstall.Make(UkInstall.NewDir("uk"));
-            using (UkInstall.Use(root))
+            using (UkInstall.CustomMusic(out var music))
             {
-                var music = Directory.CreateDirectory(V1Jukebox.CustomMusicFolder).FullName;
                 var songs = new[] { Wav(music, "first.wav", 1.5f), Wav(music, "second.wav", 1f) };
                 File.WriteAllText(PlaylistFile, "{ \"paths\": [\"" + string.Join("\", \"", songs).Replace("\\", "\\\\") + "\"], \"files\": [true, true],"
                     + " \"loopMode\": 0, \"shuffled\": false, \"mode\": 0 }");

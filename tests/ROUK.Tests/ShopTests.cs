@@ -313,9 +313,7 @@ namespace ROUK.Tests
         public void TheCustomMusicFolderListsItsPlayableFilesAndAddsThemAsFiles()
         {
             // The player's own songs, put in the other game's custom music folder.
-            var music = Directory.CreateDirectory(Path.Combine(PluginHost.Install, "CyberGrind", "Music")).FullName;
-            foreach (var file in new[] { "b.MP3", "a.ogg", "notes.txt", "c.flac" }) File.WriteAllText(Path.Combine(music, file), "");
-            try
+            using (UkInstall.CustomMusic(out var music, "b.MP3", "a.ogg", "notes.txt", "c.flac"))
             {
                 Landed();
                 Assert.StartsWith("added 'b.MP3': playlist", shop.DebugMusic(V1Soundtrack.folders.Length, 1));
@@ -324,10 +322,6 @@ namespace ROUK.Tests
                 var added = V1Jukebox.playlist.Last();
                 Assert.True(added.file);
                 Assert.Equal(Path.Combine(music, "b.MP3"), added.path);
-            }
-            finally
-            {
-                Directory.Delete(Path.Combine(PluginHost.Install, "CyberGrind"), true);
             }
         }
     }
