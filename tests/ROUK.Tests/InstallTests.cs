@@ -348,7 +348,7 @@ namespace ROUK.Tests
             UkInstall.CloseDialogs();
             // A new session: the notice not yet shown.
             typeof(UltrakillMissingNotice).GetField("shown", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
-            using (UkInstall.Use(installed ? UkInstall.Make(UkInstall.NewDir("uk")) : null))
+            using (installed ? null : UkInstall.Use(null))
             {
                 for (int visit = 0; visit < 2; visit++)
                 {

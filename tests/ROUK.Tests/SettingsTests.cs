@@ -241,20 +241,18 @@ namespace ROUK.Tests
         {
             Player();
             string done = V1Config.ImportedKeyProfiles.Value;
-            using (UkInstall.Use(UkInstall.Make(UkInstall.NewDir("uk"))))
+            // The stand-in install in the host's settings holds no Binds.json.
+            try
             {
-                try
-                {
-                    var profile = new UserProfile { name = "Defaults" };
-                    LocalUserManager.AddUser(profile);
-                    Assert.Equal(KeyCode.E, Key(profile, V1Keybinds.NextVariation));
-                    Assert.Equal(KeyCode.Q, Key(profile, V1Keybinds.PreviousVariation));
-                    Assert.Equal(KeyCode.LeftControl, Key(profile, V1Keybinds.Slide));
-                    Assert.Equal(KeyCode.None, Key(profile, V1Keybinds.Variations[0]));
-                    Assert.Contains("Defaults", V1Config.ImportedKeyProfiles.Value.Split('|'));
-                }
-                finally { V1Config.ImportedKeyProfiles.Value = done; }
+                var profile = new UserProfile { name = "Defaults" };
+                LocalUserManager.AddUser(profile);
+                Assert.Equal(KeyCode.E, Key(profile, V1Keybinds.NextVariation));
+                Assert.Equal(KeyCode.Q, Key(profile, V1Keybinds.PreviousVariation));
+                Assert.Equal(KeyCode.LeftControl, Key(profile, V1Keybinds.Slide));
+                Assert.Equal(KeyCode.None, Key(profile, V1Keybinds.Variations[0]));
+                Assert.Contains("Defaults", V1Config.ImportedKeyProfiles.Value.Split('|'));
             }
+            finally { V1Config.ImportedKeyProfiles.Value = done; }
         }
 
         [Theory]
