@@ -38,8 +38,8 @@ namespace ROUK.Tests
 
         public void Dispose()
         {
-            if (made.Any(o => o is Run) && Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
             made.DestroyAll();
+            TestWorld.EndRun();
             jukebox.Restore();
             if (file != null) File.WriteAllText(PlaylistFile, file);
             else File.Delete(PlaylistFile);

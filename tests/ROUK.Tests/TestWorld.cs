@@ -140,8 +140,6 @@ namespace ROUK.Tests
 
         public bool Contains(Object o) => objects.Contains(o);
 
-        public bool Any(Func<Object, bool> which) => objects.Any(which);
-
         public void DestroyAll()
         {
             foreach (var o in objects) if (o) Object.DestroyImmediate(o is Component c ? c.gameObject : o);
