@@ -34,17 +34,13 @@ namespace ROUK.Tests
         public void Dispose()
         {
             settings.Restore();
-            if (!run) return;
-            if (Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
-            Object.DestroyImmediate(run.gameObject);
+            TestWorld.EndRun();
         }
-
-        Run run;
 
         // A run, started as the game starts one: its first stage begins with it.
         void StartRun()
         {
-            run = new GameObject("Run").AddComponent<Run>();
+            new GameObject("Run").AddComponent<Run>();
             Engine.Step();
         }
 
