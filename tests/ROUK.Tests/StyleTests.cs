@@ -26,11 +26,10 @@ namespace ROUK.Tests
 
         static HealthComponent Beetle(bool boss = false)
         {
-            var go = Object.Instantiate(TestWorld.BeetlePrefab);
-            go.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
-            go.GetComponent<CharacterBody>().isBoss = boss;
+            var body = TestWorld.Monster(Vector3.zero);
+            body.isBoss = boss;
             Engine.Step();
-            return go.GetComponent<HealthComponent>();
+            return body.healthComponent;
         }
 
         // A hit as the game deals it; the server's damage report grades it.

@@ -19,8 +19,6 @@ namespace ROUK.Tests
     /// </summary>
     internal static class TestWorld
     {
-        public static GameObject BeetlePrefab => Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleBody.prefab").WaitForCompletion();
-
         /// <summary>A box on the World layer, centred where asked.</summary>
         public static GameObject Box(string name, Vector3 at, Vector3 size)
         {
@@ -36,7 +34,7 @@ namespace ROUK.Tests
         /// <summary>A beetle of the monster team placed at this point, as its prefab has it; not yet stepped.</summary>
         public static CharacterBody Monster(Vector3 at)
         {
-            var go = Object.Instantiate(BeetlePrefab, at, Quaternion.identity);
+            var go = Object.Instantiate(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleBody.prefab").WaitForCompletion(), at, Quaternion.identity);
             go.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
             return go.GetComponent<CharacterBody>();
         }
