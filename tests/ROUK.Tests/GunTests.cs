@@ -399,29 +399,18 @@ namespace ROUK.Tests
             Coin(g, 1f);
             Assert.Equal(0f, g.Weapons.charges.Value(WeaponCharges.Pool.Coins), 25f * 0.1f);
 
+            // The Sharpshooter between two walls: its ricochets hit an enemy off the line.
             g.Equip("RevolverSharpshooter");
             Wall(g, 20f);
             Wall(g, -20f);
+            var aside = g.Enemy(g.AimRay.GetPoint(12f) + Vector3.Cross(g.AimRay.direction, Vector3.up).normalized * 2.5f);
             g.Press(false, 1.5f);
             g.Run(0.5f);
+            Assert.True(Hurt(aside));
             Assert.Equal(4, g.Shots.Bullets.Count);
             Assert.All(g.Shots.Bullets, b => Assert.Equal(damage * 4f, b.damage));
             Assert.Equal(new[] { 19.9f, 19.9f, 19.9f }, g.Shots.Bullets.Skip(1).Select(b => (float)Math.Round(Math.Abs(Vector3.Dot(b.origin - g.AimRay.origin, g.AimRay.direction)), 1)));
             Assert.Equal(0f, g.Weapons.charges.Value(WeaponCharges.Pool.Sharpshooter), 15f * 0.6f);
-            g.NoneThrew();
-        }
-
-        [Fact]
-        public void TheSharpshootersWallRicochetHitsAnEnemyOffTheLine()
-        {
-            using var g = new Gunner();
-            g.Equip("RevolverSharpshooter");
-            Wall(g, 20f);
-            Wall(g, -20f);
-            var enemy = g.Enemy(g.AimRay.GetPoint(12f) + Vector3.Cross(g.AimRay.direction, Vector3.up).normalized * 2.5f);
-            g.Press(false, 1.5f);
-            g.Run(0.5f);
-            Assert.True(Hurt(enemy));
             g.NoneThrew();
         }
 
