@@ -129,18 +129,16 @@ namespace ROUK.Tests
         public void ARocketsImpactIsSentToTheClients()
         {
             var v1 = PluginHost.SpawnV1();
+            var wall = TestWorld.Box("Block", new Vector3(0f, 1f, 5f), new Vector3(4f, 4f, 0.5f));
             var rocket = Fire(V1Projectiles.rocket, v1);
-            var ground = TestWorld.Floor(100f);
-            Engine.Step();
 
-            var sent = TestWorld.ToClients<ClientRocketExploded>(() => rocket.GetComponent<V1RocketImpact>().OnProjectileImpact(
-                new ProjectileImpactInfo { collider = ground.GetComponent<Collider>(), estimatedPointOfImpact = rocket.transform.position, estimatedImpactNormal = Vector3.up }));
+            var sent = TestWorld.ToClients<ClientRocketExploded>(() => Engine.Run(0.5f));
 
             var blast = Assert.Single(sent);
             Assert.Equal(v1.networkIdentity.netId, blast.owner);
             Assert.False(blast.harmful);   // no enemy and no oil: the harmless burst
             Object.DestroyImmediate(rocket);
-            Object.DestroyImmediate(ground);
+            Object.DestroyImmediate(wall);
         }
     }
 }
