@@ -42,7 +42,7 @@ namespace ROUK.Tests
                 var charges = body.GetComponent<V1WeaponController>().charges;
                 var motor = body.GetComponent<V1Motor>();
                 foreach (var p in new[] { Pool.Coins, Pool.Magnets, Pool.Railcannon, Pool.Saws }) charges.Empty(p);
-                typeof(V1Motor).GetProperty("stamina").SetValue(motor, 0f);
+                motor.AddStamina(-motor.staminaMax);
 
                 void Restock(GenericSkill s) { if (reset) s.Reset(); else s.ApplyAmmoPack(); }
                 Restock(body.skillLocator.secondary);
