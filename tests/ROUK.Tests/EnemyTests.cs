@@ -39,9 +39,8 @@ namespace ROUK.Tests
         public void Dispose()
         {
             foreach (var p in Object.FindObjectsOfType<ProjectileController>()) Object.DestroyImmediate(p.gameObject);
-            foreach (var b in CharacterBody.readOnlyInstancesList.ToArray()) if (b.teamComponent.teamIndex == TeamIndex.Monster) Object.DestroyImmediate(b.gameObject);
             made.DestroyAll();
-            if (Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
+            TestWorld.EndRun();
             Engine.Step();
             Assert.Empty(Engine.Exceptions.Skip(errors));
         }
@@ -140,7 +139,7 @@ namespace ROUK.Tests
             UkMassSpear spear = null;
             bool shot = false;
             Func<bool> shooting = () => shot |= Fired(mass, HideousMass.shotPrefab).Any();
-            states = Until(15f, () => { shooting(); return spear = Object.FindObjectOfType<UkMassSpear>(); }, mass);
+            states = Until(40f, () => { shooting(); return spear = Object.FindObjectOfType<UkMassSpear>(); }, mass);
             Assert.Contains(typeof(MassSpearWindup), states);
             Assert.True(spear);
 

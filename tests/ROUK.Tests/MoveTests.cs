@@ -32,7 +32,7 @@ namespace ROUK.Tests
         {
             PluginHost.Start();
             for (int i = 0; i < 120 && HitStop.active; i++) Engine.Step();     // a stop left by an earlier hit runs out
-            floor = Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f));
+            floor = Keep(TestWorld.Floor(200f));
         }
 
         public void Dispose()
@@ -330,6 +330,7 @@ namespace ROUK.Tests
                 var machine = EntityStateMachine.FindByCustomName(body.gameObject, "Body");
                 Assert.StartsWith(V1Content.meteorPod.name, seat.name);
                 Engine.Run(1f);
+                Assert.True(body.GetComponent<V1FirstPerson>().thirdPerson);    // seen from behind in the pod
                 seat.OnInteractionBegin(body.GetComponent<Interactor>());     // the pod is still shut
                 Assert.Same(seat, body.currentVehicle);
                 Engine.Run(2.5f);

@@ -38,8 +38,8 @@ namespace ROUK.Tests
 
         public void Dispose()
         {
-            if (made.Any(o => o is Run) && Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
             made.DestroyAll();
+            TestWorld.EndRun();
             jukebox.Restore();
             if (file != null) File.WriteAllText(PlaylistFile, file);
             else File.Delete(PlaylistFile);
@@ -90,10 +90,8 @@ namespace ROUK.Tests
         [Fact]
         public void TheJukeboxPlaysSongsFromTheCustomFolderEachToItsEndThenTheNext()
         {
-            var root = UkInstall.Make(UkInstall.NewDir("uk"));
-            using (UkInstall.Use(root))
+            using (UkInstall.CustomMusic(out var music))
             {
-                var music = Directory.CreateDirectory(V1Jukebox.CustomMusicFolder).FullName;
                 var songs = new[] { Wav(music, "first.wav", 1.5f), Wav(music, "second.wav", 1f) };
                 File.WriteAllText(PlaylistFile, "{ \"paths\": [\"" + string.Join("\", \"", songs).Replace("\\", "\\\\") + "\"], \"files\": [true, true],"
                     + " \"loopMode\": 0, \"shuffled\": false, \"mode\": 0 }");
