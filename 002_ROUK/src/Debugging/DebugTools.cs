@@ -450,7 +450,7 @@ namespace ROUK.Debugging
         // The arm's punch, forced on V1's arm machine as the stations force their attacks.
         private static void Punch(CharacterBody body)
         {
-            var arm = body.GetComponents<EntityStateMachine>().First(m => m.customName == "Arm");
+            var arm = EntityStateMachine.FindByCustomName(body.gameObject, "Arm");
             arm.SetInterruptState(ArmStates.For(body.GetComponent<V1ArmController>().arm), StationInterruptPriority);
         }
 
@@ -552,7 +552,7 @@ namespace ROUK.Debugging
             yield return Home(rig.home, rig.look);
             var hook = new HookWatch
             {
-                hookM = rig.body.GetComponents<EntityStateMachine>().First(m => m.customName == "Hook"),
+                hookM = EntityStateMachine.FindByCustomName(rig.body.gameObject, "Hook"),
                 phaseField = typeof(WhiplashState).GetField("phase", BindingFlags.Instance | BindingFlags.NonPublic),
                 station = rig,
             };
