@@ -164,10 +164,13 @@ namespace RoR2
             if (memberMaster && !membersList.Contains(memberMaster)) membersList.Add(memberMaster);
         }
 
-        // A member that died or left; the squad is defeated when its last member goes.
-        public void RemoveMember(CharacterMaster memberMaster)
+        private void OnEnable() { GlobalEventManager.onCharacterDeathGlobal += OnCharacterDeathCallback; }
+        private void OnDisable() { GlobalEventManager.onCharacterDeathGlobal -= OnCharacterDeathCallback; }
+
+        // A member whose body died leaves; the squad is defeated when its last member goes.
+        private void OnCharacterDeathCallback(DamageReport report)
         {
-            if (!membersList.Remove(memberMaster)) return;
+            if (!report.victimBody || !membersList.Remove(report.victimBody.master)) return;
             if (membersList.Count == 0 && NetworkServer.active) onDefeatedServer?.Invoke();
         }
     }

@@ -48,17 +48,23 @@ namespace ROUK.Tests
 
         static string[] Slot(CharacterBody body, int slot) => body.GetComponent<V1WeaponController>().Owned(slot).Select(w => w.id).ToArray();
 
-        // A boss group whose last member leaves, as the game's boss fight ends.
-        static void DefeatBoss()
+        // A boss group whose one member, a Filth summoned on a floor, V1 shoots down with the gun in his hand.
+        static void DefeatBoss(Gunner g)
         {
-            var boss = new GameObject("BossGroup");
-            var squad = boss.AddComponent<CombatSquad>();
-            boss.AddComponent<BossGroup>();
-            var member = new GameObject("BossMaster").AddComponent<CharacterMaster>();
-            squad.AddMember(member);
-            squad.RemoveMember(member);
-            Object.DestroyImmediate(member.gameObject);
-            Object.DestroyImmediate(boss);
+            g.Keep(TestWorld.Floor());
+            var group = g.Keep(new GameObject("BossGroup"));
+            var squad = group.AddComponent<CombatSquad>();
+            group.AddComponent<BossGroup>();
+            var boss = new MasterSummon { masterPrefab = MasterCatalog.FindMasterPrefab("ROUKFilthMaster"), position = new Vector3(0f, 0f, 15f), teamIndexOverride = TeamIndex.Monster }.Perform();
+            squad.AddMember(boss);
+            var health = boss.GetBody().healthComponent;
+            var aim = health.body.modelLocator.modelTransform.GetComponent<HurtBoxGroup>().mainHurtBox.transform;
+            for (int shot = 0; shot < 30 && health.alive; shot++)
+            {
+                g.Aim(aim.position);
+                g.Press(true, 0.5f);
+            }
+            Assert.False(health.alive);
         }
 
         static bool Buy(CharacterBody body, WeaponDef gun)
@@ -69,14 +75,14 @@ namespace ROUK.Tests
                 { buyer = body.networkIdentity.netId, slot = slot, variant = (int)variant, value = value, move = move }, true)).Single().success;
 
         [Fact]
-        public void EachPlayerStartsWithTheBlueRevolverAndABossUnlocksOneBlueGun()
+        public void EachPlayerStartsWithTheBlueRevolverAndABossV1KillsUnlocksOneBlueGun()
         {
-            V1Config.WeaponProgression.Value = true;
-            var body = PluginHost.SpawnV1();
+            using var g = new Gunner(ownsAll: false);
+            var body = g.Body;
             Assert.Equal(new[] { "RevolverPiercer" }, Slot(body, 0));
             Assert.All(new[] { 1, 2, 3, 4 }, s => Assert.Empty(Slot(body, s)));
 
-            DefeatBoss();
+            DefeatBoss(g);
 
             var unlocked = new[] { 1, 2, 3, 4 }.SelectMany(s => Slot(body, s)).ToArray();
             var gun = WeaponCatalog.all.Single(w => w.id == Assert.Single(unlocked));
@@ -88,11 +94,11 @@ namespace ROUK.Tests
         [Fact]
         public void WithProgressionOffEveryGunIsOwnedAndNoBossUnlocks()
         {
-            V1Config.WeaponProgression.Value = false;
-            var body = PluginHost.SpawnV1();
+            using var g = new Gunner();
+            var body = g.Body;
             int chat = Chat.readOnlyLog.Count;
 
-            DefeatBoss();
+            DefeatBoss(g);
 
             Assert.Equal(new[] { 3, 3, 3, 3, 3 }, Enumerable.Range(0, 5).Select(s => Slot(body, s).Length));
             Assert.Equal(chat, Chat.readOnlyLog.Count);
