@@ -270,18 +270,23 @@ namespace ROUK.Tests
 
         // ---- 4. jump pads and launches -------------------------------------------------------------------
 
+        /// <summary>A jump pad ahead of V1, which V1 walks into; stepped until it launches him.</summary>
+        JumpVolume WalkIntoPad(V1Motor v1)
+        {
+            var pad = Box("JumpPad", new Vector3(0f, 0.5f, 4f), new Vector3(2f, 1f, 2f));
+            pad.GetComponent<BoxCollider>().isTrigger = true;
+            var volume = pad.AddComponent<JumpVolume>();
+            volume.jumpVelocity = new Vector3(0f, 30f, 5f);
+            v1.inputBank.moveVector = Vector3.forward;
+            for (int i = 0; i < 60 && v1.motor.velocity.y <= 0f; i++) Engine.Step();
+            return volume;
+        }
+
         [Fact]
         public void AJumpPadSendsV1IntoPadFlightUnderTheScenesGravity()
         {
             var v1 = V1();
-            var pad = Box("JumpPad", new Vector3(0f, 0.5f, 4f), new Vector3(2f, 1f, 2f));
-            pad.GetComponent<BoxCollider>().isTrigger = true;
-            pad.AddComponent<JumpVolume>().jumpVelocity = new Vector3(0f, 30f, 5f);
-
-            // V1 walks into the pad.
-            v1.inputBank.moveVector = Vector3.forward;
-            for (int i = 0; i < 60 && v1.motor.velocity.y <= 0f; i++) Engine.Step();
-            Assert.Equal(pad.GetComponent<JumpVolume>().jumpVelocity, v1.motor.velocity);
+            Assert.Equal(WalkIntoPad(v1).jumpVelocity, v1.motor.velocity);
 
             // Out of the pad: no steering in pad flight.
             v1.inputBank.moveVector = Vector3.right;
@@ -397,6 +402,23 @@ namespace ROUK.Tests
             Assert.False(rider.riding);
             Assert.Equal(28.08f * K, v1.motor.velocity.y, 2);
             Assert.Single(V1Rocket.instances);
+        }
+
+        [Fact]
+        public void AJumpOffTheRocketInPadFlightFallsUnderV1sGravityAndSteers()
+        {
+            var v1 = V1();
+            WalkIntoPad(v1);
+            v1.inputBank.moveVector = Vector3.zero;
+            var rider = Mount(v1, v1.body.footPosition + Vector3.up * 2f);
+            Tap(ref v1.inputBank.jump);
+            Assert.False(rider.riding);
+
+            v1.inputBank.moveVector = Vector3.right;
+            float y = v1.motor.velocity.y;
+            Engine.Run(6 * Dt);
+            Assert.Equal(y - 6 * 40f * K * Dt, v1.motor.velocity.y, 2);
+            Assert.True(v1.motor.velocity.x > 1f);
         }
 
         [Fact]

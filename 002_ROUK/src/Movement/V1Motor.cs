@@ -828,6 +828,7 @@ namespace ROUK.Movement
         // The rocket ride's jump, applied at the dismount instant.
         public void RocketJumpOff()
         {
+            padFlight = false;
             motor.velocity = Vector3.up * UkJump * Scale * JumpMultiplier;
             motor.Motor.ForceUnground(0.1f);
             jumpingTimer = 0.25f;
