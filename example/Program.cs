@@ -1,7 +1,8 @@
 // Does the mod loader's part for the two parts of ROUK, and no more: it points the loader's
 // folders at the game folder given on the command line, runs the preloader patcher as the
-// preloader does, then lists the plug-in, creates its GameObject and adds ROUK.Plugin as the
-// chainloader does, and steps the engine's frame loop for a few seconds of game time.
+// preloader does, starts the engine's audio, then lists the plug-in, creates its GameObject and
+// adds ROUK.Plugin as the chainloader does, and steps the engine's frame loop for a few seconds
+// of game time.
 // Its output is the log.
 using System;
 using System.IO;
@@ -29,6 +30,9 @@ Directory.CreateDirectory(Paths.ConfigPath);
 // The preloader: the patcher's targets, then its Initialize.
 Console.WriteLine("[Preloader] ROUK.Patcher targets: " + AudioPatcher.TargetDLLs.Count());
 AudioPatcher.Initialize();
+
+// The engine starts its audio as globalgamemanagers says now, before the plug-ins load.
+Engine.StartAudio();
 
 // The chainloader: the plug-in list (ProperSave only when asked for), then the plug-in's object.
 if (args.Contains("--with-propersave"))

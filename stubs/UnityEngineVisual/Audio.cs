@@ -1,6 +1,7 @@
 // Stand-in for the engine's audio (UnityEngine.AudioSource, AudioClip, AudioListener, AudioSettings, AudioType):
 // a source holds its clip and settings and keeps time while "playing" (for the clip's length at its pitch, or
 // forever when looping); Play/PlayOneShot are recorded; no sound is made. A created clip holds real samples; one read from a file only its length.
+// The output runs as globalgamemanagers said when the engine started its audio (Engine.StartAudio).
 using System;
 using System.Collections.Generic;
 
@@ -128,7 +129,20 @@ namespace UnityEngine
 
     public static partial class AudioSettings
     {
-        // The rate the host's output runs at.
-        public static int outputSampleRate => 48000;
+        // The rate the host's output runs at: none while the settings file disabled audio when the engine started it.
+        public static int outputSampleRate { get; internal set; } = 48000;
+    }
+
+    public static partial class Engine
+    {
+        /// <summary>The engine starts its audio (the host calls it after the preloader, before the plug-ins): its
+        /// audio settings record in <c>globalgamemanagers</c> opens with three 1.0f floats, the disable flag 40 bytes in.</summary>
+        public static void StartAudio()
+        {
+            string path = System.IO.Path.Combine(Application.dataPath, "globalgamemanagers");
+            byte[] data = System.IO.File.Exists(path) ? System.IO.File.ReadAllBytes(path) : new byte[0];
+            int at = data.AsSpan().IndexOf(new byte[] { 0, 0, 128, 63, 0, 0, 128, 63, 0, 0, 128, 63 });
+            AudioSettings.outputSampleRate = at >= 0 && at + 40 < data.Length && data[at + 40] == 1 ? 0 : 48000;
+        }
     }
 }

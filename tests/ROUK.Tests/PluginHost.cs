@@ -3,6 +3,7 @@ using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
+using ROUK.Patcher;
 using ROUK.Survivor;
 using UnityEngine;
 using Xunit;
@@ -17,8 +18,8 @@ namespace ROUK.Tests
     /// Starts the plug-in once for the whole test run, as the example does: a game folder in a
     /// temporary directory (its globalgamemanagers with audio off, and V1's settings under the old
     /// file name, with UltrakillPath set to the other game's stand-in install copied beside the
-    /// tests), the loader's folders pointed at it, the plug-in listed, its object created with
-    /// Plugin added, and a second of frames stepped.
+    /// tests), the loader's folders pointed at it, the patcher run, the engine's audio started, the
+    /// plug-in listed, its object created with Plugin added, and a second of frames stepped.
     /// </summary>
     internal static class PluginHost
     {
@@ -44,6 +45,8 @@ namespace ROUK.Tests
             {
                 return;
             }
+            AudioPatcher.Initialize();
+            Engine.StartAudio();
             var meta = MetadataHelper.GetMetadata(typeof(Plugin));
             Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
             Host = new GameObject("BepInEx_Manager");

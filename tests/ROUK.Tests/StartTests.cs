@@ -1,9 +1,13 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using R2API;
 using R2API.Networking;
 using RoR2;
 using ROUK.Arms;
+using ROUK.Common;
 using ROUK.Hook;
 using ROUK.Movement;
 using ROUK.States;
@@ -70,6 +74,49 @@ namespace ROUK.Tests
         {
             Assert.Equal(0, File.ReadAllBytes(Path.Combine(PluginHost.Data, "globalgamemanagers"))[100 + 40]);
             Assert.Equal(PatcherTests.GameManagers(1), File.ReadAllBytes(Path.Combine(PluginHost.Config, "ROUK", "globalgamemanagers.original")));
+        }
+
+        [Fact]
+        public void WithAudioOffInTheFileAndNoPatcherV1ShootsWithTheGamesSoundUntilTheNextStart()
+        {
+            File.WriteAllBytes(Path.Combine(PluginHost.Data, "globalgamemanagers"), PatcherTests.GameManagers(1));
+            using (UkInstall.Capture(out var log))
+            {
+                StartAudioWithoutThePatcher();
+                Assert.Contains(log, l => l.Contains("Restart the game for it to take effect"));
+            }
+            var shot = Shot();
+            Assert.Contains("Play_bandit2_m1_rifle", shot);
+            Assert.DoesNotContain("Shoot1c4", shot);
+
+            StartAudioWithoutThePatcher();
+            shot = Shot();
+            Assert.Contains("Shoot1c4", shot);
+            Assert.DoesNotContain("Play_bandit2_m1_rifle", shot);
+        }
+
+        /// <summary>The audio part of a new start with no patcher run: the engine starts its audio from the file as it
+        /// is, the plug-in's look at the engine's output, kept for a session, is dropped, and its start applies the setting.</summary>
+        static void StartAudioWithoutThePatcher()
+        {
+            Engine.StartAudio();
+            typeof(V1Sound).GetField("engineState", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0);
+            AudioEnabler.Apply(V1Config.EnableUltrakillAudio.Value);
+        }
+
+        /// <summary>What V1's revolver shot played: the other game's clips and the game's own sounds.</summary>
+        static List<string> Shot()
+        {
+            using var g = new Gunner();
+            g.Equip("RevolverPiercer");
+            var heard = new List<string>();
+            Action<string, float> clip = (name, pitch) => heard.Add(name);
+            int before = Util.playedSounds.Count;
+            V1Sound.debugClip += clip;
+            g.Press(true);
+            V1Sound.debugClip -= clip;
+            heard.AddRange(Util.playedSounds.Skip(before).Select(s => s.sound));
+            return heard;
         }
     }
 }
