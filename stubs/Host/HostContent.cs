@@ -20,16 +20,18 @@ namespace Stubs
         {
             ["RoR2/Base/Commando/CommandoBody.prefab"] = () => Hurtable(Body("CommandoBody", pod: Pod("SurvivorPod"))),
             ["RoR2/DLC2/FalseSon/FalseSonBody.prefab"] = () => Body("FalseSonBody", pod: Pod("FalseSonMeteorPod")),
-            ["RoR2/Base/Beetle/BeetleBody.prefab"] = () => Body("BeetleBody", pod: null),
+            ["RoR2/Base/Beetle/BeetleBody.prefab"] = () => Hurtable(Body("BeetleBody", pod: null)),
             ["RoR2/Base/Commando/CommandoMonsterMaster.prefab"] = () => Master("CommandoMonsterMaster"),
             ["RoR2/Base/Beetle/BeetleMaster.prefab"] = () => Master("BeetleMaster", "RoR2/Base/Beetle/BeetleBody.prefab"),
-            ["RoR2/Base/Lemurian/LemurianBody.prefab"] = () => Body("LemurianBody", pod: null),
-            ["RoR2/Base/Titan/TitanBody.prefab"] = () => Stats(Body("TitanBody", pod: null), 2100f, 630f, 15f),
-            ["RoR2/Base/ClayBruiser/ClayBruiserBody.prefab"] = () => Stats(Body("ClayBruiserBody", pod: null), 800f, 240f, 15f),
-            ["RoR2/Base/Beetle/cscBeetle.asset"] = () => Card("cscBeetle", HullClassification.Human, 10),
-            ["RoR2/Base/Titan/cscTitanGolem.asset"] = () => Card("cscTitanGolem", HullClassification.BeetleQueen, 600),
-            ["RoR2/Base/ClayBruiser/cscClayBruiser.asset"] = () => Card("cscClayBruiser", HullClassification.Golem, 150),
+            ["RoR2/Base/Lemurian/LemurianBody.prefab"] = () => Hurtable(Body("LemurianBody", pod: null)),
+            ["RoR2/Base/Titan/TitanBody.prefab"] = () => Stats(Hurtable(Body("TitanBody", pod: null)), 2100f, 630f, 15f),
+            ["RoR2/Base/ClayBruiser/ClayBruiserBody.prefab"] = () => Stats(Hurtable(Body("ClayBruiserBody", pod: null)), 800f, 240f, 15f),
+            ["RoR2/Base/Beetle/cscBeetle.asset"] = () => Card("cscBeetle", HullClassification.Human, 10, "RoR2/Base/Beetle/BeetleMaster.prefab"),
+            ["RoR2/Base/Titan/cscTitanGolem.asset"] = () => Card("cscTitanGolem", HullClassification.BeetleQueen, 600, "RoR2/Base/Titan/TitanMaster.prefab"),
+            ["RoR2/Base/ClayBruiser/cscClayBruiser.asset"] = () => Card("cscClayBruiser", HullClassification.Golem, 150, "RoR2/Base/ClayBruiser/ClayBruiserMaster.prefab"),
             ["RoR2/Base/Lemurian/LemurianMaster.prefab"] = () => Master("LemurianMaster", "RoR2/Base/Lemurian/LemurianBody.prefab"),
+            ["RoR2/Base/Titan/TitanMaster.prefab"] = () => Master("TitanMaster", "RoR2/Base/Titan/TitanBody.prefab"),
+            ["RoR2/Base/ClayBruiser/ClayBruiserMaster.prefab"] = () => Master("ClayBruiserMaster", "RoR2/Base/ClayBruiser/ClayBruiserBody.prefab"),
             ["RoR2/Base/Commando/CommandoDisplay.prefab"] = () => Display("CommandoDisplay"),
             ["RoR2/Base/Lemurian/Fireball.prefab"] = () => Projectile("Fireball", explodes: true),
             ["RoR2/Base/Commando/CommandoGrenadeProjectile.prefab"] = () => Projectile("CommandoGrenadeProjectile", explodes: true),
@@ -98,7 +100,7 @@ namespace Stubs
             go.AddComponent<CameraTargetParams>();
             go.AddComponent<SfxLocator>();
             go.AddComponent<SetStateOnHurt>();
-            go.AddComponent<CharacterDeathBehavior>();
+            go.AddComponent<CharacterDeathBehavior>().deathState = new SerializableEntityStateType(typeof(GenericCharacterDeath));
             var main = Machine(go, "Body", typeof(GenericCharacterMain));
             main.initialStateType = new SerializableEntityStateType(typeof(GenericCharacterSpawnState));
             var weapon = Machine(go, "Weapon", typeof(Idle));
@@ -156,11 +158,12 @@ namespace Stubs
             return go;
         }
 
-        // A monster's spawn card: the hull it needs and what the director pays for it.
-        static CharacterSpawnCard Card(string name, HullClassification hull, int cost)
+        // A monster's spawn card: the hull it needs, what the director pays for it and the master it spawns.
+        static CharacterSpawnCard Card(string name, HullClassification hull, int cost, string master)
         {
             var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
             card.name = name;
+            card.prefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(master).WaitForCompletion();
             card.hullSize = hull;
             card.directorCreditCost = cost;
             return card;

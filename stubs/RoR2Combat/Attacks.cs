@@ -89,6 +89,7 @@ namespace RoR2
                     force = (point - position).normalized * baseForce * falloff, procCoefficient = procCoefficient,
                     procChainMask = procChainMask,
                 };
+                R2API.DamageAPI.CopyModdedDamageTypes(this, info);
                 R1Attack.Deal(info, victim);
                 hits++;
             }
@@ -224,6 +225,7 @@ namespace RoR2
                 };
                 if (hit.damageModifier == HurtBox.DamageModifier.Barrier) info.damage *= 0.5f;
                 if (b.sniper && hit.hitHurtBox && hit.hitHurtBox.isSniperTarget) { info.crit = true; info.damageColorIndex = DamageColorIndex.WeakPoint; info.damageType |= DamageType.WeakPointHit; }
+                R2API.DamageAPI.CopyModdedDamageTypes(b, info);
                 R1Attack.Deal(info, victim);
             }
             // A world hit (no hurt box) or a layer in stopperMask stops the bullet.
@@ -271,6 +273,7 @@ namespace RoR2
                         damageType = damageType, damageColorIndex = damageColorIndex, procCoefficient = procCoefficient, procChainMask = procChainMask,
                         force = forceVector + away.normalized * pushAwayForce,
                     };
+                    R2API.DamageAPI.CopyModdedDamageTypes(this, info);
                     R1Attack.Deal(info, victim);
                     if (hitEffectPrefab) EffectManager.SimpleImpactEffect(hitEffectPrefab, info.position, -away, true);
                     hitResults?.Add(hb);

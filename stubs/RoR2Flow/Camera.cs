@@ -4,7 +4,7 @@
 // On.RoR2.CameraTargetParams, with HG.BlendableTypes' bool and vector kinds. A target's camera parameters are its base parameters with the
 // requested overrides laid over them by priority. A run makes the first local user's rig, its scene camera
 // tagged "MainCamera" and following that user's body; the camera looks along the body's aim from its aim origin
-// (in the game the player's look turns both).
+// (in the game the player's look turns both: turning the camera mode's pitch and yaw aims the body along it).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -233,6 +233,8 @@ namespace RoR2
         private void LateUpdate()
         {
             var bank = targetBody ? targetBody.inputBank : null;
+            // The user's look turned the camera: the body aims where it now looks, as the game's player controller aims it.
+            if (bank && _cameraMode?.TakeTurn(this) is Vector3 look) bank.aimDirection = look;
             if (sceneCam && bank && overrideCam == null)
                 sceneCam.transform.SetPositionAndRotation(bank.aimOrigin, Quaternion.LookRotation(bank.aimDirection));
         }
@@ -328,6 +330,14 @@ namespace RoR2.CameraModes
         }
 
         public void OnUninstall(CameraRigController cameraRigController) => camToRawInstanceData.Remove(cameraRigController);
+
+        // The look (pitch and yaw) the user turned this rig's camera to since it was last taken; null if not turned.
+        internal Vector3? TakeTurn(CameraRigController cameraRigController)
+        {
+            if (!(camToRawInstanceData.TryGetValue(cameraRigController, out var raw) && raw is CameraModePlayerBasic.InstanceData data && data.turned)) return null;
+            data.turned = false;
+            return Quaternion.Euler(data.pitch, data.yaw, 0f) * Vector3.forward;
+        }
     }
 
     public partial class CameraModePlayerBasic : CameraModeBase
@@ -337,12 +347,14 @@ namespace RoR2.CameraModes
         public partial class InstanceData
         {
             public float pitch, yaw;
+            internal bool turned;
 
             public void SetPitchYawFromLookVector(Vector3 lookVector)
             {
                 float horizontal = Mathf.Sqrt(lookVector.x * lookVector.x + lookVector.z * lookVector.z);
                 pitch = -Mathf.Atan2(lookVector.y, horizontal) * Mathf.Rad2Deg;
                 yaw = Mathf.Repeat(Mathf.Atan2(lookVector.x, lookVector.z) * Mathf.Rad2Deg, 360f);
+                turned = true;
             }
         }
 

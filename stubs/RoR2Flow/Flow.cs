@@ -108,7 +108,15 @@ namespace RoR2
 
         public float entryDifficultyCoefficient = 1f;
 
-        private void Awake() { instance = this; }
+        // The stage's ground: a plain floor on the world layer under its spawn points (the origin), its top at height 0.
+        private void Awake()
+        {
+            instance = this;
+            var floor = new GameObject("Floor") { layer = LayerIndex.world.intVal };
+            floor.transform.SetParent(transform, false);
+            floor.transform.localPosition = Vector3.down * 0.5f;
+            floor.AddComponent<BoxCollider>().size = new Vector3(600f, 1f, 600f);
+        }
 
         private void Start()
         {

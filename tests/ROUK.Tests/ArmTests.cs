@@ -71,11 +71,10 @@ namespace ROUK.Tests
         EntityStateMachine Machine(GameObject go, string name) => EntityStateMachine.FindByCustomName(go, name);
         float Coef(float coefficient) => v1.damage * coefficient * V1Config.DamageScale.Value;
 
-        /// <summary>A beetle of the monster team whose one hurt box (a capsule on the precise layer) is centred at the
-        /// given point, with no regeneration.</summary>
-        CharacterBody Enemy(Vector3 center, float health = 10000f)
+        /// <summary>A beetle of the monster team standing on the floor under the given point, with no regeneration.</summary>
+        CharacterBody Enemy(Vector3 over, float health = 10000f)
         {
-            var body = TestWorld.Beetle(center + Vector3.down * 0.9f, health, regen: false, centre: 0.9f);
+            var body = TestWorld.Beetle(new Vector3(over.x, 0.95f, over.z), health, regen: false);
             Keep(body.gameObject);
             return body;
         }

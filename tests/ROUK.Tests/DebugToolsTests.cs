@@ -60,6 +60,12 @@ namespace ROUK.Tests
                         "T V1 hit: ", "T shockwave from", "T enemy shot sounds", "T lemurian fireball: 1 foreign before the punch, 1 own after",
                         "B kill at rank 7: money +25", "T style freshness RevolverMarksman=", "T screenshots written in the test: 0" })
                         Assert.Contains(log, l => l.Contains("[test] ") && l.Contains(line));
+                    // The trials hit what they aim at: the piercer's line of beetles (three, its pierce), the enemy off the coins,
+                    // the drilled beetle, the hammered one, and V1 by the shockwave.
+                    Assert.Contains(log, l => l.Contains("[test] T charged piercer: hits per beetle (8/12/16/20m) 1,1,1,0,"));
+                    foreach (var none in new[] { "hits on enemy=0 ", "R drill: 0 drill hits", "; hits []; " })
+                        Assert.DoesNotContain(log, l => l.Contains("[test] ") && l.Contains(none));
+                    Assert.True(float.Parse(log.First(l => l.Contains("[test] T V1 hit: ")).Split("T V1 hit: ")[1].Split(' ')[0]) > 0f);
                     Assert.Contains(log, l => l.Contains("[test] done"));
                     Assert.DoesNotContain(log, l => l.Contains("test broke"));
                     Assert.True(Application.quitCount > quits);

@@ -98,7 +98,7 @@ namespace ROUK.Tests
         /// <summary>A beetle on the monster team standing where asked, with one hurt box the casts and searches find.</summary>
         public CharacterBody Enemy(Vector3 at, float health = 0f)
         {
-            var body = TestWorld.Beetle(at, health > 0f ? health : null, gravity: false, sphere: 0.8f);
+            var body = TestWorld.Beetle(at, health > 0f ? health : null, gravity: false);
             Keep(body.gameObject);
             return body;
         }
@@ -451,6 +451,8 @@ namespace ROUK.Tests
             g.Press(false);
             Coin(g, 1.5f);
 
+            // Once the coin has dropped off the aim line (the shot would go to it).
+            g.Run(1f);
             g.Equip("SlabSharpshooter");
             g.Press(false, 0.2f);
             Assert.Equal(damage * 6f, Assert.Single(g.Shots.Bullets).damage);

@@ -114,7 +114,7 @@ namespace ROUK.Tests
         public void ACannonballBouncingOffAnEnemySendsItsSoundToTheClients()
         {
             var v1 = PluginHost.SpawnV1();
-            var beetle = TestWorld.Beetle(new Vector3(0f, 0f, 10f), sphere: 1.5f);
+            var beetle = TestWorld.Beetle(new Vector3(0f, 0f, 10f));
             var ball = Fire(V1Projectiles.cannonball, v1);
 
             var sent = TestWorld.ToClients<ClientPlaySound>(() => Engine.Run(0.3f));

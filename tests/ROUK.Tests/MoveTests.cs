@@ -80,7 +80,7 @@ namespace ROUK.Tests
         /// <summary>A light enemy (a beetle) standing where asked, with one hurt box on the precise layer.</summary>
         CharacterBody Beetle(Vector3 feet)
         {
-            var body = TestWorld.Beetle(feet + Vector3.up * 0.95f, bullseye: false, grouped: false);
+            var body = TestWorld.Beetle(feet + Vector3.up * 0.95f);
             Keep(body.gameObject);
             return body;
         }

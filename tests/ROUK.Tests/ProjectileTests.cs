@@ -57,7 +57,7 @@ namespace ROUK.Tests
         /// <summary>A beetle standing still where asked, with one hurt box (a capsule on the precise layer) around its position.</summary>
         public CharacterBody Enemy(Vector3 at, float health = 10000f)
         {
-            var body = TestWorld.Beetle(at, health, regen: false, gravity: false, bullseye: false);
+            var body = TestWorld.Beetle(at, health, regen: false, gravity: false);
             Keep(body.gameObject);
             return body;
         }

@@ -40,14 +40,10 @@ namespace ROUK.Tests
         }
 
         /// <summary>
-        /// A beetle of the monster team placed at <paramref name="at"/>, with one hurt box on the precise layer on its
-        /// model: a sphere of <paramref name="sphere"/> if given, else a capsule 0.6 in radius and 1.8 tall centred
-        /// <paramref name="centre"/> up. <paramref name="health"/> (if given) replaces its health at every level;
-        /// <paramref name="grouped"/> makes the box the body's hurt box group, <paramref name="bullseye"/> a bullseye.
-        /// Stepped a frame.
+        /// A beetle of the monster team placed at <paramref name="at"/>, with the host beetle's own hurt box.
+        /// <paramref name="health"/> (if given) replaces its health at every level. Stepped a frame.
         /// </summary>
-        public static CharacterBody Beetle(Vector3 at, float? health = null, bool regen = true, bool gravity = true,
-            float sphere = 0f, float centre = 0f, bool bullseye = true, bool grouped = true)
+        public static CharacterBody Beetle(Vector3 at, float? health = null, bool regen = true, bool gravity = true)
         {
             var body = Monster(at);
             var go = body.gameObject;
@@ -58,29 +54,6 @@ namespace ROUK.Tests
                 body.levelMaxHealth = 0f;
             }
             if (!regen) body.baseRegen = body.levelRegen = 0f;
-            var model = body.modelLocator.modelTransform;
-            var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
-            box.transform.SetParent(model, false);
-            if (sphere > 0f)
-            {
-                box.AddComponent<SphereCollider>().radius = sphere;
-            }
-            else
-            {
-                var capsule = box.AddComponent<CapsuleCollider>();
-                capsule.radius = 0.6f;
-                capsule.height = 1.8f;
-                capsule.center = new Vector3(0f, centre, 0f);
-            }
-            var hurt = box.AddComponent<HurtBox>();
-            hurt.healthComponent = body.healthComponent;
-            hurt.isBullseye = bullseye;
-            var group = model.GetComponent<HurtBoxGroup>();
-            group.hurtBoxes = new[] { hurt };
-            group.mainHurtBox = hurt;
-            hurt.hurtBoxGroup = group;
-            if (grouped) body.hurtBoxGroup = group;
-            body.mainHurtBox = hurt;
             Engine.Step();
             return body;
         }

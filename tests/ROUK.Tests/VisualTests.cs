@@ -272,7 +272,7 @@ namespace ROUK.Tests
             try
             {
                 // In V1's sights, above the floor.
-                var beetle = TestWorld.Beetle(new Vector3(0f, 2f, 8f), gravity: false, sphere: 1.5f);
+                var beetle = TestWorld.Beetle(new Vector3(0f, 2f, 8f), gravity: false);
                 Keep(beetle.gameObject);
                 bool Shown(string name) => Object.FindObjectsOfType<Transform>().Any(t => t.name == name + "(Clone)");
 

@@ -528,6 +528,8 @@ namespace ROUK.Debugging
                 projectilePrefab = V1Projectiles.core, position = strike.ray.GetPoint(2.75f), rotation = Quaternion.LookRotation(rig.look),
                 owner = rig.body.gameObject, damage = 1f, useSpeedOverride = true, speedOverride = 0.1f,
             });
+            // Gravity off, as HoldCoin keeps it for the coins, so the core waits off the muzzle instead of falling to the ground before the strike.
+            foreach (var core in InstanceTracker.GetInstancesList<ProjectileController>().Where(strike.IsOwnShotAtMuzzle)) core.GetComponent<V1Ballistic>().gravity = false;
             yield return new WaitForFixedUpdate();
             int atMuzzle = InstanceTracker.GetInstancesList<ProjectileController>().Count(strike.IsOwnShotAtMuzzle);
             ShotgunStates.Hammer.debugStrike += strike.OnStrike;
@@ -594,6 +596,8 @@ namespace ROUK.Debugging
             yield return Home(rig.home, rig.look);
             var wave = new ShockwaveWatch { station = rig, c = Summon(Cerberus.masterPrefab ? Cerberus.masterPrefab.name : "LemurianMaster", rig.home + rig.look * 8f, true) };
             if (!wave.c) yield break;
+            // The summoned body's stats come with its first frame (its Start); the wave takes its damage from them.
+            yield return null;
             wave.hitsTargetFilter = wave.HitsTarget;
             var eye = EyePosition();
             bool inSight = Physics.RaycastAll(eye, wave.c.corePosition - eye, 50f).Any(wave.hitsTargetFilter);
