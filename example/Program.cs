@@ -15,7 +15,7 @@ using UnityEngine;
 var rest = args.Where(a => !a.StartsWith("--")).ToArray();
 if (rest.Length < 1 || !Directory.Exists(rest[0]))
 {
-    Console.Error.WriteLine("usage: dotnet run --project example -- <game folder> [--with-propersave] [--seconds N]");
+    Console.Error.WriteLine("usage: dotnet run --project example -- <game folder> [--with-propersave] [--without-patcher] [--seconds N]");
     return 2;
 }
 
@@ -27,9 +27,12 @@ Paths.ConfigPath = Path.Combine(game, "BepInEx", "config");
 Application.dataPath = data;
 Directory.CreateDirectory(Paths.ConfigPath);
 
-// The preloader: the patcher's targets, then its Initialize.
-Console.WriteLine("[Preloader] ROUK.Patcher targets: " + AudioPatcher.TargetDLLs.Count());
-AudioPatcher.Initialize();
+// The preloader: the patcher's targets, then its Initialize (unless the patcher isn't installed).
+if (!args.Contains("--without-patcher"))
+{
+    Console.WriteLine("[Preloader] ROUK.Patcher targets: " + AudioPatcher.TargetDLLs.Count());
+    AudioPatcher.Initialize();
+}
 
 // The engine starts its audio as globalgamemanagers says now, before the plug-ins load.
 Engine.StartAudio();
