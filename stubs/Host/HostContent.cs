@@ -255,7 +255,8 @@ namespace Stubs
             return go;
         }
 
-        // CHEF's oil puddle: a still projectile that can be lit, with its damage zone, and its ghost with the oil's look.
+        // CHEF's oil puddle: a still projectile that can be lit, with its damage zone, and its ghost with the oil's look
+        // (a material that remaps its colours through a ramp texture).
         static GameObject OilPuddle()
         {
             var go = Projectile("ChefImpactOil", explodes: false);
@@ -265,7 +266,9 @@ namespace Stubs
             go.AddComponent<ProjectileDotZone>();
             var ghost = Asset("ChefImpactOilGhost");
             ghost.AddComponent<ProjectileGhostController>();
-            ghost.AddComponent<OilGhostController>().oilMat = new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = "matChefOil" };
+            var oil = new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = "matChefOil" };
+            oil.SetTexture("_RemapTex", new Texture2D(256, 16, TextureFormat.RGBA32, false) { name = "texChefOilRamp" });
+            ghost.AddComponent<OilGhostController>().oilMat = oil;
             go.GetComponent<ProjectileController>().ghostPrefab = ghost;
             return go;
         }

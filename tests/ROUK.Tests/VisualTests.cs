@@ -307,6 +307,41 @@ namespace ROUK.Tests
         }
 
         [Fact]
+        public void ARocketsBlastOnAWallGrowsItsSpheresAndRingAndDimsItsLightAndACannonballLeavesARingOnTheFloor()
+        {
+            Transform Named(string name) => Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name);
+            GameObject Fire(GameObject prefab, Vector3 at, Vector3 ahead) => Keep(TestWorld.Launch(new FireProjectileInfo
+            {
+                projectilePrefab = prefab, owner = v1.gameObject, damage = v1.damage, position = at, rotation = Quaternion.LookRotation(ahead),
+            }));
+
+            Keep(TestWorld.Box("Wall", new Vector3(0f, 1f, 5f), new Vector3(4f, 4f, 0.5f)));
+            Fire(V1Projectiles.rocket, Vector3.up, Vector3.forward);
+            Transform blast = null;
+            for (int i = 0; i < 60 && !blast; i++) { Engine.Step(); blast = Named("Explosion Rocket Harmless(Clone)"); }
+            Engine.Step();
+            var sphere = blast.Find("Sphere_8");
+            var ring = blast.Find("Shockwave");
+            var light = blast.GetComponentInChildren<Light>();
+            float sphereSize = sphere.localScale.x, ringSize = ring.localScale.x, glow = light.intensity;
+            Engine.Run(0.2f);
+            Assert.True(sphere.localScale.x > sphereSize);
+            Assert.True(ring.localScale.x > ringSize);
+            Assert.Equal("Legacy Shaders/Particles/Additive", sphere.GetComponent<MeshRenderer>().sharedMaterial.shader.name);
+            Engine.Run(1.5f);
+            Assert.True(glow > 0f);
+            Assert.Equal(0f, light.intensity);
+
+            Fire(V1Projectiles.cannonball, new Vector3(10f, 3f, 0f), Vector3.down);
+            Transform shockwave = null;
+            for (int i = 0; i < 60 && !shockwave; i++) { Engine.Step(); shockwave = Named("ShockwaveRing"); }
+            float width = shockwave.localScale.x;
+            Engine.Step();
+            Assert.True(shockwave.localScale.x > width);
+            Assert.InRange(shockwave.position.y, 0f, 0.2f);
+        }
+
+        [Fact]
         public void WithoutTheOtherGamesInstallV1KeepsTheGamesLooksWithNoViewModelNorMovementParticles()
         {
             using (UkInstall.Use(null))

@@ -541,7 +541,8 @@ namespace ROUK.Debugging
             ShotgunStates.Hammer.debugStrike -= strike.OnStrike;
             ShotgunStates.Hammer.debugHammerHit -= times.Add;
             var probe = new MaterialProbe { block = new MaterialPropertyBlock() };
-            var blast = UkExplosionEffect.debugLast;
+            // The blast's look is on its visual, spawned apart from the effect's own object.
+            var blast = UkExplosionEffect.debugLast ? UkExplosionEffect.debugLast.debugVisual : null;
             Log(string.Format("T hammer: own shots at the muzzle {0}; hits [{1}]; strikes [{2}]; blast look [{3}]", atMuzzle, string.Join("; ", times.times),
                 string.Join("; ", strike.strikes), blast ? string.Join("; ", blast.GetComponentsInChildren<MeshRenderer>(true).Select(probe.Describe)) : "no blast"));
             Kill(beetle);

@@ -63,7 +63,7 @@ namespace ROUK.Visuals
         /// Shared by every explosion and made only once.
         /// </summary>
         private static Material whiteMaterial;
-        private GameObject debugVisual;
+        internal GameObject debugVisual;
         /// <summary>
         /// The most recent explosion that spawned its visual.
         /// </summary>
