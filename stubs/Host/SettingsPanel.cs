@@ -31,16 +31,7 @@ namespace Stubs
             var gameplay = Page(subPanels, "SettingsSubPanel, Gameplay");
             var toggle = Child(gameplay, "SettingsEntryButton, Bool (Damage Numbers)");
             Label(toggle, "SETTING_DAMAGE_NUMBERS");
-            var carousel = toggle.AddComponent<CarouselController>();
-            carousel.settingSource = BaseSettingsControl.SettingSource.ConVar;
-            carousel.settingName = "enable_damage_numbers";
-            carousel.nameLabel = toggle.GetComponent<LanguageTextMeshController>();
-            typeof(CarouselController).GetField("_choices", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(carousel, new[]
-                {
-                    new CarouselController.Choice { suboptionDisplayToken = "OPTION_OFF", convarValue = "0", customSprite = Sprite("texOff") },
-                    new CarouselController.Choice { suboptionDisplayToken = "OPTION_ON", convarValue = "1", customSprite = Sprite("texOn") },
-                });
+            BoolCarousel(toggle, "enable_damage_numbers").nameLabel = toggle.GetComponent<LanguageTextMeshController>();
             toggle.AddComponent<HGButton>();
 
             var keyboard = Page(subPanels, "SettingsSubPanel, Controls (M&KB)");
@@ -89,6 +80,21 @@ namespace Stubs
             var s = UnityEngine.Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name }, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
             s.name = name;
             return s;
+        }
+
+        // An Off/On carousel over a console setting, its choices 0 and 1.
+        static CarouselController BoolCarousel(GameObject row, string convar)
+        {
+            var carousel = row.AddComponent<CarouselController>();
+            carousel.settingSource = BaseSettingsControl.SettingSource.ConVar;
+            carousel.settingName = convar;
+            typeof(CarouselController).GetField("_choices", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(carousel, new[]
+                {
+                    new CarouselController.Choice { suboptionDisplayToken = "OPTION_OFF", convarValue = "0", customSprite = Sprite("texOff") },
+                    new CarouselController.Choice { suboptionDisplayToken = "OPTION_ON", convarValue = "1", customSprite = Sprite("texOn") },
+                });
+            return carousel;
         }
 
         static void SliderRow(GameObject layout, string label, string convar)

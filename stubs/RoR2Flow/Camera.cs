@@ -3,7 +3,7 @@
 // RoR2.CameraModes.CameraModeBase) and the hook classes On.RoR2.CameraRigController and
 // On.RoR2.CameraTargetParams, with HG.BlendableTypes' bool and vector kinds. A target's camera parameters are its base parameters with the
 // requested overrides laid over them by priority. A run makes the first local user's rig, its scene camera
-// tagged "MainCamera" and following that user's body; the camera looks along the body's aim from its aim origin
+// tagged "MainCamera" and following that user's body, with the HUD on that body (Host/Screens.cs); the camera looks along the body's aim from its aim origin
 // (in the game the player's look turns both: turning the camera mode's pitch and yaw aims the body along it).
 using System;
 using System.Collections.Generic;
@@ -259,6 +259,7 @@ namespace RoR2
     public partial class RunCameraManager : MonoBehaviour
     {
         private CameraRigController rig;
+        private RoR2.UI.HUD hud;
 
         private void Update()
         {
@@ -270,11 +271,17 @@ namespace RoR2
                 go.AddComponent<Camera>();
                 rig = go.AddComponent<CameraRigController>();
             }
+            if (!hud) hud = Stubs.HostContent.Hud();
             var body = user.cachedBody;
             rig.target = body ? body.gameObject : null;
+            hud.targetBodyObject = rig.target;
         }
 
-        private void OnDestroy() { if (rig) Destroy(rig.gameObject); }
+        private void OnDestroy()
+        {
+            if (rig) Destroy(rig.gameObject);
+            if (hud) Destroy(hud.gameObject);
+        }
     }
 }
 

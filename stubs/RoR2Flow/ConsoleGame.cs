@@ -1,8 +1,9 @@
 // Stand-in for the game's own console variables and commands (RoR2.Console's registered settings, the
 // commands transition_command, gamemode, host and pregame_start_run) and the lobby they lead to
-// (RoR2.PreGameController): the audio volumes and a damage-number toggle as plain text settings; "host"
-// leaves the main menu for a lobby of the local users; "pregame_start_run" starts the chosen game mode's run
-// with each lobby user as a player master of the survivor they chose, its body spawned in its preferred pod.
+// (RoR2.PreGameController): the audio volumes and the damage-number and tutorial toggles as plain text settings;
+// "host" leaves the main menu for a lobby of the local users, its character select screen open on the survivor
+// the user's profile prefers; "pregame_start_run" starts the chosen game mode's run with each lobby user as a
+// player master of the survivor they chose, its body spawned in its preferred pod.
 using System.Collections.Generic;
 using RoR2.ConVar;
 using UnityEngine;
@@ -24,7 +25,8 @@ namespace RoR2
         {
             foreach (var name in new[] { "volume_master", "volume_sfx", "parent_volume_music" })
                 RegisterConVarInternal(new GameConVar(name, "100"));
-            RegisterConVarInternal(new GameConVar("enable_damage_numbers", "1"));
+            foreach (var name in new[] { "enable_damage_numbers", "enable_tutorial" })
+                RegisterConVarInternal(new GameConVar(name, "1"));
         }
 
         static string gameMode = "ClassicRun";
@@ -52,17 +54,19 @@ namespace RoR2
 
     public partial class PreGameController
     {
-        // The lobby: the main menu goes, the local user gets its network user, and the lobby's controller comes.
+        // The lobby: the main menu goes, the local user gets its network user, picking the survivor its profile
+        // prefers (where it has one), and the lobby's controller comes with its character select screen.
         internal static void Host()
         {
             foreach (var menu in FindObjectsOfType<global::RoR2.UI.MainMenu.MainMenuController>()) Destroy(menu.gameObject);
             var user = LocalUserManager.GetFirstLocalUser();
             if (user != null && !user.currentNetworkUser) user.currentNetworkUser = new GameObject("NetworkUser").AddComponent<NetworkUser>();
-            if (!instance) new GameObject("PreGameController").AddComponent<PreGameController>();
+            if (user != null && user.userProfile.survivorPreference) user.currentNetworkUser.SetSurvivorPreferenceClient(user.userProfile.survivorPreference);
+            if (!instance) Stubs.HostContent.CharacterSelect(new GameObject("PreGameController").AddComponent<PreGameController>().gameObject);
         }
 
         // The run of the mode starts; every lobby user becomes a player master of the survivor it chose, and
-        // its body spawns in its preferred pod. The lobby goes.
+        // its body spawns in its preferred pod. The lobby goes, its screen with it.
         internal void StartRun(string mode)
         {
             new GameObject(mode).AddComponent<Run>();

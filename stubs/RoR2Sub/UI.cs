@@ -3,7 +3,8 @@
 // InputBindingControl, RoR2.InputBindingDisplayController, LanguageTextMeshController, HGHeaderNavigationController,
 // HGGamepadInputEvent, CharacterSelectController, SimpleDialogBox, MainMenu.MainMenuController): components
 // holding what the screens show; settings controls read and write their console variables (a slider when moved), a language label
-// shows its token's text, and a header bar shows the page of the chosen header.
+// shows its token's text, a header bar shows the page of the chosen header, the HUD's health bar shows its target body's
+// health, and character select shows the picked survivor's display.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -25,6 +26,9 @@ namespace RoR2.UI
 
         void OnEnable() => instancesList.Add(this);
         void OnDisable() => instancesList.Remove(this);
+
+        // Its health bar shows the target body's health.
+        void Update() { if (healthBar) healthBar.source = targetBodyObject ? targetBodyObject.GetComponent<HealthComponent>() : null; }
     }
 
     public partial class HealthBar : MonoBehaviour
@@ -243,8 +247,23 @@ namespace RoR2.UI
     {
         public GameObject tutorialContainer;
         public HGButton readyButton;
+        GameObject shownBody;
+        GameObject display;
 
         void Awake() => global::On.RoR2.UI.CharacterSelectController.Run_Awake(this, self => { });
+
+        // Shows the local user's pick: its survivor's display (the game's survivors are those given to
+        // ContentAddition), made anew when the pick changes.
+        void Update()
+        {
+            var user = LocalUserManager.GetFirstLocalUser()?.currentNetworkUser;
+            var body = user ? BodyCatalog.GetBodyPrefab(user.bodyIndexPreference) : null;
+            if (body == shownBody) return;
+            shownBody = body;
+            if (display) Destroy(display);
+            var survivor = R2API.ContentAddition.SurvivorDefs.Find(s => s && body && s.bodyPrefab == body);
+            display = survivor && survivor.displayPrefab ? Instantiate(survivor.displayPrefab, transform) : null;
+        }
     }
 
     // A dialog with a header, a description and buttons.

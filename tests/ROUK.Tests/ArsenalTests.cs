@@ -246,67 +246,32 @@ namespace ROUK.Tests
         public void TheProgressionToggleShowsWithV1AtCharacterSelectAndWritesTheSetting()
         {
             V1Config.WeaponProgression.Value = true;
-            var console = RoR2.Console.instance ? null : new GameObject("Console").AddComponent<RoR2.Console>();
-            var lobby = new GameObject("PreGameController").AddComponent<PreGameController>();
             PluginHost.SpawnV1();
             var user = PluginHost.User.currentNetworkUser;
-            user.bodyIndexPreference = BodyCatalog.FindBodyIndex(V1Content.bodyPrefab);
-
-            // The game's character select screen: the tutorial row, and the Ready button in its column.
-            var holder = new GameObject("Holder");
-            holder.SetActive(false);
-            var screen = new GameObject("CharacterSelect");
-            screen.transform.SetParent(holder.transform, false);
-            var csc = screen.AddComponent<CharacterSelectController>();
-            var row = new GameObject("TutorialContainer");
-            row.transform.SetParent(screen.transform, false);
-            var carousel = row.AddComponent<CarouselController>();
-            typeof(CarouselController).GetField("_choices", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(carousel, new[] { new CarouselController.Choice { convarValue = "0" }, new CarouselController.Choice { convarValue = "1" } });
-            var label = new GameObject("ButtonText", typeof(RectTransform));
-            label.transform.SetParent(row.transform, false);
-            label.AddComponent<TextMeshProUGUI>();
-            label.AddComponent<LanguageTextMeshController>().token = "ENABLE_TUTORIAL";
-            var box = new GameObject("Checkbox");
-            box.transform.SetParent(row.transform, false);
-            box.AddComponent<HGButton>();
-            box.AddComponent<HGGamepadInputEvent>();
-            new GameObject("GenericGlyph").transform.SetParent(row.transform, false);
-            var column = new GameObject("Column");
-            column.transform.SetParent(screen.transform, false);
-            new GameObject("Back").transform.SetParent(column.transform, false);
-            var ready = new GameObject("ReadyButton").AddComponent<HGButton>();
-            ready.transform.SetParent(column.transform, false);
-            csc.tutorialContainer = row;
-            csc.readyButton = ready;
             try
             {
-                holder.SetActive(true);
-                Engine.Step();
+                var ready = TestWorld.Lobby(V1Content.survivorDef).readyButton;
 
-                var toggle = column.transform.Find("ROUK_WeaponProgressionContainer").gameObject;
+                var toggle = ready.transform.parent.Find("ROUK_WeaponProgressionContainer").gameObject;
                 Assert.Equal(ready.transform.GetSiblingIndex() - 1, toggle.transform.GetSiblingIndex());
                 Assert.True(toggle.activeSelf);
                 Assert.Equal("Weapon Progression", toggle.GetComponentInChildren<TMP_Text>().text);
                 Assert.Empty(toggle.GetComponentsInChildren<HGGamepadInputEvent>(true));
                 Assert.Null(toggle.transform.Find("GenericGlyph"));
+                Assert.NotNull(Object.FindObjectOfType<Visuals.V1DisplaySwap>());
 
                 toggle.GetComponentInChildren<HGButton>().onClick.Invoke();
                 Assert.False(V1Config.WeaponProgression.Value);
                 Assert.Equal("0", RoR2.Console.instance.FindConVar("rouk_v1_weapon_progression").GetString());
+                Assert.Equal("1", RoR2.Console.instance.FindConVar("enable_tutorial").GetString());
 
                 user.bodyIndexPreference = BodyCatalog.Register(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion());
                 Engine.Step();
                 Assert.False(toggle.activeSelf);
+                Assert.Null(Object.FindObjectOfType<Visuals.V1DisplaySwap>());
                 Assert.Empty(Engine.Exceptions.Skip(thrown));
             }
-            finally
-            {
-                user.bodyIndexPreference = BodyIndex.None;
-                Object.DestroyImmediate(holder);
-                Object.DestroyImmediate(lobby.gameObject);
-                if (console) Object.DestroyImmediate(console.gameObject);
-            }
+            finally { user.bodyIndexPreference = BodyIndex.None; }
         }
     }
 }

@@ -55,7 +55,7 @@ namespace ROUK.Tests
                     Assert.Contains(log, l => l.Contains("[test] T skills:"));
                     Assert.Contains(log, l => l.Contains("[test] T chainsaw: fired True"));
                     // A line of each of the test's helpers.
-                    foreach (var line in new[] { "T keys: SLIDE=LeftControl", "sprint on [", "T cutscene camera", "T coin hits", "R after-stop ran", "R drill: ",
+                    foreach (var line in new[] { "charselect WP toggle: active True", "T keys: SLIDE=LeftControl", "sprint on [", "T cutscene camera", "T coin hits", "R after-stop ran", "R drill: ",
                         "T hammer: own shots at the muzzle 1", "deg]; blast look [", "hook: Throwing", "viewmodel: a punch (Feedbacker)", "spiked fist: hooks out 1",
                         "T V1 hit: ", "T shockwave from", "T enemy shot sounds", "T lemurian fireball: 1 foreign before the punch, 1 own after",
                         "B kill at rank 7: money +25", "T style freshness RevolverMarksman=", "T screenshots written in the test: 0" })

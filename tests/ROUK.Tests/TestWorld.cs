@@ -15,7 +15,8 @@ namespace ROUK.Tests
 {
     /// <summary>
     /// What the tests build their worlds from: world-layer boxes to stand on and hit, beetles standing in for
-    /// enemies, projectiles fired through the manager, keys pressed, and the messages sent to the clients.
+    /// enemies, projectiles fired through the manager, the lobby opened from the console, keys pressed, and the
+    /// messages sent to the clients.
     /// </summary>
     internal static class TestWorld
     {
@@ -71,6 +72,17 @@ namespace ROUK.Tests
             foreach (var shop in Object.FindObjectsOfType<ROUK.Shop.V1Shop>()) Object.DestroyImmediate(shop.gameObject);
             if (Stage.instance) Object.DestroyImmediate(Stage.instance.gameObject);
             if (PreGameController.instance) Object.DestroyImmediate(PreGameController.instance.gameObject);
+        }
+
+        /// <summary>The lobby opened from the console ("host") with the local player's pick this survivor, stepped
+        /// two frames; gives its character select screen.</summary>
+        public static RoR2.UI.CharacterSelectController Lobby(SurvivorDef pick)
+        {
+            UkInstall.Console().SubmitCmd(null, "host 0");
+            PluginHost.User.currentNetworkUser.SetSurvivorPreferenceClient(pick);
+            Engine.Step();
+            Engine.Step();
+            return Object.FindObjectOfType<RoR2.UI.CharacterSelectController>();
         }
 
         /// <summary>Fires a projectile through the projectile manager and gives the one new projectile (of those

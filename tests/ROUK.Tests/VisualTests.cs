@@ -47,13 +47,9 @@ namespace ROUK.Tests
             Keep(TestWorld.Floor());
             Keep(new GameObject("Run").AddComponent<Run>());
             v1 = PluginHost.SpawnV1();
-            hud = Keep(new GameObject("HUD").AddComponent<HUD>());
-            hud.targetBodyObject = v1.gameObject;
-            hud.healthBar = new GameObject("HealthBar", typeof(RectTransform)).AddComponent<HealthBar>();
-            hud.healthBar.transform.SetParent(hud.transform, false);
-            hud.healthBar.source = v1.healthComponent;
             Engine.Run(0.2f);
             camera = Object.FindObjectOfType<CameraRigController>().sceneCam;
+            hud = HUD.readOnlyInstanceList.Single(h => h.targetBodyObject == v1.gameObject);
         }
 
         T Keep<T>(T o) where T : Object => made.Keep(o);
@@ -146,8 +142,6 @@ namespace ROUK.Tests
         public void WithBloodHealingTheHealthBarReadsToTheHundredth(string passive, float health, string current, string full)
         {
             var bar = hud.healthBar;
-            bar.currentHealthText = Keep(new GameObject("Current").AddComponent<TextMeshProUGUI>());
-            bar.fullHealthText = Keep(new GameObject("Full").AddComponent<TextMeshProUGUI>());
             v1.GetComponent<SkillLocator>().FindSkill(V1BloodPassives.SlotName)
                 .SetBaseSkill(ContentAddition.SkillDefs.Single(d => d.skillName == passive));
             v1.healthComponent.health = health;
@@ -243,10 +237,6 @@ namespace ROUK.Tests
         [Fact]
         public void V1WearsTheOtherGamesModelInTheRunAndTheLobbyWithItsV2SkinAndLeavesParticlesAsHeMoves()
         {
-            var display = Keep(Object.Instantiate(V1Content.displayPrefab));
-            Engine.Step();
-            Assert.NotNull(display.transform.Find("V1DisplayHolder"));
-
             var model = v1.GetComponent<ModelLocator>().modelBaseTransform.Find("mdlV1");
             Assert.True(model.GetComponentsInChildren<Transform>(true).Single(t => t.name == "StandardRevolver_NewArm").gameObject.activeSelf);
             Texture Skin() => model.Find("v1").GetComponent<Renderer>().sharedMaterial.mainTexture;
@@ -259,6 +249,10 @@ namespace ROUK.Tests
             try { for (int i = 0; i < 5; i++) { v1.inputBank.moveVector = Vector3.forward; Engine.Step(); } }
             finally { RebindAPI.SetHeld(V1Keybinds.Slide, false); }
             Assert.Contains(Object.FindObjectsOfType<ParticleSystem>(), p => p.name == "SlideParticle(Clone)" && p.isPlaying);
+
+            TestWorld.EndRun();
+            var display = TestWorld.Lobby(V1Content.survivorDef).GetComponentInChildren<V1DisplaySwap>();
+            Assert.NotNull(display.transform.Find("V1DisplayHolder/v1_combined(Clone)"));
         }
 
         [Fact]
@@ -311,12 +305,13 @@ namespace ROUK.Tests
         {
             using (UkInstall.Use(null))
             {
-                var display = Keep(Object.Instantiate(V1Content.displayPrefab));
                 var body = Respawn();
-                Assert.Null(display.transform.Find("V1DisplayHolder"));
-                Assert.NotNull(display.GetComponentInChildren<CharacterModel>());
                 Assert.False(body.GetComponent<V1MovementFx>().enabled);
                 Assert.Null(body.GetComponent<V1FirstPerson>().viewModel);
+                TestWorld.EndRun();
+                var display = TestWorld.Lobby(V1Content.survivorDef).GetComponentInChildren<V1DisplaySwap>();
+                Assert.Null(display.transform.Find("V1DisplayHolder"));
+                Assert.NotNull(display.GetComponentInChildren<CharacterModel>());
             }
         }
     }
