@@ -144,8 +144,7 @@ namespace Stubs
             hurt.hurtBoxGroup = group;
             hurt.isBullseye = true;
             group.hurtBoxes = new[] { hurt };
-            group.mainHurtBox = body.mainHurtBox = hurt;
-            body.hurtBoxGroup = group;
+            group.mainHurtBox = hurt;
             return go;
         }
 

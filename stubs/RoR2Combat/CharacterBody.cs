@@ -118,6 +118,10 @@ namespace RoR2
             var capsule = GetComponent<CapsuleCollider>();
             if (capsule) radius = capsule.radius;
             else { var sphere = GetComponent<SphereCollider>(); if (sphere) radius = sphere.radius; }
+            // The hurt boxes are the model's: its group, and that group's main box.
+            var model = modelLocator ? modelLocator.modelTransform : null;
+            if (model) hurtBoxGroup = model.GetComponent<HurtBoxGroup>();
+            if (hurtBoxGroup) mainHurtBox = hurtBoxGroup.mainHurtBox;
         }
 
         void OnEnable() => instancesList.Add(this);

@@ -46,13 +46,7 @@ namespace ROUK.Tests
         }
 
         /// <summary>The stage's card of this name, as the director draws it, spawned with its feet at this point.</summary>
-        CharacterBody Spawn(string card, Vector3 at)
-        {
-            var selection = ClassicStageInfo.instance.monsterSelection;
-            var choice = Enumerable.Range(0, selection.Count).Select(i => selection.GetChoice(i).value.spawnCard).Single(c => c.name == card);
-            var master = Keep(((CharacterSpawnCard)choice).DoSpawn(at, Quaternion.identity));
-            return master.GetBody();
-        }
+        CharacterBody Spawn(string card, Vector3 at) => Keep(TestWorld.FromCard(card, at)).GetBody();
 
         /// <summary>Steps the game until the condition holds (or the time runs out), noting each state each body's
         /// "Body" machine enters.</summary>

@@ -469,8 +469,10 @@ namespace ROUK.Tests
             using var g = new Gunner();
             float damage = g.Body.damage * V1Config.DamageScale.Value * 2.5f;
             g.Equip("RevolverMarksman");
+            g.Keep(new GameObject("Run").AddComponent<Run>().gameObject);
+            g.Run(1f / 60f);
+            g.Keep(Stage.instance.gameObject);
             var far = g.Enemy(g.At + new Vector3(-30f, 0f, 10f));
-            var near = g.Enemy(g.At + new Vector3(15f, 0f, 10f));
             for (int i = 0; i < coins; i++)
             {
                 g.Weapons.charges.RefillAll();
@@ -479,17 +481,28 @@ namespace ROUK.Tests
             }
             var thrown = V1Coin.instances.Where(c => c.owner == g.Body.gameObject).ToList();
             Assert.Equal(coins, thrown.Count);
+            // The near enemy is a Filth the stage's card spawns on a ledge while the coins fly, still in its spawn.
+            var ledge = g.At + new Vector3(15f, 0f, 10f);
+            g.Keep(TestWorld.Box("Ledge", ledge + Vector3.down * 0.5f, new Vector3(4f, 1f, 4f)));
+            var master = g.Keep(TestWorld.FromCard("cscROUKFilth", ledge).gameObject).GetComponent<CharacterMaster>();
+            var near = g.Keep(master.GetBody().gameObject).GetComponent<CharacterBody>();
+            g.Run(1f / 60f);
+            var (nearAt, nearHealth) = (near.modelLocator.modelTransform.GetComponent<HurtBoxGroup>().mainHurtBox.transform.position, near.healthComponent);
+            var hurt = new List<HealthComponent>();
+            Action<DamageReport> hit = r => hurt.Add(r.victim);
+            GlobalEventManager.onServerDamageDealt += hit;
             g.Aim(thrown[0].transform.position);
             g.Shots.Clear();
             g.Press(true, 1f / 60f);
             g.Run(0.1f * coins + 0.1f);
+            GlobalEventManager.onServerDamageDealt -= hit;
             Assert.All(thrown, c => Assert.True(c.consumed));
             // Every shot comes off a coin (the beam itself fires none), with the bonus of the whole chain; the
-            // first goes to the nearest enemy.
+            // first goes to the nearest enemy, the first one hurt.
             Assert.NotEmpty(g.Shots.Bullets);
             Assert.All(g.Shots.Bullets, b => Assert.Equal(damage * bonus, b.damage, 0.001f));
-            Assert.True(Vector3.Angle(near.transform.position - g.Shots.Bullets[0].origin, g.Shots.Bullets[0].aimVector) < 1f);
-            Assert.True(Hurt(near));
+            Assert.True(Vector3.Angle(nearAt - g.Shots.Bullets[0].origin, g.Shots.Bullets[0].aimVector) < 1f);
+            Assert.Same(nearHealth, hurt.First());
         }
 
         [Fact]

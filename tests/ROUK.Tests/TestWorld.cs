@@ -59,6 +59,14 @@ namespace ROUK.Tests
             return body;
         }
 
+        /// <summary>The stage's card of this name, as the director draws it, spawned with its feet at this point.</summary>
+        public static CharacterMaster FromCard(string card, Vector3 at)
+        {
+            var selection = ClassicStageInfo.instance.monsterSelection;
+            var choice = Enumerable.Range(0, selection.Count).Select(i => selection.GetChoice(i).value.spawnCard).Single(c => c.name == card);
+            return ((CharacterSpawnCard)choice).DoSpawn(at, Quaternion.identity);
+        }
+
         /// <summary>Ends a run (one started from the lobby too): its masters with their bodies, the pods, terminals, stage, run and lobby go.</summary>
         public static void EndRun()
         {
