@@ -484,8 +484,10 @@ namespace ROUK.Tests
             // The near enemy is a Filth the stage's card spawns on a ledge while the coins fly, still in its spawn.
             var ledge = g.At + new Vector3(15f, 0f, 10f);
             g.Keep(TestWorld.Box("Ledge", ledge + Vector3.down * 0.5f, new Vector3(4f, 1f, 4f)));
-            var master = g.Keep(TestWorld.FromCard("cscROUKFilth", ledge).gameObject).GetComponent<CharacterMaster>();
-            var near = g.Keep(master.GetBody().gameObject).GetComponent<CharacterBody>();
+            var master = TestWorld.FromCard("cscROUKFilth", ledge);
+            var near = master.GetBody();
+            g.Keep(master.gameObject);
+            g.Keep(near.gameObject);
             g.Run(1f / 60f);
             var (nearAt, nearHealth) = (near.modelLocator.modelTransform.GetComponent<HurtBoxGroup>().mainHurtBox.transform.position, near.healthComponent);
             var hurt = new List<HealthComponent>();
