@@ -566,7 +566,7 @@ namespace ROUK.Movement
             dashTimer = UkDashDuration;
 
             boost = true;
-            dodgeDirection = (inputMove.sqrMagnitude > 0.01f ? Flat(inputMove).normalized : Flat(AimForward()));
+            dodgeDirection = (inputMove.sqrMagnitude > 0.01f ? Flat(inputMove).normalized : Flat(AimForward()).normalized);
             stamina -= StaminaPerDash;
 
             //dashing cancels a slam and resets fall speed
@@ -655,7 +655,7 @@ namespace ROUK.Movement
             {
                 //wind boost fades out over 0.25s once it runs out
                 float wind = windState > 0f ? 1f
-                    : windState > -0.25f ? Mathf.InverseLerp(0f, -0.25f, windState)
+                    : windState > -0.25f ? Mathf.InverseLerp(-0.25f, 0f, windState)
                     : 0f;
 
                 if (inputMove.sqrMagnitude <= 0)
@@ -1163,7 +1163,7 @@ namespace ROUK.Movement
             Vector3 planar = Vector3.ProjectOnPlane(distance * strength * outward, Vector3.up);
             // Upward speed is never lower than current rising speed, so a blast can't cut a jump
             // short.
-            float upward = Mathf.Max(motor.velocity.y / k, 0.5f * distance * strength);
+            float upward = Mathf.Max(motor.velocity.y / k * 100f / 8f, 0.5f * distance * strength);
             LaunchUltrakill(planar + Vector3.up * upward, 8f, wind);
         }
 
