@@ -181,6 +181,7 @@ namespace ROUK.Tests
             Assert.Equal("V1Dash", utility.skillDef.skillName);
             Assert.Equal(3, utility.stock);
 
+            bank.aimDirection = new Vector3(0f, 3f, 1f).normalized;        // looking steeply up, it still dashes level at full speed
             bank.skill3.PushState(true);
             Engine.Step();
             Assert.IsType<DashState>(EntityStateMachine.FindByCustomName(v1.gameObject, "Dash").state);
@@ -301,16 +302,21 @@ namespace ROUK.Tests
         {
             var v1 = V1();
             var speeds = new List<float>();
-            for (int jump = 0; jump < 2; jump++)
+            void Blast()
             {
                 // As V1's rocket tells its owner when it explodes.
                 NetMessages.Send(new ClientRocketExploded { owner = v1.body.networkIdentity.netId, position = v1.body.corePosition, radius = 6f, harmful = false }, false);
                 speeds.Add(v1.motor.velocity.y);
-                Engine.Step();
             }
-            Assert.Equal(2, v1.rocketJumps);
+            Blast();
+            Engine.Step();
+            Blast();                    // V1 already rises faster than this jump would send it: the rise is kept
+            Engine.Run(0.5f);           // the rise slows to about 20, under the third jump's speed
+            Blast();
+            Assert.Equal(3, v1.rocketJumps);
             Assert.Equal(40f * K, speeds[0], 2);
-            Assert.Equal(30f * K, speeds[1], 2);
+            Assert.True(speeds[1] > 39f * K, speeds[1].ToString());
+            Assert.Equal(24f * K, speeds[2], 2);
             Engine.Run(3f);
             Assert.True(v1.grounded);
             Assert.Equal(0, v1.rocketJumps);

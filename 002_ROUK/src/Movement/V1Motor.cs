@@ -395,7 +395,7 @@ namespace ROUK.Movement
 
             // Whiplash is 1 while windState is positive, then fades linearly to 0 over 0.25 s.
             // Setting windState to 0.5 gives 0.5 s at full strength and then the fade.
-            float whiplash = windState > 0f ? 1f : windState > -0.25f ? Mathf.InverseLerp(0f, -0.25f, windState) : 0f;
+            float whiplash = windState > 0f ? 1f : windState > -0.25f ? Mathf.InverseLerp(-0.25f, 0f, windState) : 0f;
             if (inputMove.sqrMagnitude <= 0f) return;
 
             var current = FlatVector(v);
@@ -569,7 +569,7 @@ namespace ROUK.Movement
             dashTimer = UkDashDuration;
             boost = true;
             dodgeDirection = inputMove.sqrMagnitude > 0.01f
-                ? FlatVector(inputMove).normalized : FlatVector(AimForward());
+                ? FlatVector(inputMove).normalized : FlatVector(AimForward()).normalized;
             stamina -= StaminaPerDash;
             if (heavyFall) { fallSpeed = 0f; heavyFall = false; }
             onDash?.Invoke();
@@ -853,7 +853,9 @@ namespace ROUK.Movement
             float k = Scale;
             var away = transform.position - point;
             away = away.sqrMagnitude > 0.0001f ? away.normalized : Vector3.up;
-            float keepY = motor.velocity.y / k;
+            // The rising speed in launch units (LaunchUltrakill scales by 8 / 100), so a blast
+            // never cuts a jump short.
+            float keepY = motor.velocity.y / k * 100f / 8f;
 
             // During the jump window the launch gets the full distance. Otherwise it falls off
             // with distance from the point: maxDistanceUk 5 at 2 UK away leaves 3.
