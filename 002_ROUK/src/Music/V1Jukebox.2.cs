@@ -150,6 +150,7 @@ namespace ROUK.Music
         {
             if (playlist.Count <= 1 || index < 0 || index >= playlist.Count) return;
             playlist.RemoveAt(index);
+            if (index < selected) selected--;
             if (selected >= playlist.Count) selected = playlist.Count - 1;
             Changed();
         }
@@ -353,6 +354,7 @@ namespace ROUK.Music
                         {
                             src.clip = fileClip;
                             src.Play();
+                            yield return null;      //let isPlaying turn true before we start asking whether it's over
                             while (!Finished) yield return null;
                             ReleaseFileClip();
                         }
