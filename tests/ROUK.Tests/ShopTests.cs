@@ -278,17 +278,17 @@ namespace ROUK.Tests
         }
 
         [Fact]
-        public void TheSelectionKeepsItsPlaceInTheListWhenSongsAreRemovedOrSwapped()
+        public void TheSelectionStaysOnItsSongWhenAnEarlierOneIsRemovedAndKeepsItsPlaceWhenSwapped()
         {
             Landed();
             Playlist(Act1(0), Act1(1), Act1(2));
             shop.DebugShowPlaylist();
             Click(Labelled("UNSTOPPABLE FORCE (0-2)"));
             Click(Labelled("X", 0));
-            Assert.Equal(new[] { "UNSTOPPABLE FORCE (0-2)", "<color=#FFD24A>></color> CERBERUS (0-5)" }, Rows());
+            Assert.Equal(new[] { "<color=#FFD24A>></color> UNSTOPPABLE FORCE (0-2)", "CERBERUS (0-5)" }, Rows());
             Click(Labelled("v"));
-            Assert.Equal(new[] { "CERBERUS (0-5)", "<color=#FFD24A>></color> UNSTOPPABLE FORCE (0-2)" }, Rows());
-            Assert.Equal(1, V1Jukebox.selected);
+            Assert.Equal(new[] { "<color=#FFD24A>></color> CERBERUS (0-5)", "UNSTOPPABLE FORCE (0-2)" }, Rows());
+            Assert.Equal(0, V1Jukebox.selected);
         }
 
         [Fact]

@@ -158,8 +158,8 @@ namespace ROUK.Music
             // The last entry can never be removed, so the playlist always keeps at least one song.
             if (playlist.Count <= 1 || index < 0 || index >= playlist.Count) return;
             playlist.RemoveAt(index);
-            // selected stays the same number. Removing an entry before it moves the selection onto
-            // the next song.
+            // Removing an entry before the selected one keeps the selection on the same song.
+            if (index < selected) selected--;
             if (selected >= playlist.Count) selected = playlist.Count - 1;
             Changed();
         }
@@ -465,6 +465,7 @@ namespace ROUK.Music
                         {
                             src.clip = fileClip;
                             src.Play();
+                            yield return null;
                             while (!Finished) yield return null;
                             // Each disk clip is destroyed once it ends, so only one is ever held.
                             ReleaseFileClip();
