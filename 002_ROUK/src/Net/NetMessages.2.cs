@@ -184,7 +184,7 @@ namespace ROUK.Net
       if (!obj)
         return;
       ProjectileController pc = obj.GetComponent<ProjectileController>();
-      if (pc && pc.owner && pc.owner.GetComponent<NetworkIdentity>()?.netId != requester)
+      if (!pc || (pc.owner && pc.owner.GetComponent<NetworkIdentity>()?.netId != requester))
         return;
       UnityEngine.Object.Destroy(obj);
     }
