@@ -185,7 +185,7 @@ namespace ROUK.Net
             var go = NetMessages.Find(projectile);
             if (!go) return;
             var pc = go.GetComponent<RoR2.Projectile.ProjectileController>();
-            if (pc && pc.owner && pc.owner.GetComponent<NetworkIdentity>()?.netId != requester) return;
+            if (!pc || (pc.owner && pc.owner.GetComponent<NetworkIdentity>()?.netId != requester)) return;
             UnityEngine.Object.Destroy(go);
         }
     }
