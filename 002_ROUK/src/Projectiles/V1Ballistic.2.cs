@@ -46,7 +46,7 @@ namespace ROUK.Projectiles
         ProjectileSimple     simple;
         Rigidbody            rb;
         Vector3              velocity;
-        bool                 started, stopped;
+        bool                 started, stopped, exploded;
         Transform            stuckTo;
         Vector3              stuckOffset;
         Quaternion           stuckRotation;
@@ -234,9 +234,10 @@ namespace ROUK.Projectiles
 
         public void Explode()
         {
-            // The `!this` check lets a charge already destroyed this frame be called safely
-            // without firing a second blast.
-            if (!NetworkServer.active || !this) return;
+            // The `!this` check and the exploded flag let a charge already blown up this frame be
+            // called safely without firing a second blast.
+            if (!NetworkServer.active || !this || exploded) return;
+            exploded = true;
             var owner = controller.owner;
             var ownerBody = owner ? owner.GetComponent<CharacterBody>() : null;
             new BlastAttack
