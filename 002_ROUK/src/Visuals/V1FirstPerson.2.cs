@@ -37,6 +37,7 @@ namespace ROUK.Visuals
         private const float CueVolume = 0.8f;
         private AudioSource introCue;
         public static AudioSource activeIntroCue;
+        private bool introCueStarted;
 
         /// <summary>
         /// The cue is laid out so its last IntroLength seconds line up with touchdown; the start
@@ -62,6 +63,7 @@ namespace ROUK.Visuals
             // Playback starts partway in, by the amount of descent already elapsed past the
             // window, so the clip still ends its lead-in on touchdown.
             StartIntroCue(clip, at - left);
+            introCueStarted = true;
         }
 
         /// <summary>
@@ -284,13 +286,14 @@ namespace ROUK.Visuals
                 && body.currentVehicle.GetComponent<SurvivorPodController>())
             {
                 arriving = true;
+                introCueStarted = false;
                 if (!thirdPerson)
                 {
                     ToggleThirdPerson(0f);
                     arrivalCamera = true;
                 }
             }
-            if (arriving && body.currentVehicle && !introCue)
+            if (arriving && body.currentVehicle && !introCue && !introCueStarted)
                 ScheduleIntroCue(body.currentVehicle.gameObject);
             UpdateTilt();
             if (parryFlash > 0f) parryFlash -= Time.unscaledDeltaTime;
