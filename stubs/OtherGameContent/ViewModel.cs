@@ -29,7 +29,7 @@ namespace Stubs
         static readonly bool revolver = Shape("Assets/Prefabs/Weapons/Revolver Pierce.prefab", (asset, kind) =>
         {
             var root = Weapon(asset);
-            var monitor = Child(root.transform, "MonitorScreen");
+            var monitor = Child(root.transform, "WeaponMonitor");
             monitor.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Monitor" };
             monitor.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Monitor" };
             return root;

@@ -95,7 +95,7 @@ namespace ROUK.Visuals
             // Passing true includes inactive children, so parts hidden at the moment of the lookup
             // are still found.
             var renderers = weapon.GetComponentsInChildren<Renderer>(true);
-            p.monitor = renderers.FirstOrDefault(r => r.name.StartsWith("Monitor"));
+            p.monitor = renderers.FirstOrDefault(r => r.name.Contains("Monitor"));
             var images = weapon.GetComponentsInChildren<Image>(true);
 
             // The Revolver's Panel (1-3) coin panels; the "Panel" parent match keeps the
