@@ -6,6 +6,7 @@ using ROUK.Movement;
 using ROUK.Visuals;
 using ROUK.Net;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ROUK.Weapons
 {
@@ -206,7 +207,7 @@ namespace ROUK.Weapons
             if (nailBurnout)
             {
                 nailHeat = Mathf.MoveTowards(nailHeat, 0f, dt);
-                if (nailHeat <= 0f) nailBurnout = false;
+                if (nailHeats.Values.All(h => h <= 0f)) nailBurnout = false;
             }
             else if (isGun && nailFiring && gunReady)
             {
