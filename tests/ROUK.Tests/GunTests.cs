@@ -305,6 +305,9 @@ namespace ROUK.Tests
             Assert.NotEmpty(g.Shots.Projectiles);
             Assert.All(g.Shots.Projectiles, p => Assert.Same(V1Projectiles.nailHeated, p.projectilePrefab));
             Assert.All(g.Shots.Projectiles, p => Assert.Equal(DamageType.IgniteOnHit, p.damageTypeOverride.Value.damageType));
+            g.Equip("RevolverMarksman");        // with another gun out the burnout waits for the nailgun's heat
+            Assert.True(w.nailBurnout);
+            g.Equip("NailgunOverheat");
             g.Run(0.4f);
             Assert.False(w.nailBurnout);
             Assert.Equal(0f, w.nailHeat);

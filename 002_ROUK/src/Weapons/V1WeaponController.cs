@@ -300,7 +300,7 @@ public class V1WeaponController : MonoBehaviour
         if (nailBurnout)
         {
             nailHeat = Mathf.MoveTowards(nailHeat, 0f, dt);
-            if (nailHeat <= 0f) nailBurnout = false;
+            if (heatType && nailHeat <= 0f) nailBurnout = false;
         }
         else if (heatType && nailFiring && gunReady)
         {
