@@ -47,6 +47,7 @@ namespace ROUK.Visuals
         const float CueFadeOut = 0.5f;
         const float CueVolume = 0.8f;
         AudioSource introCue;
+        bool introCueStarted;
 
         /// <summary>The most recently started intro cue.</summary>
         public static AudioSource activeIntroCue;
@@ -74,6 +75,7 @@ namespace ROUK.Visuals
             // Example: at 4.18 with 3 s of descent left, the clip starts 1.18 s in.
             if (descentLeft > at) return;
             StartIntroCue(clip, at - descentLeft);
+            introCueStarted = true;
         }
 
         /// <summary>Seconds until the pod's descent ends, or -1 when the pod's animation
@@ -350,8 +352,8 @@ namespace ROUK.Visuals
                     arrivalCamera = true;
                 }
             }
-            // While riding in, start the intro cue once the descent is short enough.
-            if (arriving && body.currentVehicle && !introCue) ScheduleIntroCue(body.currentVehicle.gameObject);
+            // While riding in, start the intro cue once the descent is short enough; it plays once.
+            if (arriving && body.currentVehicle && !introCue && !introCueStarted) ScheduleIntroCue(body.currentVehicle.gameObject);
             UpdateTilt();
             if (parryFlash > 0f) parryFlash -= Time.deltaTime;
             // The scene camera is cached once found, so later frames skip the search.
