@@ -19,7 +19,7 @@ namespace ROUK.Debugging
         /// <summary>
         /// Cards without a spawn card are listed as "?".
         /// </summary>
-        internal static string km(DirectorCardCategorySelection d) => string.Join(",",
+        internal static string CardNames(DirectorCardCategorySelection d) => string.Join(",",
             d.categories.SelectMany(c => c.cards).Select(c => c.spawnCard ? c.spawnCard.name : "?"));
 
         private class CutsceneCam : ICameraStateProvider
@@ -39,7 +39,7 @@ namespace ROUK.Debugging
             public bool IsHudAllowed(CameraRigController rig) => false;
         }
 
-        internal static Vector3 kn(Vector3 p)
+        internal static Vector3 HoverAt(Vector3 p)
         {
             var from = p + Vector3.up * 30f;
             // The ray starts 30 units above p and reaches 80, so it finds ground from 30 above to
@@ -49,16 +49,16 @@ namespace ROUK.Debugging
             return hit.point + Vector3.up * 0.5f;
         }
 
-        internal static Vector3 ko(Vector3 p)
+        internal static Vector3 PerchAt(Vector3 p)
         {
             var from = p + Vector3.up * 30f;
-            // Same probe as kn: ground hit lifted 0.5 units, otherwise p.
+            // Same probe as HoverAt: ground hit lifted 0.5 units, otherwise p.
             return Physics.Raycast(from, Vector3.down, out var hit, 80f,
                 LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                 ? hit.point + Vector3.up * 0.5f : p;
         }
 
-        internal static string kp(UserProfile p, Rebindables.ModKeybind k)
+        internal static string BoundKeys(UserProfile p, Rebindables.ModKeybind k)
         {
             int id = UltrakillKeyImport.IdOf(k);
             var keys = p.keyboardMap.AllMaps.Where(x => x.actionId == id && x.keyCode != KeyCode.None).Select(x => x.keyCode.ToString());
@@ -67,7 +67,7 @@ namespace ROUK.Debugging
             return string.Join("+", keys.Concat(mouse));
         }
 
-        internal static string kq(Func<Rebindables.ModKeybind, string> f) => string.Join(", ",
+        internal static string DescribeKeybinds(Func<Rebindables.ModKeybind, string> f) => string.Join(", ",
             V1Keybinds.All.Select(k => k.DisplayToken.Replace("ROUK_KEY_", "") + "=" + f(k)));
     }
 }

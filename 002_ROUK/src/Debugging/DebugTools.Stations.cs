@@ -550,7 +550,7 @@ namespace ROUK.Debugging
         private sealed class ShockwaveWatch
         {
             public string lastShockwaveHit;
-            public CharacterBody c;
+            public CharacterBody enemy;
             public DebugTools.TestRig station;
             public Func<RaycastHit, bool> hitsTargetFilter;
 
@@ -566,9 +566,9 @@ namespace ROUK.Debugging
 
             internal bool HitsTarget(RaycastHit h)
             {
-                // True only when the collider carries a hurtbox of c's health component; a
+                // True only when the collider carries a hurtbox of enemy's health component; a
                 // collider with no hurtbox gives null and fails the compare.
-                return h.collider.GetComponent<HurtBox>()?.healthComponent == c.healthComponent;
+                return h.collider.GetComponent<HurtBox>()?.healthComponent == enemy.healthComponent;
             }
         }
 

@@ -463,7 +463,7 @@ namespace ROUK.Debugging
             var sprint = new SprintBinding { sprint = Rewired.ReInput.mapping.GetAction("Sprint") };
             if (capture.profile == null || sprint.sprint == null) { Log("T keys: no profile or no sprint action"); return; }
             var maps = capture.profile.keyboardMap.AllMaps.ToList();
-            Log(string.Format("T keys: {0}; sprint on [{1}]; other game actions bound {2}", kq(k => kp(capture.profile, k)),
+            Log(string.Format("T keys: {0}; sprint on [{1}]; other game actions bound {2}", DescribeKeybinds(k => BoundKeys(capture.profile, k)),
                 string.Join(" ", maps.Where(sprint.IsSprint).Select(m => m.keyCode)), maps.Count(sprint.IsOtherGameAction)));
         }
 
@@ -595,26 +595,26 @@ namespace ROUK.Debugging
         private IEnumerator EnemyTrial(TestRig rig)
         {
             yield return Home(rig.home, rig.look);
-            var wave = new ShockwaveWatch { station = rig, c = Summon(Cerberus.masterPrefab ? Cerberus.masterPrefab.name : "LemurianMaster", rig.home + rig.look * 8f, true) };
-            if (!wave.c) yield break;
+            var wave = new ShockwaveWatch { station = rig, enemy = Summon(Cerberus.masterPrefab ? Cerberus.masterPrefab.name : "LemurianMaster", rig.home + rig.look * 8f, true) };
+            if (!wave.enemy) yield break;
             // The summoned body's stats come with its first frame (its Start); the wave takes its damage from them.
             yield return null;
             wave.hitsTargetFilter = wave.HitsTarget;
             var eye = EyePosition();
-            bool inSight = Physics.RaycastAll(eye, wave.c.corePosition - eye, 50f).Any(wave.hitsTargetFilter);
+            bool inSight = Physics.RaycastAll(eye, wave.enemy.corePosition - eye, 50f).Any(wave.hitsTargetFilter);
             On.RoR2.HealthComponent.TakeDamageProcess += wave.LogHits;
-            UkShockwave.Spawn(wave.c, wave.c.footPosition, Vector3.up, 35f, 50f, 25f, 1f, 0.75f, 0.5f);
+            UkShockwave.Spawn(wave.enemy, wave.enemy.footPosition, Vector3.up, 35f, 50f, 25f, 1f, 0.75f, 0.5f);
             yield return new WaitForSeconds(1.5f);
             On.RoR2.HealthComponent.TakeDamageProcess -= wave.LogHits;
-            Log(string.Format("T shockwave from {0} (in sight {1}): last hit on V1 by {2}", wave.c.name, inSight, wave.lastShockwaveHit ?? "nothing"));
+            Log(string.Format("T shockwave from {0} (in sight {1}): last hit on V1 by {2}", wave.enemy.name, inSight, wave.lastShockwaveHit ?? "nothing"));
 
             var orb = Cerberus.orbPrefab ? Cerberus.orbPrefab : HideousMass.shotPrefab;
             if (orb)
             {
                 ProjectileManager.instance.FireProjectile(new FireProjectileInfo
                 {
-                    projectilePrefab = orb, position = wave.c.corePosition + Vector3.up, rotation = Quaternion.LookRotation(-rig.look),
-                    owner = wave.c.gameObject, damage = 1f,
+                    projectilePrefab = orb, position = wave.enemy.corePosition + Vector3.up, rotation = Quaternion.LookRotation(-rig.look),
+                    owner = wave.enemy.gameObject, damage = 1f,
                 });
                 yield return new WaitForSeconds(0.3f);
                 var sound = new ShotSound { shot = FindObjectsOfType<UkEnemyProjectileSounds>().LastOrDefault() };
@@ -628,7 +628,7 @@ namespace ROUK.Debugging
             ProjectileManager.instance.FireProjectile(new FireProjectileInfo
             {
                 projectilePrefab = lem.lemPrefab, position = EyePosition() + rig.look * 2f, rotation = Quaternion.LookRotation(-rig.look),
-                owner = wave.c.gameObject, damage = 1f, useSpeedOverride = true, speedOverride = 0.1f,
+                owner = wave.enemy.gameObject, damage = 1f, useSpeedOverride = true, speedOverride = 0.1f,
             });
             yield return new WaitForFixedUpdate();
             int foreign = InstanceTracker.GetInstancesList<ProjectileController>().Count(lem.foreignFilter);
@@ -639,7 +639,7 @@ namespace ROUK.Debugging
             ROUK.Net.ServerReflectProjectiles.debugStraight -= straight.Add;
             Log(string.Format("T lemurian fireball: {0} foreign before the punch, {1} own after; sent straight [{2}]", foreign,
                 InstanceTracker.GetInstancesList<ProjectileController>().Count(lem.IsOwnLem), string.Join(" ", straight.lines)));
-            Kill(wave.c);
+            Kill(wave.enemy);
         }
 
         // Money given to V1's master at the lowest and the top style rank, as a kill pays it.
@@ -710,8 +710,8 @@ namespace ROUK.Debugging
                 ignoreTeamMemberLimit = true,
                 teamIndexOverride = TeamIndex.Monster,
             };
-            var master2 = summon.Perform();
-            var body = master2 ? master2.GetBody() : null;
+            var summoned = summon.Perform();
+            var body = summoned ? summoned.GetBody() : null;
             if (body && stayStill)
             {
                 var ai = body.master ? body.master.GetComponent<BaseAI>() : null;
@@ -879,10 +879,10 @@ namespace ROUK.Debugging
             return string.Join(" ", FindObjectsOfType<SpriteRenderer>().Where(r => r.enabled && r.transform.root.name.Contains("Flash") || r.transform.root.name.StartsWith("RocketLauncherFire") || r.transform.root.name.StartsWith("Revolver Beam")).Select(r => $"{r.transform.root.name}/{r.name} a{r.color.a:F2} s{r.transform.lossyScale.x:F2}"));
         }
 
-        private static string DescribeHitSprites(ref ImpactWatch a)
+        private static string DescribeHitSprites(ref ImpactWatch watch)
         {
-            if (!a.impactOn) return "none";
-            return string.Join(" ", a.impactOn.GetComponentsInChildren<SpriteRenderer>().Select(r => $"{r.name} a{r.color.a:F2} s{r.transform.lossyScale.x:F2}"));
+            if (!watch.impactOn) return "none";
+            return string.Join(" ", watch.impactOn.GetComponentsInChildren<SpriteRenderer>().Select(r => $"{r.name} a{r.color.a:F2} s{r.transform.lossyScale.x:F2}"));
         }
 
         /// <summary>
