@@ -67,10 +67,10 @@ namespace ROUK
             NextWeapon = RebindAPI.RegisterModKeybind(new ModKeybind("ROUK_KEY_NEXTWEAPON", KeyCode.None, Unbound, "Jump", InputActionType.Button, AxisRange.Full));
             KeyCode[] altKeys = { KeyCode.Alpha1, KeyCode.Alpha2, KeyCode.Alpha3, KeyCode.Alpha4, KeyCode.Alpha5 };
             // These are paired by index with altKeys: Weapons[i] gets altKeys[i] on keyboard and
-            // keypad[i] as its gamepad element.
-            int[] keypad = { 16, 17, 18, 19, 12 };
+            // gamepadElements[i] as its gamepad element.
+            int[] gamepadElements = { 16, 17, 18, 19, 12 };
             for (int i = 4; i >= 0; i--) // reversed same as above: "Weapon 1" reads above 2, 3, 4, 5 in the list.
-                Weapons[i] = RebindAPI.RegisterModKeybind(new ModKeybind("ROUK_KEY_WEAPON" + (i + 1), altKeys[i], keypad[i], "Jump", InputActionType.Button, AxisRange.Full));
+                Weapons[i] = RebindAPI.RegisterModKeybind(new ModKeybind("ROUK_KEY_WEAPON" + (i + 1), altKeys[i], gamepadElements[i], "Jump", InputActionType.Button, AxisRange.Full));
 
             // The rest is registered bottom-up for the same reversed listing, so Slide, registered
             // last, heads the list.

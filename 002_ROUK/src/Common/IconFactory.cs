@@ -204,7 +204,7 @@ namespace ROUK.Common
         /// </summary>
         public static Sprite MakeOmen()
         {
-            Color red = new Color(0.3f, 0.65f, 1f);
+            Color blue = new Color(0.3f, 0.65f, 1f);
             return MakeTransparent((u, v) =>
             {
                 const float cy = -0.3f, rimY = cy + 1.22f;
@@ -216,10 +216,10 @@ namespace ROUK.Common
                 float d = v > rimY ? new Vector2(u, v - rimY).magnitude : Mathf.Min(head, half);
 
                 float lightness = Mathf.Lerp(1.3f, 0.6f, (u - v + 1.4f) / 2.8f);
-                Color c = red * lightness;
+                Color c = blue * lightness;
                 if (d > -0.06f)
                 {
-                    c = red * 0.45f; // the outline
+                    c = blue * 0.45f; // the outline
                 }
 
                 if (new Vector2(u + 0.22f, v + 0.02f).magnitude < 0.09f)
@@ -237,7 +237,7 @@ namespace ROUK.Common
                 c = Ink(c, ag);
                 if (spoutDot < 0f && ag < 0f)
                 {
-                    c = Color.Lerp(new Color(0.55f, 0.95f, 1f), red * 0.6f, Mathf.Clamp01((spoutDot + 0.15f) / 0.15f));
+                    c = Color.Lerp(new Color(0.55f, 0.95f, 1f), blue * 0.6f, Mathf.Clamp01((spoutDot + 0.15f) / 0.15f));
                 }
 
                 if (mouthBar < 0f && ag < 0f)

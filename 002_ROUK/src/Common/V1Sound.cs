@@ -225,10 +225,10 @@ internal static class V1Sound {
     // Sets the listener from the game's master and sfx levels, and pauses Unity's audio while time is frozen outside a hit stop.
     internal static void UpdateVolume() {
         if (!engineRunning) return;
-        float master = ReadVolume("volume_master"), ultrakill = ReadVolume("volume_sfx");
+        float master = ReadVolume("volume_master"), sfx = ReadVolume("volume_sfx");
         // Master 80 and sfx 50 with the config volume at 1 give 0.8 × 0.5 × 1 = 0.4. Music sources
         // ignore this value, so turning the switch off leaves them audible.
-        AudioListener.volume = V1Config.EnableUltrakillAudio.Value ? master * ultrakill * V1Config.UltrakillVolume.Value : 0;
+        AudioListener.volume = V1Config.EnableUltrakillAudio.Value ? master * sfx * V1Config.UltrakillVolume.Value : 0;
         // Time is frozen during a hit stop too, but only other freezes pause the audio. The check
         // avoids setting the flag again on every call.
         bool photoMode = Time.timeScale <= 0 && !HitStop.active;

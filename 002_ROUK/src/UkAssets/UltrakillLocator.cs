@@ -53,10 +53,10 @@ namespace ROUK.UkAssets
             if (!string.IsNullOrWhiteSpace(configured)) yield return configured.Trim();
 
             // data folder -> game folder -> the folder holding the installed games
-            string pluginDir = (Directory.GetParent(Application.dataPath))?.FullName;
+            string gameDir = (Directory.GetParent(Application.dataPath))?.FullName;
             // Two levels up from the data folder; with a data folder of .../common/Game/Game_Data
             // this yields .../common, next to which a Steam ULTRAKILL would sit.
-            string installRoot = pluginDir != null ? Directory.GetParent(pluginDir)?.FullName : null;
+            string installRoot = gameDir != null ? Directory.GetParent(gameDir)?.FullName : null;
             if (installRoot != null) yield return Path.Combine(installRoot, "ULTRAKILL");
 
             // Steam library folders, read from libraryfolders.vdf
