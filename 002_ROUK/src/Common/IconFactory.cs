@@ -70,10 +70,10 @@ namespace ROUK.Common
         /// <summary>Signed distance to an axis-aligned box centred on (cx, cy) with half-extents hx, hy.</summary>
         static float Box(float u, float v, float cx, float cy, float hx, float hy)
         {
-            float qx = Mathf.Abs(u - cx) - hx;
-            float qy = Mathf.Abs(v - cy) - hy;
-            Vector2 outside = new Vector2(Mathf.Max(qx, 0f), Mathf.Max(qy, 0f));
-            return outside.magnitude + Mathf.Min(Mathf.Max(qx, qy), 0f);
+            float outX = Mathf.Abs(u - cx) - hx;
+            float outY = Mathf.Abs(v - cy) - hy;
+            Vector2 outside = new Vector2(Mathf.Max(outX, 0f), Mathf.Max(outY, 0f));
+            return outside.magnitude + Mathf.Min(Mathf.Max(outX, outY), 0f);
         }
 
         public static Sprite MakeBullet(Color color)
@@ -87,9 +87,9 @@ namespace ROUK.Common
                 float body = Box(x, y, 0f, -0.32f, 0.26f, 0.42f);
                 float casing = Box(x, y, 0f, -0.78f, 0.29999998f, 0.06f);
                 float ogive = Mathf.Max(y - 0.10f, 0f) / 0.62f;
-                float xx = x / 0.26f;
+                float across = x / 0.26f;
                 float nose = y >= 0.10f
-                    ? (Mathf.Sqrt(xx * xx + ogive * ogive) - 1f) * 0.26f // the ogive, scaled back to distance
+                    ? (Mathf.Sqrt(across * across + ogive * ogive) - 1f) * 0.26f // the ogive, scaled back to distance
                     : Box(x, y, 0f, 0.10f, 0.26f, 0.001f);             // its flat base
                 float d = Mathf.Min(Mathf.Min(body, casing), nose);
 
