@@ -21,7 +21,7 @@ namespace ROUK.Common
 			var con = RoR2.Console.instance;
 			// Returns when there is no console yet or the setting is already registered, so Ensure
 			// can be called repeatedly and reuses one instance.
-			if (!(bool)con || con.FindConVar(Name) != null)
+			if (!con || con.FindConVar(Name) != null)
 				return;
 			try
 			{

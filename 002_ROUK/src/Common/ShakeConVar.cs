@@ -20,7 +20,7 @@ namespace ROUK.Common
 			var con = RoR2.Console.instance;
 			// Returns when there is no console yet or the setting already exists, so repeated
 			// calls register it at most once.
-			if (!(bool)con || con.FindConVar(Name) != null)
+			if (!con || con.FindConVar(Name) != null)
 				return;
 			try
 			{

@@ -16,7 +16,7 @@ namespace ROUK.Common
 		{
 			// Only the client with authority over V1 moves him, and blasts are ignored while
 			// dashing.
-			if (!(bool)motor || !motor.hasAuthority || !(bool)motor.body || motor.dashing)
+			if (!motor || !motor.hasAuthority || !motor.body || motor.dashing)
 				return;
 			// The body's radius is added, so a blast that only reaches the body's edge still
 			// counts.
@@ -36,7 +36,7 @@ namespace ROUK.Common
 				float frac = V1Config.ExplosionSelfDamage.Value;
 				// Damage is requested only when configured above zero and the body has a network
 				// identity to target.
-				if (frac > 0f && (bool)motor.body.networkIdentity)
+				if (frac > 0f && motor.body.networkIdentity)
 					NetMessages.Send(new ServerSelfDamage { target = motor.body.networkIdentity.netId, fraction = frac, position = center }, true);
 			}
 		}

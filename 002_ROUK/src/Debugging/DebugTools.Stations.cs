@@ -60,7 +60,7 @@ namespace ROUK.Debugging
             {
                 // A shot counts as fired from the muzzle when it is the test body's own and within
                 // 2m of the point 2.75m along the ray.
-                return (bool)pc && pc.owner == scene.rig.body.gameObject && Vector3.Distance(pc.transform.position, ray.GetPoint(2.75f)) < 2f;
+                return pc && pc.owner == scene.rig.body.gameObject && Vector3.Distance(pc.transform.position, ray.GetPoint(2.75f)) < 2f;
             }
         }
 
@@ -74,12 +74,12 @@ namespace ROUK.Debugging
             {
                 // The bool conversion is Unity's check, which also rejects a destroyed controller
                 // before its fields are read.
-                return (bool)pc && ProjectileCatalog.GetProjectilePrefab(pc.catalogIndex) == lemPrefab && pc.owner != scene.rig.body.gameObject;
+                return pc && ProjectileCatalog.GetProjectilePrefab(pc.catalogIndex) == lemPrefab && pc.owner != scene.rig.body.gameObject;
             }
 
             internal bool IsOwnLem(ProjectileController pc)
             {
-                return (bool)pc && ProjectileCatalog.GetProjectilePrefab(pc.catalogIndex) == lemPrefab && pc.owner == scene.rig.body.gameObject;
+                return pc && ProjectileCatalog.GetProjectilePrefab(pc.catalogIndex) == lemPrefab && pc.owner == scene.rig.body.gameObject;
             }
         }
 
@@ -196,7 +196,7 @@ namespace ROUK.Debugging
 
             internal bool IsChain(ProjectileController p)
             {
-                return (bool)p && p.catalogIndex == chainIdx;
+                return p && p.catalogIndex == chainIdx;
             }
         }
 
@@ -348,7 +348,7 @@ namespace ROUK.Debugging
                 machine.SetInterruptState(state, StationInterruptPriority);
                 yield return new WaitForSeconds(wait);
                 DebugTools.Log(string.Format("T {0} (beetle {1}, god {2}): {3}{4} {5}",
-                    label, beetle ? (beetle.healthComponent.alive ? "alive" : "DEAD") : "gone", (bool)beetle && beetle.healthComponent.godMode,
+                    label, beetle ? (beetle.healthComponent.alive ? "alive" : "DEAD") : "gone", beetle && beetle.healthComponent.godMode,
                     string.Join(" ", hitsSeen.Take(12)), hitsSeen.Count > 12 ? string.Format(" ... ({0} hits)", hitsSeen.Count) : "", string.Join(" ", blastsSeen)));
             }
 
@@ -506,7 +506,7 @@ namespace ROUK.Debugging
             /// One count per beetle in line order, 0 for a destroyed beetle or one never hit; the
             /// log reads these as 8/12/16/20m, so the line must be built in that order.
             /// </summary>
-            internal string Reading() => string.Join(",", line.Select(b => (bool)b && hitCounts.TryGetValue(b.healthComponent, out int n) ? n : 0));
+            internal string Reading() => string.Join(",", line.Select(b => b && hitCounts.TryGetValue(b.healthComponent, out int n) ? n : 0));
 
             /// <summary>
             /// Distance from the ray origin to the nearest point of the hurtbox's collider, not to
@@ -592,7 +592,7 @@ namespace ROUK.Debugging
 
             internal bool IsPlayingNearShot(AudioSource a)
             {
-                if (a.isPlaying && (bool)a.clip)
+                if (a.isPlaying && a.clip)
                 {
                     // Within 5m of the shot, as 25 is the squared distance.
                     return (a.transform.position - shot.transform.position).sqrMagnitude < 25f;
