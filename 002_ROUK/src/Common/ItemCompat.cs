@@ -102,9 +102,9 @@ namespace ROUK.Common
             var primary = loadout ? loadout.primary : null;
             var secondary = loadout ? loadout.secondary : null;
 
-            // The 15 must match the number of Pool values, and every index of regenMultipliers is
+            // Pool.Count is the number of Pool values, so every index of regenMultipliers is
             // written on each call.
-            for (int p = 0; p < 15; p++)
+            for (int p = 0; p < (int)Weapons.WeaponCharges.Pool.Count; p++)
             {
                 var pool = (Weapons.WeaponCharges.Pool)p;
                 if (pool == Weapons.WeaponCharges.Pool.Railcannon)
@@ -150,7 +150,7 @@ namespace ROUK.Common
                 var ctl = body.GetComponent<Weapons.V1WeaponController>();
                 if (ctl != null)
                 {
-                    for (int p = 0; p < 15; p++)
+                    for (int p = 0; p < (int)Weapons.WeaponCharges.Pool.Count; p++)
                     {
                         var pool = (Weapons.WeaponCharges.Pool)p;
                         if (!Weapons.WeaponCharges.IsAltPool(pool) || !Weapons.WeaponCharges.IsCooldown(pool)) continue;

@@ -287,8 +287,8 @@ namespace ROUK.Common
                     slider.settingSource = BaseSettingsControl.SettingSource.ConVar;
                     slider.settingName = "rouk_v1_fov";
                     slider.nameToken = "ROUK_SETTING_FOV";
-                    slider.minValue = 60f;
-                    slider.maxValue = 160f;
+                    slider.minValue = FovConVar.Min;
+                    slider.maxValue = FovConVar.Max;
                     slider.formatString = "{0:0}"; // The degrees in the ConVar itself.
                     if (slider.slider) slider.slider.wholeNumbers = true;
                     var fovButton = fovSlider.GetComponent<HGButton>();
@@ -320,7 +320,7 @@ namespace ROUK.Common
                 ConfigFloatConVar.Ensure(StainChanceName, V1Config.BloodstainChance, 0f, 100f, 1f,
                     "Bloodstain chance, in percent.");
                 // 360: the top of the slider means bloodstains that stay for good.
-                ConfigFloatConVar.Ensure(StainLifeName, V1Config.BloodstainLifetime, 1f, 360f, 1f,
+                ConfigFloatConVar.Ensure(StainLifeName, V1Config.BloodstainLifetime, 1f, V1Config.InfiniteBloodstainLifetime, 1f,
                     "Seconds a bloodstain lasts (360: for good).");
                 // If the window has no plain On/Off carousel, the blood toggle is left out and the
                 // tab still builds.
@@ -337,7 +337,7 @@ namespace ROUK.Common
                         0f, 100f, "{0:0}%");
                     var lifespan = AddSlider(sliderTemplate, layout, "V1 Bloodstain Lifespan", StainLifeName,
                         "ROUK_SETTING_STAINLIFE", "ROUK_SETTING_STAINLIFE_DESC",
-                        1f, 360f, "{0:0}s");
+                        1f, V1Config.InfiniteBloodstainLifetime, "{0:0}s");
                     // At the slider's top the value means infinite, and the label should say that too.
                     if (lifespan) lifespan.AddComponent<InfiniteAtMax>();
                 }

@@ -244,7 +244,7 @@ namespace ROUK.Common
                     fits = data[i + j] == 0;
                 }
 
-                if (!fits || data[i + 40] > 1 || data[i + 41] > 1)
+                if (!fits || data[i + DisableFlagOffset] > 1 || data[i + DisableFlagOffset + 1] > 1)
                 {
                     continue;
                 }
