@@ -26,9 +26,9 @@ namespace ROUK.Patcher
             {
                 var enable = ConfigEnabled();
                 // The file is read from the folder one level above the managed assemblies folder.
-                var data = Path.Combine(Directory.GetParent(Paths.ManagedPath).FullName, "globalgamemanagers");
+                var path = Path.Combine(Directory.GetParent(Paths.ManagedPath).FullName, "globalgamemanagers");
                 var backup = Path.Combine(Paths.ConfigPath, "ROUK", "globalgamemanagers.original");
-                var result = AudioFlag.Set(data, backup, enable);
+                var result = AudioFlag.Set(path, backup, enable);
                 if (result == AudioFlag.Result.Changed)
                 {
                     log.LogInfo(enable
