@@ -60,8 +60,8 @@ namespace ROUK.States {
       if (jumpInputReceived) v1.inputJump = true;
       jumpInputReceived = false;
 
-      var dash = V1Keybinds.Get(inputBank, V1Keybinds.Slide);
-      if (dash.justPressed) v1.inputSlidePressed = true;
+      var slide = V1Keybinds.Get(inputBank, V1Keybinds.Slide);
+      if (slide.justPressed) v1.inputSlidePressed = true;
 
       if (weapons) {
         // releasing the switch re-arms it for the next tap
@@ -96,7 +96,7 @@ namespace ROUK.States {
         if (fp) fp.ToggleThirdPerson();
       }
 
-      v1.inputSlideHeld = dash.down;
+      v1.inputSlideHeld = slide.down;
 
       // Punches and arm switches are blocked in the shop.
       bool inShop = weapons && weapons.inShop;
