@@ -206,11 +206,11 @@ namespace ROUK.Movement
         {
             if (!motor || !motor.isGrounded || sliding) return;
 
-            float maxSpeed = FlatVector(hasAuthority ? motor.velocity : remoteVelocity).magnitude / Scale;
-            if (maxSpeed < 0.5f) return;
+            float speed = FlatVector(hasAuthority ? motor.velocity : remoteVelocity).magnitude / Scale;
+            if (speed < 0.5f) return;
             // Step rate scales with speed up to 15 UK/s. At 15 or more the timer empties in 1/3 s;
             // at 7.5 UK/s it takes 2/3 s.
-            footstepTimer = Mathf.MoveTowards(footstepTimer, 0f, Mathf.Min(maxSpeed, 15f) / 15f * dt * 3f);
+            footstepTimer = Mathf.MoveTowards(footstepTimer, 0f, Mathf.Min(speed, 15f) / 15f * dt * 3f);
             if (footstepTimer > 0f) return;
             footstepTimer = 1f;
             V1Sound.Play("ROUK_Footstep", gameObject, 1f, 1f, false);
@@ -416,14 +416,14 @@ namespace ROUK.Movement
             var available = wishRight * strafeAccel + wishForward * wishAccel;
             var movementNormal = current.magnitude > 0.001f ? current.normalized : inputMove.normalized;
 
-            var current_fromCap = Vector3.ProjectOnPlane(available, movementNormal);
-            var wish_toCap = Vector3.Project(available, movementNormal);
+            var sideFeed = Vector3.ProjectOnPlane(available, movementNormal);
+            var alongFeed = Vector3.Project(available, movementNormal);
 
             bool currentOverCap = current.magnitude > cap2;
             // Over the cap, only part of a push along the motion is kept: 40% with no whiplash,
             // down to 10% at full whiplash. Sideways feed is not reduced.
-            float wishKeep = Vector3.Dot(wish_toCap, movementNormal) > 0f & currentOverCap ? Mathf.Lerp(0.1f, 0.4f, 1f - whiplash) : 1f;
-            var desiredFeed = current_fromCap + wish_toCap * wishKeep;
+            float wishKeep = Vector3.Dot(alongFeed, movementNormal) > 0f & currentOverCap ? Mathf.Lerp(0.1f, 0.4f, 1f - whiplash) : 1f;
+            var desiredFeed = sideFeed + alongFeed * wishKeep;
 
             // Lateral steering gets whatever the capped feed left unused, cubed. A feed of half
             // the step's accel leaves 0.5³ = 0.125 of the steering; a zero feed, as at the cap,
@@ -793,14 +793,14 @@ namespace ROUK.Movement
             if (!hasAuthority) return;
             // Direction is clamped to 1000 and scaled by multiplier / 100, so the default 8 turns
             // 1000 into 80 UK/s. This replaces the velocity rather than adding to it.
-            Vector3 added = Vector3.ClampMagnitude(direction, UkMaxSpeed) * multiplier / 100f * Scale;
+            Vector3 velocity = Vector3.ClampMagnitude(direction, UkMaxSpeed) * multiplier / 100f * Scale;
             padFlight = false;      // launch boost breaks jump pad flight
 
             if (sliding) StopSlide();
             boost = false; dashTimer = 0f; heavyFall = false;
 
-            motor.velocity = added;
-            if (added.y > 0f) motor.Motor.ForceUnground(0.1f);
+            motor.velocity = velocity;
+            if (velocity.y > 0f) motor.Motor.ForceUnground(0.1f);
 
             jumpingTimer = Mathf.Max(jumpingTimer, 0.5f);
             falling = true;
