@@ -399,7 +399,6 @@ namespace ROUK.Movement
             if (inputMove.sqrMagnitude <= 0f) return;
 
             var current = FlatVector(v);
-            float cap2 = UkWalkSpeed * k * SpeedMultiplier;
             float accel = UkAirAccel * k * SpeedMultiplier * Mathf.Lerp(1f, 4f, whiplash) * dt;
             var right = FlatVector(AimRight()).normalized;
             var forward = FlatVector(AimForward()).normalized;
@@ -410,8 +409,8 @@ namespace ROUK.Movement
             float wishSpeed = wishForward.sqrMagnitude > 0f ? Vector3.Dot(current, wishForward.normalized) : 0f;
             // Each axis only gets what still fits under the cap, and never a negative amount.
             // Pressing along the motion therefore never slows a body that is over the cap.
-            if (rightSpeed + strafeAccel > cap2) strafeAccel = Mathf.Max(cap2 - rightSpeed, 0f);
-            if (wishSpeed + wishAccel > cap2) wishAccel = Mathf.Max(cap2 - wishSpeed, 0f);
+            if (rightSpeed + strafeAccel > cap) strafeAccel = Mathf.Max(cap - rightSpeed, 0f);
+            if (wishSpeed + wishAccel > cap) wishAccel = Mathf.Max(cap - wishSpeed, 0f);
 
             var available = wishRight * strafeAccel + wishForward * wishAccel;
             var movementNormal = current.magnitude > 0.001f ? current.normalized : inputMove.normalized;
@@ -419,7 +418,7 @@ namespace ROUK.Movement
             var sideFeed = Vector3.ProjectOnPlane(available, movementNormal);
             var alongFeed = Vector3.Project(available, movementNormal);
 
-            bool currentOverCap = current.magnitude > cap2;
+            bool currentOverCap = current.magnitude > cap;
             // Over the cap, only part of a push along the motion is kept: 40% with no whiplash,
             // down to 10% at full whiplash. Sideways feed is not reduced.
             float wishKeep = Vector3.Dot(alongFeed, movementNormal) > 0f & currentOverCap ? Mathf.Lerp(0.1f, 0.4f, 1f - whiplash) : 1f;
