@@ -252,7 +252,7 @@ namespace ROUK.Movement
                 int filled = Mathf.FloorToInt(stamina / StaminaPerDash + 0.0001f);
                 stamina = Mathf.MoveTowards(stamina, staminaMax, StaminaRegen * staminaRegenMultiplier * dt);
                 int delta = Mathf.FloorToInt(stamina / StaminaPerDash + 0.0001f) - filled;
-                if (delta > 0) ItemCompat.SkillRecharged(body, 100 / StaminaRegen, delta); // seconds per stamina tier
+                if (delta > 0) ItemCompat.SkillRecharged(body, StaminaPerDash / StaminaRegen, delta); // seconds per stamina tier
             }
 
             UpdateWallState(k);
@@ -854,7 +854,7 @@ namespace ROUK.Movement
             away = away.sqrMagnitude > 0.0001f ? away.normalized : Vector3.up;
             // The rising speed in launch units (LaunchUltrakill scales by 8 / 100), so a blast
             // never cuts a jump short.
-            float keepY = motor.velocity.y / k * 100f / 8f;
+            float keepY = motor.velocity.y / k * 100f / UkLaunchMultiplier;
 
             // During the jump window the launch gets the full distance. Otherwise it falls off
             // with distance from the point: maxDistanceUk 5 at 2 UK away leaves 3.
@@ -863,7 +863,7 @@ namespace ROUK.Movement
             var added = Vector3.ProjectOnPlane(distance * strength * away, Vector3.up);
             // The upward part is at least half the horizontal part.
             float y = Mathf.Max(keepY, 0.5f * distance * strength);
-            LaunchUltrakill(added + Vector3.up * y, 8f, wind);
+            LaunchUltrakill(added + Vector3.up * y, UkLaunchMultiplier, wind);
         }
 
         public void Launch(Vector3 velocity)
