@@ -65,7 +65,7 @@ namespace ROUK.Movement {
 				if (!r.rideable && !r.justDismounted && Time.time - dismountTime < 0.5f && Vector3.Distance(r.transform.position, dismountedAt) < 3f * K) { r.rideable = true; r.justDismounted = true; }
 				// Measured from a point one scale unit ahead of the
 				// projectile, matching the riding alignment.
-				float bt = Vector3.Distance(body.footPosition, r.transform.position + r.transform.forward * K);
+				float boardDistance = Vector3.Distance(body.footPosition, r.transform.position + r.transform.forward * K);
 				// The rocket's vertical speed since the last check.
 				float rv = r.hasLastPosition && Time.fixedDeltaTime > 0f ? (r.transform.position.y - r.lastPosition.y) / Time.fixedDeltaTime : 0f;
 				// The sample is stored on every check, so rv is the rocket's vertical speed over
@@ -75,10 +75,10 @@ namespace ROUK.Movement {
 				// A grace-marked rocket stays blocked until the rider has been more than 3 scale
 				// units from it or has landed. So the chase only succeeds on a fresh approach
 				// within 2.25 units.
-				if (r.justDismounted && (bt > 3f * K || v1.grounded)) r.justDismounted = false;
+				if (r.justDismounted && (boardDistance > 3f * K || v1.grounded)) r.justDismounted = false;
 				// Boarding needs the rider airborne and either sinking or being overtaken from
 				// above by a rising rocket, with feet within 2.25 scale units.
-				if (r.rideable && !r.justDismounted && falling && (veloc <= 0f || rv > veloc && body.footPosition.y >= r.transform.position.y) && bt < 2.25f * K) {
+				if (r.rideable && !r.justDismounted && falling && (veloc <= 0f || rv > veloc && body.footPosition.y >= r.transform.position.y) && boardDistance < 2.25f * K) {
 					Mount(r.transform.position, r.transform.rotation, r.gameObject); return;
 				}
 			}
@@ -127,10 +127,10 @@ namespace ROUK.Movement {
 			var aim = transform.position;
 			if (!firstPerson) firstPerson = GetComponent<V1FirstPerson>();
 			// In first person the visual follows the camera's offset from the pivot.
-			var aimType = body.GetComponent<CameraTargetParams>()?.cameraPivotTransform;
+			var pivot = body.GetComponent<CameraTargetParams>()?.cameraPivotTransform;
 			// Shifts the anchor by the camera's offset from the pivot, so the rocket stays fixed
 			// in first-person view.
-			if (firstPerson && !firstPerson.thirdPerson && aimType) aim = cam.transform.position - (aimType.position - transform.position);
+			if (firstPerson && !firstPerson.thirdPerson && pivot) aim = cam.transform.position - (pivot.position - transform.position);
 			visual.transform.SetPositionAndRotation(aim + visualOffset, rotation);
 		}
 
