@@ -269,9 +269,9 @@ namespace ROUK.Arms
 
             // a coin on the punch ray is shot toward the nearest target and gains
             // power, up to 5
-            float ingot;
+            float coinDistance;
             // The coin search reaches one unit further than the punch.
-            var target = V1Coin.FindOnRay(ray, reach + 1f, out ingot, gameObject);
+            var target = V1Coin.FindOnRay(ray, reach + 1f, out coinDistance, gameObject);
             if (target)
             {
                 arm?.NotifyParry(flash: false, refill: false);
@@ -423,9 +423,9 @@ namespace ROUK.Arms
             // The raycast covers the same distance as this fallback point, so the blast never
             // lands beyond it.
             var explodeAt = ray.GetPoint(2f * K);
-            if (Physics.Raycast(ray, out var floor, 2f * K, LayerIndex.world.mask,
+            if (Physics.Raycast(ray, out var wall, 2f * K, LayerIndex.world.mask,
                                 QueryTriggerInteraction.Ignore))
-                explodeAt = floor.point - ray.direction * 0.1f;
+                explodeAt = wall.point - ray.direction * 0.1f;
 
             Blast(explodeAt, 10f * K + 2f, ArmStates.KnuckleBlastDamage, 8, 4000f,
                   DamageType.Generic, false, false, 1f);
