@@ -27,7 +27,7 @@ namespace ROUK.Hook
         private float caughtBackTime;
 
         // Whether the local body is the one hooking; only then does the state net out.
-        public bool isLocalAuthority => (bool)body && body.hasEffectiveAuthority;
+        public bool isLocalAuthority => body && body.hasEffectiveAuthority;
         // The state being reported by whichever body this visual is attached to.
         public byte localState => state;
         // The anchor point.
@@ -88,7 +88,7 @@ namespace ROUK.Hook
         {
             // Without a network identity there is no netId to address, so the state changes only
             // locally.
-            if (!(bool)body || !(bool)body.networkIdentity) return;
+            if (!body || !body.networkIdentity) return;
 
             // The next resend from UpdateLine needs both 0.1 s to pass and the anchor to move more
             // than a metre from this point.
@@ -137,7 +137,7 @@ namespace ROUK.Hook
             // stretch.
             caughtBackTime = 0f;
 
-            if (isLocalAuthority || state == 0 || state == 5 || !(bool)body) return;
+            if (isLocalAuthority || state == 0 || state == 5 || !body) return;
             // Other players' copies have no hand position from UpdateLine, so the tether starts
             // 0.3 below the aim origin.
             Vector3 hand = body.aimOrigin + Vector3.down * 0.3f;
