@@ -173,16 +173,16 @@ public class WhiplashState : BaseSkillState
                 float radius = Mathf.Min(Vector3.Distance(base.transform.position, hookPoint) / 15f, 5f) * K + 0.5f;
                 RaycastHit[] sphereCastAll = Physics.SphereCastAll(hookPoint, radius, throwDir, step, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
                 HurtBox hurtBox = null;
-                float num = float.MaxValue;
+                float enemyDist = float.MaxValue;
                 RaycastHit[] array = sphereCastAll;
                 for (int i = 0; i < array.Length; i++)
                 {
                     RaycastHit hit = array[i];
-                    HurtBox component = hit.collider.GetComponent<HurtBox>();
-                    if ((bool)component && (bool)component.healthComponent && component.healthComponent.alive && !(component.healthComponent.body == base.characterBody) && component.teamIndex != base.teamComponent.teamIndex && hit.distance < num)
+                    HurtBox hb = hit.collider.GetComponent<HurtBox>();
+                    if ((bool)hb && (bool)hb.healthComponent && hb.healthComponent.alive && !(hb.healthComponent.body == base.characterBody) && hb.teamIndex != base.teamComponent.teamIndex && hit.distance < enemyDist)
                     {
-                        hurtBox = component;
-                        num = hit.distance;
+                        hurtBox = hb;
+                        enemyDist = hit.distance;
                     }
                 }
                 // Terrain is checked only along the centre line, but hurtboxes and interactables
@@ -197,7 +197,7 @@ public class WhiplashState : BaseSkillState
                     // An interactable wins unless a hurtbox is strictly closer or terrain is more
                     // than 0.5 units in front of it; the slack lets grabs on objects embedded in
                     // walls succeed.
-                    if (V1Config.WhiplashGrabsInteractables.Value && FindInteractable(step, out var grab) && !(hurtBox && grab.distance > num) && (!hitTerrain || !(grab.distance > hitInfo.distance + 0.5f)))
+                    if (V1Config.WhiplashGrabsInteractables.Value && FindInteractable(step, out var grab) && !(hurtBox && grab.distance > enemyDist) && (!hitTerrain || !(grab.distance > hitInfo.distance + 0.5f)))
                     {
                         hookPoint = grab.point;
                         terrainGrab = true;
@@ -206,7 +206,7 @@ public class WhiplashState : BaseSkillState
                         global::ROUK.Common.V1Sound.Play("Play_captain_m2_tazer_impact", base.gameObject);
                         visual?.SetLocalState(2, hookPoint);
                     }
-                    else if ((bool)hurtBox && (!hitTerrain || !(num > hitInfo.distance)))
+                    else if ((bool)hurtBox && (!hitTerrain || !(enemyDist > hitInfo.distance)))
                     {
                         Catch(hurtBox);
                     }
@@ -302,25 +302,25 @@ public class WhiplashState : BaseSkillState
         RaycastHit[] sphereCastAll = Physics.SphereCastAll(hookPoint, 0.5f * K, throwDir, step, LayerIndex.CommonMasks.interactable, QueryTriggerInteraction.Collide);
         for (int i = 0; i < sphereCastAll.Length; i++)
         {
-            RaycastHit hit2 = sphereCastAll[i];
-            if (!hit2.collider)
+            RaycastHit candidate = sphereCastAll[i];
+            if (!candidate.collider)
             {
                 continue;
             }
-            EntityLocator component = hit2.collider.GetComponent<EntityLocator>();
+            EntityLocator locator = candidate.collider.GetComponent<EntityLocator>();
             // Colliders may sit on child objects; the EntityLocator points to the object that
             // actually carries the interactable.
-            GameObject gameObject = (((bool)component && (bool)component.entity) ? component.entity : hit2.collider.gameObject);
-            if ((gameObject.GetComponent<IInteractable>() == null && hit2.collider.GetComponentInParent<IInteractable>() == null) || (hit && !(hit2.distance < grab.distance)))
+            GameObject owner = (((bool)locator && (bool)locator.entity) ? locator.entity : candidate.collider.gameObject);
+            if ((owner.GetComponent<IInteractable>() == null && candidate.collider.GetComponentInParent<IInteractable>() == null) || (hit && !(candidate.distance < grab.distance)))
             {
                 continue;
             }
-            grab = hit2;
+            grab = candidate;
             // SphereCast reports a zero point when the sphere starts already overlapping, so the
             // collider centre is used instead.
             if (grab.point == Vector3.zero)
             {
-                grab.point = hit2.collider.bounds.center;
+                grab.point = candidate.collider.bounds.center;
             }
             hit = true;
         }
@@ -335,28 +335,28 @@ public class WhiplashState : BaseSkillState
             {
                 continue;
             }
-            ProjectileController component = rocket.GetComponent<ProjectileController>();
+            ProjectileController controller = rocket.GetComponent<ProjectileController>();
             // Only rockets owned by this body can be caught.
-            if ((bool)component && !(component.owner != base.gameObject))
+            if ((bool)controller && !(controller.owner != base.gameObject))
             {
-                Vector3 vector = rocket.transform.position - hookPoint;
-                float num = Vector3.Dot(vector, throwDir);
+                Vector3 to = rocket.transform.position - hookPoint;
+                float along = Vector3.Dot(to, throwDir);
                 // Hit test against a capsule along this tick's segment: the projection must lie
                 // within [-radius, step+radius] and the sideways distance within radius plus
                 // 0.5*K.
-                if (!(num < 0f - radius) && !(num > step + radius) && !((vector - throwDir * num).magnitude > radius + 0.5f * K))
+                if (!(along < 0f - radius) && !(along > step + radius) && !((to - throwDir * along).magnitude > radius + 0.5f * K))
                 {
                     caughtRocketRotation = rocket.transform.rotation;
                     hookPoint = rocket.transform.position;
-                    NetworkIdentity component2 = rocket.GetComponent<NetworkIdentity>();
-                    if ((bool)component2)
+                    NetworkIdentity identity = rocket.GetComponent<NetworkIdentity>();
+                    if ((bool)identity)
                     {
                         // Destruction is done through the server; locally a non-networked prefab
                         // copy stands in while it rides the returning tip.
                         NetMessages.Send(new ServerDestroyProjectile
                         {
                             requester = base.characterBody.networkIdentity.netId,
-                            projectile = component2.netId
+                            projectile = identity.netId
                         });
                     }
                     caughtRocketVisual = Visuals.UkFx.Spawn("Assets/Prefabs/Attacks and Projectiles/Rocket.prefab", hookPoint, caughtRocketRotation);
@@ -379,24 +379,24 @@ public class WhiplashState : BaseSkillState
             {
                 continue;
             }
-            Vector3 vector = coin.transform.position - hookPoint;
-            float num = Vector3.Dot(vector, throwDir);
-            if (!(num < 0f - radius) && !(num > step + radius) && !((vector - throwDir * num).magnitude > radius + 0.5f * K))
+            Vector3 to = coin.transform.position - hookPoint;
+            float along = Vector3.Dot(to, throwDir);
+            if (!(along < 0f - radius) && !(along > step + radius) && !((to - throwDir * along).magnitude > radius + 0.5f * K))
             {
                 // Each coin is bounced at most once per throw, even though the tip passes it over
                 // several ticks.
                 bouncedCoins.Add(coin);
                 // Bounce from the point on the throw line nearest the coin, clamped to not lie
                 // behind the tip.
-                Vector3 position = hookPoint + throwDir * Mathf.Max(0f, num);
+                Vector3 position = hookPoint + throwDir * Mathf.Max(0f, along);
                 coin.Rearm();
                 global::ROUK.Common.V1Sound.Play("Play_bandit2_m2_alt_throw", coin.gameObject);
-                NetworkIdentity component = coin.GetComponent<NetworkIdentity>();
-                if ((bool)component)
+                NetworkIdentity identity = coin.GetComponent<NetworkIdentity>();
+                if ((bool)identity)
                 {
                     NetMessages.Send(new ServerCoinBounce
                     {
-                        coin = component.netId,
+                        coin = identity.netId,
                         position = position,
                         velocity = Vector3.up * 25f * K
                     });
@@ -411,21 +411,21 @@ public class WhiplashState : BaseSkillState
         {
             if ((bool)controller && !(controller.owner != base.gameObject) && !(ProjectileCatalog.GetProjectilePrefab(controller.catalogIndex) != V1Projectiles.cannonball))
             {
-                Vector3 vector = controller.transform.position - hookPoint;
-                float num = Vector3.Dot(vector, throwDir);
-                if (!(num < 0f - radius) && !(num > step + radius) && !((vector - throwDir * num).magnitude > radius + 0.5f * K))
+                Vector3 to = controller.transform.position - hookPoint;
+                float along = Vector3.Dot(to, throwDir);
+                if (!(along < 0f - radius) && !(along > step + radius) && !((to - throwDir * along).magnitude > radius + 0.5f * K))
                 {
                     hookPoint = controller.transform.position;
                     float baseDist = Vector3.Distance(hookPoint, HandPosition());
                     // Same speed rule as the tip's return, so the ball flies to the hand at the
                     // whip's return pace.
                     Vector3 velocity = (HandPosition() - hookPoint).normalized * (100f + baseDist / K / 2f) * K;
-                    NetworkIdentity component = controller.GetComponent<NetworkIdentity>();
-                    if ((bool)component)
+                    NetworkIdentity identity = controller.GetComponent<NetworkIdentity>();
+                    if ((bool)identity)
                     {
                         NetMessages.Send(new ServerHookCannonball
                         {
-                            ball = component.netId,
+                            ball = identity.netId,
                             velocity = velocity
                         });
                     }
@@ -509,15 +509,15 @@ public class WhiplashState : BaseSkillState
         // the hook.
         if (lightTarget && (bool)caught)
         {
-            NetworkIdentity component = caught.healthComponent.GetComponent<NetworkIdentity>();
-            if ((bool)component)
+            NetworkIdentity identity = caught.healthComponent.GetComponent<NetworkIdentity>();
+            if ((bool)identity)
             {
-                pulledEnemy = component.netId;
+                pulledEnemy = identity.netId;
                 // Speed matches PullSpeed (60) times K.
                 NetMessages.Send(new ServerPullBody
                 {
                     puller = base.characterBody.networkIdentity.netId,
-                    target = component.netId,
+                    target = identity.netId,
                     speed = 60f * K
                 });
             }
@@ -562,30 +562,30 @@ public class WhiplashState : BaseSkillState
             BeginReturn();
             return;
         }
-        Vector3 vector = hookPoint - base.characterBody.corePosition;
+        Vector3 toTarget = hookPoint - base.characterBody.corePosition;
         // Terrain grabs stop a little earlier than enemy grabs, and the body radius is added so
         // larger bodies stop before overlapping.
-        float num = (terrainGrab ? 1.5f : 2f) * K + base.characterBody.radius;
+        float limit = (terrainGrab ? 1.5f : 2f) * K + base.characterBody.radius;
         if ((bool)base.inputBank && base.inputBank.jump.justPressed)
         {
             // Jumping out keeps up to 30*K of momentum plus an upward kick.
-            Vector3 vector2 = Vector3.ClampMagnitude(base.characterMotor.velocity, 30f * K);
-            vector2.y += 15f * K;
-            base.characterMotor.velocity = vector2;
+            Vector3 keep = Vector3.ClampMagnitude(base.characterMotor.velocity, 30f * K);
+            keep.y += 15f * K;
+            base.characterMotor.velocity = keep;
             BeginReturn();
         }
-        else if (vector.magnitude <= num || pullTimer > 20f)
+        else if (toTarget.magnitude <= limit || pullTimer > 20f)
         {
             // On arrival, launch up by at least 15*K, plus the height still missing to the hook,
             // so the player clears ledges.
-            float num2 = Mathf.Max(0f, hookPoint.y - base.characterBody.corePosition.y);
-            base.characterMotor.velocity = Vector3.up * (15f * K + num2);
+            float rise = Mathf.Max(0f, hookPoint.y - base.characterBody.corePosition.y);
+            base.characterMotor.velocity = Vector3.up * (15f * K + rise);
             base.characterMotor.Motor.ForceUnground();
             BeginReturn();
         }
         else
         {
-            base.characterMotor.velocity = vector.normalized * 60f * K;
+            base.characterMotor.velocity = toTarget.normalized * 60f * K;
             base.characterMotor.Motor.ForceUnground();
             if ((bool)v1)
             {
