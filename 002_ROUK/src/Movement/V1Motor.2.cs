@@ -752,9 +752,9 @@ namespace ROUK.Movement
                 if (dashTimer > 0f)
                     dashTimer -= dt;
 
-                Vector3 a = dodgeDirection * UkSlideSpeed * k * speedMul * factor;
-                Vector3 b = Vector3.ClampMagnitude(Vector3.Project(inputMove, Flat(AimRight()).normalized), 1f) * UkSlideStrafe * k;
-                v = new Vector3(a.x + b.x, v.y, a.z + b.z);
+                Vector3 along = dodgeDirection * UkSlideSpeed * k * speedMul * factor;
+                Vector3 strafe = Vector3.ClampMagnitude(Vector3.Project(inputMove, Flat(AimRight()).normalized), 1f) * UkSlideStrafe * k;
+                v = new Vector3(along.x + strafe.x, v.y, along.z + strafe.z);
 
                 if (onWall && v.y < 0f)
                     v.y += UkGravity * k * 0.4f * dt;
@@ -818,11 +818,11 @@ namespace ROUK.Movement
             clinging = true;
             Vector3 r = Flat(AimRight()).normalized;
             Vector3 f = Flat(AimForward()).normalized;
-            float sv = Mathf.Clamp(Vector3.Dot(r, v), -1f * k, 1f * k);
-            float fv = Mathf.Clamp(Vector3.Dot(f, v), -1f * k, 1f * k);
+            float side = Mathf.Clamp(Vector3.Dot(r, v), -1f * k, 1f * k);
+            float frwd = Mathf.Clamp(Vector3.Dot(f, v), -1f * k, 1f * k);
             // Planar speed is held to ±1 unit per axis. Sliding down grows with clingFade, which
             // rises 4 per second up to 50, so it is 2 units/s after 0.25s of clinging.
-            v = sv * r + fv * f + Vector3.down * 2f * k * clingFade;
+            v = side * r + frwd * f + Vector3.down * 2f * k * clingFade;
             clingFade = Mathf.MoveTowards(clingFade, 50f, dt * 4f);
         }
         private void Jump(ref Vector3 v, float k, bool enemyStep)

@@ -228,20 +228,20 @@ namespace ROUK.Movement
             // walls. The player's own hurtboxes are ignored.
             if (step > 0f && Physics.SphereCast(position, 0.4f * K, velocity / velocity.magnitude, out RaycastHit hit, step, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore))
             {
-                HurtBox hb0 = hit.collider.GetComponent<HurtBox>();
-                if (hb0 == null || !hb0.healthComponent || hb0.healthComponent.body != body)
+                HurtBox hb = hit.collider.GetComponent<HurtBox>();
+                if (hb == null || !hb.healthComponent || hb.healthComponent.body != body)
                 {
                     // Only hitting a health-bearing target gives a damaging blast. Terrain gives a
                     // harmless effect, but the rider is still knocked back.
-                    Explode(hit.point, hb0 && hb0.healthComponent);
+                    Explode(hit.point, hb && hb.healthComponent);
                     return;
                 }
             }
             position += velocity * dt;
-            Vector3 up2 = rotation * Vector3.up, pivot = position + forward * K;
+            Vector3 rocketUp = rotation * Vector3.up, pivot = position + forward * K;
             // The rider sits two units above the rocket, unless a ceiling within four units would
             // clip them; then the body is placed at the rocket.
-            Vector3 target = Physics.Raycast(pivot, up2, 4f * K, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? position + forward * K : position + up2 * 2f * K + forward * K;
+            Vector3 target = Physics.Raycast(pivot, rocketUp, 4f * K, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? position + forward * K : position + rocketUp * 2f * K + forward * K;
             v1.motor.Motor.SetPosition(target);
             v1.motor.velocity = velocity;
             // Remembered so the pre-cull placement can put the visual back at the rocket relative
