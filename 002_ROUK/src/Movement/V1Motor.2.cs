@@ -1205,10 +1205,9 @@ namespace ROUK.Movement
             for (int dir = 0; dir < 8; dir++)
             {
                 Vector3 rayDir = Quaternion.Euler(0, dir * 45f, 0f) * Vector3.forward;
-                Vector3 rOG = origin, rDir = rayDir;
                 float rayDistance = radius + 0.4f * k + UkDashDuration;
 
-                if (Physics.Raycast(rOG, rDir, out RaycastHit hit, rayDistance,
+                if (Physics.Raycast(origin, rayDir, out RaycastHit hit, rayDistance,
                     LayerIndex.world.mask, QueryTriggerInteraction.Ignore) &&
                     Mathf.Abs(hit.normal.y) < 0.5f && hit.distance < nearest)
                 {
