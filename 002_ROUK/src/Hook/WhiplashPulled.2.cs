@@ -39,9 +39,9 @@ public class WhiplashPulled : MonoBehaviour
             base.enabled = false;
             return;
         }
-        Vector3 vector = puller.position - body.corePosition;
+        Vector3 toward = puller.position - body.corePosition;
         // Unscaled 2.5 units; on arrival the target gets a small upward pop and the pull ends.
-        if (vector.magnitude < 2.5f)
+        if (toward.magnitude < 2.5f)
         {
             if ((bool)body.characterMotor)
             {
@@ -50,7 +50,7 @@ public class WhiplashPulled : MonoBehaviour
             base.enabled = false;
             return;
         }
-        Vector3 velocity = vector.normalized * speed;
+        Vector3 velocity = toward.normalized * speed;
         if ((bool)body.characterMotor)
         {
             body.characterMotor.velocity = velocity;

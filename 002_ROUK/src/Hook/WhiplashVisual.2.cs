@@ -52,15 +52,15 @@ public class WhiplashVisual : MonoBehaviour
         line = gameObject.AddComponent<LineRenderer>();
         line.positionCount = 2;
         line.useWorldSpace = true;
-        LineRenderer component = UkV1Prefabs.Find("Main Camera/Punch/Hook Arm")?.GetComponent<LineRenderer>();
-        Material material = (component ? UkFx.UkLookMaterial(component.sharedMaterial) : null);
-        if ((bool)component && (bool)material)
+        LineRenderer source = UkV1Prefabs.Find("Main Camera/Punch/Hook Arm")?.GetComponent<LineRenderer>();
+        Material material = (source ? UkFx.UkLookMaterial(source.sharedMaterial) : null);
+        if ((bool)source && (bool)material)
         {
             line.sharedMaterial = material;
-            line.widthCurve = component.widthCurve;
-            line.widthMultiplier = component.widthMultiplier * global::ROUK.Movement.V1Motor.Scale;
-            line.colorGradient = component.colorGradient;
-            line.textureMode = component.textureMode;
+            line.widthCurve = source.widthCurve;
+            line.widthMultiplier = source.widthMultiplier * global::ROUK.Movement.V1Motor.Scale;
+            line.colorGradient = source.colorGradient;
+            line.textureMode = source.textureMode;
         }
         else
         {
