@@ -206,11 +206,11 @@ namespace ROUK.Movement
         {
             if (!motor || !motor.isGrounded || sliding) return;
 
-            float maxSpeed = FlatVector(hasAuthority ? motor.velocity : remoteVelocity).magnitude / Scale;
-            if (maxSpeed < 0.5f) return;
+            float speed = FlatVector(hasAuthority ? motor.velocity : remoteVelocity).magnitude / Scale;
+            if (speed < 0.5f) return;
             // Step rate scales with speed up to 15 UK/s. At 15 or more the timer empties in 1/3 s;
             // at 7.5 UK/s it takes 2/3 s.
-            footstepTimer = Mathf.MoveTowards(footstepTimer, 0f, Mathf.Min(maxSpeed, 15f) / 15f * dt * 3f);
+            footstepTimer = Mathf.MoveTowards(footstepTimer, 0f, Mathf.Min(speed, 15f) / 15f * dt * 3f);
             if (footstepTimer > 0f) return;
             footstepTimer = 1f;
             V1Sound.Play("ROUK_Footstep", gameObject, 1f, 1f, false);
@@ -252,7 +252,7 @@ namespace ROUK.Movement
                 int filled = Mathf.FloorToInt(stamina / StaminaPerDash + 0.0001f);
                 stamina = Mathf.MoveTowards(stamina, staminaMax, StaminaRegen * staminaRegenMultiplier * dt);
                 int delta = Mathf.FloorToInt(stamina / StaminaPerDash + 0.0001f) - filled;
-                if (delta > 0) ItemCompat.SkillRecharged(body, 100 / StaminaRegen, delta); // seconds per stamina tier
+                if (delta > 0) ItemCompat.SkillRecharged(body, StaminaPerDash / StaminaRegen, delta); // seconds per stamina tier
             }
 
             UpdateWallState(k);
@@ -399,7 +399,6 @@ namespace ROUK.Movement
             if (inputMove.sqrMagnitude <= 0f) return;
 
             var current = FlatVector(v);
-            float cap2 = UkWalkSpeed * k * SpeedMultiplier;
             float accel = UkAirAccel * k * SpeedMultiplier * Mathf.Lerp(1f, 4f, whiplash) * dt;
             var right = FlatVector(AimRight()).normalized;
             var forward = FlatVector(AimForward()).normalized;
@@ -410,20 +409,20 @@ namespace ROUK.Movement
             float wishSpeed = wishForward.sqrMagnitude > 0f ? Vector3.Dot(current, wishForward.normalized) : 0f;
             // Each axis only gets what still fits under the cap, and never a negative amount.
             // Pressing along the motion therefore never slows a body that is over the cap.
-            if (rightSpeed + strafeAccel > cap2) strafeAccel = Mathf.Max(cap2 - rightSpeed, 0f);
-            if (wishSpeed + wishAccel > cap2) wishAccel = Mathf.Max(cap2 - wishSpeed, 0f);
+            if (rightSpeed + strafeAccel > cap) strafeAccel = Mathf.Max(cap - rightSpeed, 0f);
+            if (wishSpeed + wishAccel > cap) wishAccel = Mathf.Max(cap - wishSpeed, 0f);
 
             var available = wishRight * strafeAccel + wishForward * wishAccel;
             var movementNormal = current.magnitude > 0.001f ? current.normalized : inputMove.normalized;
 
-            var current_fromCap = Vector3.ProjectOnPlane(available, movementNormal);
-            var wish_toCap = Vector3.Project(available, movementNormal);
+            var sideFeed = Vector3.ProjectOnPlane(available, movementNormal);
+            var alongFeed = Vector3.Project(available, movementNormal);
 
-            bool currentOverCap = current.magnitude > cap2;
+            bool currentOverCap = current.magnitude > cap;
             // Over the cap, only part of a push along the motion is kept: 40% with no whiplash,
             // down to 10% at full whiplash. Sideways feed is not reduced.
-            float wishKeep = Vector3.Dot(wish_toCap, movementNormal) > 0f & currentOverCap ? Mathf.Lerp(0.1f, 0.4f, 1f - whiplash) : 1f;
-            var desiredFeed = current_fromCap + wish_toCap * wishKeep;
+            float wishKeep = Vector3.Dot(alongFeed, movementNormal) > 0f & currentOverCap ? Mathf.Lerp(0.1f, 0.4f, 1f - whiplash) : 1f;
+            var desiredFeed = sideFeed + alongFeed * wishKeep;
 
             // Lateral steering gets whatever the capped feed left unused, cubed. A feed of half
             // the step's accel leaves 0.5³ = 0.125 of the steering; a zero feed, as at the cap,
@@ -793,14 +792,14 @@ namespace ROUK.Movement
             if (!hasAuthority) return;
             // Direction is clamped to 1000 and scaled by multiplier / 100, so the default 8 turns
             // 1000 into 80 UK/s. This replaces the velocity rather than adding to it.
-            Vector3 added = Vector3.ClampMagnitude(direction, UkMaxSpeed) * multiplier / 100f * Scale;
+            Vector3 velocity = Vector3.ClampMagnitude(direction, UkMaxSpeed) * multiplier / 100f * Scale;
             padFlight = false;      // launch boost breaks jump pad flight
 
             if (sliding) StopSlide();
             boost = false; dashTimer = 0f; heavyFall = false;
 
-            motor.velocity = added;
-            if (added.y > 0f) motor.Motor.ForceUnground(0.1f);
+            motor.velocity = velocity;
+            if (velocity.y > 0f) motor.Motor.ForceUnground(0.1f);
 
             jumpingTimer = Mathf.Max(jumpingTimer, 0.5f);
             falling = true;
@@ -855,7 +854,7 @@ namespace ROUK.Movement
             away = away.sqrMagnitude > 0.0001f ? away.normalized : Vector3.up;
             // The rising speed in launch units (LaunchUltrakill scales by 8 / 100), so a blast
             // never cuts a jump short.
-            float keepY = motor.velocity.y / k * 100f / 8f;
+            float keepY = motor.velocity.y / k * 100f / UkLaunchMultiplier;
 
             // During the jump window the launch gets the full distance. Otherwise it falls off
             // with distance from the point: maxDistanceUk 5 at 2 UK away leaves 3.
@@ -864,7 +863,7 @@ namespace ROUK.Movement
             var added = Vector3.ProjectOnPlane(distance * strength * away, Vector3.up);
             // The upward part is at least half the horizontal part.
             float y = Mathf.Max(keepY, 0.5f * distance * strength);
-            LaunchUltrakill(added + Vector3.up * y, 8f, wind);
+            LaunchUltrakill(added + Vector3.up * y, UkLaunchMultiplier, wind);
         }
 
         public void Launch(Vector3 velocity)
