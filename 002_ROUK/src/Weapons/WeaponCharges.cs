@@ -62,7 +62,7 @@ namespace ROUK.Weapons
         /// </summary>
         static float BaseMax(Pool p)
         {
-            // Mirror Ultrakill's starting amounts when "use UK secondary amounts" is on (request #21).
+            // Mirror Ultrakill's starting amounts when "use UK secondary amounts" is on.
             if (V1Config.UltrakillSecondaryAmounts != null && V1Config.UltrakillSecondaryAmounts.Value)
             {
                 // Only the base maximum changes here; Max still adds bonusAltStock on top.
@@ -134,7 +134,7 @@ namespace ROUK.Weapons
 
         /// <summary>Drain without requiring a full unit (used while a hook / firing hangs on).</summary>
         public void Drain(Pool p, float amount) => values[(int)p] = Mathf.Max(0, values[(int)p] - amount);
-        /// <summary>Empty a pool (M1 weapons while you're away from them, request #9).</summary>
+        /// <summary>Empty a pool (M1 weapons while you're away from them).</summary>
         public void Empty(Pool p) => values[(int)p] = 0f;
         /// <summary>
         /// Keeps the longer of the remaining block and the new one, so repeated calls never shorten

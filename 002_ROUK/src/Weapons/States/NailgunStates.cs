@@ -65,7 +65,7 @@ namespace ROUK.Weapons.States
                 }
                 // Ammo use, shots and their sounds below happen only on the authority.
                 if (!isAuthority) return;
-                // M2 Burnout locks rapid fire on until it wears off (request #31), even after the
+                // M2 Burnout locks rapid fire on until it wears off, even after the
                 // trigger comes off, so the revved-up gun keeps shooting; the sawblade does not hold.
                 bool burnoutHold = weapons.nailBurnout && !saw;
                 if (!PrimaryDown && !burnoutHold) { outer.SetNextStateToMain(); return; }
