@@ -221,7 +221,7 @@ namespace ROUK.Weapons.States
                 float d = Physics.Raycast(ray, out var h, 1000f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? h.distance : 1000f;
                 CoreShots.OnBeam(this, ray, d, true, d, null, ray.origin, false, true);
                 // A coin that takes the shot replaces the normal bullet.
-                if (RevolverStates.TryCoin(this, ray, d, ElectricDamage, 999, V1Assets.tracerRail, RevolverStates.BeamKind.Rail, (DamageType)DamageTypes.ElectrocuteOnlyAlt, ElectricProc))
+                if (RevolverStates.TryCoin(this, ray, d, ElectricDamage, 999, V1Assets.tracerRail, RevolverStates.BeamKind.Rail, DamageTypes.ElectrocuteOnlyAlt, ElectricProc))
                     return;
                 var b = MakeBullet(ray, ElectricDamage, V1Assets.tracerRail, UkEffects.railHit ? UkEffects.railHit : V1Assets.impactRail);
                 MakePiercing(b);
@@ -229,7 +229,7 @@ namespace ROUK.Weapons.States
                 b.force = 5000f;
                 b.sniper = true;
                 b.procCoefficient = ElectricProc;
-                b.damageType = new DamageTypeCombo((DamageType)DamageTypes.ElectrocuteOnlyAlt, DamageTypeExtended.Generic, DamageSource.Primary);
+                b.damageType = new DamageTypeCombo(DamageTypes.ElectrocuteOnlyAlt, DamageTypeExtended.Generic, DamageSource.Primary);
                 b.Fire();
             }
         }

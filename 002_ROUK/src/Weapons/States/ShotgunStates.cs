@@ -25,7 +25,7 @@ namespace ROUK.Weapons.States
         /// </summary>
         private static bool AltCharged(V1WeaponController w)
         {
-            WeaponDef g = (bool)w ? w.active : null;
+            WeaponDef g = w ? w.active : null;
             if (g == null) return true;
             if (g.variant == WeaponVariant.Blue) return w.charges.HasUnit(WeaponCharges.Pool.ShotgunCore);
             return g.variant != WeaponVariant.Red || w.charges.HasUnit(WeaponCharges.Pool.ShotgunSaw);
