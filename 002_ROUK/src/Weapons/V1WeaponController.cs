@@ -170,10 +170,9 @@ public class V1WeaponController : MonoBehaviour
             ROUK.Common.V1Sound.Play("Play_railgunner_R_gun_ready", gameObject);
         // May dip slightly below zero; it is only compared against zero.
         if (overheatTimer > 0f) overheatTimer -= Time.fixedDeltaTime;
-        float hammerDt = Time.fixedDeltaTime;
         // Every variant cools, not only the equipped one.
         for (int h = 0; h < hammerOverheats.Length; h++)
-            if (hammerOverheats[h] > 0f) hammerOverheats[h] = Mathf.Max(0f, hammerOverheats[h] - hammerDt);
+            if (hammerOverheats[h] > 0f) hammerOverheats[h] = Mathf.Max(0f, hammerOverheats[h] - Time.fixedDeltaTime);
         if (hammerYellowTimer > 0f)
         {
             hammerYellowTimer -= Time.fixedDeltaTime;
