@@ -159,7 +159,7 @@ namespace ROUK.Weapons
                     projectile = identity.netId,
                 }, toServer: true);
 
-            state.BlastEnemiesAt(at, EnemyProjectileRadius, EnemyProjectileDamage, (int)TeamIndex.Player);
+            state.BlastEnemiesAt(at, EnemyProjectileRadius, EnemyProjectileDamage, BlastEffects.Small);
             V1Sound.Play("Play_merc_sword_impact", state.Go);
         }
 
@@ -211,7 +211,7 @@ namespace ROUK.Weapons
             // The radius is 9, or 18 when malicious. The damage coefficient is 5, doubled to 10
             // for a rocket that was frozen.
             float radius = 9f * (malicious ? 2f : 1f);
-            state.BlastAt(at, radius, 5f * (rocket.wasFrozen ? 2f : 1f), (int)TeamIndex.Player, 2500f);
+            state.BlastAt(at, radius, 5f * (rocket.wasFrozen ? 2f : 1f), BlastEffects.Small, 2500f);
             state.Go.GetComponent<V1FirstPerson>()?.ParryFlash();
             V1Sound.Play("Play_merc_sword_impact", state.Go);
             HitStop.TrueStop();
@@ -231,7 +231,7 @@ namespace ROUK.Weapons
             rider.EndRide();
 
             float radius = 9f * (malicious ? 2f : 1f);
-            state.BlastAt(at, radius, 5f * (frozen ? 2f : 1f), (int)TeamIndex.Player, 2500f);
+            state.BlastAt(at, radius, 5f * (frozen ? 2f : 1f), BlastEffects.Small, 2500f);
             state.Go.GetComponent<V1FirstPerson>()?.ParryFlash();
             V1Sound.Play("Play_merc_sword_impact", state.Go);
             HitStop.TrueStop();
@@ -401,7 +401,7 @@ namespace ROUK.Weapons
             // A large blast has radius 28, coefficient 30 and force 6000 at Scale 1. A medium
             // blast has 14, 10 and 4000.
             state.BlastAt(at, large ? LargeRadius : MediumRadius, large ? LargeDamage : MediumDamage,
-                          large ? (byte)12 : (byte)11,
+                          large ? BlastEffects.Large : BlastEffects.Medium,
                           large ? 6000f : 4000f);
             state.Go.GetComponent<V1FirstPerson>()?.ParryFlash();
             V1Sound.Play("Play_merc_sword_impact", state.Go);

@@ -2,6 +2,7 @@ using R2API;
 using ROUK.Arms;
 using ROUK.Common;
 using ROUK.Movement;
+using ROUK.Net;
 using ROUK.Projectiles;
 using ROUK.Visuals;
 using RoR2;
@@ -256,7 +257,7 @@ namespace ROUK.Weapons.States
 			// A true result ends the shot here, before any coin or bullet.
 			if (CoreShots.OnBeam(this, ray, d, false, EnemyDistance(ray, d, teamComponent.teamIndex), V1Assets.tracerRailMalicious, GunMuzzle(), true, true))
 				return;
-			if (RevolverStates.TryCoin(this, ray, d, MaliciousBeamDamage, 1, V1Assets.tracerRailMalicious, RevolverStates.BeamKind.Malicious, null, MaliciousProc, end => Blast(end, MaliciousRadius * V1WeaponState.K, MaliciousBlastDamage, 3, 4000f)))
+			if (RevolverStates.TryCoin(this, ray, d, MaliciousBeamDamage, 1, V1Assets.tracerRailMalicious, RevolverStates.BeamKind.Malicious, null, MaliciousProc, end => Blast(end, MaliciousRadius * V1WeaponState.K, MaliciousBlastDamage, BlastEffects.Huge, 4000f)))
                     return;
                 var beam = MakeBullet(ray, MaliciousBeamDamage, V1Assets.tracerRailMalicious, UkEffects.railBeamMalicious ? null : V1Assets.impactRail);
                 beam.radius = 1f;
@@ -274,7 +275,7 @@ namespace ROUK.Weapons.States
                 if (!point.HasValue && Physics.Raycast(ray, out var anyHit, 1000f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                     point = anyHit.point;
                 if (point.HasValue)
-                    Blast(point.Value, MaliciousRadius * V1WeaponState.K, MaliciousBlastDamage, 3, 4000f);
+                    Blast(point.Value, MaliciousRadius * V1WeaponState.K, MaliciousBlastDamage, BlastEffects.Huge, 4000f);
             }
         }
 
