@@ -17,7 +17,7 @@ public class V1AltFireSkillDef : V1DynamicSkillDef
         switch (w.type)
         {
             // Only the shotgun's first variant (value 0) may alt-fire inside the fire delay.
-            case WeaponType.Shotgun: return w.variant != 0;
+            case WeaponType.Shotgun: return w.variant != WeaponVariant.Blue;
             case WeaponType.Jackhammer: return true;
             case WeaponType.Revolver:
             case WeaponType.SlabRevolver:

@@ -42,16 +42,16 @@ public class V1DashSkillDef : SkillDef
         V1Motor motor = Motor(skillSlot);
         if (!motor) return;
         // The stamina ceiling follows the skill's max stock, and the regen follows its cooldown scaling.
-        motor.staminaMax = 100f * skillSlot.maxStock;
+        motor.staminaMax = V1Motor.StaminaPerDash * skillSlot.maxStock;
         motor.staminaRegenMultiplier = ItemCompat.RegenMultiplier(
             GetRechargeInterval(skillSlot), skillSlot.cooldownScale, skillSlot.flatCooldownReduction);
         // Stock is the whole charges of stamina held; the stopwatch shows the
         // fraction of the current charge already filled.
-        int whole = Mathf.Min(Mathf.FloorToInt(motor.stamina / 100f + 0.001f), skillSlot.maxStock);
+        int whole = Mathf.Min(Mathf.FloorToInt(motor.stamina / V1Motor.StaminaPerDash + 0.001f), skillSlot.maxStock);
         // Example: 250 stamina with max stock 3 gives stock 2 and a stopwatch at half the
         // interval; the 0.001 lets 199.95 count as 2 whole charges.
         skillSlot.stock = whole;
-        float fraction = Mathf.Repeat(motor.stamina, 100f) / 100f;
+        float fraction = Mathf.Repeat(motor.stamina, V1Motor.StaminaPerDash) / V1Motor.StaminaPerDash;
         // At full stock the stopwatch is held at zero.
         skillSlot.rechargeStopwatch = whole >= skillSlot.maxStock ? 0f : fraction * skillSlot.CalculateFinalRechargeInterval();
     }

@@ -307,7 +307,7 @@ public class V1WeaponController : MonoBehaviour
             // nailguns heat at 0.55 per second; other saws hold their heat.
             if (gun.variant == WeaponVariant.Red)
                 nailHeat = zapperAttached ? 1f : Mathf.Max(nailHeat, 0.33f);
-            else if (gun.variant == 0) nailHeat = 1f;
+            else if (gun.variant == WeaponVariant.Blue) nailHeat = 1f;
             else if (!saw) nailHeat = Mathf.MoveTowards(nailHeat, 1f, dt * 0.55f);
         }
         else if (nailHeat > 0f)
@@ -458,7 +458,7 @@ public class V1WeaponController : MonoBehaviour
         if (w == null) return false;
         // A variant-0 rocket launcher may alt-fire while rockets are frozen, regardless of its
         // pool.
-        if (w.type == WeaponType.RocketLauncher && w.variant == 0 && rocketsFrozen)
+        if (w.type == WeaponType.RocketLauncher && w.variant == WeaponVariant.Blue && rocketsFrozen)
             return true;
         if (w.altPool == null) return true;
         // Without a cost, one unit is needed; with a cost, that amount.

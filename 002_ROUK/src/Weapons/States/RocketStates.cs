@@ -41,7 +41,7 @@ namespace ROUK.Weapons.States
                     position = ray.origin + ray.direction * 1f,
                     rotation = Util.QuaternionSafeLookRotation(ray.direction),
                     owner = gameObject,
-                    damage = Coef(4f),
+                    damage = Coef(RocketDamage),
                     crit = RollCrit(),
                     force = 2500f,
                     useSpeedOverride = true,

@@ -106,7 +106,7 @@ namespace ROUK.Weapons.States
                 // the owner.
                 if (pumpGun && pumps >= 3)
                 {
-                    Blast(ray.origin + ray.direction * 1.5f * K, 9f * K, 10f, BlastEffects.Small, 3000f, hurtsSelf: true);
+                    Blast(ray.origin + ray.direction * 1.5f * K, 9f * K, OverpumpDamage, BlastEffects.Small, 3000f, hurtsSelf: true);
                     return;
                 }
                 // For the pump gun, 0, 1 and 2 pumps give 10, 16 or 24 pellets, with spread 6.67,
@@ -576,7 +576,7 @@ namespace ROUK.Weapons.States
                     // With one or two pumps the blast damage is HammerDamage[tier] * 0.5 * pumps,
                     // e.g. 6 * 0.5 * 2 = 6 at tier 0, and it spares the owner.
                     if (pumps >= 3)
-                        Blast(blastOrigin, 9f * K, 10f + HammerPumpBonus[3], BlastEffects.Super, 3000f, hurtsSelf: true);
+                        Blast(blastOrigin, 9f * K, OverpumpDamage + HammerPumpBonus[3], BlastEffects.Super, 3000f, hurtsSelf: true);
                     else
                         Blast(blastOrigin, (pumps == 2 ? 8f : 4f) * K, HammerDamage[tier] * 0.5f * pumps,
                             BlastEffects.Hammer, 2000f, hurtsSelf: false);
@@ -646,7 +646,7 @@ namespace ROUK.Weapons.States
                     NetMessages.Send(new ServerReflectProjectiles
                     {
                         owner = characterBody.networkIdentity.netId, origin = ray.GetPoint(reach * 0.5f),
-                        direction = (endPoint - ray.origin).normalized, radius = reach, ownOnly = true, hitter = 2
+                        direction = (endPoint - ray.origin).normalized, radius = reach, ownOnly = true, hitter = ServerReflectProjectiles.Jackhammer
                     }, true);
                     Tink();
                     HitStop.TrueStop(BoostWindow);
@@ -679,7 +679,7 @@ namespace ROUK.Weapons.States
                     return BulletAttack.defaultHitCallback(b, ref h);
                 };
                 bullet.Fire();
-                Blast(end ?? aimPoint, 6f, 10f, BlastEffects.Super, 4000f, hurtsSelf: true);
+                Blast(end ?? aimPoint, CoreShots.RocketRadius, 10f, BlastEffects.Super, 4000f, hurtsSelf: true);
             }
 
             /// <summary>
@@ -724,7 +724,7 @@ namespace ROUK.Weapons.States
                     bullet.Fire();
                     // Each blast lands at the first hurtbox the beam hits, or at the aim point if
                     // it hits none.
-                    if (rocketLooking) Blast(end ?? aimPoint, 6f, 10f, BlastEffects.Super, 4000f, hurtsSelf: true);
+                    if (rocketLooking) Blast(end ?? aimPoint, CoreShots.RocketRadius, 10f, BlastEffects.Super, 4000f, hurtsSelf: true);
                     else Blast(end ?? aimPoint, CoreShots.MediumRadius, 10f, BlastEffects.Medium, 4000f, hurtsSelf: true);
                     var ni = pc.GetComponent<NetworkIdentity>();
                     // After its blast, the server is asked to destroy the struck projectile.
