@@ -454,7 +454,7 @@ namespace ROUK.Weapons.States
             float duration = 0.467f / Mathf.Max(attackSpeed, 0.01f);
             weapons.readyAt = Time.time + duration;
             V1Sound.Play("ROUK_QuickTwirl", state.Go);
-            V1Sound.PlayDelayed("ROUK_RevolverClick", state.Go, 0.123f / Mathf.Max(attackSpeed, 0.01f));
+            V1Sound.PlayDelayed("ROUK_RevolverClick", state.Go, WeaponTiming.SlabTwirlClick / Mathf.Max(attackSpeed, 0.01f));
             weapons.NotifyInstaClick();
             return duration;
         }
@@ -464,7 +464,7 @@ namespace ROUK.Weapons.States
         public class Fire : V1FireState
         {
             public bool slab;
-            protected override float BaseDuration => slab ? 1.189f : 0.514f;
+            protected override float BaseDuration => slab ? WeaponTiming.SlabShot : WeaponTiming.RevolverShot;
             private bool instaClicked;
             public override void OnEnter()
             {
@@ -478,7 +478,7 @@ namespace ROUK.Weapons.States
                     // The shorter hold replaces the base duration only when the instant reload
                     // happened.
                     if (instaClicked >= 0f) { duration = instaClicked; this.instaClicked = true; }
-                    else V1Sound.PlayDelayed("ROUK_RevolverClick", gameObject, 0.89f / attackSpeedStat); // The chamber rotates.
+                    else V1Sound.PlayDelayed("ROUK_RevolverClick", gameObject, WeaponTiming.SlabClick / attackSpeedStat); // The chamber rotates.
                 }
             }
             protected override void OnFireEffects()
@@ -486,7 +486,7 @@ namespace ROUK.Weapons.States
                 var wv = weapons ? weapons.active : null;
                 V1Sound.Play(slab ? "Play_bandit2_m1_rifle#SlabShot" : wv != null && wv.variant == WeaponVariant.Green ? "ROUK_RevolverMarksman" : "Play_bandit2_m1_rifle", gameObject);
                 // The authority scheduled the click in OnEnter; other clients schedule it here.
-                if (slab && !isAuthority) V1Sound.PlayDelayed("ROUK_RevolverClick", gameObject, 0.89f / attackSpeedStat);
+                if (slab && !isAuthority) V1Sound.PlayDelayed("ROUK_RevolverClick", gameObject, WeaponTiming.SlabClick / attackSpeedStat);
                 Muzzleflash(V1Assets.muzzleSmall, "beam");
                 Recoil(slab ? 2f : 1f);
             }
@@ -532,9 +532,9 @@ namespace ROUK.Weapons.States
                         slab ? V1Assets.tracerSlabSuper : V1Assets.tracerRevolverSuper, kind: slab ? BeamKind.SlabPiercer : BeamKind.Piercer);
                     // The delay uses the plain shot's duration for each variant, scaled by attack
                     // speed.
-                    weapons.NotifyAltFired(); weapons.Delay((slab ? 1.189f : 0.514f) / attackSpeedStat);
+                    weapons.NotifyAltFired(); weapons.Delay((slab ? WeaponTiming.SlabShot : WeaponTiming.RevolverShot) / attackSpeedStat);
                     if (slab && RevolverStates.InstaClick(this, weapons, attackSpeedStat) < 0f)
-                        V1Sound.PlayDelayed("ROUK_RevolverClick", gameObject, 0.89f / attackSpeedStat);
+                        V1Sound.PlayDelayed("ROUK_RevolverClick", gameObject, WeaponTiming.SlabClick / attackSpeedStat);
                     outer.SetNextStateToMain();
                 }
                 else if (charge < 1f && !SecondaryDown) outer.SetNextStateToMain();
@@ -606,9 +606,9 @@ namespace ROUK.Weapons.States
                     // SLAB fires as a Slab beam with pierce 6, so its coin splits become extra
                     // hits on one line.
                     RevolverStates.FireBeam(this, GetAimRay(), damage, slab ? 6 : 3, V1Assets.tracerSharp, ricochets, slab ? BeamKind.Slab : BeamKind.Sharp);
-                    weapons.NotifyAltFired(); weapons.Delay(0.467f / attackSpeedStat);
+                    weapons.NotifyAltFired(); weapons.Delay(WeaponTiming.SharpshooterShot / attackSpeedStat);
                     if (slab && RevolverStates.InstaClick(this, weapons, attackSpeedStat) < 0f)
-                        V1Sound.PlayDelayed("ROUK_RevolverClick", gameObject, 0.123f / attackSpeedStat);
+                        V1Sound.PlayDelayed("ROUK_RevolverClick", gameObject, WeaponTiming.SlabTwirlClick / attackSpeedStat);
                     outer.SetNextStateToMain();
                 }
             }

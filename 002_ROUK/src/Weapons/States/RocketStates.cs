@@ -18,15 +18,15 @@ namespace ROUK.Weapons.States
         // ---- primary: rockets ------------------------------------------------------------------
         public class Fire : V1FireState
         {
-            protected override float BaseDuration => 1f;
+            protected override float BaseDuration => WeaponTiming.Rocket;
 
             protected override void OnFireEffects()
             {
                 V1Sound.Play("Play_MULT_m1_grenade_launcher_shoot", gameObject);
                 // Both clunk delays scale with attack speed, so they stay in step with the 1 s
                 // refire.
-                V1Sound.PlayDelayed("ROUK_RocketClunk", gameObject, 0.043f / attackSpeedStat);
-                V1Sound.PlayDelayed("ROUK_RocketClunk", gameObject, 0.759f / attackSpeedStat, 1f, 1.15f);
+                V1Sound.PlayDelayed("ROUK_RocketClunk", gameObject, WeaponTiming.RocketClunk1 / attackSpeedStat);
+                V1Sound.PlayDelayed("ROUK_RocketClunk", gameObject, WeaponTiming.RocketClunk2 / attackSpeedStat, 1f, 1.15f);
                 Muzzleflash(Common.V1Assets.muzzleBig);
                 Recoil(2f);
             }

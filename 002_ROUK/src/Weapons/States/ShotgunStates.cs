@@ -66,7 +66,7 @@ namespace ROUK.Weapons.States
             }
 
             protected override float BaseDuration =>
-                pumpGun ? 0.903f : 1.212f;
+                pumpGun ? WeaponTiming.PumpShot : WeaponTiming.ShotgunShot;
 
             protected override void OnFireEffects()
             {
@@ -79,15 +79,15 @@ namespace ROUK.Weapons.States
                 float sp = attackSpeedStat;
                 if (pumpGun)
                 {
-                    V1Sound.PlayDelayed("Play_bandit2_m1_reload_bullet", gameObject, 0.402f / sp);
-                    V1Sound.PlayDelayed("ROUK_PumpCharge", gameObject, 0.402f / sp, absolutePitch: true);
-                    V1Sound.PlayDelayed("ROUK_Pump2", gameObject, 0.677f / sp);
+                    V1Sound.PlayDelayed("Play_bandit2_m1_reload_bullet", gameObject, WeaponTiming.PumpShotPump1 / sp);
+                    V1Sound.PlayDelayed("ROUK_PumpCharge", gameObject, WeaponTiming.PumpShotPump1 / sp, absolutePitch: true);
+                    V1Sound.PlayDelayed("ROUK_Pump2", gameObject, WeaponTiming.PumpShotPump2 / sp);
                 }
                 else
                 {
-                    V1Sound.PlayDelayed("ROUK_ShotgunHeat", gameObject, 0.386f / sp);
+                    V1Sound.PlayDelayed("ROUK_ShotgunHeat", gameObject, WeaponTiming.ShotgunHeat / sp);
                     V1Sound.PlayDelayed(AltCharged(weapons) ? "ROUK_ShotgunClick" : "ROUK_ShotgunClickCharge",
-                        gameObject, 1.057f / sp);
+                        gameObject, WeaponTiming.ShotgunClick / sp);
                 }
                 Muzzleflash(V1Assets.muzzleBig, "Assets/Particles/Flashes/ShotgunMuzzleFlash.prefab");
                 Recoil(3f + pumps);
@@ -190,10 +190,10 @@ namespace ROUK.Weapons.States
                     V1Sound.Play("ROUK_GrenadeLaunch", gameObject, volume: Mathf.Sqrt(Mathf.Max(0f, 1f - force * force / 3600f)));
                     // This layer grows louder with charge while the launch sound fades.
                     V1Sound.Play("Play_bandit2_m1_shotgun", gameObject, force / 60f, UnityEngine.Random.Range(0.75f, 0.85f), true);
-                    V1Sound.PlayDelayed("ROUK_ShotgunHeat", gameObject, 0.279f / sp);
-                    V1Sound.PlayDelayed("ROUK_ShotgunSmack", gameObject, 1.507f / sp);
-                    V1Sound.PlayDelayed("ROUK_ShotgunSmack", gameObject, 1.543f / sp);
-                    V1Sound.PlayDelayed("ROUK_ShotgunClickCharge", gameObject, 1.708f / sp);
+                    V1Sound.PlayDelayed("ROUK_ShotgunHeat", gameObject, WeaponTiming.CoreHeat / sp);
+                    V1Sound.PlayDelayed("ROUK_ShotgunSmack", gameObject, WeaponTiming.CoreSmack1 / sp);
+                    V1Sound.PlayDelayed("ROUK_ShotgunSmack", gameObject, WeaponTiming.CoreSmack2 / sp);
+                    V1Sound.PlayDelayed("ROUK_ShotgunClickCharge", gameObject, WeaponTiming.CoreClick / sp);
                 }
                 // Sounds play on every instance. Only the authority uses up a core unit and fires.
                 if (!isAuthority) return;
@@ -212,7 +212,7 @@ namespace ROUK.Weapons.States
                 {
                     // Speed is (force + 10) * K, which is 10K uncharged and 70K at full charge.
                     velocity = ray.direction * (force + 10f) * K;
-                    weapons.Delay(2.057f / sp);
+                    weapons.Delay(WeaponTiming.CoreThrow / sp);
                 }
                 ProjectileManager.instance.FireProjectile(new FireProjectileInfo
                 {
@@ -243,15 +243,15 @@ namespace ROUK.Weapons.States
                 {
                     V1Sound.Play("ROUK_PumpCharge", gameObject, 1f, 1f + count / 5f, true);
                     V1Sound.Play("Play_bandit2_m1_reload_bullet", gameObject);
-                    V1Sound.PlayDelayed("ROUK_Pump2", gameObject, 0.127f / sp);
-                    duration = 0.5f / sp;
+                    V1Sound.PlayDelayed("ROUK_Pump2", gameObject, WeaponTiming.HammerPump2 / sp);
+                    duration = WeaponTiming.HammerPumpReady / sp;
                 }
                 else
                 {
-                    V1Sound.PlayDelayed("Play_bandit2_m1_reload_bullet", gameObject, 0.061f / sp);
-                    V1Sound.PlayDelayed("ROUK_PumpCharge", gameObject, 0.061f / sp, 1f, 1f + count / 5f, true);
-                    V1Sound.PlayDelayed("ROUK_Pump2", gameObject, 0.305f / sp);
-                    duration = 0.388f / sp;
+                    V1Sound.PlayDelayed("Play_bandit2_m1_reload_bullet", gameObject, WeaponTiming.PumpPump1 / sp);
+                    V1Sound.PlayDelayed("ROUK_PumpCharge", gameObject, WeaponTiming.PumpPump1 / sp, 1f, 1f + count / 5f, true);
+                    V1Sound.PlayDelayed("ROUK_Pump2", gameObject, WeaponTiming.PumpPump2 / sp);
+                    duration = WeaponTiming.Pump / sp;
                 }
                 weapons?.NotifyAltFired();
                 // Only the authority delays the weapon.
