@@ -301,7 +301,7 @@ namespace ROUK.Weapons
                 var meeting = ray.GetPoint(bangAt);
                 // The beam stops at whatever it meets unless it passes through. A magnet stuck on
                 // an enemy also lets it continue.
-                bool bangs = through;
+                bool carriesOn = through;
                 // When distances tie, the order is: enemy shot, ridden rocket, magnet, loose
                 // rocket, core.
                 if (bangAt == shotAt)
@@ -310,7 +310,7 @@ namespace ROUK.Weapons
                     DetonateRidden(state, rider, malicious);
                 else if (bangAt == magnetAt)
                 {
-                    bangs |= magnet.onEnemy;
+                    carriesOn |= magnet.onEnemy;
                     var identity = magnet.GetComponent<NetworkIdentity>();
                     if (identity)
                         NetMessages.Send(new ServerDestroyProjectile
@@ -327,7 +327,7 @@ namespace ROUK.Weapons
                 else
                     Detonate(state, core, malicious);
 
-                if (!bangs)
+                if (!carriesOn)
                 {
                     if (tracer)
                         EffectManager.SpawnEffect(tracer, new EffectData { origin = meeting, start = tracerStart }, true);

@@ -110,9 +110,9 @@ namespace ROUK.Weapons.States
         {
             if (!state.Body)
                 return;
-			bool trip = UkEffects.harpoon;
+			bool harpoonFx = UkEffects.harpoon;
             var ray = Trace(state, aim, punched ? PunchedSpeed : HarpoonSpeed, punched ? 0f : Gravity, out var end, out float flight);
-            var bullet = state.MakeBullet(ray, DrillImpactDamage, trip ? null : V1Assets.tracerRailMalicious, trip ? null : V1Assets.hitsparkHeavy);
+            var bullet = state.MakeBullet(ray, DrillImpactDamage, harpoonFx ? null : V1Assets.tracerRailMalicious, harpoonFx ? null : V1Assets.hitsparkHeavy);
             // The bullet starts at the last traced segment, so it only has to cover that segment,
             // plus 1 unit of slack.
             bullet.maxDistance = Vector3.Distance(ray.origin, end) + 1f;
@@ -135,7 +135,7 @@ namespace ROUK.Weapons.States
             bullet.Fire();
             if (hitBox)
                 state.Go.AddComponent<ROUK.Projectiles.V1Drill>().Begin(state.Body, hitBox, state.Coef(DrillTickDamage), DrillTicks, state.Crit(), DrillInterval);
-            if (trip)
+            if (harpoonFx)
             {
                 // genericFloat is 0 on a miss, and scale is kept above zero even for an instant
                 // impact.

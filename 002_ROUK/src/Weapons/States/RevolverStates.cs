@@ -474,10 +474,10 @@ namespace ROUK.Weapons.States
                 base.OnEnter();
                 if (isAuthority && slab)
                 {
-                    float instaClicked = RevolverStates.InstaClick(this, weapons, attackSpeedStat);
+                    float hold = RevolverStates.InstaClick(this, weapons, attackSpeedStat);
                     // The shorter hold replaces the base duration only when the instant reload
                     // happened.
-                    if (instaClicked >= 0f) { duration = instaClicked; this.instaClicked = true; }
+                    if (hold >= 0f) { duration = hold; this.instaClicked = true; }
                     else V1Sound.PlayDelayed("ROUK_RevolverClick", gameObject, WeaponTiming.SlabClick / attackSpeedStat); // The chamber rotates.
                 }
             }

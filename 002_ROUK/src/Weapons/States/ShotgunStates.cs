@@ -517,13 +517,13 @@ namespace ROUK.Weapons.States
                     Vector3 toward = aim - ray.origin;
                     Vector3 dir = toward.sqrMagnitude > 1e-4f ? toward.normalized : ray.direction;
                     // Start far enough behind the target for the bullet to cross its whole hitbox
-                    float fire = 3f * K;
-                    if (col) fire = Mathf.Max(fire, col.bounds.extents.magnitude * 2f);
-                    BulletAttack bullet = MakeBullet(new Ray(ray.origin - dir * fire, dir), damage,
+                    float back = 3f * K;
+                    if (col) back = Mathf.Max(back, col.bounds.extents.magnitude * 2f);
+                    BulletAttack bullet = MakeBullet(new Ray(ray.origin - dir * back, dir), damage,
                         impactVfx: V1Assets.punchImpact);
-                    // The bullet runs from fire units behind the aim origin, past the target
-                    // centre and fire units beyond it. stopperMask 0 means no layer cuts it short.
-                    bullet.maxDistance = fire + toward.magnitude + fire;
+                    // The bullet runs from back units behind the aim origin, past the target
+                    // centre and back units beyond it. stopperMask 0 means no layer cuts it short.
+                    bullet.maxDistance = back + toward.magnitude + back;
                     bullet.radius = 1f;
                     bullet.force = 3000f + 3000f * tier;
                     bullet.procCoefficient = 1f;
@@ -543,7 +543,7 @@ namespace ROUK.Weapons.States
                         };
                     bullet.Fire();
                     debugHammerHit?.Invoke(
-                        $"tier {tier} target {targetHealth.name} struck {struckTarget} back {fire:F1} dist {toward.magnitude:F1}");
+                        $"tier {tier} target {targetHealth.name} struck {struckTarget} back {back:F1} dist {toward.magnitude:F1}");
                     if (launch)
                     {
                         launchTier = tier;
@@ -610,8 +610,8 @@ namespace ROUK.Weapons.States
                 float swing = 2.5f * K;
                 Vector3 endPoint = AimPoint(ray);
                 bool boosted = false;
-                V1RocketRider rocket = GetComponent<V1RocketRider>();
-                Vector3? ridden = rocket && rocket.TakeRocket(out Vector3 from) ? (Vector3?)from : null;
+                V1RocketRider rider = GetComponent<V1RocketRider>();
+                Vector3? ridden = rider && rider.TakeRocket(out Vector3 from) ? (Vector3?)from : null;
                 var struck = new List<ProjectileController>();
                 foreach (ProjectileController pc in InstanceTracker.GetInstancesList<ProjectileController>())
                 {
@@ -626,8 +626,8 @@ namespace ROUK.Weapons.States
                     {
                         var self = pc.GetComponent<V1SelfLaunch>();
                         if (self) self.disarmed = true;
-                        var riven = pc.GetComponent<V1Rocket>();
-                        if (riven) riven.detonated = true;
+                        var rocket = pc.GetComponent<V1Rocket>();
+                        if (rocket) rocket.detonated = true;
                         struck.Add(pc);
                     }
                     else if (prefab == V1Projectiles.chainsaw) boosted = true;
