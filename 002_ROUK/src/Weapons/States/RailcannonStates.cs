@@ -2,6 +2,7 @@ using R2API;
 using ROUK.Arms;
 using ROUK.Common;
 using ROUK.Movement;
+using ROUK.Net;
 using ROUK.Projectiles;
 using ROUK.Visuals;
 using RoR2;
@@ -109,9 +110,9 @@ namespace ROUK.Weapons.States
         {
             if (!state.Body)
                 return;
-			bool trip = UkEffects.harpoon;
+			bool harpoonFx = UkEffects.harpoon;
             var ray = Trace(state, aim, punched ? PunchedSpeed : HarpoonSpeed, punched ? 0f : Gravity, out var end, out float flight);
-            var bullet = state.MakeBullet(ray, DrillImpactDamage, trip ? null : V1Assets.tracerRailMalicious, trip ? null : V1Assets.hitsparkHeavy);
+            var bullet = state.MakeBullet(ray, DrillImpactDamage, harpoonFx ? null : V1Assets.tracerRailMalicious, harpoonFx ? null : V1Assets.hitsparkHeavy);
             // The bullet starts at the last traced segment, so it only has to cover that segment,
             // plus 1 unit of slack.
             bullet.maxDistance = Vector3.Distance(ray.origin, end) + 1f;
@@ -134,7 +135,7 @@ namespace ROUK.Weapons.States
             bullet.Fire();
             if (hitBox)
                 state.Go.AddComponent<ROUK.Projectiles.V1Drill>().Begin(state.Body, hitBox, state.Coef(DrillTickDamage), DrillTicks, state.Crit(), DrillInterval);
-            if (trip)
+            if (harpoonFx)
             {
                 // genericFloat is 0 on a miss, and scale is kept above zero even for an instant
                 // impact.
@@ -221,7 +222,7 @@ namespace ROUK.Weapons.States
                 float d = Physics.Raycast(ray, out var h, 1000f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? h.distance : 1000f;
                 CoreShots.OnBeam(this, ray, d, true, d, null, ray.origin, false, true);
                 // A coin that takes the shot replaces the normal bullet.
-                if (RevolverStates.TryCoin(this, ray, d, ElectricDamage, 999, V1Assets.tracerRail, RevolverStates.BeamKind.Rail, (DamageType)DamageTypes.ElectrocuteOnlyAlt, ElectricProc))
+                if (RevolverStates.TryCoin(this, ray, d, ElectricDamage, 999, V1Assets.tracerRail, RevolverStates.BeamKind.Rail, DamageTypes.ElectrocuteOnlyAlt, ElectricProc))
                     return;
                 var b = MakeBullet(ray, ElectricDamage, V1Assets.tracerRail, UkEffects.railHit ? UkEffects.railHit : V1Assets.impactRail);
                 MakePiercing(b);
@@ -229,7 +230,7 @@ namespace ROUK.Weapons.States
                 b.force = 5000f;
                 b.sniper = true;
                 b.procCoefficient = ElectricProc;
-                b.damageType = new DamageTypeCombo((DamageType)DamageTypes.ElectrocuteOnlyAlt, DamageTypeExtended.Generic, DamageSource.Primary);
+                b.damageType = new DamageTypeCombo(DamageTypes.ElectrocuteOnlyAlt, DamageTypeExtended.Generic, DamageSource.Primary);
                 b.Fire();
             }
         }
@@ -256,7 +257,7 @@ namespace ROUK.Weapons.States
 			// A true result ends the shot here, before any coin or bullet.
 			if (CoreShots.OnBeam(this, ray, d, false, EnemyDistance(ray, d, teamComponent.teamIndex), V1Assets.tracerRailMalicious, GunMuzzle(), true, true))
 				return;
-			if (RevolverStates.TryCoin(this, ray, d, MaliciousBeamDamage, 1, V1Assets.tracerRailMalicious, RevolverStates.BeamKind.Malicious, null, MaliciousProc, end => Blast(end, MaliciousRadius * V1WeaponState.K, MaliciousBlastDamage, 3, 4000f)))
+			if (RevolverStates.TryCoin(this, ray, d, MaliciousBeamDamage, 1, V1Assets.tracerRailMalicious, RevolverStates.BeamKind.Malicious, null, MaliciousProc, end => Blast(end, MaliciousRadius * V1WeaponState.K, MaliciousBlastDamage, BlastEffects.Huge, 4000f)))
                     return;
                 var beam = MakeBullet(ray, MaliciousBeamDamage, V1Assets.tracerRailMalicious, UkEffects.railBeamMalicious ? null : V1Assets.impactRail);
                 beam.radius = 1f;
@@ -274,7 +275,7 @@ namespace ROUK.Weapons.States
                 if (!point.HasValue && Physics.Raycast(ray, out var anyHit, 1000f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                     point = anyHit.point;
                 if (point.HasValue)
-                    Blast(point.Value, MaliciousRadius * V1WeaponState.K, MaliciousBlastDamage, 3, 4000f);
+                    Blast(point.Value, MaliciousRadius * V1WeaponState.K, MaliciousBlastDamage, BlastEffects.Huge, 4000f);
             }
         }
 

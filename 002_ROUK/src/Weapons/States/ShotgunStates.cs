@@ -25,7 +25,7 @@ namespace ROUK.Weapons.States
         /// </summary>
         private static bool AltCharged(V1WeaponController w)
         {
-            WeaponDef g = (bool)w ? w.active : null;
+            WeaponDef g = w ? w.active : null;
             if (g == null) return true;
             if (g.variant == WeaponVariant.Blue) return w.charges.HasUnit(WeaponCharges.Pool.ShotgunCore);
             return g.variant != WeaponVariant.Red || w.charges.HasUnit(WeaponCharges.Pool.ShotgunSaw);
@@ -66,7 +66,7 @@ namespace ROUK.Weapons.States
             }
 
             protected override float BaseDuration =>
-                pumpGun ? 0.903f : 1.212f;
+                pumpGun ? WeaponTiming.PumpShot : WeaponTiming.ShotgunShot;
 
             protected override void OnFireEffects()
             {
@@ -79,15 +79,15 @@ namespace ROUK.Weapons.States
                 float sp = attackSpeedStat;
                 if (pumpGun)
                 {
-                    V1Sound.PlayDelayed("Play_bandit2_m1_reload_bullet", gameObject, 0.402f / sp);
-                    V1Sound.PlayDelayed("ROUK_PumpCharge", gameObject, 0.402f / sp, absolutePitch: true);
-                    V1Sound.PlayDelayed("ROUK_Pump2", gameObject, 0.677f / sp);
+                    V1Sound.PlayDelayed("Play_bandit2_m1_reload_bullet", gameObject, WeaponTiming.PumpShotPump1 / sp);
+                    V1Sound.PlayDelayed("ROUK_PumpCharge", gameObject, WeaponTiming.PumpShotPump1 / sp, absolutePitch: true);
+                    V1Sound.PlayDelayed("ROUK_Pump2", gameObject, WeaponTiming.PumpShotPump2 / sp);
                 }
                 else
                 {
-                    V1Sound.PlayDelayed("ROUK_ShotgunHeat", gameObject, 0.386f / sp);
+                    V1Sound.PlayDelayed("ROUK_ShotgunHeat", gameObject, WeaponTiming.ShotgunHeat / sp);
                     V1Sound.PlayDelayed(AltCharged(weapons) ? "ROUK_ShotgunClick" : "ROUK_ShotgunClickCharge",
-                        gameObject, 1.057f / sp);
+                        gameObject, WeaponTiming.ShotgunClick / sp);
                 }
                 Muzzleflash(V1Assets.muzzleBig, "Assets/Particles/Flashes/ShotgunMuzzleFlash.prefab");
                 Recoil(3f + pumps);
@@ -106,7 +106,7 @@ namespace ROUK.Weapons.States
                 // the owner.
                 if (pumpGun && pumps >= 3)
                 {
-                    Blast(ray.origin + ray.direction * 1.5f * K, 9f * K, 10f, 1, 3000f, hurtsSelf: true);
+                    Blast(ray.origin + ray.direction * 1.5f * K, 9f * K, OverpumpDamage, BlastEffects.Small, 3000f, hurtsSelf: true);
                     return;
                 }
                 // For the pump gun, 0, 1 and 2 pumps give 10, 16 or 24 pellets, with spread 6.67,
@@ -190,10 +190,10 @@ namespace ROUK.Weapons.States
                     V1Sound.Play("ROUK_GrenadeLaunch", gameObject, volume: Mathf.Sqrt(Mathf.Max(0f, 1f - force * force / 3600f)));
                     // This layer grows louder with charge while the launch sound fades.
                     V1Sound.Play("Play_bandit2_m1_shotgun", gameObject, force / 60f, UnityEngine.Random.Range(0.75f, 0.85f), true);
-                    V1Sound.PlayDelayed("ROUK_ShotgunHeat", gameObject, 0.279f / sp);
-                    V1Sound.PlayDelayed("ROUK_ShotgunSmack", gameObject, 1.507f / sp);
-                    V1Sound.PlayDelayed("ROUK_ShotgunSmack", gameObject, 1.543f / sp);
-                    V1Sound.PlayDelayed("ROUK_ShotgunClickCharge", gameObject, 1.708f / sp);
+                    V1Sound.PlayDelayed("ROUK_ShotgunHeat", gameObject, WeaponTiming.CoreHeat / sp);
+                    V1Sound.PlayDelayed("ROUK_ShotgunSmack", gameObject, WeaponTiming.CoreSmack1 / sp);
+                    V1Sound.PlayDelayed("ROUK_ShotgunSmack", gameObject, WeaponTiming.CoreSmack2 / sp);
+                    V1Sound.PlayDelayed("ROUK_ShotgunClickCharge", gameObject, WeaponTiming.CoreClick / sp);
                 }
                 // Sounds play on every instance. Only the authority uses up a core unit and fires.
                 if (!isAuthority) return;
@@ -212,7 +212,7 @@ namespace ROUK.Weapons.States
                 {
                     // Speed is (force + 10) * K, which is 10K uncharged and 70K at full charge.
                     velocity = ray.direction * (force + 10f) * K;
-                    weapons.Delay(2.057f / sp);
+                    weapons.Delay(WeaponTiming.CoreThrow / sp);
                 }
                 ProjectileManager.instance.FireProjectile(new FireProjectileInfo
                 {
@@ -243,15 +243,15 @@ namespace ROUK.Weapons.States
                 {
                     V1Sound.Play("ROUK_PumpCharge", gameObject, 1f, 1f + count / 5f, true);
                     V1Sound.Play("Play_bandit2_m1_reload_bullet", gameObject);
-                    V1Sound.PlayDelayed("ROUK_Pump2", gameObject, 0.127f / sp);
-                    duration = 0.5f / sp;
+                    V1Sound.PlayDelayed("ROUK_Pump2", gameObject, WeaponTiming.HammerPump2 / sp);
+                    duration = WeaponTiming.HammerPumpReady / sp;
                 }
                 else
                 {
-                    V1Sound.PlayDelayed("Play_bandit2_m1_reload_bullet", gameObject, 0.061f / sp);
-                    V1Sound.PlayDelayed("ROUK_PumpCharge", gameObject, 0.061f / sp, 1f, 1f + count / 5f, true);
-                    V1Sound.PlayDelayed("ROUK_Pump2", gameObject, 0.305f / sp);
-                    duration = 0.388f / sp;
+                    V1Sound.PlayDelayed("Play_bandit2_m1_reload_bullet", gameObject, WeaponTiming.PumpPump1 / sp);
+                    V1Sound.PlayDelayed("ROUK_PumpCharge", gameObject, WeaponTiming.PumpPump1 / sp, 1f, 1f + count / 5f, true);
+                    V1Sound.PlayDelayed("ROUK_Pump2", gameObject, WeaponTiming.PumpPump2 / sp);
+                    duration = WeaponTiming.Pump / sp;
                 }
                 weapons?.NotifyAltFired();
                 // Only the authority delays the weapon.
@@ -517,13 +517,13 @@ namespace ROUK.Weapons.States
                     Vector3 toward = aim - ray.origin;
                     Vector3 dir = toward.sqrMagnitude > 1e-4f ? toward.normalized : ray.direction;
                     // Start far enough behind the target for the bullet to cross its whole hitbox
-                    float fire = 3f * K;
-                    if (col) fire = Mathf.Max(fire, col.bounds.extents.magnitude * 2f);
-                    BulletAttack bullet = MakeBullet(new Ray(ray.origin - dir * fire, dir), damage,
+                    float back = 3f * K;
+                    if (col) back = Mathf.Max(back, col.bounds.extents.magnitude * 2f);
+                    BulletAttack bullet = MakeBullet(new Ray(ray.origin - dir * back, dir), damage,
                         impactVfx: V1Assets.punchImpact);
-                    // The bullet runs from fire units behind the aim origin, past the target
-                    // centre and fire units beyond it. stopperMask 0 means no layer cuts it short.
-                    bullet.maxDistance = fire + toward.magnitude + fire;
+                    // The bullet runs from back units behind the aim origin, past the target
+                    // centre and back units beyond it. stopperMask 0 means no layer cuts it short.
+                    bullet.maxDistance = back + toward.magnitude + back;
                     bullet.radius = 1f;
                     bullet.force = 3000f + 3000f * tier;
                     bullet.procCoefficient = 1f;
@@ -543,7 +543,7 @@ namespace ROUK.Weapons.States
                         };
                     bullet.Fire();
                     debugHammerHit?.Invoke(
-                        $"tier {tier} target {targetHealth.name} struck {struckTarget} back {fire:F1} dist {toward.magnitude:F1}");
+                        $"tier {tier} target {targetHealth.name} struck {struckTarget} back {back:F1} dist {toward.magnitude:F1}");
                     if (launch)
                     {
                         launchTier = tier;
@@ -576,10 +576,10 @@ namespace ROUK.Weapons.States
                     // With one or two pumps the blast damage is HammerDamage[tier] * 0.5 * pumps,
                     // e.g. 6 * 0.5 * 2 = 6 at tier 0, and it spares the owner.
                     if (pumps >= 3)
-                        Blast(blastOrigin, 9f * K, 10f + HammerPumpBonus[3], 7, 3000f, hurtsSelf: true);
+                        Blast(blastOrigin, 9f * K, OverpumpDamage + HammerPumpBonus[3], BlastEffects.Super, 3000f, hurtsSelf: true);
                     else
                         Blast(blastOrigin, (pumps == 2 ? 8f : 4f) * K, HammerDamage[tier] * 0.5f * pumps,
-                            9, 2000f, hurtsSelf: false);
+                            BlastEffects.Hammer, 2000f, hurtsSelf: false);
                 }
                 Ray crosshair = CrosshairRay();
                 Vector3 impact = crosshair.GetPoint(2.5f * K);
@@ -610,8 +610,8 @@ namespace ROUK.Weapons.States
                 float swing = 2.5f * K;
                 Vector3 endPoint = AimPoint(ray);
                 bool boosted = false;
-                V1RocketRider rocket = GetComponent<V1RocketRider>();
-                Vector3? ridden = rocket && rocket.TakeRocket(out Vector3 from) ? (Vector3?)from : null;
+                V1RocketRider rider = GetComponent<V1RocketRider>();
+                Vector3? ridden = rider && rider.TakeRocket(out Vector3 from) ? (Vector3?)from : null;
                 var struck = new List<ProjectileController>();
                 foreach (ProjectileController pc in InstanceTracker.GetInstancesList<ProjectileController>())
                 {
@@ -626,8 +626,8 @@ namespace ROUK.Weapons.States
                     {
                         var self = pc.GetComponent<V1SelfLaunch>();
                         if (self) self.disarmed = true;
-                        var riven = pc.GetComponent<V1Rocket>();
-                        if (riven) riven.detonated = true;
+                        var rocket = pc.GetComponent<V1Rocket>();
+                        if (rocket) rocket.detonated = true;
                         struck.Add(pc);
                     }
                     else if (prefab == V1Projectiles.chainsaw) boosted = true;
@@ -646,7 +646,7 @@ namespace ROUK.Weapons.States
                     NetMessages.Send(new ServerReflectProjectiles
                     {
                         owner = characterBody.networkIdentity.netId, origin = ray.GetPoint(reach * 0.5f),
-                        direction = (endPoint - ray.origin).normalized, radius = reach, ownOnly = true, hitter = 2
+                        direction = (endPoint - ray.origin).normalized, radius = reach, ownOnly = true, hitter = ServerReflectProjectiles.Jackhammer
                     }, true);
                     Tink();
                     HitStop.TrueStop(BoostWindow);
@@ -679,7 +679,7 @@ namespace ROUK.Weapons.States
                     return BulletAttack.defaultHitCallback(b, ref h);
                 };
                 bullet.Fire();
-                Blast(end ?? aimPoint, 6f, 10f, 7, 4000f, hurtsSelf: true);
+                Blast(end ?? aimPoint, CoreShots.RocketRadius, 10f, BlastEffects.Super, 4000f, hurtsSelf: true);
             }
 
             /// <summary>
@@ -724,8 +724,8 @@ namespace ROUK.Weapons.States
                     bullet.Fire();
                     // Each blast lands at the first hurtbox the beam hits, or at the aim point if
                     // it hits none.
-                    if (rocketLooking) Blast(end ?? aimPoint, 6f, 10f, 7, 4000f, hurtsSelf: true);
-                    else Blast(end ?? aimPoint, CoreShots.MediumRadius, 10f, 11, 4000f, hurtsSelf: true);
+                    if (rocketLooking) Blast(end ?? aimPoint, CoreShots.RocketRadius, 10f, BlastEffects.Super, 4000f, hurtsSelf: true);
+                    else Blast(end ?? aimPoint, CoreShots.MediumRadius, 10f, BlastEffects.Medium, 4000f, hurtsSelf: true);
                     var ni = pc.GetComponent<NetworkIdentity>();
                     // After its blast, the server is asked to destroy the struck projectile.
                     if (ni) NetMessages.Send(new ServerDestroyProjectile
