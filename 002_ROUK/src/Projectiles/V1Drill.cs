@@ -232,7 +232,7 @@ namespace ROUK.Projectiles {
                     // relative to the hurtbox so it follows the body
                     transform.position = nearest.collider.bounds.center;
                     attachOffset = hurtBox.transform.InverseTransformPoint(transform.position);
-                    Send(1); // attached
+                    Send(ClientZapperState.Attached); // attached
                     return;
                 }
             }
@@ -290,7 +290,7 @@ namespace ROUK.Projectiles {
             // estimate.
             if (syncTimer <= 0) {
                 syncTimer = 0.2f;
-                Send(1); // attached
+                Send(ClientZapperState.Attached); // attached
             }
         }
 
@@ -304,7 +304,7 @@ namespace ROUK.Projectiles {
                 if (!zapper || zapper.done || !zapper.attachedTo || zapper.attachedTo.healthComponent != hc) continue;
                 zapper.bonusDamage += SawBoost;
                 zapper.charge += 0.5f;
-                zapper.Send(2); // drilled
+                zapper.Send(ClientZapperState.Boosted); // drilled
             }
         }
 
@@ -367,7 +367,7 @@ namespace ROUK.Projectiles {
             done = true;
             // Sent before Destroy while the net ids and position are still valid. 3 means zapped,
             // 4 means broken.
-            Send(zapped ? (byte)3 : (byte)4);
+            Send(zapped ? ClientZapperState.Zapped : ClientZapperState.Broke);
             Destroy(gameObject);
         }
 
@@ -435,7 +435,7 @@ namespace ROUK.Projectiles {
 
         public void SetState(byte state, float newCharge, float newBreak, Vector3 at) {
             switch (state) {
-                case 1: // attached
+                case ClientZapperState.Attached: // attached
                     // Models swap and the hum starts only on the first attach message. Later ones
                     // only sync charge and strain.
                     if (!attached) {
@@ -458,7 +458,7 @@ namespace ROUK.Projectiles {
                         V1Sound.StopLoop(ref tighten);
                     }
                     break;
-                case 2: // drilled
+                case ClientZapperState.Boosted: // drilled
                     // Mirrors the server's saw boost until the next sync corrects it.
                     charge += 0.5f;
                     V1Sound.Play("ROUK_ZapperBoost", gameObject, 1, 1);
@@ -489,7 +489,7 @@ namespace ROUK.Projectiles {
         public static void PlayEnd(byte state, Vector3 at, bool wasAttached) {
             // The snap plays only for a cable that broke while attached. The break sound and
             // particles always play.
-            if (state != 3 && wasAttached) V1Sound.PlayAt("ROUK_ZapperSnap", at, 1);
+            if (state != ClientZapperState.Zapped && wasAttached) V1Sound.PlayAt("ROUK_ZapperSnap", at, 1);
             V1Sound.PlayAt("ROUK_ZapperBreak", at, 1);
             UkFx.Spawn("BreakParticleMetalSaw", at, Quaternion.identity, 1, 2);
         }
