@@ -20,7 +20,7 @@ namespace ROUK.Projectiles {
         public bool hitCharacters = true;
         public float radius = 0.2f;
         public float explosionRadius = 8f;
-        public byte explosionEffect = 2;
+        public byte explosionEffect = Net.BlastEffects.Big;
         public bool cannonball;
         private int durability = 2;
         private int bounces;

@@ -275,7 +275,7 @@ namespace ROUK.Projectiles {
 			core.GetComponent<ProjectileSimple>().lifetime = 6f;
 			var cb = UseBallistics(core, V1Ballistic.Impact.Explode, gravity: true, hitCharacters: true, radius: 0.4f);
 			// Example: Scale 1 gives a 10 m blast, Scale 0.5 gives 6 m.
-			cb.explosionRadius = 8f * V1Motor.Scale + 2f; cb.explosionEffect = 1;
+			cb.explosionRadius = 8f * V1Motor.Scale + 2f; cb.explosionEffect = Net.BlastEffects.Small;
 			core.AddComponent<V1SelfLaunch>();
 			SetGhost(core, P + "Grenade.prefab");
 			ContentAddition.AddProjectile(core);
@@ -285,7 +285,7 @@ namespace ROUK.Projectiles {
 			Object.DestroyImmediate(boostSlug.GetComponent<ProjectileImpactExplosion>());
 			boostSlug.GetComponent<ProjectileSimple>().lifetime = 5f;
 			var bb = UseBallistics(boostSlug, V1Ballistic.Impact.Explode, gravity: false, hitCharacters: true, radius: 0.4f);
-			bb.explosionRadius = 8f * V1Motor.Scale + 2f; bb.explosionEffect = 1;
+			bb.explosionRadius = 8f * V1Motor.Scale + 2f; bb.explosionEffect = Net.BlastEffects.Small;
 			boostSlug.AddComponent<V1SelfLaunch>();
 			SetGhost(boostSlug, P + "Shotgun Projectile.prefab", 2.5f);
 			TintGhost(boostSlug, new Color(1f, .1f, .05f));
@@ -418,7 +418,7 @@ namespace ROUK.Projectiles {
 			var cbb = UseBallistics(cannonball, V1Ballistic.Impact.Explode, gravity: true, hitCharacters: true, radius: 0.5f);
 			cbb.cannonball = true;
 			// The cannonball's 5 m blast does not scale with the rig, unlike the core and slug.
-			cbb.explosionRadius = 5f; cbb.explosionEffect = 2;
+			cbb.explosionRadius = 5f; cbb.explosionEffect = Net.BlastEffects.Big;
 			cannonball.AddComponent<V1SelfLaunch>();
 			SetGhost(cannonball, P + "Cannonball.prefab");
 			CannonballLook(cannonball.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab);

@@ -49,7 +49,7 @@ public class V1RocketImpact : MonoBehaviour, IProjectileImpactBehavior
 			r *= 1.5f;
 		}
 
-		var pick = BlastEffects.Get((byte)(levelled ? 7 : burn ? 10 : 1));
+		var pick = BlastEffects.Get(levelled ? BlastEffects.Super : burn ? BlastEffects.RocketHarmless : BlastEffects.Small);
 		if (pick)
 		{
 			EffectManager.SpawnEffect(pick, new EffectData
