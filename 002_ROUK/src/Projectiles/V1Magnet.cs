@@ -19,7 +19,7 @@ public class V1Magnet : MonoBehaviour
 
 	private ProjectileController controller;
 	private V1Ballistic ballistic;
-	private float timer = 12f;
+	private float timer = Lifetime;
 	private float sentLoad = -1f;
 	private bool started;
 	private float syncTimer;
