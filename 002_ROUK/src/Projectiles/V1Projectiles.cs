@@ -390,13 +390,13 @@ namespace ROUK.Projectiles {
 			// off.
 			rproj.updateAfterFiring = true;
 			var rexpl = rocket.GetComponent<ProjectileImpactExplosion>();
-			((ProjectileExplosion)rexpl).blastRadius = 6f; ((ProjectileExplosion)rexpl).blastDamageCoefficient = 1f;
+			rexpl.blastRadius = 6f; rexpl.blastDamageCoefficient = 1f;
 			rexpl.destroyOnWorld = true; rexpl.destroyOnEnemy = true;
 			// Matches the ProjectileSimple lifetime set above.
 			rexpl.lifetime = 10f;
-			((ProjectileExplosion)rexpl).falloffModel = BlastAttack.FalloffModel.None;
-			((ProjectileExplosion)rexpl).explosionEffect = UkEffects.explosion ? UkEffects.explosion : V1Assets.explosionBig;
-			rexpl.impactEffect = ((ProjectileExplosion)rexpl).explosionEffect;
+			rexpl.falloffModel = BlastAttack.FalloffModel.None;
+			rexpl.explosionEffect = UkEffects.explosion ? UkEffects.explosion : V1Assets.explosionBig;
+			rexpl.impactEffect = rexpl.explosionEffect;
 			var rtmpl = missileTemplate.GetComponent<RoR2.Projectile.ProjectileController>();
 			var rpc = rocket.GetComponent<RoR2.Projectile.ProjectileController>();
 			// The missile's ghost is the fallback if the Rocket prefab fails to build in SetGhost
