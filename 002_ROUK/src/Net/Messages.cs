@@ -553,8 +553,8 @@ namespace ROUK.Net
         public void Deserialize(NetworkReader r) { magnet = r.ReadNetworkId(); timer = r.ReadSingle(); load = r.ReadSingle(); }
         public void OnReceived()
         {
-            var ghost = NetMessages.Find(magnet)?.GetComponent<ProjectileController>();
-            var fx = ghost && ghost.ghost ? ghost.ghost.GetComponent<MagnetGhostFx>() : null;
+            var projectile = NetMessages.Find(magnet)?.GetComponent<ProjectileController>();
+            var fx = projectile && projectile.ghost ? projectile.ghost.GetComponent<MagnetGhostFx>() : null;
             if (fx)
                 fx.SetState(timer, load);
         }
@@ -591,8 +591,8 @@ namespace ROUK.Net
                 if (state == Zapped && body.hasAuthority)
                     body.charges.Empty(WeaponCharges.Pool.Zapper);
             }
-            var ghost = NetMessages.Find(zapper)?.GetComponent<ProjectileController>();
-            var fx = ghost && ghost.ghost ? ghost.ghost.GetComponent<ZapperGhostFx>() : null;
+            var projectile = NetMessages.Find(zapper)?.GetComponent<ProjectileController>();
+            var fx = projectile && projectile.ghost ? projectile.ghost.GetComponent<ZapperGhostFx>() : null;
             if (state == Zapped || state == Broke)
                 ZapperGhostFx.PlayEnd(state, position, attached);
             else if (fx)

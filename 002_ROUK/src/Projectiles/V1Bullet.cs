@@ -256,8 +256,8 @@ namespace ROUK.Projectiles {
             if (!hc || !hc.alive) {
                 return false;
             }
-            var enemy = controller.teamFilter ? controller.teamFilter.teamIndex : TeamIndex.Player;
-            if (!FriendlyFireManager.ShouldDirectHitProceed(hc, enemy)) {
+            var team = controller.teamFilter ? controller.teamFilter.teamIndex : TeamIndex.Player;
+            if (!FriendlyFireManager.ShouldDirectHitProceed(hc, team)) {
                 return false;
             }
             if (controller.owner && hc.gameObject == controller.owner) {

@@ -381,8 +381,8 @@ namespace ROUK.Projectiles
             // The server already holds the real value; this keeps a host from handling its own
             // message.
             if (NetworkServer.active) return;
-            GameObject ghost = Net.NetMessages.Find(chainsaw);
-            V1ChainsawState c = ghost ? ghost.GetComponent<V1ChainsawState>() : null;
+            GameObject projectile = Net.NetMessages.Find(chainsaw);
+            V1ChainsawState c = projectile ? projectile.GetComponent<V1ChainsawState>() : null;
             if (c) c.caught = caught; // ChainsawGhost reads state.caught live and folds the model/sparkle/chain
         }
     }

@@ -448,12 +448,12 @@ namespace ROUK.Projectiles {
                     charge = newCharge;
                     breakTimer = newBreak;
                     // the warning loops play while the cable is straining
-                    bool moving = breakTimer > 0;
+                    bool straining = breakTimer > 0;
                     // Warning and tighten always start and stop together.
-                    if (moving && !warning) {
+                    if (straining && !warning) {
                         warning = V1Sound.StartLoop("ROUK_ZapperWarning", transform, 1, 1);
                         tighten = V1Sound.StartLoop("ROUK_ZapperTighten", transform, 1, 1);
-                    } else if (!moving) {
+                    } else if (!straining) {
                         V1Sound.StopLoop(ref warning);
                         V1Sound.StopLoop(ref tighten);
                     }

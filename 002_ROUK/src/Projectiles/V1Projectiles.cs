@@ -309,11 +309,11 @@ namespace ROUK.Projectiles {
 			// Example: a prefab localScale.x of 0.5 gives a ghost scale of 2. The .01 floor keeps
 			// a zero scale from dividing by zero.
 			SetGhost(chainsaw, P + "ChainsawProjectile.prefab", 1f / Mathf.Max(.01f, chainsaw.transform.localScale.x));  // undo the prefab's own scale
-			var altTrail = chainsaw.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab;
-			if (altTrail) {
+			var altGhost = chainsaw.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab;
+			if (altGhost) {
 				// The trails are removed before ChainsawGhost is added.
-				foreach (var tr in altTrail.GetComponentsInChildren<TrailRenderer>(true)) Object.DestroyImmediate(tr);
-				altTrail.AddComponent<ChainsawGhost>();
+				foreach (var tr in altGhost.GetComponentsInChildren<TrailRenderer>(true)) Object.DestroyImmediate(tr);
+				altGhost.AddComponent<ChainsawGhost>();
 			}
 			// V1ChainsawState owns the whole path, so BoomerangProjectile.Reel is switched off for it.
 			chainsaw.AddComponent<V1ChainsawState>();

@@ -43,13 +43,13 @@ public class V1RocketImpact : MonoBehaviour, IProjectileImpactBehavior
 		float r = (explosion ? explosion.blastRadius : 6f);
 		// Away from bodies, the rocket first tries to light oil in half its radius; if nothing
 		// lights, it becomes a harmless knockback burst.
-		bool burn = !struck && !V1Oil.IgniteAt(controller ? controller.owner : null, transform.position, r * 0.5f);
+		bool burst = !struck && !V1Oil.IgniteAt(controller ? controller.owner : null, transform.position, r * 0.5f);
 		if (levelled)
 		{
 			r *= 1.5f;
 		}
 
-		var pick = BlastEffects.Get(levelled ? BlastEffects.Super : burn ? BlastEffects.RocketHarmless : BlastEffects.Small);
+		var pick = BlastEffects.Get(levelled ? BlastEffects.Super : burst ? BlastEffects.RocketHarmless : BlastEffects.Small);
 		if (pick)
 		{
 			EffectManager.SpawnEffect(pick, new EffectData
@@ -62,11 +62,11 @@ public class V1RocketImpact : MonoBehaviour, IProjectileImpactBehavior
 		if (explosion)
 		{
 			// A burst keeps a tiny radius so the stock explosion deals almost no damage.
-			explosion.blastRadius = burn ? 0.01f : r;
+			explosion.blastRadius = burst ? 0.01f : r;
 		}
 
 		var pd = GetComponent<ProjectileDamage>();
-		if (burn)
+		if (burst)
 		{
 			V1Explosions.KnockbackEnemies(controller ? controller.owner : null, transform.position, r,
 				pd ? pd.force : 2500f);
@@ -81,7 +81,7 @@ public class V1RocketImpact : MonoBehaviour, IProjectileImpactBehavior
 				owner = ni.netId,
 				position = transform.position,
 				radius = r,
-				harmful = !burn
+				harmful = !burst
 			}, false);
 		}
 	}
