@@ -111,11 +111,11 @@ namespace ROUK.Projectiles {
             toListener.Normalize();
             // Speeds toward the listener are halved by DopplerLevel and held under 90% of sound
             // speed, so the divisor stays positive.
-            float cs = SpeedOfSound * V1Motor.Scale, cp = Mathf.Clamp(Vector3.Dot(sourceVelocity, toListener) * DopplerLevel, -0.9f * cs, 0.9f * cs);
-            float l = Mathf.Clamp(Vector3.Dot(listenerVelocity, -toListener) * DopplerLevel, -0.9f * cs, 0.9f * cs);
+            float cs = SpeedOfSound * V1Motor.Scale, source = Mathf.Clamp(Vector3.Dot(sourceVelocity, toListener) * DopplerLevel, -0.9f * cs, 0.9f * cs);
+            float listener = Mathf.Clamp(Vector3.Dot(listenerVelocity, -toListener) * DopplerLevel, -0.9f * cs, 0.9f * cs);
             // (c + listener) / (c − source): a source closing at 100 units/s at scale 1 gives 343
             // / 293 ≈ 1.17. The result is clamped to [0.5, 2].
-            return Mathf.Clamp((cs + l) / (cs - cp), DopplerLevel, 2f);
+            return Mathf.Clamp((cs + listener) / (cs - source), DopplerLevel, 2f);
         }
 
         void OnDisable() { V1Sound.StopLoop(ref loop); }
@@ -289,16 +289,16 @@ namespace ROUK.Projectiles {
                 coin = core ? core.GetComponent<V1Coin>() : null;
             }
             if (coin && coin.dead) { ShowDead(); return; }
-            float a = coin ? coin.age : age + Time.deltaTime; // no synced component yet: advance ourselves so the flash and charge still come
+            float newAge = coin ? coin.age : age + Time.deltaTime; // no synced component yet: advance ourselves so the flash and charge still come
 
             // The 0.05s tolerance absorbs jitter; a Rearm resets the coin's age.
-            if (a < age - 0.05f) // the coin's age went back: per-throw state starts over
+            if (newAge < age - 0.05f) // the coin's age went back: per-throw state starts over
             {
                 flashed = false;
                 V1Sound.StopLoop(ref charge);
                 if (chargeFx) Destroy(chargeFx);
             }
-            age = a;
+            age = newAge;
 
             // 0.35s and 1s match the starts of the coin's splits windows.
             if (!flashed && age >= 0.35f)

@@ -265,8 +265,8 @@ namespace ROUK.Projectiles {
 			UseBallistics(coin, V1Ballistic.Impact.Land, gravity: true, hitCharacters: false, radius: 0.3f);
 			SetGhost(coin, P + "Coin.prefab");
 			// Read back after SetGhost, so the sounds go on whichever ghost survived.
-			var coinGhost2 = coin.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab;
-			if (coinGhost2) coinGhost2.AddComponent<CoinGhostSounds>();
+			var coinGhost = coin.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab;
+			if (coinGhost) coinGhost.AddComponent<CoinGhostSounds>();
 			ContentAddition.AddProjectile(coin);
 
 			// ---- Core ----
@@ -299,10 +299,10 @@ namespace ROUK.Projectiles {
 				altBoomerang.travelSpeed = 70f * V1Motor.Scale;
 				altBoomerang.canHitWorld = true;
 			}
-			var altalt = chainsaw.GetComponent<ProjectileSimple>() ?? chainsaw.AddComponent<ProjectileSimple>();
-			altalt.lifetime = 60f;
-			altalt.desiredForwardSpeed = 70f * V1Motor.Scale;
-			altalt.updateAfterFiring = false;
+			var altSimple = chainsaw.GetComponent<ProjectileSimple>() ?? chainsaw.AddComponent<ProjectileSimple>();
+			altSimple.lifetime = 60f;
+			altSimple.desiredForwardSpeed = 70f * V1Motor.Scale;
+			altSimple.updateAfterFiring = false;
 			var overlapAtk = chainsaw.GetComponent<ProjectileOverlapAttack>();
 			// Damage coefficient 1, with the overlap attack reset every 0.2 s.
 			if (overlapAtk) { overlapAtk.damageCoefficient = 1f; overlapAtk.resetInterval = .2f; }
