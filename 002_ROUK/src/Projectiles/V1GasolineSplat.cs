@@ -104,8 +104,7 @@ namespace ROUK.Projectiles
                 MakeFire();
             if (!fire)
                 return;
-            float fscale = V1Motor.Scale;
-            fire.transform.localScale = Vector3.one * 4f * fscale * Mathf.Max(shrink, 0.001f); // the shrink takes the flame with it, to nothing
+            fire.transform.localScale = Vector3.one * 4f * V1Motor.Scale * Mathf.Max(shrink, 0.001f); // the shrink takes the flame with it, to nothing
 
             // turn the flame toward the camera, about the vertical only
             Camera cam = Camera.main;
