@@ -265,8 +265,8 @@ namespace ROUK.Projectiles {
 			UseBallistics(coin, V1Ballistic.Impact.Land, gravity: true, hitCharacters: false, radius: 0.3f);
 			SetGhost(coin, P + "Coin.prefab");
 			// Read back after SetGhost, so the sounds go on whichever ghost survived.
-			var coinGhost2 = coin.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab;
-			if (coinGhost2) coinGhost2.AddComponent<CoinGhostSounds>();
+			var coinGhost = coin.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab;
+			if (coinGhost) coinGhost.AddComponent<CoinGhostSounds>();
 			ContentAddition.AddProjectile(coin);
 
 			// ---- Core ----
@@ -275,7 +275,7 @@ namespace ROUK.Projectiles {
 			core.GetComponent<ProjectileSimple>().lifetime = 6f;
 			var cb = UseBallistics(core, V1Ballistic.Impact.Explode, gravity: true, hitCharacters: true, radius: 0.4f);
 			// Example: Scale 1 gives a 10 m blast, Scale 0.5 gives 6 m.
-			cb.explosionRadius = 8f * V1Motor.Scale + 2f; cb.explosionEffect = 1;
+			cb.explosionRadius = 8f * V1Motor.Scale + 2f; cb.explosionEffect = Net.BlastEffects.Small;
 			core.AddComponent<V1SelfLaunch>();
 			SetGhost(core, P + "Grenade.prefab");
 			ContentAddition.AddProjectile(core);
@@ -285,7 +285,7 @@ namespace ROUK.Projectiles {
 			Object.DestroyImmediate(boostSlug.GetComponent<ProjectileImpactExplosion>());
 			boostSlug.GetComponent<ProjectileSimple>().lifetime = 5f;
 			var bb = UseBallistics(boostSlug, V1Ballistic.Impact.Explode, gravity: false, hitCharacters: true, radius: 0.4f);
-			bb.explosionRadius = 8f * V1Motor.Scale + 2f; bb.explosionEffect = 1;
+			bb.explosionRadius = 8f * V1Motor.Scale + 2f; bb.explosionEffect = Net.BlastEffects.Small;
 			boostSlug.AddComponent<V1SelfLaunch>();
 			SetGhost(boostSlug, P + "Shotgun Projectile.prefab", 2.5f);
 			TintGhost(boostSlug, new Color(1f, .1f, .05f));
@@ -299,21 +299,21 @@ namespace ROUK.Projectiles {
 				altBoomerang.travelSpeed = 70f * V1Motor.Scale;
 				altBoomerang.canHitWorld = true;
 			}
-			var altalt = chainsaw.GetComponent<ProjectileSimple>() ?? chainsaw.AddComponent<ProjectileSimple>();
-			altalt.lifetime = 60f;
-			altalt.desiredForwardSpeed = 70f * V1Motor.Scale;
-			altalt.updateAfterFiring = false;
+			var altSimple = chainsaw.GetComponent<ProjectileSimple>() ?? chainsaw.AddComponent<ProjectileSimple>();
+			altSimple.lifetime = 60f;
+			altSimple.desiredForwardSpeed = 70f * V1Motor.Scale;
+			altSimple.updateAfterFiring = false;
 			var overlapAtk = chainsaw.GetComponent<ProjectileOverlapAttack>();
 			// Damage coefficient 1, with the overlap attack reset every 0.2 s.
 			if (overlapAtk) { overlapAtk.damageCoefficient = 1f; overlapAtk.resetInterval = .2f; }
 			// Example: a prefab localScale.x of 0.5 gives a ghost scale of 2. The .01 floor keeps
 			// a zero scale from dividing by zero.
 			SetGhost(chainsaw, P + "ChainsawProjectile.prefab", 1f / Mathf.Max(.01f, chainsaw.transform.localScale.x));  // undo the prefab's own scale
-			var altTrail = chainsaw.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab;
-			if (altTrail) {
+			var altGhost = chainsaw.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab;
+			if (altGhost) {
 				// The trails are removed before ChainsawGhost is added.
-				foreach (var tr in altTrail.GetComponentsInChildren<TrailRenderer>(true)) Object.DestroyImmediate(tr);
-				altTrail.AddComponent<ChainsawGhost>();
+				foreach (var tr in altGhost.GetComponentsInChildren<TrailRenderer>(true)) Object.DestroyImmediate(tr);
+				altGhost.AddComponent<ChainsawGhost>();
 			}
 			// V1ChainsawState owns the whole path, so BoomerangProjectile.Reel is switched off for it.
 			chainsaw.AddComponent<V1ChainsawState>();
@@ -390,13 +390,13 @@ namespace ROUK.Projectiles {
 			// off.
 			rproj.updateAfterFiring = true;
 			var rexpl = rocket.GetComponent<ProjectileImpactExplosion>();
-			((ProjectileExplosion)rexpl).blastRadius = 6f; ((ProjectileExplosion)rexpl).blastDamageCoefficient = 1f;
+			rexpl.blastRadius = 6f; rexpl.blastDamageCoefficient = 1f;
 			rexpl.destroyOnWorld = true; rexpl.destroyOnEnemy = true;
 			// Matches the ProjectileSimple lifetime set above.
 			rexpl.lifetime = 10f;
-			((ProjectileExplosion)rexpl).falloffModel = BlastAttack.FalloffModel.None;
-			((ProjectileExplosion)rexpl).explosionEffect = UkEffects.explosion ? UkEffects.explosion : V1Assets.explosionBig;
-			rexpl.impactEffect = ((ProjectileExplosion)rexpl).explosionEffect;
+			rexpl.falloffModel = BlastAttack.FalloffModel.None;
+			rexpl.explosionEffect = UkEffects.explosion ? UkEffects.explosion : V1Assets.explosionBig;
+			rexpl.impactEffect = rexpl.explosionEffect;
 			var rtmpl = missileTemplate.GetComponent<RoR2.Projectile.ProjectileController>();
 			var rpc = rocket.GetComponent<RoR2.Projectile.ProjectileController>();
 			// The missile's ghost is the fallback if the Rocket prefab fails to build in SetGhost
@@ -418,7 +418,7 @@ namespace ROUK.Projectiles {
 			var cbb = UseBallistics(cannonball, V1Ballistic.Impact.Explode, gravity: true, hitCharacters: true, radius: 0.5f);
 			cbb.cannonball = true;
 			// The cannonball's 5 m blast does not scale with the rig, unlike the core and slug.
-			cbb.explosionRadius = 5f; cbb.explosionEffect = 2;
+			cbb.explosionRadius = 5f; cbb.explosionEffect = Net.BlastEffects.Big;
 			cannonball.AddComponent<V1SelfLaunch>();
 			SetGhost(cannonball, P + "Cannonball.prefab");
 			CannonballLook(cannonball.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab);
