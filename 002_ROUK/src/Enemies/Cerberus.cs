@@ -75,13 +75,13 @@ namespace ROUK.Enemies
                     },
                 }, out GameObject model);
                 // A null build returns before any components are added or anything is registered.
-                if (!(bool)bodyPrefab) return;
+                if (!bodyPrefab) return;
                 bodyPrefab.GetComponent<CharacterBody>().bodyFlags |= CharacterBody.BodyFlags.UsesAmbientLevel;
                 model.AddComponent<CerberusAnimEvents>();
                 ParticleSystemRenderer dodgeParticle = model.transform
                     .Find("DodgeParticle")?.GetComponent<ParticleSystemRenderer>();
                 // A model without DodgeParticle is tolerated.
-                if ((bool)dodgeParticle) dodgeParticle.enabled = false;
+                if (dodgeParticle) dodgeParticle.enabled = false;
             }
             catch (Exception e) { Plugin.Log.LogError("ROUK: building the Cerberus failed: " + e); bodyPrefab = null; return; }
 
@@ -143,7 +143,7 @@ namespace ROUK.Enemies
         {
             base.FixedUpdate();
             // Movement input is zeroed every tick, so it stands still through the spawn.
-            if ((bool)characterMotor) characterMotor.moveDirection = Vector3.zero;
+            if (characterMotor) characterMotor.moveDirection = Vector3.zero;
             // Only the authority advances the state machine.
             if (isAuthority && fixedAge >= Duration) outer.SetNextStateToMain();
         }
@@ -174,12 +174,12 @@ namespace ROUK.Enemies
             base.OnEnter();
             look = GetComponent<CerberusModel>();
             brain = GetComponent<CerberusBrain>();
-            speed = (bool)characterBody && (bool)Cerberus.enragedBuff
+            speed = characterBody && Cerberus.enragedBuff
                 && characterBody.HasBuff(Cerberus.enragedBuff) ? 1.2f : 1f;
             look?.Trigger(Trigger, speed);
             V1Sound.Play(ChargeSound, gameObject, 1f, 1f, false);
             // Horizontal speed is cut and vertical is kept, so a falling Cerberus keeps falling.
-            if ((bool)characterMotor)
+            if (characterMotor)
                 characterMotor.velocity = new Vector3(0f, characterMotor.velocity.y, 0f);
             FaceTarget(0f);
         }
@@ -188,11 +188,11 @@ namespace ROUK.Enemies
         protected void FaceTarget(float lead)
         {
             // Turning is done only on the authority.
-            if (!isAuthority || !(bool)characterDirection) return;
+            if (!isAuthority || !characterDirection) return;
             CharacterBody target = UkHeavy.Target(characterBody);
-            if (!(bool)target) return;
+            if (!target) return;
             Vector3 aim = target.corePosition;
-            if (lead > 0f && (bool)target.characterMotor)
+            if (lead > 0f && target.characterMotor)
                 aim += target.characterMotor.velocity * lead;
             // Flattened so it only yaws. Under 0.1 m away (0.01 squared), the current facing is
             // kept rather than normalising a near-zero vector.
@@ -203,14 +203,14 @@ namespace ROUK.Enemies
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            if ((bool)characterMotor) characterMotor.moveDirection = Vector3.zero;
+            if (characterMotor) characterMotor.moveDirection = Vector3.zero;
         }
 
         public override void OnExit()
         {
             // Trigger may have left the animator at 1.2, so the speed is put back to normal for
             // whatever plays next.
-            if ((bool)look && (bool)look.animator) look.animator.speed = 1f;
+            if (look && look.animator) look.animator.speed = 1f;
             base.OnExit();
         }
 
@@ -238,7 +238,7 @@ namespace ROUK.Enemies
             if (!stomped && fixedAge >= At(1.025f))
             {
                 stomped = true;
-                Vector3 foot = (bool)look && (bool)look.StompPoint
+                Vector3 foot = look && look.StompPoint
                     ? look.StompPoint.position : transform.position;
                 // The bone's height is replaced with the feet's, so the wave starts on the ground
                 // even if the foot is raised.
@@ -278,7 +278,7 @@ namespace ROUK.Enemies
                 forceVector = Vector3.up * 1500f,
                 procCoefficient = 1f,
                 isCrit = RollCrit(),
-                hitBoxGroup = (bool)model
+                hitBoxGroup = model
                     ? System.Linq.Enumerable.FirstOrDefault(model.GetComponents<HitBoxGroup>(), g => g.groupName == "Swing")
                     : null,
             };
@@ -321,12 +321,12 @@ namespace ROUK.Enemies
             // Below 1 the power is floored to zero and the dash ends early.
             if (dashPower < 1f) { dashPower = 0f; StopDash(); return; }
 
-            if ((bool)attack[0].hitBoxGroup) attack[0].Fire();
-            if (!(bool)characterMotor) return;
-            Vector3 forward = (bool)characterDirection ? characterDirection.forward : transform.forward;
+            if (attack[0].hitBoxGroup) attack[0].Fire();
+            if (!characterMotor) return;
+            Vector3 forward = characterDirection ? characterDirection.forward : transform.forward;
 
             // Only while there's ground ahead of it, unless it's enraged.
-            float speed = (bool)brain && brain.IsEnraged || LedgeSafe(forward)
+            float speed = brain && brain.IsEnraged || LedgeSafe(forward)
                 ? 0.8f * dashPower * k * this.speed : 0f;
             // Upward speed is cut so the dash can't lift it, while falling continues.
             float vy = Mathf.Min(characterMotor.velocity.y, 0f);
@@ -348,7 +348,7 @@ namespace ROUK.Enemies
             dashing = false;
             V1Sound.StopLoop(ref dashSound);
             // Only the authority zeroes the velocity. Other copies just stop the sound.
-            if (isAuthority && (bool)characterMotor)
+            if (isAuthority && characterMotor)
                 characterMotor.velocity = new Vector3(0f, characterMotor.velocity.y, 0f);
         }
 

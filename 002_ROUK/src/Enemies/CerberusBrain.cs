@@ -40,12 +40,12 @@ namespace ROUK.Enemies
             // loop.
             foreach (CharacterBody other in CharacterBody.readOnlyInstancesList.ToArray())
             {
-                if (!(bool)other || other == died || !(bool)other.healthComponent
+                if (!other || other == died || !other.healthComponent
                     || !other.healthComponent.alive) continue;
                 CerberusBrain brain = other.GetComponent<CerberusBrain>();
                 // This is delayed a second. Enrage's own checks ignore repeats and anything off
                 // the server.
-                if ((bool)brain) brain.Invoke(nameof(Enrage), 1f);
+                if (brain) brain.Invoke(nameof(Enrage), 1f);
             }
 
         }
@@ -54,7 +54,7 @@ namespace ROUK.Enemies
         public void Enrage()
         {
             // Repeat calls are no-ops, so several deaths enrage a Cerberus only once.
-            if (enraged || !NetworkServer.active || !(bool)body) return;
+            if (enraged || !NetworkServer.active || !body) return;
             enraged = true;
             body.AddBuff(Cerberus.enragedBuff);
             body.baseMoveSpeed = 25f * UkHeavy.K;
@@ -66,12 +66,12 @@ namespace ROUK.Enemies
 
         private void FixedUpdate()
         {
-            if (!NetworkServer.active || !(bool)body || !(bool)machine) return;
+            if (!NetworkServer.active || !body || !machine) return;
             float dt = Time.fixedDeltaTime;
             float size = UkHeavy.U;
 
             CharacterBody target = UkHeavy.Target(body);
-            if (!(bool)target) return;
+            if (!target) return;
             // The distance is flat, because the target is moved to its own height first.
             float distance = Vector3.Distance(Flat(target.corePosition), transform.position);
 
@@ -83,7 +83,7 @@ namespace ROUK.Enemies
             if (attackCheck > 0f) { attackCheck -= dt; return; }
 
             // Only while it stands on the ground.
-            if (!(bool)body.characterMotor || !body.characterMotor.isGrounded) return;
+            if (!body.characterMotor || !body.characterMotor.isGrounded) return;
 
             // After the first wait, it checks every 0.2 s while grounded.
             attackCheck = 0.2f;

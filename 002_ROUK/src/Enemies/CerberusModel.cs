@@ -43,22 +43,22 @@ namespace ROUK.Enemies
         protected override void Awake()
         {
             base.Awake();
-            if (!(bool)model) return;
+            if (!model) return;
             orbLight = Filth.FindDeep(model, "Hand_R")?.GetComponentInChildren<Light>(true);
             // The range is scaled once here. Regrowth after a throw aims at this scaled value.
-            orbFullRange = (bool)orbLight ? orbLight.range * UkHeavy.U : 0f;
-            if ((bool)orbLight) orbLight.range = orbFullRange;
+            orbFullRange = orbLight ? orbLight.range * UkHeavy.U : 0f;
+            if (orbLight) orbLight.range = orbFullRange;
             dashDust = model.Find("DodgeParticle")?.GetComponent<ParticleSystem>();
             chest = Filth.FindDeep(model, "Spine_2");
             Transform whole_ = model.Find("Cerberus");
             // This is the model's Cerberus/Cerberus child. It is null if either level is missing.
-            whole = (bool)whole_ ? whole_.Find("Cerberus") ? whole_.Find("Cerberus").gameObject : null : null;
-            damaged = (bool)whole_ ? whole_.Find("Cerberus_Damaged")?.gameObject : null;
+            whole = whole_ ? whole_.Find("Cerberus") ? whole_.Find("Cerberus").gameObject : null : null;
+            damaged = whole_ ? whole_.Find("Cerberus_Damaged")?.gameObject : null;
         }
 
         public void Trigger(string name, float speed)
         {
-            if (!(bool)animator) return;
+            if (!animator) return;
             // The speed stays set until the attack's OnExit puts it back to 1.
             animator.speed = speed;
             animator.SetTrigger(name);
@@ -67,22 +67,22 @@ namespace ROUK.Enemies
         /// <summary>
         /// The light goes dark at the throw and grows back only after OrbRespawn.
         /// </summary>
-        public void OrbThrown() { orbGrowing = false; if ((bool)orbLight) orbLight.range = 0f; dashDust?.Play(); }
+        public void OrbThrown() { orbGrowing = false; if (orbLight) orbLight.range = 0f; dashDust?.Play(); }
 
         public void OrbRespawn() { orbGrowing = true; }
-        public void Dust(bool on) { if ((bool)dashDust) { if (on) dashDust.Play(); } }
+        public void Dust(bool on) { if (dashDust) { if (on) dashDust.Play(); } }
 
         private bool Enraged
         {
-            get { return (bool)body && (bool)Cerberus.enragedBuff && body.HasBuff(Cerberus.enragedBuff); }
+            get { return body && Cerberus.enragedBuff && body.HasBuff(Cerberus.enragedBuff); }
         }
 
         protected override void Update()
         {
             base.Update();
-            if (limp || !(bool)model || !(bool)animator) return;
+            if (limp || !model || !animator) return;
 
-            if (orbGrowing && (bool)orbLight)
+            if (orbGrowing && orbLight)
             {
                 float full = Enraged ? orbFullRange * 2f : orbFullRange;
                 // It grows at 20U per second. For example, a full range of 10U regrows in 0.5 s,
@@ -92,14 +92,14 @@ namespace ROUK.Enemies
             }
 
             // Past half health it breaks: a burst of debris and the cracked statue.
-            if (!wounded && (bool)body && (bool)body.healthComponent
+            if (!wounded && body && body.healthComponent
                 && body.healthComponent.combinedHealthFraction < 0.5f)
             {
                 wounded = true;
                 UkFx.Spawn("Assets/Particles/Breaks/BreakParticleStatue.prefab",
-                    (bool)chest ? chest.position : model.position, Quaternion.identity, UkHeavy.U, 3f, null, true);
+                    chest ? chest.position : model.position, Quaternion.identity, UkHeavy.U, 3f, null, true);
                 // The statues are swapped only if both were found.
-                if ((bool)damaged && (bool)whole)
+                if (damaged && whole)
                 {
                     damaged.SetActive(true);
                     whole.SetActive(false);
@@ -119,7 +119,7 @@ namespace ROUK.Enemies
                 if (enraged)
                 {
                     V1Sound.Play("ROUK_CerberusCharge2", gameObject, 1f, 0.3f, true);
-                    if ((bool)chest) rage = AddRage(chest, 0.04f, new Vector3(0f, 0.025f, 0f));
+                    if (chest) rage = AddRage(chest, 0.04f, new Vector3(0f, 0.025f, 0f));
                 }
 
             }
@@ -141,7 +141,7 @@ namespace ROUK.Enemies
         private float flatSpeed;   // the motion behind the walk animations, along the ground
         private void LateUpdate()
         {
-            if (limp || !(bool)animator) return;
+            if (limp || !animator) return;
             float dt = Time.deltaTime;
             // A zero step, as when paused, would divide by zero below.
             if (dt <= 0f) return;
@@ -180,7 +180,7 @@ namespace ROUK.Enemies
         public void Die()
         {
             // The glow is removed before the body goes limp.
-            if ((bool)rage) Destroy(rage);
+            if (rage) Destroy(rage);
             // Drops the glow and goes limp.
             GoLimp(ragdollBones, 10f);
         }

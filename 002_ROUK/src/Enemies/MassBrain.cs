@@ -80,12 +80,12 @@ namespace ROUK.Enemies
 
         private void FixedUpdate()
         {
-            if (!NetworkServer.active || !(bool)body || !(bool)machine) return;
+            if (!NetworkServer.active || !body || !machine) return;
             if (!body.healthComponent || !body.healthComponent.alive) return;
             float dt = Time.fixedDeltaTime;
 
             CharacterBody target = UkHeavy.Target(body);
-            if (!(bool)target) return;
+            if (!target) return;
 
             // A choice is made only from the main state: it waits for each attack to end.
             if (!(machine.state is GenericCharacterMain)) return;

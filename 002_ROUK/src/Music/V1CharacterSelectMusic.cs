@@ -32,7 +32,7 @@ namespace ROUK.Music {
             if (!user || !v1 || user.bodyIndexPreference == BodyIndex.None) return false;
             var picked = BodyCatalog.GetBodyPrefab(user.bodyIndexPreference);
             // Compared by prefab name, not by reference.
-            return (bool)picked && picked.name == v1.name;
+            return picked && picked.name == v1.name;
         }
 
         AudioSource source;
