@@ -8,7 +8,6 @@ using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.Networking;
-using MoveV1 = ROUK.Movement.V1Motor;
 
 namespace ROUK.Enemies
 {

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using MoveV1 = ROUK.Movement.V1Motor;
 
 namespace ROUK.Enemies
 {
@@ -159,7 +158,7 @@ namespace ROUK.Enemies
             b.levelMaxHealth = 10.5f;
             // The base speed is fixed at the nominal difficulty, and levelMoveSpeed 0 keeps it
             // from growing with level.
-            b.baseMoveSpeed = Speed(/* Nominal */ 2) * MoveV1.Scale;
+            b.baseMoveSpeed = Speed(/* Nominal */ 2) * V1Motor.Scale;
             b.levelMoveSpeed = 0f;
             b.baseAcceleration = 30f;
             // Root motion is off both here and on the Animator, so movement comes only from the
@@ -489,9 +488,9 @@ namespace ROUK.Enemies
             bite.skillSlot = SkillSlot.Primary;
             bite.requireSkillReady = true;
             bite.minDistance = 0f;
-            // The reach is 3 × MoveV1.Scale, plus the scaled radius, plus 1.5. With a Scale of 1
+            // The reach is 3 × V1Motor.Scale, plus the scaled radius, plus 1.5. With a Scale of 1
             // and a SizeScale of 1.04 that is about 5.19.
-            bite.maxDistance = 3f * MoveV1.Scale + UkRadius * SizeScale + 1.5f;
+            bite.maxDistance = 3f * V1Motor.Scale + UkRadius * SizeScale + 1.5f;
             bite.moveTargetType = AISkillDriver.TargetType.CurrentEnemy;
             bite.aimType = AISkillDriver.AimType.AtMoveTarget;
             bite.movementType = AISkillDriver.MovementType.ChaseMoveTarget;

@@ -9,7 +9,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using ROUK.Common;
 using ROUK.Visuals;
-using RAsset = ROUK.UkAssets.UkAssetLoader;
 using ROUK.UkAssets;
 
 namespace ROUK.Enemies
@@ -24,7 +23,7 @@ namespace ROUK.Enemies
         public static void Init()
         {
             // When disabled or without assets, nothing is registered and every prefab stays null.
-            if (!V1Config.EnableHideousMass.Value || !RAsset.available) return;
+            if (!V1Config.EnableHideousMass.Value || !UkAssetLoader.available) return;
             // The spawn and death states named in the spec below are registered here along with
             // the others.
             foreach (var t in new[] { typeof(MassSpawn), typeof(MassToBattle), typeof(MassToScout),

@@ -5,7 +5,7 @@ using RoR2;
 using ROUK.Visuals;
 using UnityEngine;
 using UnityEngine.Networking;
-using LegacySound = ROUK.Common.V1Sound;
+using ROUK.Common;
 
 namespace ROUK.Enemies
 {
@@ -29,7 +29,7 @@ namespace ROUK.Enemies
             // A bare object still expands and deals damage; it just has no renderers to fade.
             if (!go) { go = new GameObject("UkShockwave"); }
             go.transform.position = position;
-            LegacySound.Play("ROUK_Shockwave", go, volume, pitch, true);
+            V1Sound.Play("ROUK_Shockwave", go, volume, pitch, true);
 
             UkShockwave wave = go.AddComponent<UkShockwave>();
             wave.speed = speed * UkHeavy.K;

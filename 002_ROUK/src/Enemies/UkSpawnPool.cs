@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using RoR2;
 using UnityEngine;
-using UkPlayer = ROUK.Survivor.V1Content;
+using ROUK.Survivor;
 
 namespace ROUK.Enemies
 {
@@ -85,7 +85,7 @@ namespace ROUK.Enemies
         // True when every player's master uses the V1 body, started as it, or has it set as the preferred body.
         public static bool OnlyV1Players()
         {
-            GameObject v1 = UkPlayer.bodyPrefab;
+            GameObject v1 = V1Content.bodyPrefab;
             // Without the V1 prefab nothing is ever added.
             if (!v1) { return false; }
 
