@@ -170,18 +170,18 @@ namespace ROUK.Enemies
                 if (meleeRecharge < 1f) meleeRecharge = 1f;
                 return;
             }
-            float rate2 = 1f;
+            float meleeRate = 1f;
             if (distance < 9f * u)
             {
                 // After a full second within 9U, it charges at double rate. Stepping out drains
                 // that back at the same pace.
                 closeRange = Mathf.MoveTowards(closeRange, 1f, dt);
-                if (closeRange >= 1f) rate2 = 2f;
+                if (closeRange >= 1f) meleeRate = 2f;
             }
             else closeRange = Mathf.MoveTowards(closeRange, 0f, dt);
             // From empty to full (2) takes 8 s, or 4 s at double rate. Early melee becomes
             // possible at 1, after 4 s.
-            meleeRecharge = Mathf.MoveTowards(meleeRecharge, 2f, dt * rate2 * 0.25f);
+            meleeRecharge = Mathf.MoveTowards(meleeRecharge, 2f, dt * meleeRate * 0.25f);
         }
     }
 }

@@ -347,12 +347,12 @@ namespace ROUK.Enemies
                         });
                     // Parried: the mass goes into its pain state if it
                     // survived the hit.
-                    EntityStateMachine body2 =
+                    EntityStateMachine bodyMachine =
                         EntityStateMachine.FindByCustomName(brain.gameObject, "Body");
                     // The pain state is only set if the mass survived, so it never replaces the
                     // death state.
-                    if (body2 && body && body.healthComponent && body.healthComponent.alive)
-                        body2.SetNextState(new MassSpearParried());
+                    if (bodyMachine && body && body.healthComponent && body.healthComponent.alive)
+                        bodyMachine.SetNextState(new MassSpearParried());
                     Finish(true);
                 }
                 return;

@@ -124,7 +124,7 @@ namespace ROUK.Visuals
 
             float big = victim.isChampion ? 2f : 1f;
             // A zero position is taken as unset.
-            Vector3 at2 = d.position != Vector3.zero ? d.position : victim.corePosition;
+            Vector3 hitPoint = d.position != Vector3.zero ? d.position : victim.corePosition;
 
             // A hit is heavy when it deals at least 2.5 times the attacker's damage stat, or
             // kills: stat 12 and a hit of 30 give 30/12/2.5 = 1. A zero stat always counts as
@@ -142,7 +142,7 @@ namespace ROUK.Visuals
             // A drill hit on a champion comes out 2 × 2 = 4 times the size.
             var msg = new ClientBlood
             {
-                hitGore = hit.HasValue ? (byte)hit.Value : ClientBlood.None, hitAt = at2,
+                hitGore = hit.HasValue ? (byte)hit.Value : ClientBlood.None, hitAt = hitPoint,
                 hitScale = (hitter == "drill" ? 2f : 1f) * big,
                 quiet = hitter == "nail" || hitter == "sawblade", big = big,
             };

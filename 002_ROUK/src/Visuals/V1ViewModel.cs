@@ -610,7 +610,7 @@ namespace ROUK.Visuals
             shown = w;
             var go = WeaponObject(w);
             if (go) go.SetActive(true);
-            if (w != null && weaponRigs.TryGetValue(w, out var rig2)) rig2?.OnShown(true);
+            if (w != null && weaponRigs.TryGetValue(w, out var newRig)) newRig?.OnShown(true);
         }
 
         private SafeAnimator Anim(WeaponDef w)
