@@ -268,9 +268,9 @@ namespace ROUK.Visuals
             }
 
             var t = new Template();
-            var source_clip = source.GetComponent<AudioSource>();
+            var sourceAudio = source.GetComponent<AudioSource>();
             // The prefab's own clip and volume win over the named clip and 0.4.
-            if (source_clip) { t.clip = source_clip.clip; t.volume = source_clip.volume; }
+            if (sourceAudio) { t.clip = sourceAudio.clip; t.volume = sourceAudio.volume; }
 
             // Made under the inactive holder, the copy never runs on its own.
             var root = UnityEngine.Object.Instantiate(source, holder);

@@ -85,12 +85,12 @@ namespace ROUK.Visuals
 			{
 				ParticleSystem.MainModule main = ps.main;
 				ParticleSystem.ColorOverLifetimeModule col = ps.colorOverLifetime;
-				Gradient a = new Gradient();
+				Gradient gradient = new Gradient();
 				if (ps.name == "Dust")
 				{
 					// Pale grey at low alpha, fading to zero over the lifetime.
 					main.startColor = new Color(0.877f, 0.877f, 0.877f, 0.235f);
-					a.SetKeys(new GradientColorKey[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
+					gradient.SetKeys(new GradientColorKey[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
 						new GradientAlphaKey[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
 				}
 				else
@@ -100,12 +100,12 @@ namespace ROUK.Visuals
 					// follows is white.
 					DoubleMultiply(ps.GetComponent<ParticleSystemRenderer>(), 0.726f);
 					main.startColor = Color.white;
-					a.SetKeys(new GradientColorKey[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
+					gradient.SetKeys(new GradientColorKey[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
 						new GradientAlphaKey[] { new GradientAlphaKey(0.784f, 0f), new GradientAlphaKey(0.784f, 0.5f), new GradientAlphaKey(0f, 1f) });
 				}
 				// The gradient has no effect unless the module is enabled.
 				col.enabled = true;
-				col.color = new ParticleSystem.MinMaxGradient(a);
+				col.color = new ParticleSystem.MinMaxGradient(gradient);
 			}
 		}
 

@@ -158,16 +158,16 @@ public class UkScaleNFade : MonoBehaviour
     public static void Setup(GameObject template)
     {
         // Templates not listed get no drivers.
-        if (!template || !prefabs.TryGetValue(template.name, out var race)) return;
-        foreach (var e in race)
+        if (!template || !prefabs.TryGetValue(template.name, out var pieces)) return;
+        foreach (var e in pieces)
         {
             var t = e.path == "" ? template.transform : template.transform.Find(e.path);
             if (!t) { Plugin.Log.LogDebug("UkScaleNFade: " + template.name + " has no " + e.path); continue; }
             if (e.sprite)
             {
-                var a = t.gameObject.AddComponent<UkSpriteController>();
-                a.fadeSpeed = e.fadeSpeed;
-                a.shrinkSpeed = e.shrinkSpeed;
+                var controller = t.gameObject.AddComponent<UkSpriteController>();
+                controller.fadeSpeed = e.fadeSpeed;
+                controller.shrinkSpeed = e.shrinkSpeed;
                 continue;
             }
             var d = t.gameObject.AddComponent<UkScaleNFade>();
