@@ -336,7 +336,7 @@ namespace ROUK.Visuals
                 return;
 
             // shownV2 starts null, so the first frame always applies a skin.
-            bool wantSkin2 = body && body.skinIndex == 1;
+            bool wantSkin2 = body && body.skinIndex == V1Skins.V2;
             if (model && shownV2 != wantSkin2) { shownV2 = wantSkin2; V1Skins.Apply(model, wantSkin2); }
 
             // Death is checked before the null guard so the ragdoll happens exactly once, which

@@ -1045,7 +1045,7 @@ namespace ROUK.Visuals
                 shownDraw = weapons.drawCount;
                 Refresh();
             }
-            var v2 = body.skinIndex == 1u;
+            var v2 = body.skinIndex == V1Skins.V2;
             // New weapon objects start with the default look, so the skin is reapplied to all of
             // them whenever one is spawned or the skin index changes.
             if (weaponObjects.Count != skinnedWeapons || v2 != shownV2)
