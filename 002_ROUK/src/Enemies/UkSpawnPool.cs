@@ -97,11 +97,11 @@ namespace ROUK.Enemies
                 if (!master) { continue; }
 
                 NetworkUser user = pcmc.networkUser;
-                bool isIt = Same(master.bodyPrefab, v1)
+                bool isV1 = Same(master.bodyPrefab, v1)
                     || Same(master.originalBodyPrefab, v1)
                     || (user && (int)user.bodyIndexPreference != -1 && Same(BodyCatalog.GetBodyPrefab(user.bodyIndexPreference), v1));
 
-                if (!isIt) { return false; }
+                if (!isV1) { return false; }
             }
             return true;
         }
