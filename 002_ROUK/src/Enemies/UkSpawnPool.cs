@@ -99,7 +99,7 @@ namespace ROUK.Enemies
                 NetworkUser user = pcmc.networkUser;
                 bool isV1 = Same(master.bodyPrefab, v1)
                     || Same(master.originalBodyPrefab, v1)
-                    || (user && (int)user.bodyIndexPreference != -1 && Same(BodyCatalog.GetBodyPrefab(user.bodyIndexPreference), v1));
+                    || (user && user.bodyIndexPreference != BodyIndex.None && Same(BodyCatalog.GetBodyPrefab(user.bodyIndexPreference), v1));
 
                 if (!isV1) { return false; }
             }
