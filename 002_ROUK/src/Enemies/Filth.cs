@@ -198,10 +198,10 @@ namespace ROUK.Enemies
 
             // The clone's own mesh goes; the model base sits at the capsule's bottom
             var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
-            var mlmdlRoot = modelLocator.modelTransform;
+            var oldModel = modelLocator.modelTransform;
             // The old model's layer is read before it is destroyed, so the new model can reuse it.
-            var mlmdlLayer = mlmdlRoot ? mlmdlRoot.gameObject.layer : LayerIndex.defaultLayer.intVal;
-            if (mlmdlRoot) UnityEngine.Object.DestroyImmediate(mlmdlRoot.gameObject);
+            var oldLayer = oldModel ? oldModel.gameObject.layer : LayerIndex.defaultLayer.intVal;
+            if (oldModel) UnityEngine.Object.DestroyImmediate(oldModel.gameObject);
 
             var mdlBase = modelLocator.modelBaseTransform;
             // With the capsule centered at the origin, -H/2 puts the model's feet at the capsule's
@@ -217,7 +217,7 @@ namespace ROUK.Enemies
             // The husk's own scale is multiplied by the same factor as the capsule, so the mesh
             // and the hitbox stay in proportion.
             mdl.transform.localScale = husk.transform.localScale * SizeScale;
-            UkV1Prefabs.Sanitize(mdl, mlmdlLayer, true, true, true, true);
+            UkV1Prefabs.Sanitize(mdl, oldLayer, true, true, true, true);
 
             // The root's own colliders go
             foreach (var box in mdl.GetComponents<Collider>())

@@ -123,15 +123,15 @@ namespace ROUK.Visuals
 			float k = 4f * color;
 			for (int i = 0; i < px.Length; i++)
 				px[i] = new Color32((byte)Mathf.Min(255f, px[i].r * k), (byte)Mathf.Min(255f, px[i].g * k), (byte)Mathf.Min(255f, px[i].b * k), px[i].a);
-			Texture2D q = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, false, false) { name = tex.name + " (ROUK double multiply)" };
-			q.filterMode = tex.filterMode;
-			q.wrapMode = tex.wrapMode;
-			q.SetPixels32(px);
+			Texture2D copy = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, false, false) { name = tex.name + " (ROUK double multiply)" };
+			copy.filterMode = tex.filterMode;
+			copy.wrapMode = tex.wrapMode;
+			copy.SetPixels32(px);
 			// The copy can no longer be read from the CPU after this call.
-			q.Apply(updateMipmaps: false, makeNoLongerReadable: true);
+			copy.Apply(updateMipmaps: false, makeNoLongerReadable: true);
 			// This is a new material, so the source material and any renderer sharing it keep the
 			// original texture.
-			r.sharedMaterial = new Material(src) { name = src.name + " (double)", mainTexture = q };
+			r.sharedMaterial = new Material(src) { name = src.name + " (double)", mainTexture = copy };
 		}
 
 		// Beam effects carry a UkBeamEffect for the given template; muzzle-flash beams are drawn at a fifth of the width.
