@@ -426,7 +426,7 @@ namespace ROUK.Music
             Entry last = null;
             bool first = true;
             List<Entry> order = new List<Entry>();
-            List<AudioClip> clips = new List<AudioClip>(); // a brief and its loop, played back to back
+            List<AudioClip> clips = new List<AudioClip>(); // an intro and its loop, played back to back
 
             while (true)
             {
@@ -475,17 +475,17 @@ namespace ROUK.Music
                     else
                     {
                         V1Soundtrack.Song song = V1Soundtrack.Find(entry.path);
-                        if (!V1Soundtrack.LoadClips(song, out AudioClip brief, clips))
+                        if (!V1Soundtrack.LoadClips(song, out AudioClip intro, clips))
                         {
                             // Waits before moving on, so a song that can't load doesn't retry
                             // every frame.
                             yield return new WaitForSecondsRealtime(1f);
                             continue;
                         }
-                        // The brief plays only when the first entry of a routine is a soundtrack
-                        // song. After Stop a new routine starts with first set again, so the brief
+                        // The intro plays only when the first entry of a routine is a soundtrack
+                        // song. After Stop a new routine starts with first set again, so the intro
                         // comes back.
-                        if (first && brief) yield return PlayClip(src, brief);
+                        if (first && intro) yield return PlayClip(src, intro);
                         int played = 0;
                         foreach (AudioClip clip in clips)
                         {
