@@ -192,11 +192,11 @@ namespace ROUK.Visuals
         {
             if (model == null) return;
 
-            string govName = w != null ? UkV1Prefabs.ThirdPersonWeaponName(w.type) : null;
-            heldWeapon = govName;
+            string weaponName = w != null ? UkV1Prefabs.ThirdPersonWeaponName(w.type) : null;
+            heldWeapon = weaponName;
 
             // Hide/Show the weapon via references
-            foreach (var kv in heldWeapons) kv.Value.SetActive(kv.Key == govName);
+            foreach (var kv in heldWeapons) kv.Value.SetActive(kv.Key == weaponName);
             bool big = w != null && (w.type == WeaponType.Nailgun || w.type == WeaponType.SawbladeLauncher
                                   || w.type == WeaponType.Railcannon || w.type == WeaponType.RocketLauncher);
             bigWeapon = big;
