@@ -97,9 +97,9 @@ namespace ROUK.Style {
           && report.attackerBody != victim && !selfDamage)
         Send(victim, KIND_SELF, "", false, ClientStyleEvent.NoCoin, false);
 
-      var soul = report.attackerBody;
-      if (!soul || !soul.isPlayerControlled || !soul.GetComponent<Movement.V1Motor>() || !soul.networkIdentity) return;
-      if (!victim || victim == soul || report.victimTeamIndex == soul.teamComponent.teamIndex) return;
+      var attacker = report.attackerBody;
+      if (!attacker || !attacker.isPlayerControlled || !attacker.GetComponent<Movement.V1Motor>() || !attacker.networkIdentity) return;
+      if (!victim || victim == attacker || report.victimTeamIndex == attacker.teamComponent.teamIndex) return;
 
       var health = report.victim;
       bool dead = health && !health.alive;
@@ -113,10 +113,10 @@ namespace ROUK.Style {
           : damageInfo.HasModdedDamageType(ItemCompat.CoinShot) ? ClientStyleEvent.Ricoshot
           : ClientStyleEvent.NoCoin;
       bool weak = damageInfo != null && (damageInfo.damageType.damageType & DamageType.WeakPointHit) != 0; // weak-point hits
-      string hitter = Hitter(damageInfo, soul);
-      Send(soul, dead ? KIND_KILL : KIND_HIT, hitter, boss, coin, weak, ShotWeapon(damageInfo));
-      V1BloodHealing.OnHit(soul, report, hitter, weak);
-      Visuals.UkBlood.OnHit(soul, report, hitter, weak, dead);
+      string hitter = Hitter(damageInfo, attacker);
+      Send(attacker, dead ? KIND_KILL : KIND_HIT, hitter, boss, coin, weak, ShotWeapon(damageInfo));
+      V1BloodHealing.OnHit(attacker, report, hitter, weak);
+      Visuals.UkBlood.OnHit(attacker, report, hitter, weak, dead);
     }
 
     // index of the weapon that made the hit; -1 where the hit carries none
