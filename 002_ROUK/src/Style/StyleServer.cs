@@ -157,8 +157,8 @@ namespace ROUK.Style {
 
       if (inflictor.GetComponent<Projectiles.V1Zapper>()) return "zapper";
 
-      var blasted = inflictor.GetComponent<ProjectileController>();
-      if (blasted && ProjectileCatalog.GetProjectilePrefab(blasted.catalogIndex) == Projectiles.V1Projectiles.cannonball) return "cannonball";
+      var projectile = inflictor.GetComponent<ProjectileController>();
+      if (projectile && ProjectileCatalog.GetProjectilePrefab(projectile.catalogIndex) == Projectiles.V1Projectiles.cannonball) return "cannonball";
 
       return "explosion";
     }

@@ -185,8 +185,8 @@ namespace ROUK.Style {
                 }
                 // Distance is measured to the capsule's surface, not V1's centre. Without the
                 // capsule it falls back to the core position.
-                Vector3 mostly = capsule ? capsule.ClosestPoint(splat.at) : body.corePosition;
-                if ((mostly - splat.at).sqrMagnitude > splat.radius * splat.radius) {
+                Vector3 nearest = capsule ? capsule.ClosestPoint(splat.at) : body.corePosition;
+                if ((nearest - splat.at).sqrMagnitude > splat.radius * splat.radius) {
                     continue;
                 }
                 // With 1000 max health, a hammer's 10% and a rank multiplier of 1.5, this heals
