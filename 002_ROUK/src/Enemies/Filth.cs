@@ -14,7 +14,6 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using MoveV1 = ROUK.Movement.V1Motor;
 
 namespace ROUK.Enemies
 {
@@ -159,7 +158,7 @@ namespace ROUK.Enemies
             b.levelMaxHealth = 10.5f;
             // The base speed is fixed at the nominal difficulty, and levelMoveSpeed 0 keeps it
             // from growing with level.
-            b.baseMoveSpeed = Speed(/* Nominal */ 2) * MoveV1.Scale;
+            b.baseMoveSpeed = Speed(/* Nominal */ 2) * V1Motor.Scale;
             b.levelMoveSpeed = 0f;
             b.baseAcceleration = 30f;
             // Root motion is off both here and on the Animator, so movement comes only from the
@@ -199,10 +198,10 @@ namespace ROUK.Enemies
 
             // The clone's own mesh goes; the model base sits at the capsule's bottom
             var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
-            var mlmdlRoot = modelLocator.modelTransform;
+            var oldModel = modelLocator.modelTransform;
             // The old model's layer is read before it is destroyed, so the new model can reuse it.
-            var mlmdlLayer = mlmdlRoot ? mlmdlRoot.gameObject.layer : LayerIndex.defaultLayer.intVal;
-            if (mlmdlRoot) UnityEngine.Object.DestroyImmediate(mlmdlRoot.gameObject);
+            var oldLayer = oldModel ? oldModel.gameObject.layer : LayerIndex.defaultLayer.intVal;
+            if (oldModel) UnityEngine.Object.DestroyImmediate(oldModel.gameObject);
 
             var mdlBase = modelLocator.modelBaseTransform;
             // With the capsule centered at the origin, -H/2 puts the model's feet at the capsule's
@@ -218,7 +217,7 @@ namespace ROUK.Enemies
             // The husk's own scale is multiplied by the same factor as the capsule, so the mesh
             // and the hitbox stay in proportion.
             mdl.transform.localScale = husk.transform.localScale * SizeScale;
-            UkV1Prefabs.Sanitize(mdl, mlmdlLayer, true, true, true, true);
+            UkV1Prefabs.Sanitize(mdl, oldLayer, true, true, true, true);
 
             // The root's own colliders go
             foreach (var box in mdl.GetComponents<Collider>())
@@ -489,9 +488,9 @@ namespace ROUK.Enemies
             bite.skillSlot = SkillSlot.Primary;
             bite.requireSkillReady = true;
             bite.minDistance = 0f;
-            // The reach is 3 × MoveV1.Scale, plus the scaled radius, plus 1.5. With a Scale of 1
+            // The reach is 3 × V1Motor.Scale, plus the scaled radius, plus 1.5. With a Scale of 1
             // and a SizeScale of 1.04 that is about 5.19.
-            bite.maxDistance = 3f * MoveV1.Scale + UkRadius * SizeScale + 1.5f;
+            bite.maxDistance = 3f * V1Motor.Scale + UkRadius * SizeScale + 1.5f;
             bite.moveTargetType = AISkillDriver.TargetType.CurrentEnemy;
             bite.aimType = AISkillDriver.AimType.AtMoveTarget;
             bite.movementType = AISkillDriver.MovementType.ChaseMoveTarget;

@@ -192,11 +192,11 @@ namespace ROUK.Visuals
         {
             if (model == null) return;
 
-            string govName = w != null ? UkV1Prefabs.ThirdPersonWeaponName(w.type) : null;
-            heldWeapon = govName;
+            string weaponName = w != null ? UkV1Prefabs.ThirdPersonWeaponName(w.type) : null;
+            heldWeapon = weaponName;
 
             // Hide/Show the weapon via references
-            foreach (var kv in heldWeapons) kv.Value.SetActive(kv.Key == govName);
+            foreach (var kv in heldWeapons) kv.Value.SetActive(kv.Key == weaponName);
             bool big = w != null && (w.type == WeaponType.Nailgun || w.type == WeaponType.SawbladeLauncher
                                   || w.type == WeaponType.Railcannon || w.type == WeaponType.RocketLauncher);
             bigWeapon = big;
@@ -336,7 +336,7 @@ namespace ROUK.Visuals
                 return;
 
             // shownV2 starts null, so the first frame always applies a skin.
-            bool wantSkin2 = body && body.skinIndex == 1;
+            bool wantSkin2 = body && body.skinIndex == V1Skins.V2;
             if (model && shownV2 != wantSkin2) { shownV2 = wantSkin2; V1Skins.Apply(model, wantSkin2); }
 
             // Death is checked before the null guard so the ragdoll happens exactly once, which
