@@ -87,7 +87,7 @@ namespace ROUK.Projectiles
             Hold();
             // Time already spent toward the next tick is taken off. Four stacks with the timer at
             // 0.1 give 0.75.
-            float coefficient = V1Gasoline.BurnPerGlob * body.GetBuffCount(V1Gasoline.soaked) - timer + 0.05f;
+            float duration = V1Gasoline.BurnPerGlob * body.GetBuffCount(V1Gasoline.soaked) - timer + 0.05f;
             DotController dots = DotController.FindDotController(gameObject);
             bool found = false;
             if (dots)
@@ -114,16 +114,16 @@ namespace ROUK.Projectiles
                         // Only burns from this attacker are touched.
                         if (stackAttacker != null && attacker && ((GameObject)stackAttacker.GetValue(stack)) != attacker) continue;
                         // Burns are only lengthened, never shortened.
-                        if ((float)stackTimer.GetValue(stack) < coefficient)
-                            stackTimer.SetValue(stack, coefficient);
-                        if (stackTotal != null && stackTotal.FieldType == typeof(float) && (float)stackTotal.GetValue(stack) < coefficient)
-                            stackTotal.SetValue(stack, coefficient);
+                        if ((float)stackTimer.GetValue(stack) < duration)
+                            stackTimer.SetValue(stack, duration);
+                        if (stackTotal != null && stackTotal.FieldType == typeof(float) && (float)stackTotal.GetValue(stack) < duration)
+                            stackTotal.SetValue(stack, duration);
                         found = true;
                     }
             }
             // No burn from this attacker left to extend, so light a fresh one.
             if (!found && attacker)
-                DotController.InflictDot(gameObject, attacker, DotController.DotIndex.Burn, coefficient, V1Gasoline.SoakDuration);
+                DotController.InflictDot(gameObject, attacker, DotController.DotIndex.Burn, duration, V1Gasoline.SoakDuration);
         }
     }
 }
