@@ -88,8 +88,9 @@ namespace ROUK.Projectiles
             if (body.GetComponent<V1OilBurn>()) return;
 
             int stacks = body.GetBuffCount(soaked);
-            // The coefficient is 0.2 per stack plus 0.05, so five stacks give 1.05 for ten
-            // seconds. Refuel uses the same 0.05.
+            // The burn lasts 0.2 s per stack plus 0.05, as long as V1OilBurn's ticks take to use
+            // the stacks up: five stacks burn for 1.05 s, at SoakDuration times the damage.
+            // Refuel uses the same 0.05.
             DotController.InflictDot(body.gameObject, attacker, DotController.DotIndex.Burn,
                 BurnPerGlob * stacks + BurnTickCoefficient * BurnTicksPerGlob * 0.5f, SoakDuration);
             // Holds the soaked stacks and keeps the burn topped up while they last.
